@@ -1,0 +1,449 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+
+namespace TamarackIsland
+{
+    public partial class MartelloTowerPlugin : BaseUnityPlugin
+    {
+        /// <summary>
+        /// Fills a 1025 x 1025 heightmap over a square of Sx by Sz metres whose south-west corner
+        /// is at (sX0, sZ0). Grid rows count southward from Z0, and columns count eastward from X0,
+        /// G metres apart.
+        /// </summary>
+        static void DkFillHeights(TerrainData td, float[] h, bool[] ok, int nx, int nz, float G, float X0, float Z0,
+            float sX0, float sZ0, float Sx, float Sz)
+        {
+            td.heightmapResolution = 1025;
+            td.size = new Vector3(Sx, DkTop - DkFloor, Sz);
+            float[,] hm = new float[1025, 1025];
+            float mPerPx = Sx / 1024f;
+            float rng = DkTop - DkFloor;
+            for (int j = 0; j < 1025; j++)
+            {
+                // Heightmap rows run northward, so a larger j gives a smaller row index in the
+                // grid.
+                float wN = sZ0 + j * (Sz / 1024f);
+                float búF = (Z0 - wN) / G;
+                int r0 = Mathf.FloorToInt(búF);
+                float fr = búF - r0;
+                for (int i = 0; i < 1025; i++)
+                {
+                    float wE = sX0 + i * mPerPx;
+                    float búC = (wE - X0) / G;
+                    int c0 = Mathf.FloorToInt(búC);
+                    float fc = búC - c0;
+                    // the four surrounding grid-points, bilinear
+                    float tot = 0f, wt = 0f; float M;
+                    for (int rr = 0; rr <= 1; rr++) for (int cc = 0; cc <= 1; cc++)
+                    {
+                        int c = c0 + cc, r = r0 + rr;
+                        // Points off the grid or not marked ok add nothing. The weights of the
+                        // rest are renormalised below.
+                        if (c < 0 || r < 0 || c >= nx || r >= nz || !ok[r * nx + c]) continue;
+                        float a = (cc == 0 ? 1f - fc : fc) * (rr == 0 ? 1f - fr : fr);
+                        tot += a * h[r * nx + c]; wt += a;
+                    }
+                    // With no usable corner, the height is the floor, which is 0 in the heightmap.
+                    M = wt > 0.001f ? tot / wt : DkFloor;
+                    // A partial weight means the edge of the surveyed data. The height is pulled
+                    // toward the floor by that share, so the ground slopes away instead of ending
+                    // in a cliff. For example, one valid corner at 10 m with weight 0.25 gives
+                    // Lerp(floor, 10, 0.25).
+                    if (wt > 0.001f && wt < 0.999f) M = Mathf.Lerp(DkFloor, M, wt);
+                    // Heights are stored as a 0..1 fraction of DkTop - DkFloor. Anything outside
+                    // that range is clipped.
+                    hm[j, i] = Mathf.Clamp01((M - DkFloor) / rng);
+                }
+            }
+            // Unity takes heights as [z, x], matching hm[j, i].
+            td.SetHeights(0, 0, hm);
+        }
+
+        /// <summary>
+        /// Paints td from a square picture of N pixels, where N is a power of two and at least
+        /// DkChunk. It returns the raw pixels, because camp paint, meadow and clover read them
+        /// later.
+        /// </summary>
+        static Color32[] DkPaint(TerrainData td, string file, string dryFile, out byte[] dryPx, out int N)
+        {
+            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+            ImageConversion.LoadImage(tex, File.ReadAllBytes(file));
+            N = tex.width;
+            if (N != tex.height || N < DkChunk || (N & (N - 1)) != 0)
+                throw new Exception(Path.GetFileName(file) + " is not a square of 2^n");
+            td.alphamapResolution = N;
+            Color32[] px = tex.GetPixels32();
+            // The pixels are already copied out, so the texture is freed now.
+            UnityEngine.Object.Destroy(tex);
+
+            // the four channels are the four layers' strengths; the dry sand is a fifth,
+            // not part of the four, and it adds to the first layer's amount.
+            dryPx = null;
+            if (dryFile != null && File.Exists(dryFile))
+            {
+                var dt = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+                ImageConversion.LoadImage(dt, File.ReadAllBytes(dryFile));
+                // A dry picture of a different size is ignored, and dryPx stays null.
+                if (dt.width == N && dt.height == N)
+                {
+                    Color32[] dp = dt.GetPixels32();
+                    dryPx = new byte[dp.Length];
+                    for (int k = 0; k < dp.Length; k++) dryPx[k] = dp[k].r;
+                }
+                UnityEngine.Object.Destroy(dt);
+            }
+
+            // Rows are sent in bands of 256 to keep each alpha array small. At N = 2048 a band is
+            // 256 x 2048 x 4 floats, about 8 MB.
+            int band = 256;
+            for (int z0 = 0; z0 < N; z0 += band)
+            {
+                int bh = Mathf.Min(band, N - z0);
+                float[,,] alpha = new float[bh, N, 4];
+                for (int r = 0; r < bh; r++) for (int cc = 0; cc < N; cc++)
+                {
+                    // GetPixels32 starts at the bottom row, so picture row z0 + r is the southern
+                    // alphamap row with the same index.
+                    int i = (z0 + r) * N + cc; Color32 c = px[i];
+                    float dp = dryPx != null ? dryPx[i] : 0f;
+                    float tot = c.r + c.g + c.b + c.a + dp;
+                    // A pixel with nothing in any channel goes fully to layer 1.
+                    if (tot < 1f) { alpha[r, cc, 1] = 1f; continue; }
+                    // The five amounts are divided by their total, so the four layer weights
+                    // always sum to 1.
+                    alpha[r, cc, 0] = (c.r + dp) / tot;
+                    alpha[r, cc, 1] = c.g / tot;
+                    alpha[r, cc, 2] = c.b / tot;
+                    alpha[r, cc, 3] = c.a / tot;
+                }
+                td.SetAlphamaps(0, z0, alpha);
+            }
+            return px;
+        }
+
+        /// <summary>A second ground square south of the main one, with the main one's layers and settings.</summary>
+        private Terrain DkSouthGround(Transform root, string dir, float[] h, bool[] ok,
+            int nx, int nz, float G, float X0, float Z0, float sX0s, float sZ0s, float Ss, Terrain main,
+            Terrain abbey, out string said)
+        {
+            var td = new TerrainData { name = "Dalkey Island terrain (south: the reef)" };
+            DkFillHeights(td, h, ok, nx, nz, G, X0, Z0, sX0s, sZ0s, Ss, Ss);
+            // The layers are shared with the main ground, so the south picture's channels must
+            // follow the main layer order.
+            td.terrainLayers = main.terrainData.terrainLayers;
+            DkPaint(td, DkFile(dir, "dalkey_splat_south.png"), null, out _, out int nSouth);
+            GameObject go = Terrain.CreateTerrainGameObject(td);
+            go.name = "Dalkey Island ground, south (terrain)";
+            go.transform.SetParent(root, false);
+            var cr = go.transform;
+            cr.localPosition = new Vector3(sX0s, DkFloor, sZ0s);
+            cr.localRotation = Quaternion.identity;
+            go.layer = main.gameObject.layer;
+            // The main ground stays the first child, so DkTerrainAt finds it before the others on
+            // a shared edge.
+            main.transform.SetAsFirstSibling();
+            var tT = go.GetComponent<Terrain>();
+            tT.heightmapPixelError = main.heightmapPixelError;
+            tT.basemapDistance = main.basemapDistance;
+            tT.shadowCastingMode = main.shadowCastingMode;
+            tT.drawInstanced = main.drawInstanced;
+            if (main.materialTemplate != null) tT.materialTemplate = main.materialTemplate;
+            tT.reflectionProbeUsage = main.reflectionProbeUsage;
+            Vector3 mainAt = main.transform.localPosition;
+            // Lined up means the same west edge and width as the main ground, with this square's
+            // north edge on the main ground's south edge, all within 0.01 m.
+            bool lined = Mathf.Abs(sX0s - mainAt.x) < 0.01f
+                && Mathf.Abs(sZ0s + Ss - mainAt.z) < 0.01f
+                && Mathf.Abs(Ss - main.terrainData.size.x) < 0.01f;
+            tT.Flush();
+            said = "a second ground square " + Ss.ToString("F0") + " m south of it (the south reef and the last island, painted by our "
+                + nSouth + " picture" + (lined ? ", joined to the first" : ", NOT lined up with the first") + ")";
+            return tT;
+        }
+
+        /// <summary>One extra ground piece, with the main ground's layers and settings.</summary>
+        private Terrain DkPieceGround(Transform root, string dir, float[] h, bool[] ok,
+            int nx, int nz, float G, float X0, float Z0, DkPiece pc, Terrain main)
+        {
+            var td = new TerrainData { name = "Dalkey Island terrain (" + pc.name + ")" };
+            DkFillHeights(td, h, ok, nx, nz, G, X0, Z0, pc.x0, pc.z0, pc.sx, pc.sz);
+            td.terrainLayers = main.terrainData.terrainLayers;
+            DkPaint(td, DkFile(dir, pc.file), null, out _, out _);
+            GameObject go = Terrain.CreateTerrainGameObject(td);
+            go.name = "Dalkey Island ground, " + pc.name + " (terrain)";
+            go.transform.SetParent(root, false);
+            go.transform.localPosition = new Vector3(pc.x0, DkFloor, pc.z0);
+            go.transform.localRotation = Quaternion.identity;
+            go.layer = main.gameObject.layer;
+            var tT = go.GetComponent<Terrain>();
+            tT.heightmapPixelError = main.heightmapPixelError;
+            tT.basemapDistance = main.basemapDistance;
+            tT.shadowCastingMode = main.shadowCastingMode;
+            tT.drawInstanced = main.drawInstanced;
+            if (main.materialTemplate != null) tT.materialTemplate = main.materialTemplate;
+            tT.reflectionProbeUsage = main.reflectionProbeUsage;
+            tT.Flush();
+            return tT;
+        }
+
+        /// <summary>Sets the neighbours of every piece that lines up edge to edge with another;
+        /// returns the number of seams joined.</summary>
+        private static int DkJoinGround(List<Terrain> all)
+        {
+            // Edges count as meeting within CreekFilm metres.
+            Func<float, float, bool> near = (a, b) => Mathf.Abs(a - b) < CreekFilm;
+            int j = 0;
+            foreach (Terrain tr in all)
+            {
+                var a = tr.transform.localPosition; var sz1 = tr.terrainData.size;
+                Terrain e = null, w = null, n = null, s = null;
+                foreach (Terrain tr2 in all)
+                {
+                    if (tr2 == tr) continue;
+                    var b = tr2.transform.localPosition; var sz2 = tr2.terrainData.size;
+                    // e holds the piece lying west, whose east edge meets this one's west edge.
+                    // SetNeighbors takes it first, as the left one, and w goes third as the right
+                    // one. When several pieces match, the last one wins.
+                    if (near(b.z, a.z) && near(sz2.z, sz1.z) && near(b.x + sz2.x, a.x)) e = tr2;
+                    if (near(b.z, a.z) && near(sz2.z, sz1.z) && near(a.x + sz1.x, b.x)) w = tr2;
+                    if (near(b.x, a.x) && near(sz2.x, sz1.x) && near(a.z + sz1.z, b.z)) n = tr2;
+                    if (near(b.x, a.x) && near(sz2.x, sz1.x) && near(b.z + sz2.z, a.z)) s = tr2;
+                }
+                tr.SetNeighbors(e, n, w, s);
+                j += (e != null ? 1 : 0) + (n != null ? 1 : 0) + (w != null ? 1 : 0) + (s != null ? 1 : 0);
+            }
+            // Each seam is found from both of its pieces, so the count is halved.
+            return j / 2;
+        }
+
+        /// <summary>
+        /// Returns the first ground piece whose square holds the point E, N in root's local space.
+        /// Edges are inclusive, so on a shared edge the earlier child wins.
+        /// </summary>
+        static Terrain DkTerrainAt(Transform root, float E, float N)
+        {
+            foreach (Terrain tr in root.GetComponentsInChildren<Terrain>())
+            {
+                if (tr == null || tr.terrainData == null) continue;
+                var o = tr.transform.localPosition; var s = tr.terrainData.size;
+                if (E >= o.x && E <= o.x + s.x && N >= o.z && N <= o.z + s.z) return tr;
+            }
+            return null;
+        }
+
+        private string BuildDalkeyTerrain(Transform root, string dir,
+            float[] h, bool[] ok, int nx, int nz, float G, float X0, float Z0,
+            float sX0, float sZ0, float S, float tX, float tZ,
+            float sX0s, float sZ0s, float Ss, List<DkPiece> pieces)
+        {
+            Terrain abbey = DkAbbeyTerrain();
+            var grass = DkLayer(abbey, "Grass Leaves");
+            var sand = DkLayer(abbey, "Sand");
+            var rock = DkLayer(abbey, "Rock 2");
+            // Either cracked or rocky sand will do for the path.
+            var path = DkLayer(abbey, "Sand Cracked") ?? DkLayer(abbey, "Sand Rocky");
+            if (grass == null || sand == null || rock == null || path == null)
+            {
+                Logger.LogWarning("Tamarack: Dalkey Island - the game's ground paints " +
+                    "were not all found (grass " + (grass != null) + ", sand " + (sand != null) +
+                    ", rock " + (rock != null) + ", path " + (path != null) +
+                    "): the painted ground is used instead.");
+                // Null tells the caller that no terrain was built.
+                return null;
+            }
+            string grNote;
+            string dryNote = "the dry drifts laid in the one green";
+            grass = DkOneGreen(grass, out grNote);
+
+            var td = new TerrainData { name = "Dalkey Island terrain" };
+            DkFillHeights(td, h, ok, nx, nz, G, X0, Z0, sX0, sZ0, S, S);
+            // the camp's own ground, shaped before it is painted
+            string campNote;
+            // The camp is shaped after the heights are filled and before anything is painted or
+            // the terrain object is made.
+            try { campNote = CampShapeGround(td, sX0, sZ0, S); }
+            catch (Exception e) { campNote = "WARNING: the Tamarack camp's ground not shaped - " + e.Message;
+                // Camp water is cleared so nothing later uses it after the shaping failed.
+                _campWater = null; Logger.LogWarning("Tamarack: the Tamarack camp's ground - " + e.Message + "\n" + e.StackTrace); }
+
+            DkStep("the ground's heights");
+            float M2 = S / 1024f;
+            // This order matches the picture's channels r, g, b, a, so an empty pixel becomes sand
+            // and the dry drifts add to grass.
+            td.terrainLayers = new[] { grass, sand, rock, path };
+            var px = DkPaint(td, DkFile(dir, "dalkey_splat.png"),
+                Path.Combine(dir, "dalkey_splat2.png"), out byte[] dryPx, out int N);
+            // the camp's own paint goes over the ground's where the camp is
+            try
+            {
+                // Runs after DkPaint, so the camp's paint overwrites the ground's paint.
+                string campPaint = CampPaint(td, px, dryPx, N, sX0, sZ0, S);
+                if (campPaint.Length > 0) campNote += "; " + campPaint;
+            }
+            catch (Exception e) { campNote += "; WARNING: its paint not laid - " + e.Message; }
+
+            DkStep("its paints");
+            // The detail resolution must be set before DkMeadow lays grass into it.
+            td.SetDetailResolution(1024, 32);
+            if (abbey != null)
+            {
+                var ad = abbey.terrainData;
+                td.wavingGrassAmount = ad.wavingGrassAmount;
+                td.wavingGrassSpeed = ad.wavingGrassSpeed;
+                td.wavingGrassStrength = ad.wavingGrassStrength;
+                td.wavingGrassTint = ad.wavingGrassTint;
+            }
+
+            GameObject go = Terrain.CreateTerrainGameObject(td);
+            go.name = "Dalkey Island ground (terrain)";
+            go.transform.SetParent(root, false);
+            var tr = go.transform;
+            tr.localPosition = new Vector3(sX0, DkFloor, sZ0); tr.localRotation = Quaternion.identity;
+            go.layer = abbey != null ? abbey.gameObject.layer : 14;
+            Terrain tT = go.GetComponent<Terrain>();
+            if (abbey != null)
+            {
+                // The pixel error is capped at 4, even when the abbey's own value is coarser.
+                tT.heightmapPixelError = Mathf.Min(abbey.heightmapPixelError, 4f);
+                tT.basemapDistance = abbey.basemapDistance;
+                tT.detailObjectDistance = abbey.detailObjectDistance;
+                tT.detailObjectDensity = abbey.detailObjectDensity;
+                tT.shadowCastingMode = abbey.shadowCastingMode;
+                tT.drawInstanced = abbey.drawInstanced;
+                if (abbey.materialTemplate != null) tT.materialTemplate = abbey.materialTemplate;
+                tT.reflectionProbeUsage = abbey.reflectionProbeUsage;
+            }
+
+            List<DkStone> dkStones;
+            // A stone list that cannot be read leaves an empty list, and the ground is still
+            // built.
+            try { dkStones = DkReadStones(dir); } catch (Exception) { dkStones = new List<DkStone>(); }
+            try
+            {
+                if (CampOn)
+                {
+                    // Stones are cleared before the spring and creek stones are added, so the
+                    // added ones are never removed.
+                    int skd = dkStones.RemoveAll(CampClearsStone);
+                    campNote += "; " + skd + " stones taken off the camp's road, stream and pads";
+                }
+            }
+            catch (Exception) { }
+            try
+            { int sgk = CampSourceStones(dkStones); if (sgk > 0) campNote += "; " + sgk + " stones clumped round the stream's spring"; }
+            catch (Exception e) { campNote += "; no stones at the spring (" + e.Message + ")"; }
+            try
+            { int cck = CampCreekStones(dkStones); if (cck > 0) campNote += "; " + cck + " stones in and along the creek"; }
+            catch (Exception e) { campNote += "; no stones along the creek (" + e.Message + ")"; }
+
+            // The stone list is final from here on. Meadow, rocks and clover all read the same
+            // list.
+            string meadow;
+            try
+            { meadow = DkMeadow(tT, px, dryPx, N, sX0, sZ0, S, tX, tZ, dkStones); }
+            catch (Exception e) { meadow = "no meadow (" + e.Message + ")"; }
+            tT.Flush();
+            DkStep("its grass");
+
+            string rx;
+            try { rx = DkRocks(root, tT, rock, dkStones, tX, tZ); }
+            catch (Exception e) { rx = "no rocks (" + e.Message + ")"; }
+
+            string cv;
+            try { cv = DkClover(root, tT, dkStones, px, dryPx, N, sX0, sZ0, S, tX, tZ); }
+            catch (Exception e) { cv = "no clover (" + e.Message + ")"; }
+            DkStep("rocks and clover");
+            rx += "; " + cv;
+
+            _dkGroundTd = td;
+            _dkGroundTerrain = tT;
+            // The bare layers are kept so the ground can be switched back from snow.
+            _dkLayersBare = td.terrainLayers;
+            _dkLayersSnow = null;
+            _dkSnowShown = false;
+            Transform clover = root.Find("clover (Martello Tower)");
+            _dkCloverGo = clover != null ? clover.gameObject : null;
+
+            string extra = "";
+            // NaN for sX0s, or a size of 10 m or less, means there is no south square. In that
+            // case there are no extra pieces, seams, reef, sea marks or drifts.
+            if (!float.IsNaN(sX0s) && Ss > 10f)
+            {
+                Terrain south = null;
+                try
+                {
+                    string said;
+                    south = DkSouthGround(root, dir, h, ok, nx, nz, G, X0, Z0, sX0s, sZ0s, Ss, tT, abbey, out said);
+                    extra += "; " + said;
+                }
+                catch (Exception e)
+                {
+                    extra += "; NO south ground (" + e.Message + ")";
+                    if (south != null) UnityEngine.Object.Destroy(south.gameObject);
+                    south = null;
+                }
+
+                var all = new List<Terrain> { tT };
+                if (south != null) all.Add(south);
+                if (pieces != null)
+                {
+                    foreach (DkPiece pc in pieces)
+                    {
+                        try
+                        {
+                            all.Add(DkPieceGround(root, dir, h, ok, nx, nz, G, X0, Z0, pc, tT));
+                            extra += "; the ground piece '" + pc.name + "' (" + pc.sx.ToString("F0") + " x " + pc.sz.ToString("F0") +
+                                " m at " + pc.x0.ToString("F0") + ", " + pc.z0.ToString("F0") + ")";
+                        }
+                        catch (Exception e) { extra += "; NO ground piece '" + pc.name + "' (" + e.Message + ")"; }
+                    }
+                }
+                // Joining runs only after every piece that could be made has been made.
+                try { extra += "; " + DkJoinGround(all) + " seam(s) joined"; }
+                catch (Exception e) { extra += "; the pieces not joined (" + e.Message + ")"; }
+                // This is set again after the pieces are added, so the main ground comes first for
+                // DkTerrainAt.
+                tT.transform.SetAsFirstSibling();
+
+                try { extra += "; " + DkReefHeads(root, dir, tT, south, rock); }
+                catch (Exception e) { extra += "; no reef heads (" + e.Message + ")"; }
+
+                // If no piece holds that point, the last island's stones go on the south ground.
+                Terrain last = DkTerrainAt(root, Lh1At.x, Lh1At.y) ?? south;
+                if (last != null)
+                {
+                    try { extra += "; the last island: " + DkRocks(root, last, rock, DkReadSouthStones(dir), tX, tZ); }
+                    catch (Exception e) { extra += "; no stones on the last island (" + e.Message + ")"; }
+                }
+
+                try { extra += "; " + DkSeamarks(root, rock, tT.gameObject.layer); }
+                catch (Exception e)
+                {
+                    extra += "; WARNING: no sea marks or moorings (" + e.Message + ")";
+                    Logger.LogWarning("Tamarack: the Tamarack sea marks - " + e.Message + "\n" + e.StackTrace);
+                }
+
+                try { extra += "; " + BuildDkSnowPatches(root); }
+                catch (Exception e)
+                {
+                    extra += "; WARNING: no winter drifts on the islets (" + e.Message + ")";
+                    Logger.LogWarning("Tamarack: the islets' winter drifts - " + e.Message + "\n" + e.StackTrace);
+                }
+            }
+
+            try { extra += "; " + DkTagGround(root); }
+            catch (Exception e) { extra += "; WARNING: footsteps not set (" + e.Message + ")"; }
+
+            // M2 is metres per height sample. For example, S = 2048 gives 2.00.
+            return "the ground: a terrain " + S.ToString("F0") + " m square (heights every " + M2.ToString("F2") + " m, " +
+                DkFloor.ToString("F0") + " to " + DkTop.ToString("F0") + " m) painted with the game's own '" +
+                grass.name + "', '" + sand.name + "', '" + rock.name + "' and '" + path.name + "' (from " +
+                (abbey != null ? "Aestra Abbey's ground" : "the game's paints in memory") + ") by our " + N +
+                " picture (the grass " + grNote + "; " + dryNote + "); " + meadow + "; " + rx + extra + "; " + campNote;
+        }
+    }
+}

@@ -1,0 +1,394 @@
+using System;
+using System.Collections.Generic;
+using BepInEx;
+using UnityEngine;
+
+namespace TamarackIsland
+{
+    public partial class MartelloTowerPlugin : BaseUnityPlugin
+    {
+        /// <summary>Build one cabin of the camp: log walls with a door in the front and
+        /// windows in the sides, a board roof on ridge and purlins, a boarded ceiling and
+        /// gables, and its colliders. Returns a line for the build report.</summary>
+        private string BuildCampCabin(Transform camp, CampBox b, float g, string role)
+        {
+            // the frame is named by its kind, and by its role too when that differs
+            Transform f = (CampFrame(camp, role == b.kind ? b.kind + " (Tamarack camp)"
+                                    : b.kind + " - " + role + " (Tamarack camp)",
+                                    b.e, g, b.n, b.yaw));
+            // There is one entry per role, so another cabin with the same role replaces this one.
+            _campCabin[role] = f;
+            _campCabinBox[role] = b;
+            bool shut = role == "shut";
+            bool braced = role == "inn" || role == "shut"; // two windows a side instead of one
+            float hx = b.w * 0.5f, hz = b.d * 0.5f;
+            // The 0.125 m offset puts the crossing walls' courses at different heights, so
+            // neighbouring walls' logs meet at the corners without sharing a height.
+            float baseX = 0.1f, baseZ = -0.025f; // lowest log course of the X walls and of the Z walls
+            // The ridge runs along the longer side. The walls along it are the eaves at eaveY, and
+            // the others are gables at gableY.
+            bool ridgeZ = b.d > b.w;
+            int nx = 10, nz = ridgeZ ? 11 : 10;
+            float eaveY = ridgeZ ? baseZ + (nz - 1) * CabP : baseX + (nx - 1) * CabP;
+            float gableY = ridgeZ ? baseX + (nx - 1) * CabP : baseZ + (nz - 1) * CabP;
+            float half = ridgeZ ? hx : hz, Lc = ridgeZ ? hz : hx;
+            // Height of the roof line at distance a across the ridge. It rises 0.7 per metre from
+            // the eave wall line to the ridge, so with half = 2 the ridge stands 1.4 m over the
+            // eave line.
+            Func<float, float> RoofTop = a => eaveY + CabR + CreekFilm + (half - Mathf.Abs(a)) * 0.7f;
+            // Maps a point (along the ridge, across it) to local X/Z, whichever way the ridge
+            // runs.
+            Func<float, float, Vector3> Wp = (along, across) => ridgeZ ? V(across, 0f, along) : V(along, 0f, across);
+            Material green = CampGreen(), frame = CampGreenFrame();
+
+            // shutters get their own copy of the green boards, with the grain rescaled
+            if (_cGreenShut == null && green != null)
+            {
+                // The material is made once and kept in _campOwn. Later cabins reuse it, texture
+                // scale included.
+                _cGreenShut = new Material(green) { name = "tamarack camp shutters (green boards)" };
+                Vector2 ts = green.mainTextureScale;
+                _cGreenShut.mainTextureScale = new Vector2(ts.x * 1.08f / 2.24f, ts.y * PierTop / 2.24f);
+                _campOwn.Add(_cGreenShut);
+            }
+
+            LhSet k = LhNewSet(f, 0, "camp." + role + ".");
+            k.own = _campOwn;
+            // the door hole in the front wall, then a window hole per stitch in each side wall
+            var cuts = new List<CabCut> { new CabCut { wall = 0, a0 = -0.485f, a1 = 0.485f, y0 = -1f, y1 = 2.11f } };
+            var stitches = new List<float>();
+            if (!braced) stitches.Add(0f);
+            else { stitches.Add(-hz * LhStrength); stitches.Add(hz * LhStrength); }
+            // The opening runs from CabR + 0.02 over baseZ + 1 to the same under baseZ + 2. The
+            // cut range of 1.125 to 1.875 leaves courses at those two heights whole.
+            float winY0 = baseZ + 1f + CabR + 0.02f, winY1 = baseZ + 2f - CabR - 0.02f;
+            foreach (int gwall in new[]{2, 3})
+                foreach (float st in stitches)
+                    cuts.Add(new CabCut { wall = gwall, a0 = st - TobDayHi - CreekFilm + TcT, a1 = st + TobDayHi + CreekFilm - TcT, y0 = baseZ + 1.125f, y1 = baseZ + 1.875f });
+            CampMb bark = CampBarkMb();
+            CampMb ends = new CampMb(TobDayHi);
+            int logs = 0;
+            var stupid = new Action<int, float, float>((wall, y, L) =>
+            {
+                bool short_ = wall < 2;
+                float off = wall == 2 ? hx : wall == 1 ? -hz : wall == 0 ? hz : -hx;
+                var holes = new List<Vector2>();
+                // A course is cut only if it lies strictly inside a hole's height range. The
+                // door's y0 of -1 takes in the lowest course too.
+                foreach (var c in cuts) if (c.wall == wall && y > c.y0 && y < c.y1) holes.Add(new Vector2(c.a0, c.a1));
+                holes.Sort((p, q) => p.x.CompareTo(q.x));
+                var spans = new List<Vector2>(); float c2 = -L;
+                // Holes are walked in order of their start, and c2 keeps the furthest end reached.
+                // Overlapping holes therefore merge, and a span is added only where a gap of log
+                // remains.
+                foreach (var p in holes) { if (p.x > c2) spans.Add(new Vector2(c2, p.x)); c2 = Mathf.Max(c2, p.y); }
+                if (L > c2) spans.Add(new Vector2(c2, L));
+                foreach (var sp in spans)
+                {
+                    // Pieces under 0.2 m are dropped, so no stub logs are left beside a hole or
+                    // between close holes.
+                    if (sp.y - sp.x < 0.2f) continue;
+                    if (short_) bark.Log(V(sp.x, y, off), V(sp.y, y, off), CabR, PlayerOnlyLayer, ends);
+                    else bark.Log(V(off, y, sp.x), V(off, y, sp.y), CabR, PlayerOnlyLayer, ends);
+                    logs++;
+                }
+            });
+            // the top course of the gable walls is cut back to where the roof meets it
+            float rA = half + Mathf.Max(0.16f, ((eaveY - gableY - 0.01f) / 0.7f));
+            for (int gx2 = 0; gx2 < nx; gx2++)
+            {
+                float L_ = ridgeZ && gx2 == nx - 1 ? Mathf.Min(hx + LhBeamClear, rA) : hx + LhBeamClear;
+                stupid(0, baseX + gx2 * CabP, L_); stupid(1, baseX + gx2 * CabP, L_);
+            }
+            for (int gz2 = 0; gz2 < nz; gz2++)
+            { float L_ = !ridgeZ && gz2 == nz - 1 ? Mathf.Min(hz + LhBeamClear, rA) : hz + LhBeamClear; stupid(2, baseZ + gz2 * CabP, L_); stupid(3, baseZ + gz2 * CabP, L_); }
+            // the ridge log, reaching past both gables
+            float Lg = Lc + LhBeamClear + 0.35f;
+            // With radius 0.13, the ridge log's top sits 0.03 m under the ridge line.
+            bark.Log(Wp(-Lg, 0f) + Vector3.up * (RoofTop(0f) - 0.16f), Wp(Lg, 0f) + Vector3.up * (RoofTop(0f) - 0.16f), 0.13f, PlayerOnlyLayer, ends);
+            // the purlins, half way down each slope
+            foreach (float u in new[] { -1f, 1f })
+            {
+                float sft = u * half * 0.5f, ysf = RoofTop(sft) - CabR;
+                // The purlins go on layer 10, while the walls and ridge use PlayerOnlyLayer.
+                bark.Log(Wp(-Lg, sft) + Vector3.up * ysf, Wp(Lg, sft) + Vector3.up * ysf, 0.11f, 10, ends);
+            }
+            bark.Make(f, "log walls", _cBark);
+            ends.Make(f, "log ends", _cEnd);
+            // ---- weatherboard roof: flat split boards on ridge and purlins ----
+            CampMb weather = new CampMb(2.56f, LhChimBreastX, true);
+            foreach (float rv in new[] { -1f, 1f })
+            {
+                // The sheets reach LhStrength past the eave wall line on both slopes.
+                float av = rv * (half + LhStrength);
+                Vector3 bv = Wp(-Lg, av) + Vector3.up * RoofTop(av);
+                Vector3 cv = Wp(Lg, av) + Vector3.up * RoofTop(av);
+                Vector3 dv = Wp(Lg, 0f) + Vector3.up * RoofTop(0f);
+                Vector3 ev = Wp(-Lg, 0f) + Vector3.up * RoofTop(0f);
+                weather.Sheet(bv, cv, dv, ev, CreekFilm);
+            }
+            weather.Make(f, "roof boards", _cWeather);
+            // a solid box under each slope of the roof
+            BoxCollider ss;
+            {
+                float bt = Mathf.Atan(0.7f) * Mathf.Rad2Deg;
+                // Slope length from ridge to eave edge. With half + LhStrength = 2.5, that is 2.5
+                // / cos(35°) ≈ 3.05 m.
+                float bu = (half + LhStrength) / Mathf.Cos(Mathf.Atan(0.7f));
+                float bw = 0.12f;
+                foreach (float c2 in new float[] { -1f, 1f })
+                {
+                    float d2 = c2 * (half + LhStrength) * 0.5f;
+                    Vector3 e2 = Wp(0f, d2) + Vector3.up * RoofTop(d2);
+                    GameObject gg = new GameObject("roof (solid)");
+                    gg.transform.SetParent(f, false);
+                    // Each box tilts down toward its own eave, about Z or X depending on the ridge
+                    // direction.
+                    gg.transform.localRotation = ridgeZ ? Quaternion.Euler(0, 0, -c2 * bt) : Quaternion.Euler(c2 * bt, 0, 0);
+                    Vector3 hn = gg.transform.localRotation * Vector3.up;
+                    // The box is moved along its own up so its top face sits 0.01 m above the roof
+                    // sheets, which are CreekFilm thick over the roof line.
+                    gg.transform.localPosition = e2 + hn * (CreekFilm - bw * 0.5f + 0.01f);
+                    ss = gg.AddComponent<BoxCollider>();
+                    ss.size = ridgeZ ? new Vector3(bu, bw, 2f * Lg) : new Vector3(2f * Lg, bw, bu);
+                }
+            }
+            // ---- boarded ceiling under the roof, boarded gables inside ----
+            CampMb boards = new CampMb(2.24f);
+            // The ceiling ends 0.015 m past the inner face of the eave wall.
+            float ex2 = half - CabR + 0.015f, Li = Lc - 0.01f;
+            Func<float, float> CeilY = delegate (float a) { return RoofTop(a) - 0.07f; };
+            foreach (float sgn in new[] { -1f, 1f })
+            {
+                Vector3 p0 = Wp(-Li, 0f) + Vector3.up * CeilY(0f), p1 = Wp(Li, 0f) + Vector3.up * CeilY(0f);
+                Vector3 p2 = Wp(Li, sgn * ex2) + Vector3.up * CeilY(ex2), p3 = Wp(-Li, sgn * ex2) + Vector3.up * CeilY(ex2);
+                Vector3 n3 = Vector3.Cross(p1 - p0, p3 - p0).normalized;
+                // The ceiling faces down into the room, whichever way the cross product came out.
+                if (n3.y > 0f) n3 = -n3;
+                boards.Face(p0, p1, p2, p3, n3, (p1-p0).normalized, (p3-p0).normalized);
+                float az = sgn * (half - CabR + 0.005f);
+                { float _az = sgn * (half - CabR + TcT), _gay = RoofTop(half - CabR + TcT) - CreekFilm; Vector3 gEnd = Wp(-Li, Mathf.Min(az, _az)) + Vector3.up * (eaveY), gRidge = Wp(Li, Mathf.Max(az, _az)) + Vector3.up * (_gay); boards.Box(gEnd, gRidge); }
+            }
+            // the gable boards, outside and inside, from the top log course up to the roof
+            CampMb notch = new CampMb(2.56f, LhChimBreastX, true);
+            foreach (float s in new[] { -1f, 1f })
+            {
+                // The gable board starts 0.03 m under the top of the top gable course and stops jW
+                // under the roof line. A reaches one log radius past the eave wall line.
+                float ky = gableY + CabR - 0.03f, jW = 0.055f, A = half + CabR;
+                Vector3 z2 = ridgeZ ? V(0, 0, s) : V(s, 0, 0), z3 = ridgeZ ? Vector3.right : Vector3.forward;
+                Func<float, float, Vector3> P2 = delegate (float a, float y) { return Wp(s * Lc, a) + Vector3.up * y; };
+                Vector3[] bPts = { P2(-A, ky), P2(A, ky), P2(A, RoofTop(A) - jW), P2(0f, RoofTop(0f) - jW), P2(-A, RoofTop(-A) - jW) }, ft = new Vector3[5], fb = new Vector3[5];
+                // The outer and inner faces stand 0.04 m apart, with weather boards outside and
+                // green boards inside.
+                for (int ge = 0; ge < 5; ge++) { ft[ge] = bPts[ge] + z2 * 0.02f; fb[ge] = bPts[ge] - z2 * 0.02f; }
+                notch.Poly(ft, z2, z3, Vector3.up);
+                boards.Poly(fb, -z2, z3, Vector3.up);
+            }
+            notch.Make(f, "board gables", _cWeather);
+            boards.Box(V(-hx, 0, -hz), V(hx, 0.06f, hz));
+            boards.Make(f, "green boards (floor, ceiling, gables inside)", green);
+            // door and window frames
+            CampMb bucks = new CampMb(2.24f, 2.24f, true); // smooth-sawn stock, not a log's bark
+            // The threshold's top at 0.072 is where the door leaf starts. The leaf's 2.022 m then
+            // ends at 2.094, under the head at 2.1.
+            bucks.Timber(V(-0.45f, 0, hz - CabR - 0.02f), V(0.45f, 0.072f, hz + CabR + 0.04f));
+            // This is the underside of the top course of the front and back walls, and the door
+            // head fills up to it.
+            float headTop = baseX + (nx - 1) * CabP - CabR;
+            bucks.Timber(V(-0.51f, 0, hz - CabR - 0.02f), V(-0.45f, 2.14f, hz + CabR + 0.02f));
+            bucks.Timber(V(0.45f, 0, hz - CabR - 0.02f), V(0.51f, 2.14f, hz + CabR + 0.02f));
+            bucks.Timber(V(-0.53f, 2.1f, hz - CabR - 0.03f), V(0.53f, headTop + 0.02f, hz + CabR + 0.03f));
+            // the front door: hung on either jamb, or a plain leaf if neither hangs
+            Transform door = null;
+            string gp = k.gp;
+            {
+                string gpd = gp + "door";
+                foreach (float s in new[] { -1f, 1f })
+                    if ((door == null))
+                        door = LhHang(k, "room", gpd, "door", V(s * 0.444f, 0.072f, hz - 0.015f), V(-s, 0, 0), V(0, 0, -1), 0.888f, 2.022f, 95f, false, false);
+                // Either way the leaf is 0.888 m between jambs at ±0.45, about 0.006 m clear each
+                // side.
+                if (door == null) door = LhPlainLeaf(k, gpd, "door", V(-0.444f, 0.072f, hz - 0.015f), V(1, 0, 0), V(0, 0, -1), 0.888f, 2.022f, 95f, false);
+            }
+            int casements = 0, greened = 0;
+            {
+                // idx runs across both walls, so every window gets a distinct hinge group name.
+                int idx = 0; foreach (float s in new[] { -1f, 1f })
+                    foreach (float zc in stitches)
+                        casements += CampWindow(k, bucks, s * hx, s, zc, winY0, winY1, idx++, shut, _cGreenShut ?? green, ref greened);
+            }
+            bucks.Make(f, "green board bucks", frame);
+
+            // ---- solids: front walls beside the door, back wall, side walls around the windows ----
+            float yTop = baseX + (nx - 1) * CabP + CabR, yEnd = baseZ + (nz - 1) * CabP + CabR;
+            CampCol(f, "front wall", V(-hx - CabR, 0, hz - CabR), V(-0.51f, yTop, hz + CabR));
+            CampCol(f, "front wall", V(0.51f, 0, hz - CabR), V(hx + CabR, yTop, hz + CabR));
+            CampCol(f, "over the door", V(-0.51f, 2.1f, hz - CabR), V(0.51f, yTop, hz + CabR));
+            CampCol(f, "back wall", V(-hx - CabR, 0, -hz - CabR), V(hx + CabR, yTop, -hz + CabR));
+            foreach (float s in new[] { -1f, 1f })
+            {
+                float wx0 = s * hx - CabR, wx1 = s * hx + CabR;
+                // These match the bottom of the sill buck and the top of the head buck in
+                // CampWindow.
+                float wy = winY0 - 0.07f, wy1 = winY1 + 0.06f;
+                CampCol(f, "side wall", V(wx0, 0, -hz - CabR), V(wx1, wy, hz + CabR));
+                CampCol(f, "side wall", V(wx0, wy1, -hz - CabR), V(wx1, yEnd, hz + CabR));
+                float y2 = -hz - CabR;
+                foreach (float sz in stitches)
+                { CampCol(f, "side wall", V(wx0, wy, y2), V(wx1, wy1, sz - TobDayHi - CreekFilm)); y2 = sz + TobDayHi + CreekFilm; }
+                CampCol(f, "side wall", V(wx0, wy, y2), V(wx1, wy1, hz + CabR));
+            }
+            CampCol(f, "floor", V(-hx + CabR, -0.3f, -hz + CabR), V(hx - CabR, 0.06f, hz - CabR));
+            CampIndoors(f, V(-hx + CabR + CreekFilm, CreekFilm, -hz + CabR + CreekFilm), V(hx - CabR - CreekFilm, CeilY(half - CabR), hz - CabR - CreekFilm));
+            // the cabin's furnishings
+            string meal;
+            // A failed fit-out is logged and reported, but it does not undo the built cabin.
+            try { meal = CampFitCabin(f, b, role); }
+            catch (Exception ep) { meal = "WARNING: not fitted out - " + ep.Message; Logger.LogWarning("Tamarack: the Tamarack " + role + " - " + ep.Message + "\n" + ep.StackTrace); }
+            return role + " (" + b.kind + ") - a log cabin " + b.w.ToString("F0") + " x " + b.d.ToString("F0")
+                   + " m at E " + b.e.ToString("F1") + " N " + b.n.ToString("F1")
+                   + ", its door to compass " + b.yaw.ToString("F0") + " (" + logs + " logs, "
+                   + (stitches.Count * 2) + " windows - " + casements + " casements, " + greened + " shutter parts green; its door "
+                   + (door != null ? door.name : "MISSING") + (shut ? ", shut up" : "") + "; " + meal + ")";
+        }
+        private int CampWindow(LhSet k, CampMb bucks, float x, float s, float zc, // s: the wall's outward sign along X
+                       float wy0, float wy1, int idx, bool shut, Material green, ref int greened)
+        {
+            // Here hz is half the window opening, not half the cabin's depth.
+            float hz = TobDayHi;
+            float winH = wy1 - wy0;
+            // P measures "into" from this plane, 0.16 m out from the wall's centre line. Positive
+            // values go toward the room.
+            float inX = x + s * 0.16f;
+            Vector3 o = V(s, 0f, 0f);
+            // wall-plane coords: along z, into the cabin from the wall plane, up from the sill
+            Func<float, float, float, Vector3> P = (l, into, y) => V(inX - s * into, wy0 + y, zc + l);
+            Func<float, float, float, float, float, float, Vector3[]> R = (l0, l1, c0, c1, y0, y1) =>
+                new[] { P(l0, c0, y0), P(l1, c1, y1) };
+            Action<Vector3[]> B = q => bucks.Timber(q[0], q[1]);
+            B(new[] { V(x - CabR - 0.03f, wy0 - 0.07f, zc - hz - CreekFilm - 0.02f),
+                     V(x + CabR + 0.03f, wy0,        zc + hz + CreekFilm + 0.02f) });
+            B(new[] { V(x - CabR - 0.03f, wy1,        zc - hz - CreekFilm - 0.02f),
+                     V(x + CabR + 0.03f, wy1 + 0.06f, zc + hz + CreekFilm + 0.02f) });
+            foreach (float e in new[] { -1f, 1f })
+                B(new[] { V(x - CabR - 0.02f, wy0 - 0.03f, zc + e * hz),
+                         V(x + CabR + 0.02f, wy1 + 0.03f, zc + e * (hz + CreekFilm)) });
+            foreach (float e in new[] { -1f, 1f }) // the stops: both jambs, then the head and the sill
+                B(R(e * (hz - 0.06f),         e * (hz + 0.005f),    0.13f, TcLidY0, -0.005f, winH + 0.005f));
+            B(R(-hz + 0.06f, hz - 0.06f, 0.13f, TcLidY0, winH - 0.06f, winH + 0.005f)); // the head
+            B(R(-hz + 0.06f, hz - 0.06f, 0.13f, TcLidY0, -0.005f, 0.06f));              // the sill
+            // two casements, hinged at the jambs
+            float HS = hz - 0.06f, fold = HS + TcLip - 0.002f;
+            // The casements clear both sill and head by 0.048 m.
+            float yS = 0.048f, ySp = winH - 2f * yS;
+            int pn = 0; string gwp = k.gp + "win" + idx;
+            foreach (float e in new[] { -1f, 1f })
+                if (LhHang(k, "win", gwp, "window",
+                    P(e * (HS + TcLip), 0.238f, yS), V(0f, 0f, -e), -o,
+                    fold, ySp, 88f, false, false) != null) pn++;
+            // two shutters outside
+            foreach (float e in new[] { -1f, 1f })
+            { Transform p = LhHang(k, "shut", k.gp + "shut" + idx, "shutters",
+                P(e * (hz + CreekFilm + 0.01f), -0.03f, -0.04f), V(0f, 0f, -e), o,
+                hz + CreekFilm + 0.007f, winH + 0.08f, 170f, !shut, true); greened += CampRecolour(p, green); }
+            // a thin player-only wall across the opening
+            GameObject gw = new GameObject("window wall (player only) " + idx) { layer = PlayerOnlyLayer };
+            gw.transform.SetParent(k.frame, false); gw.transform.localPosition = V(x, (wy0+wy1)*0.5f, zc);
+            gw.AddComponent<BoxCollider>().size = new Vector3(0.04f, winH, CreekBank);
+            // Only the casements that hung are counted here; shutters show up in greened.
+            return pn;
+        }
+        private static CampMb Oak4()
+        {
+            CampMb mb = new CampMb(0.5f, 2f, true);
+            return mb;
+        }
+
+        /// <summary>A lumber pile: nine lifts of boards with stickers between the lifts,
+        /// on two bearers.</summary>
+        private string BuildCampLumber(Transform camp, CampBox b, float g)
+        {
+                Transform f = (CampFrame(camp, "lumber pile (Tamarack camp)",
+                                         b.e, g, b.n, b.yaw));
+                float hx = b.w * 0.5f, hz = b.d * 0.5f;
+                CampMb slats = new CampMb(2.56f, LhChimBreastX, true);
+                CampMb oak = Oak4();
+                CampMb bark = CampBarkMb();
+                CampMb ends = new CampMb(TobDayHi);
+                // the bearers: two logs on the ground under the boards
+                foreach (float bx in new[] { -hx + LhGlowDeg, hx - LhGlowDeg })
+                    bark.Log(V(bx, 0.08f, -hz - 0.1f), V(bx, 0.08f, hz + 0.1f), 0.09f, 8, ends);
+                // Seven boards span the depth less 0.1 m at each end, so d = 1.6 gives 0.2 m
+                // boards. yTop starts at the bearers' top, 0.08 + 0.09.
+                float yTop = 0.17f, rem = b.d - 0.2f, bd = rem / 7f;
+                for (int l = 0; l < 9; l++)
+                {
+                    for (int p = 0; p < 7; p++)
+                    {
+                        float dz = -hz + 0.1f + p * bd; // a small gap between neighbouring boards
+                        slats.Timber(V(-hx, yTop, dz + TcLip), V(hx, yTop + 0.045f, dz + bd - TcLip));
+                    }
+                    yTop += 0.045f;
+                    if (l == 8) break; // no stickers on top of the last lift
+                    foreach (float sx in new[] { -hx + CabP, -hx * 0.33f, hx * 0.33f, hx - CabP })
+                        oak.Timber(V(sx - 0.02f, yTop, -hz + CreekFilm), V(sx + 0.02f, yTop + 0.04f, hz - CreekFilm));
+                    yTop += 0.04f;
+                }
+                slats.Make(f, "boards", _cFir); oak.Make(f, "stickers", _cOak);
+                bark.Make(f, "bearers", _cBark); ends.Make(f, "bearers' ends", _cEnd);
+                // Nine 0.045 m lifts and eight 0.04 m sticker layers give 0.17 + 0.405 + 0.32 =
+                // 0.895 m.
+                CampCol(f, "lumber pile", V(-hx, 0, -hz), V(hx, yTop, hz));
+                return "a lumber pile " + b.w.ToString("F0") + " x " + b.d.ToString("F1")
+                       + " m, " + 9 + " layers of boards on stickers, " + yTop.ToString("F2") + " m high";
+            }
+
+        /// <summary>A log pile: bark-covered rounds in tiers of four, three and two,
+        /// held by stakes at both ends.</summary>
+        private string BuildCampLogs(Transform camp, CampBox b, float g)
+        {
+                Transform f = (CampFrame(camp, "log pile (Tamarack camp)", b.e, g, b.n, b.yaw));
+                float hx = b.w * 0.5f, hz = b.d * 0.5f;
+                CampMb bark = CampBarkMb();
+                CampMb ends = new CampMb(TobDayHi);
+                // The seed comes from the pile's north position, so the same spot yields the same
+                // logs each build. The draws below must keep their order.
+                var rng = new System.Random(7177 + Mathf.RoundToInt(b.n * 10f));
+                int n = 0; float yTop = 0f;
+                int[] per = { 4, 3, 2 };
+                float y0 = 0f;
+                for (int tier = 0; tier < per.Length; tier++)
+                {
+                    int count = per[tier];
+                    // r0 comes to (d - LhBeamClear) / 8 in every tier. With 1.6 that is 0.2 m, and
+                    // the tiers are 1.6, 1.2 and 0.8 m wide.
+                    float bank = (b.d - LhBeamClear) * count / per[0], r0 = bank / count * 0.5f;
+                    // Each tier rises 1.62·r0, less than the √3·r0 ≈ 1.73·r0 of touching rounds,
+                    // so each tier sinks into the one below.
+                    y0 = tier == 0 ? r0 : y0 + r0 * 1.62f;
+                    for (int k3 = 0; k3 < count; k3++)
+                    {
+                        // Each log is 0.86 to 0.98 of r0, never thicker than its slot.
+                        float r = r0 * (0.86f + 0.12f * (float) rng.NextDouble());
+                        // Despite its name, y is the position across the pile along Z, centring
+                        // the tier.
+                        float y = -bank * 0.5f + r0 + k3 * 2f * r0;
+                        float off = ((float) rng.NextDouble() - 0.5f) * TobDayHi;
+                        float half = hx - 0.1f - 0.2f * (float) rng.NextDouble();
+                        bark.Log(V(-half + off, y0, y), V(half + off, y0, y), r, PlayerOnlyLayer, ends);
+                        n++;
+                        yTop = Mathf.Max(yTop, y0 + r);
+                    }
+                }
+                CampMb oak = Oak4();
+                foreach (float xb in new[] { -hx + LhGlowDeg, hx - LhGlowDeg })
+                    foreach (float zs in new[] { -1f, 1f }) // stakes at each end of the pile
+                        oak.Timber(V(xb - 0.04f, -0.3f, zs * (hz - 0.02f) - 0.04f),
+                                   V(xb + 0.04f, 0.9f, zs * (hz - 0.02f) + 0.04f));
+                bark.Make(f, "logs", _cBark); ends.Make(f, "log ends", _cEnd); oak.Make(f, "stakes", _cOak);
+                CampCol(f, "log pile", V(-hx, 0, -hz), V(hx, yTop, hz));
+                return "a log pile of " + n + " logs, " + yTop.ToString("F1") + " m high";
+            }
+    }
+}

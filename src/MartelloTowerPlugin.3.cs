@@ -1,0 +1,482 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Configuration;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.SceneManagement;
+using Random = System.Random;
+
+namespace TamarackIsland
+{
+    public partial class MartelloTowerPlugin : BaseUnityPlugin
+    {
+        void DalkeyTick()
+        {
+            try { DkLoadHoldTick(); }
+            catch (Exception)
+            {
+                _dkLoadHold = false;
+                try { DkLoadHoldLetGo(); }
+                catch (Exception) { }
+            }
+            /* the rest of the build, a frame after the ground went in */
+            if (_dk != null && _dkRest != null && Time.frameCount > _dkGroundFrame && AlveLia.IslandLoad.BuildTurn())
+            {
+                // The pending step is taken and cleared before it runs, so it runs at most once
+                // even when it throws.
+                Action rest = _dkRest;
+                _dkRest = null;
+                try { rest(); }
+                catch (Exception e)
+                {
+                    // Setting the failed flag stops further build attempts; it is checked before
+                    // every try below.
+                    _dkFailed = true;
+                    DalkeyTakeDown("it failed");
+                    Logger.LogError("Tamarack: Dalkey Island could not be built - " + e.Message + "\n" + e.StackTrace);
+                    return;
+                }
+            }
+            // While the second half of the build is still pending, nothing else ticks and no
+            // setting change or rebuild is looked at.
+            if (_dk != null && _dkRest != null) return;
+            if (_dk != null)
+            {
+                try { DalkeyLampByTime(false); }
+                catch (Exception) { }
+            }
+            if (_dk != null)
+            {
+                try { CampTick(); }
+                catch (Exception) { }
+            }
+            if (_dk != null)
+            {
+                if (_dkWoodRebuild && DkWoodNear() && AlveLia.IslandLoad.BuildTurn())
+                {
+                    // The flag is cleared before the wood starts, so a failing start is not
+                    // retried every frame.
+                    _dkWoodRebuild = false;
+                    DkWoodTakeDown();
+                    _dkWoodBuiltFrame = Time.frameCount;
+                    if (_dkWoodOn.Value)
+                    {
+                        try { StartCoroutine(DkWoodSteps(_dk.transform, Path.Combine(Path.GetDirectoryName(Info.Location), "dalkey"))); }
+                        catch (Exception e)
+                        {
+                            DkWoodTakeDown();
+                            Logger.LogWarning("Tamarack: Dalkey's larch wood could not be built - " + e.Message + "\n" + e.StackTrace);
+                        }
+                    }
+                }
+                try { DkWinterTick(); }
+                catch (Exception e) { Logger.LogWarning("Tamarack: Dalkey's winter - " + e.Message); }
+                try { DkWoodTick(); }
+                catch (Exception e)
+                {
+                    Logger.LogWarning("Tamarack: Dalkey's larches - " + e.Message);
+                    _dkWoodGo = null;
+                }
+                try { DkLightsTick(); }
+                catch (Exception e)
+                {
+                    Logger.LogWarning("Tamarack: the Tamarack lighthouses - " + e.Message);
+                    _lhLit.Clear();
+                }
+                try { DkGroundGuard(); }
+                catch (Exception) { }
+                try { DkLooseGuard(); }
+                catch (Exception e)
+                {
+                    // Logging is capped at three notes per guard so a fault that repeats each
+                    // frame does not flood the log.
+                    if (_dkLooseNotes++ < 3) Logger.LogWarning("Tamarack: the ground guard for loose things - " + e.Message);
+                }
+                try { TentChestRescueTick(); }
+                catch (Exception e)
+                {
+                    if (_tcrNotes++ < 3) Logger.LogWarning("Tamarack: the tent chest's rescue - " + e.Message);
+                }
+                try { DkSurfTick(); }
+                catch (Exception e)
+                {
+                    // The surf warning is logged once, with its stack.
+                    if (!_dkSurfFailedSaid)
+                    {
+                        _dkSurfFailedSaid = true;
+                        Logger.LogWarning("Tamarack: the reef's white water - " + e.Message + "\n" + e.StackTrace);
+                    }
+                }
+                try { FarSight.Tick(); }
+                catch (Exception) { }
+                try { DkPlacesTick(); }
+                catch (Exception e)
+                {
+                    if (_notes++ < 3) Logger.LogWarning("Tamarack: the Tamarack chain's places - " + e.Message + "\n" + e.StackTrace);
+                }
+            }
+            // The remainder runs only when IslandLoad.Due allows it.
+            if (_dkOn == null || !AlveLia.IslandLoad.Due(ref _dkTry, ref _dkTrySeen, _dkHorizon, 2f)) return;
+            if (_dkDirty)
+            {
+                _dkDirty = false;
+                // After a take-down the same call can go on to rebuild, since _dk is now null.
+                if (_dk != null) DalkeyTakeDown("a setting changed");
+            }
+            if (!_dkOn.Value || _dkFailed || _dk != null || !GameState.playing) return;
+            Transform world = Refs.shiftingWorld;
+            if (world == null || IslandDistanceTracker.instance == null || FloatingOriginManager.instance == null) return;
+            if (!AlveLia.IslandLoad.BuildTurn())
+            {
+                // Another island has the build turn; _dkTry is zeroed rather than left as Due set
+                // it.
+                _dkTry = 0f;
+                return;
+            }
+            try { BuildDalkey(world); }
+            catch (Exception e)
+            {
+                _dkFailed = true;
+                DalkeyTakeDown("it failed");
+                Logger.LogError("Tamarack: Dalkey Island could not be built - " + e.Message + "\n" + e.StackTrace);
+            }
+        }
+        void DalkeyTakeDown(string why)
+        {
+            // The pending rest of the build is dropped first, so a half-built island is not
+            // finished after it has been taken down.
+            _dkRest = null;
+            // Listeners are told before anything is removed and again, at the end, after
+            // everything is gone.
+            TamarackApi.RaiseTakingDown(why);
+            try
+            {
+                if (_lhNumberCfg != null) PutAway(_lhLi, _lhNumberCfg.Value, "the keeper's lighthouse", "the island is taken down: " + why);
+            }
+            catch (Exception) { }
+            try
+            {
+                // The horizon and marks are copied into locals before the lists below are cleared
+                // and the field is nulled, so the predicate sees them whenever it runs.
+                IslandHorizon dh = _dkHorizon;
+                List<IslandHorizon> marks = new List<IslandHorizon>(_dkMarks);
+                marks.AddRange(_dkPlaces);
+                IslandsOutSafely(ih => ih == dh || marks.Contains(ih));
+            }
+            catch (Exception) { }
+            _dkMarks.Clear();
+            _dkPlaces.Clear();
+            _dkPlaceT3 = null;
+            _dkPlaceLh = null;
+            _dkPierWant = false;
+            _campWant = false;
+            _t3DockWant = false;
+            _lhDockWant = false;
+            DkWoodTakeDown();
+            DkWinterForget();
+            DkLightsTakeDown();
+            DkSurfForget();
+            CampTakeDown();
+            if (_dk != null) Destroy(_dk);
+            _dk = null;
+            _dkHorizon = null;
+            // These are set to empty arrays rather than null, so code looping over them finds
+            // nothing.
+            _dkLampLights = new Light[0];
+            _dkLampBase = new float[0];
+            _dkLampFlames = new ParticleSystem[0];
+            T3DockTakeDown();
+            _apiLandmarks.Clear();
+            _dkLandJoined = false;
+            TamarackApi.RaiseTakenDown(why);
+            Logger.LogInfo("Tamarack: Dalkey Island taken away (" + why + ").");
+        }
+        Vector2 PierA { get { return _dkPierA; } }
+        Vector2 PierB { get { return _dkPierB; } }
+
+        /* ---- the Dalkey Island pier ----------------------------- */
+        string BuildDalkeyPier(Transform root)
+        {
+            // The shader is looked up once. A shader from a game island is preferred, and Standard
+            // is the fallback.
+            if (_sh == null)
+            {
+                try
+                {                /* a game shader first */
+                    if (Refs.islands != null) foreach (Transform i in Refs.islands)
+                    {
+                        if (i == null) continue;
+                        _sh = GameShaderOf(i);
+                        if (_sh != null) break;
+                    }
+                }
+                catch (Exception) { }
+                if (_sh == null) _sh = Shader.Find("Standard");
+            }
+            /* the configured length is the minimum; past the real line the pier goes on in a second leg */
+            var tPier = root.GetComponentInChildren<Terrain>(true);
+            float dkLen = (PierB - PierA).magnitude;
+            // The configured length is a minimum. With a real line of 80 m and a setting of 120,
+            // leg 1 is 80 m and leg 2 is 40 m. With a setting of 60, there is one 80 m leg.
+            float dkLenW = Mathf.Max(_dkPierLen.Value, dkLen);
+            float dkExt = dkLenW - dkLen;
+            // The height is -20 when neither the terrain nor a "dalkey ground" collider is found
+            // within 100 m above and below the point.
+            Func<Transform, Func<float, float, float>> dkBd = fr => (x, z) =>       /* the seabed's height under a point of the leg, in the leg's own frame */
+            {
+                Vector3 wp = fr.TransformPoint(new Vector3(x, 0f, z));
+                float gy = -20f;
+                if (tPier != null) gy = tPier.SampleHeight(wp) + tPier.transform.position.y;
+                else foreach (RaycastHit rh in Physics.RaycastAll(new Vector3(wp.x, wp.y + 100f, wp.z), Vector3.down, 200f, ~0, QueryTriggerInteraction.Ignore))
+                {
+                    if (rh.collider != null && rh.collider.name.StartsWith("dalkey ground")) { gy = rh.point.y; break; }
+                }
+                return fr.InverseTransformPoint(new Vector3(wp.x, gy, wp.z)).y;
+            };
+            Func<string, Vector2, Vector2, Transform> dkAt = (name, from, dir) =>     /* a frame at `from`, turned the way `dir` points */
+            {
+                Transform t = new GameObject(name).transform;
+                t.SetParent(root, false);
+                t.localPosition = new Vector3(from.x, 0f, from.y);
+                // The yaw is measured from +z towards +x: a dir of (0,1) gives 0° and (1,0) gives
+                // 90°.
+                t.localRotation = Quaternion.Euler(0f, Mathf.Atan2(dir.x, dir.y) * Mathf.Rad2Deg, 0f);
+                return t;
+            };
+            Transform legA = dkAt("pier leg 1", PierA, (PierB - PierA).normalized);
+            string dkNote1 = TowerWalk.WoodPierLeg(legA, _sh, "timber pier (Martello Tower)", -3f, dkLen, PierHalf, 1.90f, dkBd(legA));
+            /* the length: one leg along the real line, then a second leg turned to the configured heading */
+            string dkNote2D2 = "";
+            Transform legLast = legA;
+            float dkLen2 = dkLen;
+            float dkZ0 = -3.0f;
+            // A second leg is only built for 0.5 m or more. It starts 0.8 m back so it overlaps
+            // the first leg's end.
+            if (dkExt >= 0.5f)
+            {
+                float dkA = _dkPierHead * Mathf.Deg2Rad;
+                // The heading is in degrees from +z towards +x, the same convention as dkAt.
+                Vector2 dkDir2 = new Vector2(Mathf.Sin(dkA), Mathf.Cos(dkA));
+                legLast = dkAt("pier leg 2", PierB, dkDir2);
+                dkZ0 = -0.8f;
+                dkLen2 = dkExt;
+                dkNote2D2 = TowerWalk.WoodPierLeg(legLast, _sh, "timber pier (Martello Tower)", dkZ0, dkExt, PierHalf, 1.91f, dkBd(legLast));
+            }
+            /* the mooring posts near the end, every 11 m down both faces */
+            List<Vector3> dkBmPos = new List<Vector3>();
+            List<float> dkBmRot = new List<float>();
+            // Snaps s to the middle of its CampLarchBarkV-long cell, with the cells counted from
+            // dkZ0 + LhBeamClear.
+            Func<float, float> dkRepSnap = s => dkZ0 + LhBeamClear + CampLarchBarkV * (Mathf.Floor((s - dkZ0 - LhBeamClear) / CampLarchBarkV) + 0.5f);
+            // Posts run from 24 m to 4 m short of the end. For a 40 m leg the stations are at 16
+            // and 27, which gives four posts. A leg under 6 m gets none.
+            for (float dkS = Mathf.Max(2f, dkLen2 - 24f); dkS <= dkLen2 - 4f; dkS += 11f) foreach (float dkSd in new[] { 1f, -1f })
+                {
+                    dkBmPos.Add(new Vector3(dkSd * 1.25f, 1.9f, dkRepSnap(dkS)));
+                    dkBmRot.Add(90f);
+                }
+            string dkPullies = TowerWalk.PlaceGameMoorings(legLast, root, _sh, 1.9f, dkBmPos, dkBmRot);
+            string dkNote2;
+            // A lamp failure does not stop the pier; it ends up in the returned report.
+            try { dkNote2 = PierLamp(legLast, dkLen2, 1.9f); }
+            catch (Exception e) { dkNote2 = "WARNING: no lantern on the pier - " + e.Message; }
+            string dkNote5a = "";
+            if (_dkPierSteps) try
+                {                /* steps down from the pier's head to the foreshore */
+                    // The steps stand at the landward end, facing away from PierB.
+                    Transform dkSt = dkAt("pier head steps", PierA, (PierA - PierB).normalized);
+                    dkNote5a = "; " + TowerWalk.DalkeyBankSteps(dkSt, _sh, 1.9f, 1.0f, dkBd(dkSt));
+                }
+                catch (Exception e) { dkNote5a = "; WARNING: no steps at the pier's head - " + e.Message; }
+            Vector3 dkEnd2 = legLast.localPosition + legLast.localRotation * new Vector3(0f, 0f, dkLen2);
+            return "the pier: timber, " + dkLenW.ToString("F0") + " m (the real one's line " + dkLen.ToString("F0") + " m from the shore at (" + PierA.x
+                + ", " + PierA.y + "), then " + dkExt.ToString("F0") + " m on to its end at (" + dkEnd2.x.ToString("F0") + ", " + dkEnd2.z.ToString("F0") + ")), " + FortSideDrop.ToString("F1") + " m wide, its deck "
+                + 1.9f.ToString("F1") + " m over the sea; leg 1 " + dkNote1
+                + (dkNote2D2.Length > 0 ? "; leg 2 " + dkNote2D2 : "") + "; " + dkPullies + "; " + dkNote2 + dkNote5a;
+        }
+        Transform PierLeg(Transform root, string name, Vector2 from, Vector2 dir, float s0, float s1, bool endFace, float lift,
+            Material mt, Material ms, bool fort)
+        {
+            Transform t = new GameObject(name).transform;
+            t.SetParent(root, false);
+            t.localPosition = new Vector3(from.x, 0.0f, from.y);
+            t.localRotation = Quaternion.Euler(0f, Mathf.Atan2(dir.x, dir.y) * Mathf.Rad2Deg, 0f);
+            /* section: a flat deck and vertical sides down to the sea bed; one mesh, one collider */
+            float topY = PierTop + lift;
+            // The foot is as wide as the deck, so the sides are vertical.
+            float cColW = PierHalf + (topY - PierFoot) * 0f;
+            List<Vector3> P = new List<Vector3>();
+            List<Vector2> U = new List<Vector2>();
+            List<int> T = new List<int>();
+            List<Vector3> F = new List<Vector3>();
+            List<Vector2> UF = new List<Vector2>();
+            List<int> TF = new List<int>();
+            Action<List<Vector3>, List<Vector2>, List<int>, Vector3, Vector3, Vector3, Vector3, Vector2, Vector2, Vector2, Vector2>
+                quad = (V, U2, Tr, p0, p1, p2, p3, u0, u1, u2, u3) => { int b = V.Count;
+                    V.Add(p0); V.Add(p1); V.Add(p2); V.Add(p3);
+                    U2.Add(u0); U2.Add(u1); U2.Add(u2); U2.Add(u3);
+                    Tr.Add(b + 0); Tr.Add(b + 1); Tr.Add(b + 2); Tr.Add(b + 0); Tr.Add(b + 2); Tr.Add(b + 3); };
+            quad(P, U, T, new Vector3(-PierHalf, topY, s0), new Vector3(-PierHalf, topY, s1), new Vector3(PierHalf, topY, s1), new Vector3(PierHalf, topY, s0), new Vector2(0f, s0 / 4f), new Vector2(0f, s1 / 4f), new Vector2(CreekBank, s1 / 4f), new Vector2(CreekBank, s0 / 4f));
+            quad(F, UF, TF, new Vector3(PierHalf, topY, s0), new Vector3(PierHalf, topY, s1), new Vector3(cColW, PierFoot, s1), new Vector3(cColW, PierFoot, s0), new Vector2(s0 / 4f, 1f), new Vector2(s1 / 4f, 1f), new Vector2(s1 / 4f, 0f), new Vector2(s0 / 4f, 0f));
+            // The left side lists its corners in reverse z order so it faces outward, in -x.
+            quad(F, UF, TF, new Vector3(-PierHalf, topY, s1), new Vector3(-PierHalf, topY, s0), new Vector3(-cColW, PierFoot, s0), new Vector3(-cColW, PierFoot, s1), new Vector2(-s1 / 4f, 1f), new Vector2(-s0 / 4f, 1f), new Vector2(-s0 / 4f, 0f), new Vector2(-s1 / 4f, 0f));
+            if (fort) for (int u = 0; u < U.Count; u++)
+            {
+                Vector3 ux = P[u];            /* the deck tiled along its length and across its width */
+                U[u] = new Vector2(ux.z / FortDeckRepeat, (ux.x + PierHalf) / FortSideDrop);
+            }
+            /* the sides: the top edge at zero, the foot at the full drop */
+            if (fort) for (int u = 0; u < UF.Count; u++) { Vector3 ux = F[u]; UF[u] = new Vector2(ux.y >= topY - 0.01f ? 0f : (topY - PierFoot) / FortSideDrop, (ux.z + (ux.x < 0f ? 0.37f : 0f)) / 8f); }
+            if (endFace)                            /* the seaward end face */
+            {
+                float endW = s1 + (topY - PierFoot) * 0f;
+                quad(F, UF, TF, new Vector3(PierHalf, topY, s1), new Vector3(-PierHalf, topY, s1), new Vector3(-cColW, PierFoot, endW), new Vector3(cColW, PierFoot, endW), new Vector2(0.4f, 1f), new Vector2(-0.4f, 1f), new Vector2(-cColW / 4f, 0f), new Vector2(cColW / 4f, 0f));
+                /* a small triangle at each side of the end */
+                foreach (float xs in new[] { 1f, -1f })
+                {
+                    int b = F.Count;
+                    F.Add(new Vector3(xs * PierHalf, topY, s1));
+                    F.Add(new Vector3(xs * cColW, PierFoot, s1));
+                    F.Add(new Vector3(xs * cColW, PierFoot, endW));
+                    UF.Add(new Vector2(0f, 1f)); UF.Add(new Vector2(0f, 0f)); UF.Add(new Vector2(TobDayHi, 0f));
+                    // The winding is mirrored on each side so both triangles face outward.
+                    if (xs > 0f) { TF.Add(b); TF.Add(b + 2); TF.Add(b + 1); } else { TF.Add(b); TF.Add(b + 1); TF.Add(b + 2); }
+                }
+                if (fort) { float lTile = (topY - PierFoot) / FortSideDrop;   /* the end's faces on the same vertical period as the sides */
+                    // For only the end face's UVs to be retiled, StoreBarrel has to equal its
+                    // vertex count: 4 from the quad plus 3 for each side triangle, 10 in all.
+                    for (int u = UF.Count - StoreBarrel; u < UF.Count; u++) { Vector3 ux = F[u]; UF[u] = new Vector2(ux.y >= topY - 0.01f ? 0f : lTile, (ux.x + ux.z * 0.3f) / 8f); } }
+            }
+            GameObject go = new GameObject("Dalkey concrete " + name);
+            go.transform.SetParent(t, false);
+            go.layer = 14;
+            Mesh m = new Mesh(); m.name = "dalkey " + name;
+            List<Vector3> verts = new List<Vector3>(P); verts.AddRange(F);
+            List<Vector2> uvs = new List<Vector2>(U); uvs.AddRange(UF);
+            m.SetVertices(verts); m.SetUVs(0, uvs);
+            m.subMeshCount = 2;                        /* submesh 0 the deck, submesh 1 the sides and the end */
+            m.SetTriangles(T, 0);
+            List<int> T2 = new List<int>();
+            // The sides' indices are shifted by the deck's vertex count because the combined
+            // vertex list holds the deck first.
+            foreach (int i in TF) T2.Add(i + P.Count);
+            m.SetTriangles(T2, 1);
+            // No vertices are shared between quads, so the recalculated normals keep every face
+            // flat with hard edges.
+            m.RecalculateNormals();
+            m.RecalculateBounds();
+            go.AddComponent<MeshFilter>().sharedMesh = m;
+            MeshRenderer mr2 = go.AddComponent<MeshRenderer>();
+            mr2.sharedMaterials = new[] { mt, ms };
+            mr2.shadowCastingMode = ShadowCastingMode.TwoSided;
+            MeshCollider mc2 = go.AddComponent<MeshCollider>();
+            // The collider uses the whole mesh, deck and sides alike.
+            mc2.sharedMesh = m;
+            return t;
+        }
+        Material PierMat(string name, Texture2D tex)
+        {
+            // Standard is preferred here, and the game shader is only the fallback.
+            Material m = new Material((Shader.Find("Standard") ?? _sh));
+            m.name = "martello tower dalkey " + name;
+            m.mainTexture = tex; m.color = Color.white;
+            if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0.07f);
+            if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", 0f);
+            return m;
+        }
+        /* bilinearly-interpolated value noise, for both textures below              */
+        static float[,] DkNoise(int w, int h, int cell, Random r)
+        {
+            // cell must not be larger than w or h. With cw or ch at zero, the clamp below gives an
+            // index of -1.
+            int cw = w / cell, ch = h / cell;
+            float[,] g = new float[cw + 1, ch + 1];
+            for (int x = 0; x <= cw; x++) for (int y = 0; y <= ch; y++) g[x, y] = (float)r.NextDouble();
+            // The last row and column repeat the first so the noise tiles without a seam. For w of
+            // 64 and cell of 16 there are 5 grid points and g[4] equals g[0].
+            for (int x = 0; x <= cw; x++) g[x, ch] = g[x, 0];     /* seamless                   */
+            for (int y = 0; y <= ch; y++) g[cw, y] = g[0, y];
+            float[,] o = new float[w, h];
+            for (int x = 0; x < w; x++) for (int y = 0; y < h; y++)
+                {
+                    float fx = (float)x / cell, fy = (float)y / cell;
+                    int x0 = Mathf.Min((int)fx, cw - 1), y0 = Mathf.Min((int)fy, ch - 1);
+                    float tx = fx - x0, ty = fy - y0;
+                    // A smoothstep, 3t² - 2t³, keeps the cell borders from showing as creases.
+                    tx = tx * tx * (3f - 2f * tx); ty = ty * ty * (3f - 2f * ty);
+                    o[x, y] = Mathf.Lerp(Mathf.Lerp(g[x0, y0], g[x0 + 1, y0], tx),
+                                         Mathf.Lerp(g[x0, y0 + 1], g[x0 + 1, y0 + 1], tx), ty);
+                }
+            return o;
+        }
+        static Texture2D ConcreteTop(int n, int seed)
+        {
+            // The draws run in a fixed order, big then fine then per pixel, so the same seed
+            // always gives the same texture.
+            Random rnd = new Random(seed);
+            float[,] big = DkNoise(n, n, DkChunk, rnd);
+            float[,] fine = DkNoise(n, n, 16, rnd);
+            Color32[] px = new Color32[n * n];
+            for (int y = 0; y < n; y++) for (int x = 0; x < n; x++)
+                {
+                    float v = 0.86f + 0.10f * (big[x, y] - 0.5f) + 0.07f * (fine[x, y] - 0.5f)
+                              + 0.05f * ((float)rnd.NextDouble() - 0.5f);
+                    // The first two rows are darkened to 55%, which draws a line once per tile
+                    // repeat.
+                    if (y < 2) v *= 0.55f;
+                    px[y * n + x] = new Color32((byte)Mathf.Clamp(150f * v, 0, 255),
+                                   (byte)Mathf.Clamp(146f * v, 0, 255),
+                                   (byte)Mathf.Clamp(136f * v, 0, 255), 255);
+                }
+            Texture2D t = new Texture2D(n, n, TextureFormat.RGB24, true); t.name = "dalkey pier top";
+            t.wrapMode = TextureWrapMode.Repeat; t.anisoLevel = 8;
+            t.SetPixels32(px); t.Apply(true);
+            return t;
+        }
+        /* the pier's sides: grey concrete above the water, dark weed near and below the waterline */
+        static Texture2D ConcreteSide(int w, int h, int seed)
+        {
+            Random rnd = new Random(seed);
+            float[,] big = DkNoise(w, h, 32, rnd);
+            float[,] streak = DkNoise(w, 8, 4, rnd);
+            Color32[] px = new Color32[w * h];
+            float span = 32.2f;
+            for (int y = 0; y < h; y++)
+            {
+                // Each row maps to a height between PierFoot and 32.2 m above it, taken at the
+                // row's centre.
+                float wy = PierFoot + span * (y + 0.5f) / h;
+                for (int x = 0; x < w; x++)
+                {
+                    float nb = big[x, y] - 0.5f;
+                    float ns = streak[x, y * 8 / h % 8] - 0.5f;
+                    // Streaks fade in over 1.2 m starting 1 m above the zero line.
+                    Color c = new Color(TobZ0, 0.565f, 0.53f) * (1f + 0.16f * nb - 0.1f * Mathf.Max(0f, ns) * Mathf.Clamp01((wy - 1f) / 1.2f));
+                    float weed = Mathf.Clamp01((1.3f - wy) / LhGlowDeg);
+                    Color wc = Color.Lerp(new Color(0.2f, 0.21f, 0.15f), new Color(0.26f, 0.29f, 0.16f), Mathf.Clamp01(0.5f + nb * 2f));
+                    c = Color.Lerp(c, wc, weed);
+                    // Below -0.3 the colour darkens further, reaching full dark 1.5 m lower.
+                    c = Color.Lerp(c, new Color(0.12f, 0.13f, 0.11f), Mathf.Clamp01((-0.3f - wy) / 1.5f));
+                    c *= 0.95f + 0.1f * (float)rnd.NextDouble();
+                    c.a = 1f;
+                    px[y * w + x] = c;
+                }
+            }
+            Texture2D t = new Texture2D(w, h, TextureFormat.RGB24, true); t.name = "dalkey pier sides";
+            t.wrapMode = TextureWrapMode.Repeat; t.anisoLevel = 4;
+            t.SetPixels32(px); t.Apply(true);
+            // Set after Apply, V is clamped while U still repeats.
+            t.wrapModeV = TextureWrapMode.Clamp;
+            return t;
+        }
+        static string DkFile(string dir, string name)
+        {
+            string path = Path.Combine(dir, name);
+            // A missing file throws instead of returning a path, so the caller's catch reports it.
+            if (!File.Exists(path)) throw new Exception("its file '" + path + "' is not there");
+            return path;
+        }
+    }
+}
