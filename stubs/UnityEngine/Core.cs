@@ -12,6 +12,8 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour { }
     public class Transform : Component, IEnumerable { public IEnumerator GetEnumerator() { yield break; } }
     public static class Time { }
+    // The engine's frame loop: the one entry point that the example and tests call to run frames.
+    public static class EngineLoop { }
     public class YieldInstruction { }
     public sealed class Coroutine : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { }

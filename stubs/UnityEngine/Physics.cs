@@ -12,7 +12,11 @@ namespace UnityEngine
     public class MeshCollider : Collider { }
     public class CharacterController : Collider { }
     public class Rigidbody : Component { }
-    public static class Physics { }
+    public static class Physics
+    {
+        // Called by the frame loop (EngineLoop) once a frame, after LateUpdate: sends OnTriggerEnter/OnTriggerExit.
+        internal static void UpdateTriggers() { }
+    }
     public struct RaycastHit { }
     public enum QueryTriggerInteraction { }
 }
