@@ -8,10 +8,7 @@ using UnityEngine.SceneManagement;
 
 namespace TamarackIsland
 {
-    [BepInPlugin("com.alsatra.sailwind.martellotower", "Tamarack Island & Dalkey Reef", "0.22.11")]
-    [BepInDependency("com.alsatra.sailwind.betterstoves", "1.0.20")]
-    [BepInDependency("com.pridalio.climate", BepInDependency.DependencyFlags.SoftDependency)]
-    public class MartelloTowerPlugin : BaseUnityPlugin
+    public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
         /// <summary>
         /// NaN marks a spot that hasn't been read.

@@ -287,7 +287,7 @@ namespace TamarackIsland
             try
             {
                 PluginInfo pi;
-                return BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(TowersGuid, out pi);
+                return BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(TamarackApi.TowersGuid, out pi);
             }
             catch (Exception) { return false; }
         }
