@@ -1,3 +1,5 @@
+using System;
+
 namespace TamarackIsland
 {
     internal static partial class CoatData
@@ -26,5 +28,13 @@ namespace TamarackIsland
         internal const float HungWidth = 0.547f, HungDepth = 0.333f, HungHeight = 1.068f;
 
         internal const int ItemVertices = 223;
+
+        // The coat's packed mesh streams are missing art: blank placeholders of the sizes the
+        // decoders check (3 x Vertices floats, 2 x Vertices floats, one flat triangle).
+        internal static readonly string HungPositions = Convert.ToBase64String(new byte[4 * 3 * Vertices]);
+        internal static readonly string HungNormals = HungPositions;
+        internal static readonly string Uvs = Convert.ToBase64String(new byte[4 * 2 * Vertices]);
+        internal static readonly string Triangles = Convert.ToBase64String(new byte[2 * 3]);
+        internal static readonly string[] BoneNames = new string[0];
     }
 }

@@ -9,6 +9,10 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        static Texture2D _lhBeamTex;
+        static Texture2D _lhSheet;
+        static Texture2D _lhBlob;
+
         // ==================================================== LIGHTHOUSE BEAMS
 
         private void LhTick(LhLit L, float night)

@@ -12,6 +12,23 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        // the keeper's lighthouse's paints from the bundle (LhPaints2)
+        Material _lhExt;
+        Material _lhPlaster;
+        Material _lhBrick;
+        Material _lhBrickSoot;
+        Material _lhAshlar;
+        Material _lhMortar;
+        Material[] _lhArch;
+        Material _lhHearth;
+        Material _lhGreen;
+        Material _lhGreenFrame;
+        Material _lhJoist;
+        Material _lhCeil;
+        Material _lhGalBoards;
+        Material _lhLampGlass;
+        Material _lhWinGlass;
+
         private void LhPaints2()
 
         {

@@ -10,6 +10,10 @@ namespace TamarackIsland
 {
 public partial class MartelloTowerPlugin : BaseUnityPlugin
 {
+    List<Transform> _lhTpl;
+    Dictionary<string, string[]> _lhMap;
+    readonly Dictionary<Transform, LhTplInfo> _lhTplInfo = new Dictionary<Transform, LhTplInfo>();
+
     // Arched spandrel: the solid between an elliptical arch and a flat top, in 16 strips.
     private static void LhSpandrel(LhMesh front, LhMesh back, LhMesh soffit, Vector3 o, Vector3 an, Vector3 outw,
                                    float t0, float t1, float hw, float yc, float rise, float top)

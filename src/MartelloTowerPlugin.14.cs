@@ -9,6 +9,8 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        ConfigEntry<bool> _lhSale;
+
         private static void LhLampLights(LhSet k, Vector3 c, Vector3 an, Vector3 outw, float s0, float s1, int cols)
         {
             // The lights fill 0.55 to 2.45 above LhNearReach in three rows. Bars go only between

@@ -8,6 +8,17 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        // the lighthouse for sale
+        GameObject _lhEstUi;
+        GameObject _lhSign;
+        string _lhMainGroup;
+        float _lhItemTick;
+        bool _lhEstDead;
+        // Fort Aestrin's dock pictures
+        Texture2D _fortDeckTex;
+        Texture2D _fortSideTex;
+        string _fortSaid;
+
         /// <summary>
         /// Makes the hidden save entry that lets the lighthouse be bought and keep items. Any
         /// refusal or failure sets _lhEstDead, so it is never tried again this game.

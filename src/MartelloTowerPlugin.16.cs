@@ -15,6 +15,15 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        ParticleSystem _dkSurfSrc;
+        // the Dalkey Islands' region
+        Region _dkRegion;
+        FieldInfo _fCurrentRegion;
+        float _dkRegionNext;
+        bool _dkRegionDirty;
+        bool _dkRegionFailed;
+        static bool _dkChillFitted;
+
         /// <summary>
         /// Builds a particle system under parent. Flat is lying foam. Otherwise it is spray copied
         /// from _dkSurfSrc when there is one, and a fresh system when there is not.

@@ -28,6 +28,164 @@ namespace TamarackIsland
         static string _dkPlacesSaid;   // what the log said the island's places are
         static readonly List<Vector4> _dkSnowPatchAt = new List<Vector4>();
         internal const int PlayerOnlyLayer = 12;
+        // F1 settings (bound in BindDalkey, BindDkWood, BindDkReefTide, BindDkLights, BindLhSale, BindCamp, BindCampTent, BindCampFit, PortConfig)
+        BepInEx.Configuration.ConfigEntry<bool> _dkOn;
+        BepInEx.Configuration.ConfigEntry<float> _dkLat;
+        BepInEx.Configuration.ConfigEntry<float> _dkLong;
+        BepInEx.Configuration.ConfigEntry<float> _dkBearing;
+        BepInEx.Configuration.ConfigEntry<float> _dkPierLen;
+        BepInEx.Configuration.ConfigEntry<bool> _dkReefTide;
+        BepInEx.Configuration.ConfigEntry<float> _dkReefDeeper;
+        BepInEx.Configuration.ConfigEntry<bool> _dkWoodOn;
+        BepInEx.Configuration.ConfigEntry<float> _dkWoodThick;
+        BepInEx.Configuration.ConfigEntry<bool> _dkWoodShadows;
+        BepInEx.Configuration.ConfigEntry<float> _dkWoodNearM;
+        BepInEx.Configuration.ConfigEntry<float> _dkWoodFarM;
+        BepInEx.Configuration.ConfigEntry<LhKind> _lhKind;
+        BepInEx.Configuration.ConfigEntry<float> _lh1Door;
+        BepInEx.Configuration.ConfigEntry<bool> _lh2On;
+        BepInEx.Configuration.ConfigEntry<float> _lh2E;
+        BepInEx.Configuration.ConfigEntry<float> _lh2N;
+        BepInEx.Configuration.ConfigEntry<float> _lh2Door;
+        BepInEx.Configuration.ConfigEntry<int> _lhPrice;
+        BepInEx.Configuration.ConfigEntry<int> _lhNumberCfg;
+        BepInEx.Configuration.ConfigEntry<bool> _campOn;
+        BepInEx.Configuration.ConfigEntry<float> _campStoreMult;
+        BepInEx.Configuration.ConfigEntry<bool> _ctSale;
+        BepInEx.Configuration.ConfigEntry<int> _ctPrice;
+        BepInEx.Configuration.ConfigEntry<int> _ctNumberCfg;
+        BepInEx.Configuration.ConfigEntry<int> _portCatch;
+        // the island and its build
+        GameObject _dk;
+        IslandHorizon _dkHorizon;
+        IslandHorizon _dkPlaceT3;
+        IslandHorizon _dkPlaceLh;
+        Action _dkRest;
+        Terrain _dkGroundTerrain;
+        float _dkTry;
+        int _dkGroundFrame;
+        int _notes;
+        bool _dkDirty;
+        bool _dkFailed;
+        bool _dkLoadHold;
+        bool _dkLandJoined;
+        bool _dkSnowShown;
+        bool _dkPierWant;
+        bool _campWant;
+        bool _lhDockWant;
+        readonly List<GameObject> _apiLandmarks = new List<GameObject>();
+        static readonly List<Vector2> _dkCutCairnAt;   // made in the static constructor
+        // the pier's lantern (emptied, not nulled, on take-down)
+        Light[] _dkLampLights = new Light[0];
+        float[] _dkLampBase = new float[0];
+        ParticleSystem[] _dkLampFlames = new ParticleSystem[0];
+        GameObject _dinghyGo;
+        GameObject _dkRegionGo;
+        // the larch wood
+        GameObject _dkWoodGo;
+        readonly List<DkWoodBlock> _dkWoodBlocks = new List<DkWoodBlock>();
+        Material _dkBarkMat;
+        Material _dkNeedleMat;
+        string _dkWoodMatSaid;
+        int _dkWoodBuiltFrame;
+        int _dkWoodCal = -999;   // -999: no day shown yet (DkWoodTick's first pass, and a season change)
+        bool _dkWoodRebuild = true;   // the first build once the island stands; only a setting change sets it again
+        // the keeper's lighthouse
+        GameObject _lhGo;
+        bool _lhRebuild = true;   // the first build once the island stands; only a setting change sets it again
+        float _lhBuiltAt;
+        AssetBundle _bundle;
+        readonly List<LhLit> _lhLit = new List<LhLit>();
+        readonly List<Mesh> _lhOwnMeshes = new List<Mesh>();
+        readonly List<Material> _lhOwnMats = new List<Material>();
+        Material _lhCliff;
+        Material _lhBoards;
+        Material _lhFloorB;
+        Material _lhWood;
+        Material _lhDark;
+        Material _lhIron;
+        Material _lhCopper;
+        Material _lhSoot;
+        Material _lhTiles;
+        Material _lhGlass;
+        Material _ladderMat;
+        // the lighthouse for sale
+        GameObject _lhEstGo;
+        PurchasableBoat _lhPb;
+        BoatLocalItems _lhLi;
+        // the camp
+        Transform _campRoot;
+        readonly List<UnityEngine.Object> _campOwn = new List<UnityEngine.Object>();
+        readonly List<DockLamp> _campLamps = new List<DockLamp>();
+        Material _campLampWood;
+        Material _campLampIron;
+        Material _cOak;
+        Material _cFir;
+        Material _cWeather;
+        Material _cBark;
+        Material _cEnd;
+        Material _cIron;
+        Material _cCanvas;
+        Material _cStone;
+        Material _cEarth;
+        Material _cWater;
+        Material _cRope;
+        Material _cTick;
+        Material _cDark;
+        Material _cGreenShut;
+        float _cBarkU;
+        float _cBarkV;
+        // the camp's road and stream (static: CampLines and CampRoadDist read them)
+        static Vector2[] _campRoad;
+        static float[] _campRoadS;
+        static int _campRoadEnd;
+        static Vector2[] _campStream;
+        static float[] _campStreamS;
+        float[] _campWater;
+        float[] _campGroundAt;
+        Vector3 _campPit;
+        bool _campPitOk;
+        float _campPitS;
+        // the camp store
+        static Transform _campStoreF;
+        static Vector3 _campStoreStoveAt;
+        static readonly List<Bounds> _campStoreTops;   // made in the static constructor
+        readonly List<ShopItemSpawner> _campSpawners = new List<ShopItemSpawner>();
+        readonly List<ShopItemSpawner> _campStoreSpots = new List<ShopItemSpawner>();
+        readonly List<ShopItemSpawner> _campOwnPrice = new List<ShopItemSpawner>();
+        Shopkeeper _campStoreSk;
+        TamarackKeeperMark _campStoreMark;
+        int _campStoreAt;
+        float _campStoreSpotsAt;
+        bool _campStoreOpen;
+        // the camp's wall tent
+        GameObject _ctEstGo;
+        GameObject _ctEstUi;
+        PurchasableBoat _ctPb;
+        BoatLocalItems _ctLi;
+        BoxCollider _ctVol;
+        char _ctMode = 'c';   // the camp's own place until a save says otherwise, as TentPlaceRead takes an empty place
+        int _ctIsl;
+        Vector3 _ctAt;
+        float _ctYaw;
+        float _ctBuildTry;
+        // the trade office's furnishing and flag
+        Transform _ofpRoot;
+        Material _ofpWood;
+        Material _ofpBrass;
+        Transform _ofpPost;
+        GameObject _ofpFlag;
+        string _ofpFlagFrom;
+        float _ofpFlagNext;
+        bool _ofpFlagMissSaid;
+        // the Tamarack port
+        GameObject _portGo;
+        Port _port;
+        IslandEconomy _portEco;
+        BoxCollider _portArea;
+        PortDude _portDude;
+        int _portEpoch;
+        bool _portBookHere;
         bool _tg2;
         internal const float CabP = 0.25f;
         const float CreekBank = 0.8f;

@@ -7,6 +7,8 @@ using System.Collections.Generic;
 namespace TamarackIsland {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        readonly List<DockLamp> _dkMarkLamps = new List<DockLamp>();
+
         /// <summary>
         /// Builds every sea mark under one group and returns the build report; an empty report
         /// becomes the "no sea marks" message, and one failed step adds a warning without stopping

@@ -9,6 +9,8 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        BepInEx.Configuration.ConfigEntry<bool> _dkSnowFalls;
+
         // A stone cairn over the rock (or reef head) at c: a ring of stones
         // in courses round a solid heart, with a tarred post and a black
         // cask on top.

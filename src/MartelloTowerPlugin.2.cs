@@ -9,6 +9,26 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        ConfigEntry<bool> _dkDock;
+        // the ground guard and the loose things' guard
+        float _dkGuardNext;
+        int _dkGuardNotes;
+        float _dkLooseNext;
+        int _dkLooseLogs;
+        readonly System.Collections.Generic.Dictionary<int, int> _dkLooseTimes = new System.Collections.Generic.Dictionary<int, int>();
+        float _dkLooseTimesAt;
+        Terrain[] _dkTerrains;
+        GameObject _dkTerrainsFor;
+        float _dkTerrainsAt;
+        // the load hold (below 0: not started)
+        float _dkLoadHoldUntil = -1f;
+        float _dkHoldStoodAt = -1f;
+        bool _dkHoldTimerSet;
+        // the build's step timings
+        System.Diagnostics.Stopwatch _dkSw;
+        readonly System.Collections.Generic.List<string> _dkSteps = new System.Collections.Generic.List<string>();
+        long _dkStepAt;
+
         /// <summary>
         /// The island stands when its local height is within CreekFilm of 0 and the game is not
         /// recovering.

@@ -8,6 +8,11 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        GameObject _dkSnowPatchGo;
+        Material _dkSnowPatchMat;
+        Material _dkStoneTop;
+        Material _dkStoneSide;
+
     #region === Dalkey's own falling snow ===
         // a copy of the game's own rain, turned into slow white flakes that follow the camera
 

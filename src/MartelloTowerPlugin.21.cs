@@ -9,6 +9,11 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        TerrainData _dkGroundTd;
+        TerrainLayer[] _dkLayersBare;
+        TerrainLayer[] _dkLayersSnow;
+        GameObject _dkCloverGo;
+
         /// <summary>
         /// Fills a 1025 x 1025 heightmap over a square of Sx by Sz metres whose south-west corner
         /// is at (sX0, sZ0). Grid rows count southward from Z0, and columns count eastward from X0,

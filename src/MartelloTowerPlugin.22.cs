@@ -11,6 +11,13 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        readonly List<KeyValuePair<Func<Transform>, float>> _guardSkips = new List<KeyValuePair<Func<Transform>, float>>();
+        float[] _dkTowerAt;
+        Vector2 _cEarthTile;
+        string _campGroundSaid;
+        static Rect _campRoadBox;
+        static Rect _campStreamBox;
+
         internal float ApiLat { get { return _dkLat == null ? 42f : _dkLat.Value; } }
         internal float ApiLong { get { return _dkLong == null ? 5f : _dkLong.Value; } }
         internal Transform ApiRoot { get { return _dk == null ? null : _dk.transform; } }

@@ -10,6 +10,15 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        string _campPaintSaid;
+        int _campTradeNotes;
+        readonly List<Vector4> _creekStoneFoam = new List<Vector4>();
+        // the creek's water
+        Material _cCreek;
+        Material _cCreekDepth;
+        Material _cCreekFoam;
+        string _cCreekSaid = "";
+
         internal string CampPaint(TerrainData td, Color32[] px, byte[] dryPx, int N, float sX0, float sZ0, float S)
         {
             if (!CampOn) return _campPaintSaid = "";

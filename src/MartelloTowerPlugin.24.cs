@@ -7,6 +7,9 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        readonly Dictionary<string, Transform> _campCabin = new Dictionary<string, Transform>();
+        readonly Dictionary<string, CampBox> _campCabinBox = new Dictionary<string, CampBox>();
+
         /// <summary>Build one cabin of the camp: log walls with a door in the front and
         /// windows in the sides, a board roof on ridge and purlins, a boarded ceiling and
         /// gables, and its colliders. Returns a line for the build report.</summary>

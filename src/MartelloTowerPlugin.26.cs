@@ -7,6 +7,8 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        Mesh _campAskMesh;
+
         // ---------- the survey camp dressed for a storm ----------
 
         private string CampStoveFire(Transform stove, GameObject tpl, Matrix4x4 inv, Bounds body, Vector3 top, bool always, bool working)

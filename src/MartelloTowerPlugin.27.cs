@@ -9,6 +9,10 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        float _campStoreHx;
+        float _campStoreCounterY;
+        float _campStoreCounterZ;
+
         private string CampStore(Transform F, CampBox b)
         {
             float hx = b.w * 0.5f, hz = b.d * 0.5f;

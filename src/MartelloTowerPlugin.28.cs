@@ -11,6 +11,8 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
 	{
+		float _campSteamAt;
+
 		// The camp store's bulk goods (its water barrels) are made dearer with the rest of the camp: the game's own price,
 		// scaled by the keeper's mark.
 		private static void StoreDearer(Shopkeeper __instance, ShipItem item, ref int __result)

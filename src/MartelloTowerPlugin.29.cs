@@ -21,6 +21,24 @@ namespace TamarackIsland
     // scarlet material.
     public partial class MartelloTowerPlugin
     {
+        // the coats' meshes and paints, each made once
+        static Mesh _capFolded;
+        static Material[] _capNavy;
+        static Material[] _capScarlet;
+        static Mesh _lcHungMesh;
+        static Material _lcRedMat;
+        // the Tamarack chart
+        ConfigEntry<bool> _chSale;
+        ConfigEntry<int> _chPrice;
+        static GameObject _chTpl;
+        static bool _chTplTried;
+        static bool _chRepop;
+        static Texture2D _chPic;
+        ShopItemSpawner _chSpawner;
+        Transform _chOffice;
+        float _chNext;
+        int _chNotes;
+
         // The captain's coat folded: the hung coat turned to lie flat, pressed to LhStrength of its height
         // and centred on itself
         private static Mesh CaptainFoldedMesh()

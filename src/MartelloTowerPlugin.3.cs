@@ -12,6 +12,17 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        readonly List<IslandHorizon> _dkMarks = new List<IslandHorizon>();
+        readonly List<IslandHorizon> _dkPlaces = new List<IslandHorizon>();
+        int _dkTrySeen;
+        int _dkLooseNotes;
+        bool _dkSurfFailedSaid;
+        // the pier
+        Vector2 _dkPierA = PierA0;
+        Vector2 _dkPierB = PierB0;
+        float _dkPierHead;
+        bool _dkPierSteps = true;   // the pier comes "with steps up the bank at its head" (the text of the 'Pier at Boat Harbour' setting, BindDalkey)
+
         void DalkeyTick()
         {
             try { DkLoadHoldTick(); }

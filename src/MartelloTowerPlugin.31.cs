@@ -15,6 +15,14 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        // Economy Overhaul's loans and cargo rules, looked up once
+        bool _eoLooked;
+        bool _eoHere;
+        MethodInfo _eoFind;
+        MethodInfo _eoOutOfTrade;
+        MethodInfo _eoFactor;
+        FieldInfo _eoLoan;
+
         private void TobRead()
         {
             _tobStock.Clear();

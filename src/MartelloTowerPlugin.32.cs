@@ -13,6 +13,10 @@ namespace TamarackIsland
 {
 public partial class MartelloTowerPlugin : BaseUnityPlugin
 {
+    static bool _farmLooked;
+    static Type _farmType;
+    static System.Reflection.FieldInfo _farmBookOpen;
+
     bool TobBuildBook()
     {
         // A built holder is reused. _tobBroken latches a failure so the copy is not retried every

@@ -15,6 +15,13 @@ namespace TamarackIsland
     // flag outside to hail the office by.
     public partial class MartelloTowerPlugin
     {
+        Material _ofpPaper;
+        Material _ofpWax;
+        Material _ofpInk;
+        Material _ofpGilt;
+        Material _ofpFeather;
+        Material[] _ofpLeather;
+
         // What the camp's building reports: the ground, the furnishings
         // and the post (the flag hangs itself later, OfpTick).
         internal string OfpBuild(Transform office, CampBox box)

@@ -8,6 +8,8 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        GameObject _ofpFlagKept;
+
         static Texture2D OfpDialTex(int S)
         {
             Color32[] px = new Color32[S * S];

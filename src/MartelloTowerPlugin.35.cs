@@ -13,6 +13,9 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        bool _portGoodsRead;
+        bool _portHaveYard;
+
         void PortConfig()
         {
             // The settings are bound only once.

@@ -12,6 +12,21 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        int _portDay;
+        int _portBlurb;
+        // Economy Overhaul's port rules, looked up once (static: the Harmony hooks read them)
+        static bool _peLooked;
+        static bool _peHere;
+        static MethodInfo _peCap;
+        static MethodInfo _peBaseCap;
+        static MethodInfo _pePricingCap;
+        static MethodInfo _peDeficit;
+        static MethodInfo _peFlow;
+        static MethodInfo _peOwns;
+        static FieldInfo _peReady;
+        static bool _peGuardTried;
+        static bool _peGuardOk;
+
         // Restores the port's stock: from the game's own save when another mod swapped it in, else from our notes, else afresh.
         private void PortRestore()
         {

@@ -13,6 +13,8 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        bool _ctEstDead;
+
         // A field of any stove part, read by name (null when absent or of another type).
         private static T StoveField<T>(object o, string field) where T : class {
             if (o == null) return null;

@@ -10,6 +10,14 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        float _campAtX;
+        float _campAtZ;
+        float _campAtFloor;
+        bool _dkLampLit;
+        ConfigEntry<string> _dkWoodSeason;
+        ConfigEntry<int> _dkClimateYear;
+        bool _dkClimateLooked;
+
         void DkPlacesTick()
         {
             if (_dk == null) return;

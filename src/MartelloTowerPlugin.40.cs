@@ -13,6 +13,14 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        Transform _ctTent;
+        Transform _ctRoot;
+        string _ctRootFor;
+        GameObject _ctSign;
+        float _ctBuiltAt;
+        float _ctItemTick;
+        int _ctEpoch = int.MinValue;   // no load's epoch, so the first tick reads the tent's place from the save (as PortForget's reset)
+
         void CampTentTick()
         {
             // The same counter also caps the placing-ghost warnings in TentTick, so at most three

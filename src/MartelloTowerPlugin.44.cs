@@ -11,6 +11,8 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        Material _ironMat;
+
         // Plans the uniform: each of our copies takes over one of his own parts, each
         // piece is built on his bones, and the game's torso, hips and legs named in the
         // uniform must be there with their bones on his rig.

@@ -9,6 +9,8 @@ namespace TamarackIsland
     [BepInDependency("com.raddude.climate", BepInDependency.DependencyFlags.SoftDependency)]
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        static int _idtBusyFrame;
+
         /// <summary>
         /// Every static field is set here, and the runtime runs this once, before the type is first
         /// used.

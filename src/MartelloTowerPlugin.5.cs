@@ -12,6 +12,10 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        Texture2D _dkLogBarkTex;
+        string _dkBarkSaid;
+        Color _dkBarkLin;
+
         private Texture2D DkNeedleAtlas(string dir, Color barkLin)
         {
             Color tone0 = barkLin * CreekBank, tone1 = barkLin * 1.1f;

@@ -16,6 +16,12 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        ConfigEntry<bool> _lhOn;
+        int _dkWoodGen;
+        string _dkWoodSaid;
+        bool _dkWoodSnow;
+        float _dkWoodTickAt;
+
         // --- the Dalkey larch trees ---
 
         /// <summary>

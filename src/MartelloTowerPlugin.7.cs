@@ -7,6 +7,9 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin
     {
+        Material _lhRoof;
+        string _lhPaintSaid;
+
         // Materials for the keeper's lighthouse: the game's own stone where it is loaded,
         // otherwise rebuilt from the game's pictures; the rest made here.
         private void LhPaints()

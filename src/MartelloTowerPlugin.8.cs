@@ -2,6 +2,10 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BepInEx.BaseUnityPlugin
     {
+        // the lighthouse fireplace's stock (no binder sets these)
+        BepInEx.Configuration.ConfigEntry<int> _logs;
+        BepInEx.Configuration.ConfigEntry<float> _hoursPerLog;
+
         /// <summary>
         /// Builds the tower and the keeper's cabin under a new child of _lhGo and returns a
         /// one-line report. If no ground is found under either part, it returns early and creates

@@ -13,6 +13,12 @@ namespace TamarackIsland
 {
 public partial class MartelloTowerPlugin : BaseUnityPlugin
 {
+    readonly DockLamp _lhDockLamp = new DockLamp();
+    Transform _dkStepRoot;
+    ConfigEntry<bool> _dkSnowSteps;
+    ConfigEntry<int> _dkSnowStepVol;
+    static AccessTools.FieldRef<FootstepsAudio, AudioClip[]> _fsSand;
+
     // The dinghy dock on the last island's east shore: built under the
     // tower's frame, and taken down with its lamp.
     private void DkDockTakeDown()

@@ -1,3 +1,5 @@
+using UnityEngine;
+
 namespace TamarackIsland {
   internal static partial class UniformData {
     /// <summary>
@@ -13,6 +15,13 @@ namespace TamarackIsland {
       public string Bindposes;
       public string[] Bones;
       public float[] Bounds;
+      // Where the part sits on the figure and its size (UniformData.cs's table).
+      public Vector3 Offset, Size;
+      public bool On;
+
+      public Part(string name, Vector3 offset, Vector3 size, bool on) {
+        Name = name; Offset = offset; Size = size; On = on;
+      }
     }
   }
 }

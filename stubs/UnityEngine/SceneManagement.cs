@@ -6,6 +6,12 @@ using UnityEngine;
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene { }
+    // One scene holds every object; prefab assets are in none (handle 0), DontDestroyOnLoad objects in their own.
+    public struct Scene
+    {
+        internal readonly int handle;
+        internal Scene(int handle) { this.handle = handle; }
+        public bool IsValid() => handle != 0;
+    }
     public static class SceneManager { }
 }
