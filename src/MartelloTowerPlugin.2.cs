@@ -249,6 +249,63 @@ namespace TamarackIsland
             if (count > 0) Logger.LogInfo("Tamarack: " + count + " thing(s) kept in " + what + " put back where they were left.");
         }
 
+        // ---------- the start: the mod loader adds the plug-in, and Unity calls Awake once ----------
+        void Awake()
+        {
+            // First, as the patches and the port read them.
+            Instance = this;
+            Log = Logger;
+            HarmonyInst = new Harmony(TamarackApi.Guid);
+            Action<string> say = s => Logger.LogInfo("Tamarack: " + s);
+            BindDalkey();
+            BindChart();
+            TextureLook.Start(TextureLook.Bind(Config), gameObject, say, "Tamarack");
+            IndoorWeather.Ensure(gameObject, say);
+            IslandLoad.Log = say;
+            GameGlass.Ensure(gameObject, say);
+            say(DockHold.Arm(() => _dkOn.Value, say));
+            Harmony h = HarmonyInst;
+            say(PatchFootsteps(h));
+            say(PatchSnowfall(h));
+            say(PatchDkChill(h));
+            say(PatchChart(h));
+            say(PatchTentPackage(h));
+            say(PatchCampStore(h));
+            PatchTradeBook(h);
+            say(PatchTowerSlots(h));
+            LadderHints.Patch(h);
+            // The game's load: a postfix on LoadNeeds, after the towers' prefix has run.
+            h.Patch(AccessTools.Method(typeof(SaveLoadManager), "LoadNeeds"), postfix: new HarmonyMethod(typeof(MartelloTowerPlugin), nameof(AfterLoad)));
+        }
+
+        void Update()
+        {
+            DalkeyTick();
+            DkRegionTick();
+            ChartSaleTick();
+            CampTentTick();
+            LhEstateTick();
+            EnsureLhEstate();
+            EnsureCampTentEstate();
+        }
+
+        // After the game has read a save: a new load for everything that counts loads, the
+        // island's load window and hold, and the towers' entries kept as the file has them.
+        static void AfterLoad()
+        {
+            TowerFireplace.LoadEpoch++;
+            IslandLoad.Loaded();
+            if (Instance == null) return;
+            Instance._dkLoadHold = true;
+            Instance._dkLoadHoldUntil = -1f;
+            try
+            {
+                AlveLia.SaveBlock.EnsureTable();
+                Instance.KeepTowerSlotsFromFile(ReadSaveFile(0));
+            }
+            catch (Exception e) { Log.LogWarning("Tamarack: the towers' save entries from the save file - " + e.Message); }
+        }
+
         // ---------- position follow: the tower and the tent stand on the island while it rises ----------
         void HouseFollow()
         {
