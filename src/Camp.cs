@@ -138,4 +138,109 @@ namespace TamarackIsland
 	}
 
 	internal sealed class TamarackKeeperMark : MonoBehaviour { internal float mult=1.25f; }
+
+	// Marks the tent's chest (the packed tent) among the game's items, so the hold text and the
+	// use of a held item can tell it from any other chest.
+	internal sealed class TentPackageMark : MonoBehaviour { }
+
+	/// <summary>
+	/// A tent's door flap that rolls up from its foot while its leaf group is open and lets down
+	/// when it is shut. The flap hangs from its hinge (y 0 down to -length, x 0 to across, in
+	/// the plane z 0); rolled, it sits in a roll RollRadius thick in front of the hinge (+z), where
+	/// the ties are, which show only once it is rolled right up. Its mesh and click box are
+	/// reshaped as it goes.
+	/// </summary>
+	internal sealed class CampFlapRoll : MonoBehaviour
+	{
+		internal string group;
+		internal float across;
+		internal float length;
+		internal Mesh mesh;
+		internal BoxCollider box;
+		internal GameObject ties;
+
+		// canvas 4 mm thick wound on a 15 mm core; a full roll takes 1.5 s, and its middle hangs
+		// TieDrop under the hinge, at the ties
+		private const float Cloth = 0.004f, Core = 0.015f, RollTime = 1.5f, TieDrop = 0.03f;
+		private float _roll = -1f;
+
+		// The radius of a roll wound from `length` of canvas (all of it but the TieDrop it hangs
+		// by): 1.92 m gives about 5 cm.
+		internal static float RollRadius(float length)
+		{
+			return Mathf.Sqrt(Core * Core + Mathf.Max(0f, length - TieDrop) * Cloth / Mathf.PI);
+		}
+
+		private void Update()
+		{
+			try
+			{
+				TowerLeaf.Group g;
+				float want = group != null && TowerLeaf.Groups.TryGetValue(group, out g) && g.atOther ? 1f : 0f;
+				// The first look takes the state as it is (a flap saved open shows open at once).
+				float d = Time.deltaTime / RollTime;
+				float to = _roll < 0f ? want : want > _roll ? Mathf.Min(want, _roll + d) : Mathf.Max(want, _roll - d);
+				if (to != _roll) Shape(to);
+			}
+			catch (Exception) { }
+		}
+
+		/// <summary>
+		/// Shapes the flap `roll` of the way up (0 hanging, 1 rolled): it hangs flat to f under the
+		/// hinge, then winds round a roll whose outside touches the flap's plane there.
+		/// </summary>
+		internal void Shape(float roll)
+		{
+			_roll = Mathf.Clamp01(roll);
+			if (mesh == null || length <= 0f) return;
+			float f = Mathf.Max((1f - _roll) * length, TieDrop), wound = length - f;
+			float R = RollRadius(wound + TieDrop);
+			// the cloth's line in (y, z), from the hinge down and round the roll, and how far along
+			// it each point lies
+			var line = new System.Collections.Generic.List<Vector2> { new Vector2(0f, 0f), new Vector2(-f, 0f) };
+			var dist = new System.Collections.Generic.List<float> { 0f, f };
+			float s = 0f, phi = 0f;
+			const float step = 0.015f;
+			while (s < wound)
+			{
+				float ds = Mathf.Min(step, wound - s);
+				float r = Mathf.Sqrt(Mathf.Max(Core * Core, R * R - s * Cloth / Mathf.PI));
+				phi += ds / r;
+				s += ds;
+				float r2 = Mathf.Sqrt(Mathf.Max(Core * Core, R * R - s * Cloth / Mathf.PI));
+				line.Add(new Vector2(-f - r2 * Mathf.Sin(phi), R - r2 * Mathf.Cos(phi)));
+				dist.Add(f + s);
+			}
+			var m = new MartelloTowerPlugin.LhMesh(1.5f);
+			for (int i = 0; i + 1 < line.Count; i++)
+			{
+				Vector3 a0 = new Vector3(0f, line[i].x, line[i].y), a1 = new Vector3(0f, line[i + 1].x, line[i + 1].y);
+				Vector3 b0 = a0 + Vector3.right * across, b1 = a1 + Vector3.right * across;
+				Vector3 along = a1 - a0;
+				if (along.sqrMagnitude < 1e-12f) continue;
+				// the face's normal: its run turned a quarter in the (y, z) plane, towards +z on
+				// the hanging part
+				Vector3 fn = new Vector3(0f, along.z, -along.y).normalized;
+				float u = across / 1.5f, v0 = dist[i] / 1.5f, v1 = dist[i + 1] / 1.5f;
+				var q = new[] { a0, b0, b1, a1 };
+				var uv = new[] { new Vector2(0f, v0), new Vector2(u, v0), new Vector2(u, v1), new Vector2(0f, v1) };
+				m.Poly(q, null, uv, fn);
+				m.Poly(q, null, uv, -fn);
+			}
+			mesh.Clear();
+			mesh.SetVertices(m.v);
+			mesh.SetNormals(m.n);
+			mesh.SetUVs(0, m.uv);
+			mesh.SetTriangles(m.t, 0);
+			mesh.RecalculateBounds();
+			if (box != null)
+			{
+				Bounds b = mesh.bounds;
+				box.center = b.center;
+				// at least 2 cm every way, so the hanging flap still takes a click
+				box.size = Vector3.Max(b.size, Vector3.one * 0.02f);
+			}
+			if (ties != null && ties.activeSelf != (_roll >= 0.999f)) ties.SetActive(_roll >= 0.999f);
+		}
+	}
 }

@@ -260,4 +260,48 @@ internal sealed class CampTentStove : MonoBehaviour
 
     private static readonly FieldInfo HeatF = typeof(ShipItemStove).GetField("currentHeat", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 }
+
+/// <summary>
+/// The tent stove's click box: a held log goes into the fire, held food onto the stove. Its hover
+/// text follows the stove (as TowerFireplaceMouth does for the keeper's fire).
+/// </summary>
+internal sealed class CampTentStoveButton : GoPointerButton
+{
+    internal CampTentStove stove;
+    private float _next;
+
+    public override void Start()
+    {
+        base.Start();
+    }
+
+    private void Update()
+    {
+        // Ten times a second while looked at, once a second otherwise.
+        if (Time.time < _next) return;
+        _next = Time.time + (isLookedAt ? 0.1f : 1f);
+        try
+        {
+            PickupableItem held = isLookedAt && pointedAtBy != null ? pointedAtBy.GetHeldItem() : null;
+            if (stove != null) description = stove.LookText(held);
+            lookText = "";
+        }
+        catch (Exception) { }
+    }
+
+    public override bool OnItemClick(PickupableItem heldItem)
+    {
+        try
+        {
+            // A log is tried first; anything else that cooks goes on the stove.
+            return stove != null && (stove.TryAddLog(heldItem) || stove.TryCook(heldItem));
+        }
+        catch (Exception e)
+        {
+            ManualLogSource lg = MartelloTowerPlugin.Log;
+            if (lg != null) lg.LogWarning("Tamarack: the tent stove - a click with '" + (heldItem != null ? heldItem.name : "nothing") + "' - " + e.Message);
+            return false;
+        }
+    }
+}
 }

@@ -142,6 +142,46 @@ namespace TamarackIsland
                 LhGlowDeg + 3.4f * eclipse, 25f, 70f, 6.5f, li);
         }
 
+        // A far glow for this frame: at the light, pulled toward the eye so the lantern's own glass
+        // and stone do not hide it, turned to face the eye, grown so it never looks smaller than
+        // minDeg across, and faded in from near0 to near1 metres off, where close by the lamp and
+        // halo light do the work. An intensity of 0 hides it.
+        internal static void FarLightApply(Transform t, Renderer r, Material m, Color col, Vector3 worldAt, Vector3 baseScale,
+            float baseDiam, float minDeg, float near0, float near1, float pull, float intensity)
+        {
+            if (t == null || r == null) return;
+            // Camera.main can be null; the glow then keeps its last state.
+            Camera cam = Camera.main;
+            if (cam == null) return;
+            Vector3 toEye = cam.transform.position - worldAt;
+            float fade = intensity * Mathf.InverseLerp(near0, near1, toEye.magnitude);
+            if (fade <= 0.001f)
+            {
+                if (r.enabled) r.enabled = false;
+                return;
+            }
+            // The pull stops at the eye, so it never puts the glow behind it.
+            Vector3 eye = cam.transform.position;
+            Vector3 at = worldAt + toEye.normalized * Mathf.Min(pull, toEye.magnitude);
+            t.position = at;
+            // A quad shows its -z face, so +z points away from the eye.
+            t.rotation = Quaternion.LookRotation(at - eye);
+            // minDeg across at distance d needs 2 d tan(minDeg / 2); nearer in, the base size
+            // already looks bigger than that.
+            float want = 2f * Vector3.Distance(eye, at) * Mathf.Tan(minDeg * 0.5f * Mathf.Deg2Rad);
+            t.localScale = baseScale * (baseDiam > 0f ? Mathf.Max(1f, want / baseDiam) : 1f);
+            if (m != null)
+            {
+                // The game's glow shines through its emission colour; other glow shaders take a
+                // tint or the main colour.
+                Color c = col * fade;
+                if (m.HasProperty("_EmissionColor")) m.SetColor("_EmissionColor", c);
+                else if (m.HasProperty("_TintColor")) m.SetColor("_TintColor", c);
+                else m.color = c;
+            }
+            if (!r.enabled) r.enabled = true;
+        }
+
         /// <summary>The rotating beam rig: two opposed spotlights plus an
         /// additive mesh of three crossed quads on each side.</summary>
         private void LhBeams(Transform parent, Vector3 at, LhLit L)

@@ -12,6 +12,9 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        // An arch's springing as a share of its height: 0.75 makes the 2.3 m door's arch (hw 0.6)
+        // nearly round, as LhDoorStop's comment says.
+        const float LhLeafSpring = 0.75f;
         // the keeper's lighthouse's paints from the bundle (LhPaints2)
         Material _lhExt;
         Material _lhPlaster;

@@ -305,6 +305,51 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         return new string[] { nm, "-", "-", "0.8 0.8 0.8 1.0", "0", "0.05" };
     }
 
+    // One material per row key (column 6, else the name), kept for the session: every part
+    // wearing a row shares it, and a rebuild makes no new ones.
+    readonly Dictionary<string, Material> _lhRowMats = new Dictionary<string, Material>();
+
+    // The material for a row: name, texture and normal map from the bundle ("-" for none), colour
+    // "r g b a", glass flag "1"/"0", smoothness, and an optional key; on the islands' shader.
+    private Material MatFor(string[] row)
+    {
+        string key = row.Length > 6 ? row[6] : row[0];
+        Material m;
+        if (_lhRowMats.TryGetValue(key, out m) && m != null)
+            return m;
+        m = new Material(_sh ?? Shader.Find("Standard")) { name = "tamarack lighthouse " + row[0] };
+        Texture2D tex = _bundle != null && row[1] != "-" ? _bundle.LoadAsset<Texture2D>(row[1]) : null;
+        if (tex != null)
+            m.mainTexture = AlveLia.TextureLook.Sig(tex, "bundle|" + row[1]);
+        Texture2D nrm = _bundle != null && row[2] != "-" ? _bundle.LoadAsset<Texture2D>(row[2]) : null;
+        if (nrm != null)
+        {
+            m.SetTexture("_BumpMap", nrm);
+            m.EnableKeyword("_NORMALMAP");
+        }
+        string[] c = row[3].Split(' ');
+        m.color = new Color(Flt(c[0], 1f), Flt(c[1], 1f), Flt(c[2], 1f), c.Length > 3 ? Flt(c[3], 1f) : 1f);
+        m.SetFloat("_Glossiness", Flt(row[5], 0f));
+        m.SetFloat("_Metallic", 0f);
+        if (row[4] == "1")
+        {
+            // Glass: the Standard shader's Fade mode, set up as the lighthouse's own glass is.
+            if (m.HasProperty("_Mode"))
+                m.SetFloat("_Mode", 3f);
+            m.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
+            m.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
+            m.SetInt("_ZWrite", 0);
+            m.DisableKeyword("_ALPHATEST_ON");
+            m.EnableKeyword("_ALPHABLEND_ON");
+            m.DisableKeyword("_ALPHAPREMULTIPLY_ON");
+            m.renderQueue = 3000;
+        }
+        // A plain-coloured row of the map (Iron, Soot, ...) is known to the texture look by its
+        // name; the textured ones by their pictures, signed above.
+        _lhRowMats[key] = AlveLia.TextureLook.SigMat(m, "map|" + row[0]);
+        return m;
+    }
+
     private Transform LhHang(LhSet k, string prefix, string group, string label, Vector3 hinge, Vector3 across, Vector3 openTo,
                              float w, float h, float turn, bool startOpen, bool shiftBack)
     {

@@ -8,6 +8,11 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        // The chimney stack's x: centred under the smoke at x 4.48 and inside the breast's face
+        // at LhChimBreastX; its 0.6 width is chosen.
+        const float LhChimStackX0 = 4.18f;
+        const float LhChimStackX1 = 4.78f;
+
         private static void LhMainDoorStones(LhSet k, float dy, float yP)
         {
             float hw = LhGlowDeg, b = 12.7f, a = 12.3f; LhArchOf(2.3f, out float D, out float rise);

@@ -8,6 +8,12 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        // Fort Aestrin's stone picture in the game's files: a 2048 square of BC7 is 4194304 bytes.
+        // Its offset and print are not known here (0: the print check refuses it).
+        const string FortDockFile = "sharedassets15.assets.resS";
+        const long FortDockAt = 0;
+        const int FortDockBytes = 4194304;
+        const uint FortDockPrint = 0;
         // the lighthouse for sale
         GameObject _lhEstUi;
         GameObject _lhSign;
@@ -116,6 +122,24 @@ namespace TamarackIsland
                 if (root != null) { root.transform.SetParent(null, false); UnityEngine.Object.Destroy(root); }
                 Logger.LogWarning("Tamarack: making the lighthouse's save entry - " + e.Message + " - it is not for sale this game.\n" + e.StackTrace);
             }
+        }
+
+        /// <summary>
+        /// The house's own volume on its save entry: an upright trigger round (x, z) of radius r,
+        /// from y0 to y1 up, that the game takes as being in the house. The entry goes on the
+        /// Ignore Raycast layer, so the volume never takes a click meant for what stands inside.
+        /// </summary>
+        private CapsuleCollider HouseVolume(GameObject go, float x, float z, float r, float y0, float y1)
+        {
+            CapsuleCollider vol = go.AddComponent<CapsuleCollider>();
+            vol.isTrigger = true;
+            vol.direction = 1;
+            vol.radius = r;
+            vol.height = y1 - y0;
+            vol.center = new Vector3(x, (y0 + y1) * 0.5f, z);
+            // Layer 2 is Unity's Ignore Raycast layer.
+            go.layer = 2;
+            return vol;
         }
 
         /// <summary>
@@ -313,6 +337,63 @@ namespace TamarackIsland
                 said = "FOR SALE for " + _lhPb.price + " gold (save number " + _lhNumberCfg.Value + "): " + said + ", shut and locked, the board on it";
             }
             return said;
+        }
+
+        /// <summary>
+        /// The layer the game's own clickable buttons are on, so the hand's pointer finds ours
+        /// too: read from a plain button of the game's standing in a loaded scene (not an item),
+        /// kept once found. Until one is loaded, the default layer, and it is looked for again
+        /// next time.
+        /// </summary>
+        internal static int WorldButtonLayer()
+        {
+            if (_worldBtnLayer >= 0) return _worldBtnLayer;
+            foreach (GoPointerButton b in Resources.FindObjectsOfTypeAll<GoPointerButton>())
+            {
+                if (b == null || b is PickupableItem || !b.gameObject.scene.IsValid()) continue;
+                // Our own buttons are skipped: they may wear the default this gave before.
+                if (b.GetType().Assembly == typeof(MartelloTowerPlugin).Assembly) continue;
+                _worldBtnLayer = b.gameObject.layer;
+                return _worldBtnLayer;
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// The game's font of that name (the signs' IMMORTAL), or null when it is not in memory.
+        /// </summary>
+        internal static Font GameFont(string name)
+        {
+            foreach (Font f in Resources.FindObjectsOfTypeAll<Font>())
+            {
+                if (f != null && f.name == name) return f;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The material a TextMesh in this font needs, since setting the font alone leaves the old
+        /// font's picture on the renderer: the one the game's own world text in that font wears,
+        /// else the font's own. Kept per font.
+        /// </summary>
+        internal static Material TextMat(Font font)
+        {
+            Material m;
+            if (_textMats.TryGetValue(font, out m) && m != null) return m;
+            m = null;
+            foreach (TextMesh t in Resources.FindObjectsOfTypeAll<TextMesh>())
+            {
+                if (t == null || t.font != font || !t.gameObject.scene.IsValid()) continue;
+                MeshRenderer mr = t.GetComponent<MeshRenderer>();
+                if (mr != null && mr.sharedMaterial != null)
+                {
+                    m = mr.sharedMaterial;
+                    break;
+                }
+            }
+            if (m == null) m = font.material;
+            _textMats[font] = m;
+            return m;
         }
 
         /// <summary>
@@ -589,6 +670,131 @@ namespace TamarackIsland
             // later.
             tex.Apply(true, true);
             return tex;
+        }
+
+        /// <summary>
+        /// The reef's heads, from dalkey_reef_heads.txt ("head x z r h seed": the foot's radius r
+        /// and the height h over the reef's ground under it): crags standing on the ground, kelp
+        /// below the low water and granite above, each with its own convex collider named for the
+        /// footsteps' stone. The tallest are trimmed to a foot over the low water the reef is set
+        /// to, and every head is kept in _dkReefHeadAt for the white water.
+        /// </summary>
+        private string DkReefHeads(Transform root, string dir, Terrain main, Terrain south, TerrainLayer rock)
+        {
+            _dkReefHeadAt.Clear();
+            string path = Path.Combine(dir, "dalkey_reef_heads.txt");
+            if (!File.Exists(path)) return "no reef heads (no dalkey_reef_heads.txt)";
+            // The same drop the reef's ground took (0: the still sea).
+            string lowSaid;
+            float low = DkReefLowWater(out lowSaid) + (_dkReefDeeper != null ? _dkReefDeeper.Value : 0f);
+            float cap = 0.3f - low;
+            Func<float, float, float> ground = (x, z) =>
+            {
+                Vector3 w = root.TransformPoint(new Vector3(x, 0f, z));
+                foreach (Terrain t in new[] { main, south })
+                {
+                    if (t == null || t.terrainData == null) continue;
+                    Vector3 o = t.transform.position, sz = t.terrainData.size;
+                    if (w.x >= o.x && w.x <= o.x + sz.x && w.z >= o.z && w.z <= o.z + sz.z)
+                        return root.InverseTransformPoint(new Vector3(w.x, t.SampleHeight(w) + o.y, w.z)).y;
+                }
+                return float.NaN;
+            };
+            Material stone, foot;
+            string stoneSaid;
+            DkStoneMaterials(rock, out stone, out foot, out stoneSaid);
+            Material kelp = new Material(Shader.Find("Standard") ?? _sh) { name = "martello tower reef kelp", mainTexture = DkKelpTex() };
+            if (kelp.HasProperty("_Glossiness")) kelp.SetFloat("_Glossiness", 0.25f);
+            Transform holder = new GameObject("reef heads (Martello Tower)").transform;
+            holder.SetParent(root, false);
+            int layer = main != null ? main.gameObject.layer : 14;
+            // one mesh per 64 m chunk, as the stones: submesh 0 granite, 1 kelp
+            var chunks = new Dictionary<long, List<Vector3[]>>();
+            int made = 0, trimmed = 0, off = 0;
+            foreach (string ln in File.ReadAllLines(path))
+            {
+                string[] f = ln.Trim().Split(' ');
+                if (f.Length < 6 || f[0] != "head") continue;
+                float x = Flt(f[1], float.NaN), z = Flt(f[2], float.NaN);
+                float r = Mathf.Clamp(Flt(f[3], 2f), 0.5f, 12f), hh = Mathf.Clamp(Flt(f[4], 1f), 0.2f, 6f);
+                float gy = float.IsNaN(x) || float.IsNaN(z) ? float.NaN : ground(x, z);
+                if (float.IsNaN(gy)) { off++; continue; }
+                float top = gy + hh;
+                if (top > cap) { top = cap; trimmed++; }
+                // A head trimmed down to its ground is no head.
+                if (top < gy + 0.2f) continue;
+                var rnd = new System.Random((int)Flt(f[5], 1f));
+                Mesh crag = ReefCragMesh(rnd);
+                Vector3[] cv = crag.vertices;
+                float lo = 0f, hi = 0f;
+                foreach (Vector3 v in cv) { lo = Mathf.Min(lo, v.y); hi = Mathf.Max(hi, v.y); }
+                // Its foot goes 0.4 m into the ground, so no gap shows on a slope.
+                float sy = (top - gy + 0.4f) / Mathf.Max(0.01f, hi - lo);
+                Vector3 sc = new Vector3(2f * r, sy, 2f * r * (0.8f + 0.4f * (float)rnd.NextDouble()));
+                Quaternion turn = Quaternion.Euler(0f, (float)rnd.NextDouble() * 360f, 0f);
+                Vector3 at = new Vector3(x, top - hi * sy, z);
+                for (int k = 0; k < cv.Length; k++) cv[k] = at + turn * Vector3.Scale(cv[k], sc);
+                int[] idx = crag.triangles;
+                var tris = new Vector3[idx.Length];
+                for (int k = 0; k < idx.Length; k++) tris[k] = cv[idx[k]];
+                long key = ((long)Mathf.FloorToInt(x / 64f) << 32) ^ (uint)Mathf.FloorToInt(z / 64f);
+                List<Vector3[]> list;
+                if (!chunks.TryGetValue(key, out list)) chunks[key] = list = new List<Vector3[]>();
+                list.Add(tris);
+                var col = new Mesh { name = "reef head" };
+                col.vertices = cv; col.triangles = idx; col.RecalculateBounds();
+                var cgo = new GameObject("reef head " + made);
+                cgo.transform.SetParent(holder, false);
+                cgo.layer = layer;
+                var mc = cgo.AddComponent<MeshCollider>();
+                mc.sharedMesh = col; mc.convex = true;
+                _dkReefHeadAt.Add(new Vector4(x, z, top, r));
+                made++;
+            }
+            int pieces = 0;
+            foreach (KeyValuePair<long, List<Vector3[]>> ch in chunks)
+            {
+                var verts = new List<Vector3>();
+                var uvs = new List<Vector2>();
+                var tStone = new List<int>();
+                var tKelp = new List<int>();
+                foreach (Vector3[] tris in ch.Value)
+                    for (int k = 0; k < tris.Length; k += 3)
+                    {
+                        Vector3 a = tris[k], b = tris[k + 1], c = tris[k + 2];
+                        Vector3 fn = Vector3.Cross(b - a, c - a);
+                        if (fn.sqrMagnitude < 1e-10f) continue;
+                        fn.Normalize();
+                        int vi = verts.Count;
+                        verts.Add(a); verts.Add(b); verts.Add(c);
+                        // Mapped down the face's main axis, 3 m to the picture.
+                        foreach (Vector3 p in new[] { a, b, c })
+                            uvs.Add(Mathf.Abs(fn.y) >= Mathf.Max(Mathf.Abs(fn.x), Mathf.Abs(fn.z)) ? new Vector2(p.x, p.z) / 3f
+                                : Mathf.Abs(fn.x) >= Mathf.Abs(fn.z) ? new Vector2(p.z, p.y) / 3f : new Vector2(p.x, p.y) / 3f);
+                        // The weed grows where the sea covers the head at low water.
+                        List<int> into = (a.y + b.y + c.y) / 3f < -low ? tKelp : tStone;
+                        into.Add(vi); into.Add(vi + 1); into.Add(vi + 2);
+                    }
+                if (verts.Count == 0) continue;
+                var m = new Mesh { name = "dalkey reef heads " + pieces };
+                if (verts.Count > 65000) m.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                m.SetVertices(verts);
+                m.SetUVs(0, uvs);
+                m.subMeshCount = 2;
+                m.SetTriangles(tStone, 0);
+                m.SetTriangles(tKelp, 1);
+                m.RecalculateNormals();
+                m.RecalculateBounds();
+                var go = new GameObject("reef heads " + pieces);
+                go.transform.SetParent(holder, false);
+                go.layer = layer;
+                go.AddComponent<MeshFilter>().sharedMesh = m;
+                go.AddComponent<MeshRenderer>().sharedMaterials = new[] { stone, kelp };
+                pieces++;
+            }
+            return made + " reef head(s) standing on the reef (" + trimmed + " trimmed to a foot over the low water, "
+                + low.ToString("F2") + " m under the still sea; " + off + " off the ground) in "
+                + pieces + " piece(s): " + stoneSaid + ", kelp below the low water";
         }
     }
 }

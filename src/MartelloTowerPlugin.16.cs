@@ -17,12 +17,30 @@ namespace TamarackIsland
     {
         ParticleSystem _dkSurfSrc;
         // the Dalkey Islands' region
+        const float DkRegionRadius = 3000f;   // no evidence: round the islands, inside the snow's 4000 m
+        const string TideGuid = "SimpleTides";   // no evidence: Simple Tides' plug-in GUID
+        Transform _rgPlayer;
         Region _dkRegion;
         FieldInfo _fCurrentRegion;
         float _dkRegionNext;
         bool _dkRegionDirty;
         bool _dkRegionFailed;
         static bool _dkChillFitted;
+        // the calm water inside the reef (x, z, radius; read by DkReadCalm)
+        BepInEx.Configuration.ConfigEntry<bool> _dkCalm;
+        static readonly List<Vector3> _dkCalmAt = new List<Vector3>();
+        // the reef's white water: the heads DkReefHeads laid (x, z, top, radius in the root's
+        // frame), those that reach the tide, and the pool of breaking slots
+        BepInEx.Configuration.ConfigEntry<bool> _dkSurf;
+        readonly List<Vector4> _dkReefHeadAt = new List<Vector4>();
+        readonly List<int> _dkSurfHeads = new List<int>();
+        readonly List<SurfSlot> _dkSurfSlots = new List<SurfSlot>();
+        GameObject _dkSurfGo;
+        Material _dkFoamMat;
+        float _dkSurfNext;
+        float _dkSurfLow;
+        float _dkSurfHigh;
+        bool _dkSurfSrcLooked;
 
         /// <summary>
         /// Builds a particle system under parent. Flat is lying foam. Otherwise it is spray copied
@@ -180,6 +198,171 @@ namespace TamarackIsland
             return t;
         }
 
+        // Read at each tick, so switching it needs no rebuild.
+        void BindDkSurf(string S)
+        {
+            _dkSurf = Config.Bind(S, "White water on the reef", true, "On: the sea breaks white on the reef heads near you that reach up to the tide - foam spreading round them and spray thrown up at each wash, more in a stronger wind. Off: none.");
+        }
+
+        /// <summary>
+        /// The sea breaking on the reef heads nearest you: a pool of SurfPool slots, each on one
+        /// head, washing every 7 to 11 s. Once a second the slots go to the nearest heads within
+        /// 400 m; a head still among them keeps its slot, so its wash runs on unbroken.
+        /// </summary>
+        void DkSurfTick()
+        {
+            if (_dk == null || _dkSurf == null || !_dkSurf.Value || _dkReefHeadAt.Count == 0)
+            {
+                // Off: the slots go; the heads stay for when it is on again.
+                if (_dkSurfGo != null) { Destroy(_dkSurfGo); _dkSurfGo = null; _dkSurfSlots.Clear(); }
+                return;
+            }
+            Camera cam = Camera.main;
+            if (cam == null) return;
+            Transform root = _dk.transform;
+            if (_dkSurfGo == null)
+            {
+                // With the tide mod the reef stands to its low water and the sea breaks on it
+                // anywhere between low and high water; without it, at the still sea.
+                float high = 0f, low = 0f;
+                string said;
+                string tide = DkReefLowWater(out said) > 0f ? DkTideRange(out high, out low) : "the still sea";
+                _dkSurfHigh = high;
+                _dkSurfLow = low;
+                // A head breaks when its top comes within half a metre of the low water.
+                _dkSurfHeads.Clear();
+                for (int i = 0; i < _dkReefHeadAt.Count; i++)
+                    if (_dkReefHeadAt[i].z >= low - 0.5f) _dkSurfHeads.Add(i);
+                if (!_dkSurfSrcLooked)
+                {
+                    // The game's own spray is copied when one is loaded; else DkSurfSystem makes one.
+                    _dkSurfSrcLooked = true;
+                    foreach (string want in new[] { "spray", "splash" })
+                    {
+                        foreach (ParticleSystem ps in Resources.FindObjectsOfTypeAll<ParticleSystem>())
+                        {
+                            string nm = ps != null ? ps.name.ToLower() : "";
+                            if (ps != null && ps.gameObject.scene.IsValid() && nm.Contains(want) && !nm.Contains("rain")) { _dkSurfSrc = ps; break; }
+                        }
+                        if (_dkSurfSrc != null) break;
+                    }
+                }
+                if (_dkFoamMat == null)
+                {
+                    Shader fs = Shader.Find("Particles/Standard Unlit") ?? Shader.Find("Legacy Shaders/Particles/Alpha Blended") ?? _sh ?? Shader.Find("Standard");
+                    _dkFoamMat = new Material(fs) { name = "martello tower reef foam", mainTexture = DkFoamTex() };
+                }
+                Material sprayMat = _dkFoamMat;
+                ParticleSystemRenderer sr = _dkSurfSrc != null ? _dkSurfSrc.GetComponent<ParticleSystemRenderer>() : null;
+                if (sr != null && sr.sharedMaterial != null) sprayMat = sr.sharedMaterial;
+                _dkSurfGo = new GameObject("the reef's white water (Martello Tower)");
+                _dkSurfGo.transform.SetParent(root, false);
+                for (int k = 0; k < SurfPool; k++)
+                {
+                    SurfSlot s = new SurfSlot();
+                    s.go = new GameObject("white water " + (k + 1));
+                    s.go.transform.SetParent(_dkSurfGo.transform, false);
+                    s.foam = DkSurfSystem(s.go.transform, "foam", _dkFoamMat, true);
+                    s.spray = DkSurfSystem(s.go.transform, "spray", sprayMat, false);
+                    s.go.SetActive(false);
+                    _dkSurfSlots.Add(s);
+                }
+                _dkSurfNext = 0f;
+                Logger.LogInfo("Tamarack: the reef's white water - " + _dkSurfHeads.Count + " of the " + _dkReefHeadAt.Count + " reef head(s) reach the tide ("
+                    + tide + ", low water " + low.ToString("F2") + " m); up to " + SurfPool + " breaking near you at once, the spray "
+                    + (_dkSurfSrc != null ? "copied from the game's '" + _dkSurfSrc.name + "'" : "made here") + ".");
+            }
+            if (Time.time >= _dkSurfNext)
+            {
+                _dkSurfNext = Time.time + 1f;
+                Vector3 eye = root.InverseTransformPoint(cam.transform.position);
+                bool calmOn = _dkCalm != null && _dkCalm.Value;
+                var near = new List<KeyValuePair<float, int>>();
+                foreach (int i in _dkSurfHeads)
+                {
+                    Vector4 hd = _dkReefHeadAt[i];
+                    float d2 = (hd.x - eye.x) * (hd.x - eye.x) + (hd.y - eye.z) * (hd.y - eye.z);
+                    if (d2 > 400f * 400f) continue;
+                    bool calm = false;
+                    if (calmOn) foreach (Vector3 c in _dkCalmAt)
+                            if ((hd.x - c.x) * (hd.x - c.x) + (hd.y - c.y) * (hd.y - c.y) < c.z * c.z) { calm = true; break; }
+                    if (!calm) near.Add(new KeyValuePair<float, int>(d2, i));
+                }
+                near.Sort((a, b) => a.Key.CompareTo(b.Key));
+                var want = new List<int>();
+                for (int k = 0; k < near.Count && k < _dkSurfSlots.Count; k++) want.Add(near[k].Value);
+                foreach (SurfSlot s in _dkSurfSlots)
+                {
+                    if (s.head >= 0 && want.Remove(s.head)) continue;
+                    s.head = -1;
+                    if (s.go.activeSelf) s.go.SetActive(false);
+                }
+                foreach (SurfSlot s in _dkSurfSlots)
+                {
+                    if (s.head >= 0 || want.Count == 0) continue;
+                    int i = want[0];
+                    want.RemoveAt(0);
+                    Vector4 hd = _dkReefHeadAt[i];
+                    s.head = i;
+                    // Where the sea meets the head, between the low and the high water.
+                    s.go.transform.localPosition = new Vector3(hd.x, Mathf.Clamp(hd.z, _dkSurfLow, _dkSurfHigh), hd.y);
+                    // Each head keeps its own rhythm, the same period and phase at every visit.
+                    var r = new System.Random(7919 + i);
+                    s.period = 7f + 4f * (float)r.NextDouble();
+                    float ph = s.period * (float)r.NextDouble();
+                    s.nextWash = ph + s.period * Mathf.Ceil((Time.time - ph) / s.period);
+                    // The higher the head stands, the harder the sea breaks on it.
+                    s.beat = Mathf.Clamp01((hd.z - (_dkSurfLow - 0.5f)) / 0.8f);
+                    s.go.SetActive(true);
+                }
+            }
+            // More white water in a stronger wind: a calm gives 0.3 of a 12 m/s breeze's.
+            float strength = Mathf.Clamp(0.3f + Wind.currentWind.magnitude / 12f, 0.3f, 1.5f);
+            var ep = new ParticleSystem.EmitParams();
+            foreach (SurfSlot s in _dkSurfSlots)
+            {
+                if (s.head < 0 || Time.time < s.nextWash) continue;
+                s.nextWash += s.period;
+                // After a pause (a load, a sleep) the next wash comes a period on, not at once.
+                if (s.nextWash < Time.time) s.nextWash = Time.time + s.period;
+                float rad = _dkReefHeadAt[s.head].w;
+                float k = strength * (0.4f + 0.6f * s.beat);
+                int nFoam = Mathf.RoundToInt(6f + 10f * k);
+                for (int f = 0; f < nFoam; f++)
+                {
+                    float a = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
+                    Vector3 dir = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
+                    ep.position = dir * rad * UnityEngine.Random.Range(0.7f, 1.2f) + Vector3.up * 0.05f;
+                    ep.velocity = dir * (0.2f + 0.4f * k);
+                    ep.startSize = 1f + rad * UnityEngine.Random.Range(0.5f, 0.9f);
+                    ep.startLifetime = UnityEngine.Random.Range(4f, 6f);
+                    s.foam.Emit(ep, 1);
+                }
+                int nSpray = Mathf.RoundToInt(4f + 14f * k * k);
+                for (int f = 0; f < nSpray; f++)
+                {
+                    float a = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
+                    Vector3 dir = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
+                    ep.position = dir * rad * 0.9f + Vector3.up * 0.2f;
+                    ep.velocity = dir * UnityEngine.Random.Range(0.5f, 1.5f) * k + Vector3.up * (2f + 3f * k * UnityEngine.Random.Range(0f, 1f));
+                    ep.startSize = UnityEngine.Random.Range(0.6f, 1.4f);
+                    ep.startLifetime = UnityEngine.Random.Range(1.2f, 2f);
+                    s.spray.Emit(ep, 1);
+                }
+            }
+        }
+
+        // The island is gone, and its reef heads with it.
+        void DkSurfForget()
+        {
+            if (_dkSurfGo != null) Destroy(_dkSurfGo);
+            _dkSurfGo = null;
+            _dkSurfSlots.Clear();
+            _dkSurfHeads.Clear();
+            _dkReefHeadAt.Clear();
+            _dkSurfNext = 0f;
+        }
+
         void BindDkReefTide(string S)
         {
             _dkReefTide = Config.Bind(S, "Reef follows Simple Tides", true, "On: with the Simple Tides mod installed, the barrier reef of the Dalkey Islands sits to its low water (about 1.45 m under the still sea there): the reef heads only just break the surface at low tide and are all under at high tide. Off, or without that mod: the reef sits to the still sea. The tallest heads are trimmed either way.");
@@ -192,6 +375,36 @@ namespace TamarackIsland
                 if (Mathf.Abs(_dkReefDeeper.Value - 0.12f) < 0.001f) _dkReefDeeper.Value = 0f;
                 reefVer.Value = 1;
             }
+        }
+
+        // Calm water: the lagoon's sheltered patches, where the sea does not break on the reef.
+        // Read at each tick of the white water, so a change needs no rebuild.
+        void BindDkCalm(string S)
+        {
+            _dkCalm = Config.Bind(S, "Calm inside the reef", true, "On: the sheltered water inside the barrier reef (Tamarack Lagoon and its like, as dalkey_calm.txt marks it) lies calm - no white water breaks on the reef heads there, only on the reef's open side. Off: white water on every reef head that reaches the tide.");
+        }
+
+        /// <summary>
+        /// Reads dalkey_calm.txt: "calm x z radius" lines, each a round patch of calm water (in
+        /// metres from Tamarack's middle, east and north). Returns a part of the places' log line.
+        /// </summary>
+        static string DkReadCalm(string dir)
+        {
+            _dkCalmAt.Clear();
+            string path = Path.Combine(dir, "dalkey_calm.txt");
+            if (!File.Exists(path)) return "no calm water (no dalkey_calm.txt)";
+            float area = 0f;
+            foreach (string ln in File.ReadAllLines(path))
+            {
+                string[] f = ln.Trim().Split(' ');
+                if (f.Length < 4 || f[0] != "calm") continue;
+                var c = new Vector3(Flt(f[1], float.NaN), Flt(f[2], float.NaN), Flt(f[3], 0f));
+                if (float.IsNaN(c.x) || float.IsNaN(c.y) || c.z <= 0f) continue;
+                _dkCalmAt.Add(c);
+                area += Mathf.PI * c.z * c.z;
+            }
+            // 10,000 m² make a hectare; overlapping patches count twice.
+            return _dkCalmAt.Count + " patch(es) of calm water inside the reef (about " + (area / 10000f).ToString("F0") + " ha)";
         }
 
         /// <summary>

@@ -193,6 +193,177 @@ namespace TamarackIsland
         const int StoreBarrel = 10;
         const float TobDayHi = 0.4f;
         const float TobZ0 = 0.58f;
+        // the plug-in itself for static code and other classes, and its log (for Awake to set)
+        internal static MartelloTowerPlugin Instance;
+        internal static BepInEx.Logging.ManualLogSource Log;
+        Shader _sh;   // the islands' own shader, looked up once
+        // the Tamarack port (bound in PortConfig)
+        BepInEx.Configuration.ConfigEntry<bool> _portOn;
+        BepInEx.Configuration.ConfigEntry<float> _portLumMade;
+        BepInEx.Configuration.ConfigEntry<float> _portLogMade;
+        BepInEx.Configuration.ConfigEntry<float> _portUse;
+        GameObject _portHolder;
+        IslandHorizon _portHolderHz;
+        IslandMarket _portMarket;
+        float[] _portSupplyRef;
+        int _portIdx = -1;   // -1: no port number (PortActive and BeforeEoCap test < 0)
+        int _portAddedTab = -1;   // -1: no tab of ours added to the trade book (the tab dropped sets it back)
+        int _portLumberGood;
+        int _portLogsGood;
+        readonly List<int> _portSupplyGoods = new List<int>();
+        bool _portStarted;
+        bool _portRestored;
+        bool _portPlaced;
+        // the trade office (bound in TobConfig)
+        BepInEx.Configuration.ConfigEntry<float> _tobLumMade;
+        BepInEx.Configuration.ConfigEntry<float> _tobLumLow;
+        BepInEx.Configuration.ConfigEntry<float> _tobLumFull;
+        BepInEx.Configuration.ConfigEntry<float> _tobLogMade;
+        BepInEx.Configuration.ConfigEntry<float> _tobLogLow;
+        BepInEx.Configuration.ConfigEntry<float> _tobLogFull;
+        BepInEx.Configuration.ConfigEntry<float> _tobUse;
+        BepInEx.Configuration.ConfigEntry<float> _tobPay;
+        BepInEx.Configuration.ConfigEntry<float> _tobFall;
+        BepInEx.Configuration.ConfigEntry<float> _tobBack;
+        BepInEx.Configuration.ConfigEntry<int> _tobCatch;
+        readonly Dictionary<int, float> _tobStock = new Dictionary<int, float>();
+        readonly List<TobGood> _tobGoods = new List<TobGood>();
+        readonly List<TobEntry> _tobEntries = new List<TobEntry>();
+        readonly List<TobBtn> _tobList = new List<TobBtn>();
+        int _tobDay;
+        bool _tobHave;
+        GameObject _tobHolder;
+        GameObject _tobOfficer;
+        Transform _tobLedger;
+        TradeOfficeYard _tobYard;
+        Material[] _tobMats;
+        TobBtn _tobBuyBtn;
+        TobBtn _tobSellBtn;
+        TextMesh _tobTitle;
+        TextMesh _tobInfo;
+        TextMesh _tobPageText;
+        TextMesh _tobGold;
+        bool _tobBroken;
+        static bool _tobOpen;   // read by the Esc prefix
+        // Tower 3's dinghy dock
+        GameObject _t3DockGo;
+        bool _t3DockWant;
+        // snow for rain at the islands (static: the Harmony hooks drive it)
+        static ParticleSystem _sfSnow;
+        static bool _sfFailed;
+        static float _sfTemp;
+        static float _sfTempAt;
+        static float _sfShade;
+        static float SnowRainAt;
+        static string _snowClipsSaid;
+        // the tent's chest item and its placing ghost
+        static GameObject _tentTpl;
+        static Transform _tentHold;
+        static int _tgHeldFrame;
+        // the tricorns and uniforms
+        static readonly Dictionary<string, SkinnedMeshRenderer> _tcParts;
+        static readonly Dictionary<string, Mesh> _uMeshes;
+        static CampUniform UOfficer;
+        static CampUniform USoldier;
+        static CampUniform USergeant;
+        static CampUniform USailor;
+        static CampUniform UGarrison;
+        static CampUniform UCaptainNavy;
+        static CampUniform UCaptainScarlet;
+        static CampUniform ULieutenantScarlet;
+        static CampUniform USoldierCoat;
+        static CampUniform USailorJacket;
+        // tables made in the static constructor (MartelloTowerPlugin.45.cs)
+        static Vector2 PierA0;
+        static Vector2 PierB0;
+        static Vector2 DkRegionMid;
+        static readonly Vector2[] PilotsCut;
+        static readonly string[] DkSeasonNames;
+        static readonly Color[,] DkSeasonCol;
+        static Color DkSnowDark;
+        static Color DkSnowLight;
+        static Color DkFirTwigCol;
+        static readonly float[] LhAshlar;
+        static RectInt FortDeck;
+        static RectInt FortSide;
+        static readonly float[] CampRoadPts;
+        static readonly float[] CampStreamPts;
+        static readonly CampBox[] CampBoxes;
+        static readonly Vector2[] CampLampAt;
+        static Vector2 CampWellAt;
+        static Rect CampClearSpot;
+        static Vector2 CampRoadEndAt;
+        static Vector2 CampStepsTo;
+        static Color KpBlack;
+        static Color KpBrass;
+        static Color KpDarkLeather;
+        static readonly int[] StoreWest;
+        static readonly int[] StoreEast;
+        static readonly int[] StoreEastTools;
+        static readonly int[] StoreUnder;
+        static readonly float[] StoreWallZ;
+        static readonly int[] TobProvisions;
+        static readonly int[] TobStores;
+        static readonly string[] TobGuideTitles;
+        static Color TgGreen;
+        static Color TgRed;
+        static readonly string[][] TowerSlotSettings;
+        // constants the code's own comments and parallel code give
+        const float CreekFilm = 0.05f;        // DinghyLamp's post gloss and arm, PierLamp's 0.05
+        const float TcT = 0.025f;             // the lamp drop (TcT, TcY1, TcT) = PierLamp's (0.025, 0.22, 0.025)
+        const float TcY1 = 0.22f;
+        const float TcLidY0 = 0.19f;          // the ledger cover -0.19..TcLidY0; the post colour (0.30, 0.24, 0.19)
+        const float TcLidY1 = 0.28f;          // the dolphin cap at 1.76, TcLidY1 high, under the 1.9 deck
+        const float TcLip = 0.012f;           // the ledger's boards: 0..TcLip, pages TcLip..0.052, top 0.052..0.064
+        const float TcZ = 0.38f;              // the chest's sides TcT thick inside 0.355; grindstone feet TcZ..0.43
+        const float TcY0 = -0.29f;            // the bar from across * TcY0 to across * 0.29 (Landhouse)
+        const float CabR = 0.14f;             // the ledger cover -0.14..CabR
+        const float CreekLip = 0.18f;         // the ledger's pages 0.01 inside the 0.19 cover, as across
+        const float CreekFloor0 = 0.75f;      // the well ring's collider 0.225 +- 0.525 and 0.75 + 0.13 = 0.88
+        const float CreekTile = 1.9f;         // "(d - LhBeamClear) / 8 ... With 1.6 that is 0.2": the log piles' depth
+        const float CreekBeachHalf = 2.8f;    // the dinghy lamp's brace 0.4 under the pier lamp's 3.2; the tent check's hz = hl + 0.3
+        const float CampLarchBarkV = 2.5f;    // the tent ghost's hl (its box 4.3 x 5); the road point 3 m from (11.29, 0.2)
+        const float CampRoadHalf = 1.75f;     // store shelves 0.55, 1.15, 1.75 under posts to 1.79
+        const float FlagH = 1.4f;             // the goods table's middle (-0.55..3.35); the lamps' fallback intensity 1.4
+        const float FlagW = 1.65f;            // the counter clamp -1.65..FlagW
+        const float PierHalf = 1.6f;          // the dinghy lamp post, FortSideDrop high, centred at PierHalf under its cap at 3.23
+        const float FortSideDrop = 3.2f;      // ... and the pier deck 2 x PierHalf wide, "FortSideDrop m wide"
+        const float PierTop = 2.2f;           // "the 1.08 and PierTop ... are also the divisors of the door stop's UVs" (new LhMesh(1.08f, 2.2f))
+        const float PierFoot = -30f;          // ConcreteSide maps PierFoot .. PierFoot + 32.2 = PierTop
+        const float PortYardHigh = 2.6f;      // the pad blend over 2 m from 0.6; the yard trigger's half height 1.3
+        const float RopeSpare = 50f;          // the camp square z -130 to 50 (CampPaint)
+        const float RopeReach = 30f;          // radial joists every 30 degrees, PlayerOnlyLayer of them
+        const float DkTop = 40f;              // lumber made a day "40 by default"
+        const float DkFloor = -80f;           // heights span 120 m (span = 120f) up to DkTop
+        const float DkHomeLat = 42f;          // the fallbacks "42 and 5" (Compat), ApiLat's 42
+        const float LhNearReach = 20f;        // the lamp room's lights "0.55 to 2.45 above LhNearReach", the beam pivot at 21.95
+        const float LhInFW = 0.07f;           // jambs at z0 + 0.035, half thickness LhInFW / 2
+        const float LhInDH = 2.1f;            // the 2.012 leaf from TcLip ends LhBeamFog under the header's face at LhInDH - LhInFW
+        const float LhBeamFog = 0.006f;       // LhStone's "back = 0.006" beside "t = 0.025" (TcT)
+        const float LhChimBreastX = 4.8f;     // the floor boards' and joists' tile (2.56, 4.8)
+        const float StoreWallPegUp = 2.3f;    // the wall peg at 2.288..2.304, its spawner near its tip
+        const float OfpPostX = -2.2f;         // ChartShop's copy "ofpPostX = -2.20f" for the officer's spot
+        const float TobX0 = -1.6f;            // the counter's end timbers -1.6..-0.995
+        const float CairnPostD = 0.34f;       // the grindstone's frame 0.30..CairnPostD, 0.04 thick as its others; 0.36 reserved
+        const int DkChunk = 64;               // CampMottled(64, (92, 70, 50) ... 7101) and the goods 45, 51, 64 skipped
+        const int StoreTrout = 36;            // "one spoke every 10 degrees per step of k"
+        const int SurfPool = 48;              // "360/48 = 7.5 degrees"
+        const int PortGameCount = 34;         // "the game's lists are 34 long"
+        const int ChartGameMapValue = 500;    // "the game's maps' 500"
+        // constants without evidence, chosen to fit their uses
+        const float LhSpotAngle = 12f;        // also the sawmill box's width: x 24 +- 6 stays clear of the clear ground (to 17.6)
+        const float LhSpotReach = 300f;
+        const float TcSkirt = 0.02f;          // under the dial's 0.035 strokes, over the chest's 0.013 taper
+        const int TentPackageNumber = 32757;  // a free save number beside the chart's 32758
+        const int TobLumber = -1;             // the game's item numbers for lumber and logs (-1, -2: none)
+        const int TobLogs = -2;
+        const int StoreBeef = -1;             // the game's item numbers for the store's beef, cabbage and candles (-1: none)
+        const int StoreCabbage = -1;
+        const int StoreCandles = -1;
+        const string TobKey = "MartelloTower.TradeOffice";   // save keys named as the other "MartelloTower." keys
+        const string PortKey = "MartelloTower.Port";
+        const string TobEoGuid = "EconomyOverhaul";          // Economy Overhaul's plug-in GUID
+        const string UPieceName = "Tamarack uniform ";       // the prefix of a uniform piece's object name
         const float PortDudeReach = 1.8f;
         static TerrainLayer DkDarkGrass(TerrainLayer g, out string said)
         {
@@ -278,6 +449,12 @@ namespace TamarackIsland
                 }
             }
             return src;
+        }
+        // The last island's own stones: the same lines as dalkey_rocks.txt, in the dalkey folder's
+        // "south" folder, so one reader serves both.
+        static List<DkStone> DkReadSouthStones(string dir)
+        {
+            return DkReadStones(Path.Combine(dir, "south"));
         }
         /// <summary>
         /// Returns a one-line summary of what was laid, or why nothing was.
@@ -565,6 +742,15 @@ namespace TamarackIsland
             m.SetTriangles(tris, 0);
             m.RecalculateBounds();
             return m;
+        }
+        /// <summary>
+        /// One number from the island's files, read the same on every machine (a point, never a
+        /// comma); the fallback when the token is no number.
+        /// </summary>
+        static float Flt(string s, float fallback)
+        {
+            float v;
+            return float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : fallback;
         }
         static void DkReadPlaces(string dogPath)   // the island's places, read from dalkey_info.txt
         {

@@ -180,6 +180,27 @@ namespace TamarackIsland {
             return SeaMarkGlow(set.lights[0].transform, Vector3.zero, ice * FortSideDrop) != null;
         }
         /// <summary>
+        /// A far glow on a sea mark's lantern: a copy of the game's lighthouse glow that its
+        /// FarLight shows dusk to dawn, at least 0.9 degrees across and full from 50 m off; null
+        /// when the game's glow is not in memory.
+        /// </summary>
+        private static FarLight SeaMarkGlow(Transform anchor, Vector3 at, Color col) {
+            LighthouseHalo src = GameHalo();
+            if (src == null) return null;
+            Material mat; Vector3 sc; float diam;
+            GameObject g = FarGlowCopy(src, anchor, "sea mark's far glow", out mat, out sc, out diam);
+            g.transform.localPosition = at;
+            Renderer r = g.GetComponent<Renderer>();
+            // A copy with nothing to draw is no glow.
+            if (r == null || mat == null) { Destroy(g); return null; }
+            // Off until the FarLight's first night.
+            r.enabled = false;
+            FarLight fl = g.AddComponent<FarLight>();
+            fl.anchor = anchor; fl.anchorAt = at; fl.rend = r; fl.mat = mat; fl.col = col;
+            fl.baseScale = sc; fl.baseDiam = diam; fl.minDeg = 0.9f; fl.near1 = 50f;
+            return fl;
+        }
+        /// <summary>
         /// Copies only the meshes, lights and particle systems of the game's lantern, so none of
         /// its other components come along.
         /// </summary>

@@ -10,6 +10,11 @@ namespace TamarackIsland
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
         BepInEx.Configuration.ConfigEntry<bool> _dkSnowFalls;
+        // snow for rain (static: SnowInsteadOfRain is a Harmony hook)
+        static float SnowRainNow;
+        static float _sfBsLook;
+        static GameObject _sfBsRain;
+        static bool _sfSaid;
 
         // A stone cairn over the rock (or reef head) at c: a ring of stones
         // in courses round a solid heart, with a tarred post and a black

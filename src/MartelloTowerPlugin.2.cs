@@ -4,12 +4,14 @@ using HarmonyLib;
 using System;
 using System.IO;
 using UnityEngine;
+using AlveLia;
 
 namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
         ConfigEntry<bool> _dkDock;
+        const float DkOldLat = 41.4f;   // "moved from 41.40 N, 3.00 E"
         // the ground guard and the loose things' guard
         float _dkGuardNext;
         int _dkGuardNotes;
@@ -285,6 +287,8 @@ namespace TamarackIsland
             ChartSaleTick();
             CampTentTick();
             LhEstateTick();
+            // The save table must reach the estates' numbers before they are made (a new game has no load).
+            AlveLia.SaveBlock.EnsureTable();
             EnsureLhEstate();
             EnsureCampTentEstate();
         }
@@ -610,6 +614,19 @@ namespace TamarackIsland
                 Debugger.kinematicItemsTimer = 0f;
                 Logger.LogInfo("Tamarack: the load hold let go - loose things fall again as the game has them (r829).");
             }
+        }
+
+        // Whether ground is still to come under things near you: the pieces built as you come
+        // near (pier, camp, docks), the lighthouse's and the wood's builds, and add-ons still
+        // building on the island.
+        bool DkNearDetailPending()
+        {
+            if ((_dkPierWant || _campWant) && DkNear(_dkHorizon)) return true;
+            if (_t3DockWant && DkNear(_dkPlaceT3)) return true;
+            if (_lhDockWant && DkNear(_dkPlaceLh)) return true;
+            if (_lhRebuild && _lhOn != null && _lhOn.Value) return true;
+            if (_dkWoodRebuild && _dkWoodOn != null && _dkWoodOn.Value && DkWoodNear()) return true;
+            return OthersStillBuilding();
         }
     }
 }

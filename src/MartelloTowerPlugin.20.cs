@@ -8,7 +8,18 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        // the snow field's material, flake picture and space
+        static Material _sfMat;
+        static Texture2D _sfTex;
+        static Transform _sfSpace;
         GameObject _dkSnowPatchGo;
+        // Dalkey's winter (bound in BindDkWinter)
+        BepInEx.Configuration.ConfigEntry<float> _dkSnowChill;
+        BepInEx.Configuration.ConfigEntry<string> _dkSnowMode;
+        float _dkWinterNext;
+        bool _dkSnowByWeather;
+        System.Reflection.MethodInfo _dkClimateTemp;
+        bool _dkClimateTempLooked;
         Material _dkSnowPatchMat;
         Material _dkStoneTop;
         Material _dkStoneSide;
@@ -310,6 +321,153 @@ namespace TamarackIsland
             return made + " winter drift(s) on Larix Islet, Maiden Rock and the lighthouse island" +
                    " (about " + areaSum.ToString("F0") + " m2 of snow in " + pieces + " piece(s))" +
                    ", shown while Dalkey's snow lies";
+        }
+
+        void BindDkWinter()
+        {
+            const string W = "Dalkey Island winter";
+            _dkSnowChill = Config.Bind(W, "Colder than the Climate mod by (C)", 6f, new BepInEx.Configuration.ConfigDescription(
+                "Inside the Dalkey Islands' region the Climate mod's temperatures (its readings and its thermometer) are made this much colder, so the islands have their winter. 0: as the Climate mod has it. Without the Climate mod the islands keep their own year.",
+                new BepInEx.Configuration.AcceptableValueRange<float>(0f, 20f)));
+            _dkSnowMode = Config.Bind(W, "Snow lies", DkSnowModes[0], new BepInEx.Configuration.ConfigDescription(
+                "By the weather: outside the warm season (May to September) snow lies on Tamarack's grass and paths and in drifts on the islets while the islands' day is below freezing, or while snow falls on them in a frost. Snow now: it lies now, to look at. Never: no snow lies.",
+                new BepInEx.Configuration.AcceptableValueList<string>(DkSnowModes)));
+            BindDkSnowFalls(W);
+        }
+
+        // Whether snow lies on the islands now. By the weather it is what DkWinterTick last read
+        // (every 2 s), as this is asked every frame (the camp's stoves).
+        bool DkSnowLying()
+        {
+            string mode = _dkSnowMode != null ? _dkSnowMode.Value : DkSnowModes[0];
+            if (mode == DkSnowModes[2]) return false;
+            if (mode == DkSnowModes[1]) return true;
+            return _dkSnowByWeather;
+        }
+
+        // May to September on the islands' calendar: no snow then, whatever the weather.
+        bool DkWarmSeason(int day)
+        {
+            int c = DkCalOf(day);
+            return c >= 120 && c < 273;
+        }
+
+        /// <summary>
+        /// The islands' temperature on a game day at an hour. With the Climate mod it is its
+        /// reading at the islands' middle, made colder by our setting (noted is then true);
+        /// without it the islands' own year: -2 C on a mid-January day and 20 C in mid-July, 3.5
+        /// C colder at 3 in the morning and warmer at 3 in the afternoon.
+        /// </summary>
+        float DkTempC(int day, float hour, out bool noted)
+        {
+            if (!_dkClimateTempLooked)
+            {
+                // Looked up once, by name, so the Climate mod stays optional.
+                _dkClimateTempLooked = true;
+                try
+                {
+                    var wsT = AccessTools.TypeByName("Climate.API.WeatherService");
+                    _dkClimateTemp = wsT != null ? AccessTools.Method(wsT, "GetTemperatureC", new[] { typeof(Vector3), typeof(float), typeof(int) }) : null;
+                    if (_dkClimateTemp != null && !_dkClimateTemp.IsStatic) _dkClimateTemp = null;
+                }
+                catch (Exception) { _dkClimateTemp = null; }
+            }
+            if (_dkClimateTemp != null)
+            {
+                try
+                {
+                    // The Climate mod takes a place as longitude, 0, latitude (as DkChillAt reads it).
+                    Vector3 mid = DkRegionTrueMid();
+                    Vector3 globe = new Vector3(mid.x / 9000f, 0f, mid.z / 9000f + 36f);
+                    float c = Convert.ToSingle(_dkClimateTemp.Invoke(null, new object[] { globe, hour, day }));
+                    noted = true;
+                    // With our patch in, its reading is made colder already.
+                    return _dkChillFitted ? c : c - DkChillAt(globe);
+                }
+                catch (Exception) { }
+            }
+            noted = false;
+            float cal = DkCalOf(day);
+            // Day 196 of the calendar is mid-July; 15 o'clock the warmest hour.
+            float season = Mathf.Cos((cal - 196f) / 365f * Mathf.PI * 2f);
+            float daily = Mathf.Cos((hour - 15f) / 24f * Mathf.PI * 2f);
+            return 9f + 11f * season + 3.5f * daily;
+        }
+
+        // Snow comes and goes on the islands: Tamarack's grass and paths turn white, the islets'
+        // drifts show and the clover goes under.
+        void DkWinterTick()
+        {
+            if (_dk == null || Time.time < _dkWinterNext) return;
+            _dkWinterNext = Time.time + 2f;
+            int day = Mathf.Max(0, GameState.day);
+            float hour = 12f;
+            try { if (Sun.sun != null) hour = Mathf.Clamp(Sun.sun.localTime, 0f, 24f); } catch (Exception) { }
+            bool noted;
+            // The day's mean: halfway between its coldest and its warmest hour.
+            float mean = (DkTempC(day, 3f, out noted) + DkTempC(day, 15f, out noted)) * 0.5f;
+            bool falling = SnowRainNow > 0.001f && Time.time - SnowRainAt < 10f;
+            float now = DkTempC(day, hour, out noted);
+            _dkSnowByWeather = !DkWarmSeason(day) && (mean <= 0f || (falling && now <= 0f));
+            bool snow = DkSnowLying();
+            if (snow == _dkSnowShown) return;
+            string said = "";
+            if (_dkGroundTd != null && _dkLayersBare != null)
+            {
+                if (snow && _dkLayersSnow == null)
+                {
+                    // The grass and the paths take the snow; the sand by the sea and the bare rock
+                    // stay (the snow steps count layers 0 and 3 as snow).
+                    _dkLayersSnow = (TerrainLayer[])_dkLayersBare.Clone();
+                    foreach (int k in new[] { 0, 3 })
+                    {
+                        if (k >= _dkLayersSnow.Length || _dkLayersSnow[k] == null) continue;
+                        string ls;
+                        _dkLayersSnow[k] = DkTintGrassAll(_dkLayersBare[k], "snow", px =>
+                        {
+                            // The layer's own light and shade, round its mean, shown in the snow.
+                            float sum = 0f;
+                            for (int i = 0; i < px.Length; i++) sum += 0.299f * px[i].r + 0.587f * px[i].g + 0.114f * px[i].b;
+                            float mb = sum / Mathf.Max(1, px.Length);
+                            for (int i = 0; i < px.Length; i++)
+                            {
+                                float b = 0.299f * px[i].r + 0.587f * px[i].g + 0.114f * px[i].b;
+                                px[i] = Gam(Color.Lerp(DkSnowDark, DkSnowLight, Mathf.Clamp01(0.55f + (b - mb) / 120f)), 255);
+                            }
+                        }, out ls);
+                        said += (said.Length > 0 ? ", " : "") + ls;
+                    }
+                }
+                _dkGroundTd.terrainLayers = snow ? _dkLayersSnow : _dkLayersBare;
+            }
+            if (_dkSnowPatchGo != null) _dkSnowPatchGo.SetActive(snow);
+            if (_dkCloverGo != null) _dkCloverGo.SetActive(!snow);
+            _dkSnowShown = snow;
+            string mode = _dkSnowMode != null ? _dkSnowMode.Value : DkSnowModes[0];
+            Logger.LogInfo("Tamarack: Dalkey's winter - " + (snow ? "snow lies on the islands" : "the snow gone from the islands")
+                + (mode == DkSnowModes[0] ? " (the day " + mean.ToString("F1") + " C, now " + now.ToString("F1") + " C" + (noted ? " by the Climate mod" : " in the islands' own year") + ")" : " (F1 'Snow lies': " + mode + ")")
+                + (said.Length > 0 ? "; the ground's " + said : "") + ".");
+        }
+
+        // The island is gone: its winter starts over with the next build.
+        void DkWinterForget()
+        {
+            // The snow layers are this build's own; a layer that could not be made is the bare one.
+            if (_dkLayersSnow != null && _dkLayersBare != null)
+                for (int i = 0; i < _dkLayersSnow.Length && i < _dkLayersBare.Length; i++)
+                    if (_dkLayersSnow[i] != null && _dkLayersSnow[i] != _dkLayersBare[i])
+                    {
+                        Destroy(_dkLayersSnow[i].diffuseTexture);
+                        Destroy(_dkLayersSnow[i]);
+                    }
+            _dkLayersSnow = null;
+            _dkLayersBare = null;
+            _dkGroundTd = null;
+            _dkGroundTerrain = null;
+            _dkSnowPatchGo = null;
+            _dkCloverGo = null;
+            _dkSnowShown = false;
+            _dkWinterNext = 0f;
         }
 
         // the drift texture: one low blobby heap per quadrant (smoothed noise masked to a disc

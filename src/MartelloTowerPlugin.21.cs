@@ -450,5 +450,233 @@ namespace TamarackIsland
                 (abbey != null ? "Aestra Abbey's ground" : "the game's paints in memory") + ") by our " + N +
                 " picture (the grass " + grNote + "; " + dryNote + "); " + meadow + "; " + rx + extra + "; " + campNote;
         }
+
+        /// <summary>
+        /// The meadow on the main ground: the game's own grasses (DkGreens, shared out by
+        /// DkGreenShare) as thick as the picture's grass is, its flowers (DkFlowers) here and
+        /// there in the thickest; none on sand, path, rock or the dry drifts, round the stones, or
+        /// under Tower 2 when it is built.
+        /// </summary>
+        private string DkMeadow(Terrain tT, Color32[] px, byte[] dryPx, int N, float sX0, float sZ0, float S,
+            float tX, float tZ, List<DkStone> stones)
+        {
+            TerrainData td = tT.terrainData;
+            // The game's grasses and flowers, known by their pictures' (or meshes') names: the
+            // abbey's first, then any ground in memory.
+            var found = new Dictionary<string, DetailPrototype>();
+            var sources = new List<TerrainData>();
+            Terrain abbey = DkAbbeyTerrain();
+            if (abbey != null) sources.Add(abbey.terrainData);
+            sources.AddRange(Resources.FindObjectsOfTypeAll<TerrainData>());
+            foreach (TerrainData sd in sources)
+            {
+                if (sd == null || sd == td || sd.detailPrototypes == null) continue;
+                foreach (DetailPrototype dp in sd.detailPrototypes)
+                {
+                    string nm = dp == null ? null : dp.prototypeTexture != null ? dp.prototypeTexture.name : dp.prototype != null ? dp.prototype.name : null;
+                    if (nm != null && !found.ContainsKey(nm)) found[nm] = dp;
+                }
+            }
+            var protos = new List<DetailPrototype>();
+            var share = new List<float>();
+            var names = new List<string>();
+            for (int i = 0; i < DkGreens.Length; i++)
+            {
+                DetailPrototype dp;
+                if (!found.TryGetValue(DkGreens[i], out dp)) continue;
+                protos.Add(dp); share.Add(DkGreenShare[i]); names.Add(DkGreens[i]);
+            }
+            int greens = protos.Count;
+            if (greens == 0) return "no meadow (the game's grasses " + string.Join(", ", DkGreens) + " are not in memory)";
+            foreach (string fl in DkFlowers)
+            {
+                DetailPrototype dp;
+                if (found.TryGetValue(fl, out dp)) protos.Add(dp);
+            }
+            int kinds = protos.Count - greens;
+            td.detailPrototypes = protos.ToArray();
+
+            int R = td.detailResolution;
+            float cell = S / R;
+            // The cells kept clear: round every stone, and under Tower 2 once its ground is made.
+            bool[] clear = new bool[R * R];
+            Action<float, float, float> keepClear = (x, z, rad) =>
+            {
+                int i0 = Mathf.Max(0, Mathf.FloorToInt((x - rad - sX0) / cell)), i1 = Mathf.Min(R - 1, Mathf.CeilToInt((x + rad - sX0) / cell));
+                int j0 = Mathf.Max(0, Mathf.FloorToInt((z - rad - sZ0) / cell)), j1 = Mathf.Min(R - 1, Mathf.CeilToInt((z + rad - sZ0) / cell));
+                for (int j = j0; j <= j1; j++) for (int i = i0; i <= i1; i++)
+                    {
+                        float dx = sX0 + (i + 0.5f) * cell - x, dz = sZ0 + (j + 0.5f) * cell - z;
+                        if (dx * dx + dz * dz < rad * rad) clear[j * R + i] = true;
+                    }
+            };
+            foreach (DkStone s in stones) keepClear(s.x, s.z, s.Rad + 0.3f);
+            if (_tg2) keepClear(tX, tZ, 11f);
+
+            var layers = new List<int[,]>();
+            for (int l = 0; l < protos.Count; l++) layers.Add(new int[R, R]);
+            float shareSum = 0f;
+            foreach (float w in share) shareSum += w;
+            // Fixed seed: the same meadow at every build.
+            var rnd = new System.Random(4711);
+            long tufts = 0, blooms = 0, grassy = 0;
+            for (int j = 0; j < R; j++)
+                for (int i = 0; i < R; i++)
+                {
+                    if (clear[j * R + i]) continue;
+                    // The picture's pixel under the cell; its bottom row is south, as the
+                    // detail's first row.
+                    int p = (j * N / R) * N + i * N / R;
+                    Color32 c = px[p];
+                    float dp = dryPx != null ? dryPx[p] : 0f;
+                    float tot = c.r + c.g + c.b + c.a + dp;
+                    if (tot < 1f) continue;
+                    float lush = c.r / tot;
+                    if (lush < 0.3f) continue;
+                    grassy++;
+                    // Up to 6 tufts in a cell of full grass, of the kind its share draws.
+                    double u = rnd.NextDouble() * shareSum;
+                    int g = 0;
+                    while (g < greens - 1 && u > share[g]) { u -= share[g]; g++; }
+                    int n = (int)(lush * 6f * (0.6f + 0.8f * (float)rnd.NextDouble()));
+                    if (n > 0) { layers[g][j, i] = n; tufts += n; }
+                    if (kinds > 0 && lush > 0.6f && rnd.NextDouble() < 0.03)
+                    {
+                        layers[greens + rnd.Next(kinds)][j, i] = 1;
+                        blooms++;
+                    }
+                }
+            for (int l = 0; l < layers.Count; l++) td.SetDetailLayer(0, 0, l, layers[l]);
+            // 10,000 m² make a hectare.
+            return "the meadow: " + tufts + " tuft(s) of the game's grasses (" + string.Join(", ", names.ToArray()) + ") and " + blooms + " flower(s) of "
+                + kinds + " kind(s) over about " + (grassy * cell * cell / 10000f).ToString("F1") + " ha, clear of the stones" + (_tg2 ? " and Tower 2" : "");
+        }
+
+        /// <summary>
+        /// Clover in the lushest grass: patches of low trefoil clumps lying on the turf, where the
+        /// picture's grass is strong and not dry, clear of the stones and of Tower 2 when it is
+        /// built. One mesh per 64 m chunk under "clover (Martello Tower)", which the winter hides.
+        /// </summary>
+        private string DkClover(Transform root, Terrain tT, List<DkStone> stones, Color32[] px, byte[] dryPx, int N,
+            float sX0, float sZ0, float S, float tX, float tZ)
+        {
+            float cell = S / N;
+            Vector3 tp = tT.transform.position;
+            Func<float, float, float> gY = (x, z) =>
+            {
+                Vector3 w = root.TransformPoint(new Vector3(x, 0f, z));
+                return root.InverseTransformPoint(new Vector3(w.x, tT.SampleHeight(w) + tp.y, w.z)).y;
+            };
+            // Fixed seed: the same clover at every build.
+            var rnd = new System.Random(6101);
+            var chunks = new Dictionary<long, List<Vector3>>();
+            int patches = 0, clumps = 0;
+            // A patch may start every 3 m, the more likely the lusher the grass.
+            for (float z = sZ0 + 1.5f; z < sZ0 + S; z += 3f)
+                for (float x = sX0 + 1.5f; x < sX0 + S; x += 3f)
+                {
+                    float cx = x + ((float)rnd.NextDouble() - 0.5f) * 2.5f, cz = z + ((float)rnd.NextDouble() - 0.5f) * 2.5f;
+                    int p = Mathf.Clamp((int)((cz - sZ0) / cell), 0, N - 1) * N + Mathf.Clamp((int)((cx - sX0) / cell), 0, N - 1);
+                    Color32 c = px[p];
+                    float dp = dryPx != null ? dryPx[p] : 0f;
+                    float tot = c.r + c.g + c.b + c.a + dp;
+                    float lush = tot < 1f ? 0f : c.r / tot;
+                    // At most one in five of the lushest spots.
+                    if (lush < 0.6f || rnd.NextDouble() > (lush - 0.6f) * 0.5f) continue;
+                    float pr = 0.5f + (float)rnd.NextDouble();
+                    bool free = !(_tg2 && (cx - tX) * (cx - tX) + (cz - tZ) * (cz - tZ) < (11f + pr) * (11f + pr));
+                    if (free) foreach (DkStone s in stones)
+                            if ((cx - s.x) * (cx - s.x) + (cz - s.z) * (cz - s.z) < (s.Rad + pr + 0.3f) * (s.Rad + pr + 0.3f)) { free = false; break; }
+                    if (!free) continue;
+                    long key = ((long)Mathf.FloorToInt(cx / 64f) << 32) ^ (uint)Mathf.FloorToInt(cz / 64f);
+                    List<Vector3> quads;
+                    if (!chunks.TryGetValue(key, out quads)) chunks[key] = quads = new List<Vector3>();
+                    int n = 8 + rnd.Next(12);
+                    for (int k = 0; k < n; k++)
+                    {
+                        // Spread over the patch's disc, thicker to its middle.
+                        float a = (float)rnd.NextDouble() * Mathf.PI * 2f, d = pr * (float)rnd.NextDouble();
+                        float lx = cx + Mathf.Cos(a) * d, lz = cz + Mathf.Sin(a) * d;
+                        float half = 0.11f + 0.09f * (float)rnd.NextDouble();
+                        Quaternion turn = Quaternion.Euler(0f, (float)rnd.NextDouble() * 360f, 0f);
+                        float lift = 0.02f + 0.04f * (float)rnd.NextDouble();
+                        // Each corner on the turf under it, so a clump lies along the slope.
+                        foreach (Vector3 o in new[] { new Vector3(-half, 0f, -half), new Vector3(-half, 0f, half), new Vector3(half, 0f, half), new Vector3(half, 0f, -half) })
+                        {
+                            Vector3 q = turn * o;
+                            quads.Add(new Vector3(lx + q.x, gY(lx + q.x, lz + q.z) + lift, lz + q.z));
+                        }
+                    }
+                    patches++;
+                    clumps += n;
+                }
+            if (patches == 0) return "no clover (no grass lush enough for it)";
+
+            // The clover's picture: trefoils of three round leaflets, each with a pale band
+            // across it; cut out round them.
+            var tex = new Texture2D(128, 128, TextureFormat.RGBA32, true) { name = "dalkey clover" };
+            var cp = new Color32[128 * 128];
+            var tr = new System.Random(6102);
+            var at = new List<Vector3>();   // x, y, leaflet radius (pixels)
+            for (int k = 0; k < 6; k++) at.Add(new Vector3(24f + 80f * (float)tr.NextDouble(), 24f + 80f * (float)tr.NextDouble(), 9f + 5f * (float)tr.NextDouble()));
+            for (int y = 0; y < 128; y++)
+                for (int x = 0; x < 128; x++)
+                {
+                    Color32 col = new Color32(40, 70, 25, 0);
+                    foreach (Vector3 t in at)
+                        for (int l = 0; l < 3; l++)
+                        {
+                            float a = l * Mathf.PI * 2f / 3f + t.z;
+                            float lxp = t.x + Mathf.Cos(a) * t.z, lyp = t.y + Mathf.Sin(a) * t.z;
+                            float rr = Mathf.Sqrt((x - lxp) * (x - lxp) + (y - lyp) * (y - lyp)) / t.z;
+                            if (rr >= 1f) continue;
+                            // Darker to the leaflet's rim, a pale band half way out.
+                            float band = Mathf.Clamp01(1f - Mathf.Abs(rr - 0.5f) / 0.08f) * 0.5f;
+                            Color g = Color.Lerp(new Color(0.30f, 0.52f, 0.20f), new Color(0.18f, 0.36f, 0.12f), rr);
+                            g = Color.Lerp(g, new Color(0.72f, 0.80f, 0.62f), band);
+                            col = new Color32((byte)(g.r * 255f), (byte)(g.g * 255f), (byte)(g.b * 255f), 255);
+                        }
+                    cp[y * 128 + x] = col;
+                }
+            tex.SetPixels32(cp);
+            tex.Apply(true);
+            string how;
+            Material mat = TowerWalk.TrailMat(Shader.Find("Standard") ?? _sh, tex, out how);
+            mat.name = "martello tower dalkey clover";
+            mat.color = Color.white;
+            if (mat.HasProperty("_Cutoff")) mat.SetFloat("_Cutoff", 0.5f);
+            if (mat.HasProperty("_Glossiness")) mat.SetFloat("_Glossiness", 0.1f);
+
+            Transform holder = new GameObject("clover (Martello Tower)").transform;
+            holder.SetParent(root, false);
+            int pieces = 0;
+            foreach (KeyValuePair<long, List<Vector3>> ch in chunks)
+            {
+                List<Vector3> v = ch.Value;
+                var uv = new List<Vector2>();
+                var nrm = new List<Vector3>();
+                var tris = new List<int>();
+                for (int q = 0; q < v.Count; q += 4)
+                {
+                    uv.Add(new Vector2(0f, 0f)); uv.Add(new Vector2(0f, 1f)); uv.Add(new Vector2(1f, 1f)); uv.Add(new Vector2(1f, 0f));
+                    for (int k = 0; k < 4; k++) nrm.Add(Vector3.up);
+                    tris.Add(q); tris.Add(q + 1); tris.Add(q + 2); tris.Add(q); tris.Add(q + 2); tris.Add(q + 3);
+                }
+                var m = new Mesh { name = "dalkey clover " + pieces };
+                if (v.Count > 65000) m.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                m.SetVertices(v); m.SetNormals(nrm); m.SetUVs(0, uv); m.SetTriangles(tris, 0);
+                m.RecalculateBounds();
+                var go = new GameObject("clover " + pieces);
+                go.transform.SetParent(holder, false);
+                go.layer = tT.gameObject.layer;
+                go.AddComponent<MeshFilter>().sharedMesh = m;
+                var mr = go.AddComponent<MeshRenderer>();
+                mr.sharedMaterial = mat;
+                // Too low to throw a shadow worth its cost.
+                mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                pieces++;
+            }
+            return patches + " patch(es) of clover in the lushest grass (" + clumps + " clump(s) in " + pieces + " piece(s); " + how + ")";
+        }
     }
 }

@@ -12,6 +12,8 @@ namespace TamarackIsland
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
         readonly List<KeyValuePair<Func<Transform>, float>> _guardSkips = new List<KeyValuePair<Func<Transform>, float>>();
+        readonly List<Func<bool>> _stillBuilding = new List<Func<bool>>();
+        const string CoatCredit = "";   // no evidence: the coat meshes' credit line is not in the source
         float[] _dkTowerAt;
         Vector2 _cEarthTile;
         string _campGroundSaid;
@@ -20,6 +22,8 @@ namespace TamarackIsland
 
         internal float ApiLat { get { return _dkLat == null ? 42f : _dkLat.Value; } }
         internal float ApiLong { get { return _dkLong == null ? 5f : _dkLong.Value; } }
+        // the island's own F1 switch; off before it is bound
+        internal bool ApiIslandOn { get { return _dkOn != null && _dkOn.Value; } }
         internal Transform ApiRoot { get { return _dk == null ? null : _dk.transform; } }
         internal IslandHorizon ApiHorizon { get { return _dkHorizon; } }
         internal bool ApiStands { get { return DkStands; } }
@@ -61,6 +65,37 @@ namespace TamarackIsland
             catch (Exception) { }
             // Errors during the search are ignored. The result is not stored in _sh.
             return Shader.Find("Standard");
+        }
+
+        // tried once: a missing or unreadable bundle is not looked for again
+        bool _bundleTried;
+
+        /// <summary>
+        /// The plug-in's own asset bundle (the tower's parts, their material map and pictures),
+        /// read once from the file "martellotower" beside the plug-in. Null when it is not there:
+        /// the lighthouse then wears its plain paints.
+        /// </summary>
+        internal AssetBundle EnsureBundle()
+        {
+            if (_bundle != null || _bundleTried) return _bundle;
+            _bundleTried = true;
+            string path = Path.Combine(Path.GetDirectoryName(Info.Location), "martellotower");
+            try
+            {
+                if (!File.Exists(path))
+                {
+                    Logger.LogWarning("Tamarack: no asset bundle at " + path + " - the lighthouse wears its plain paints.");
+                    return null;
+                }
+                _bundle = AssetBundle.LoadFromFile(path);
+                if (_bundle != null) Logger.LogInfo("Tamarack: the asset bundle read from " + path + ".");
+                else Logger.LogWarning("Tamarack: the asset bundle at " + path + " could not be read - the lighthouse wears its plain paints.");
+            }
+            catch (Exception e)
+            {
+                Logger.LogWarning("Tamarack: reading the asset bundle at " + path + " - " + e.Message);
+            }
+            return _bundle;
         }
 
         internal static Mesh ApiCoatFoldedMesh() { return CoatItemMesh(); }

@@ -359,6 +359,23 @@ namespace TamarackIsland
             return false;
         }
 
+        /// <summary>
+        /// East and north of the trade office's flag post: OfpFlagPost stands it at (OfpPostX,
+        /// OfpPostZ) in the office's frame, which CampFrame turns by the office box's yaw about its
+        /// middle.
+        /// </summary>
+        private static Vector2 CampFlagSpot()
+        {
+            foreach (CampBox b in CampBoxes)
+            {
+                if (b.kind != "office") continue;
+                Vector3 off = Quaternion.Euler(0f, b.yaw, 0f) * new Vector3(OfpPostX, 0f, OfpPostZ);
+                return new Vector2(b.e + off.x, b.n + off.z);
+            }
+            // With no office there is no post; a spot far off keeps nothing clear.
+            return new Vector2(float.MaxValue, float.MaxValue);
+        }
+
         private CampMb CampBarkMb()
         {
             return new CampMb(_cBarkU, _cBarkV, true);
@@ -459,6 +476,85 @@ namespace TamarackIsland
             // Owned, so CampTakeDown destroys it.
             _campOwn.Add(m);
             return TextureLook.SigMat(m, "CampMat|" + name);
+        }
+
+        // A picture made for the camp, owned by it, so CampTakeDown destroys it with the camp.
+        private Texture CampTex(Texture2D tex)
+        {
+            if (tex != null) _campOwn.Add(tex);
+            return tex;
+        }
+
+        // A 0..255 channel from a shade worked out in floats: rounded and held inside the byte.
+        private static byte CampB(float v)
+        {
+            return (byte)Mathf.Clamp(Mathf.RoundToInt(v), 0, 255);
+        }
+
+        /// <summary>
+        /// Soft blotches about -1..1 over a size x size picture, `cells` of them across, smooth and
+        /// tiling at the picture's edges (the Dalkey stones' lattice noise, DkTileNoise, centred on
+        /// 0). The same seed gives the same blotches.
+        /// </summary>
+        private static float[] CampBlotch(int size, int cells, int seed)
+        {
+            float[] b = DkTileNoise(size, Mathf.Max(1, cells), new System.Random(seed));
+            for (int i = 0; i < b.Length; i++) b[i] = b[i] * 2f - 1f;
+            return b;
+        }
+
+        // The pixels put into the picture, tiled, mipmapped and no longer readable.
+        private static Texture2D CampFinish(Texture2D tex, Color32[] px)
+        {
+            tex.wrapMode = TextureWrapMode.Repeat;
+            tex.filterMode = FilterMode.Trilinear;
+            tex.anisoLevel = 4;
+            tex.SetPixels32(px);
+            tex.Apply(true, true);
+            return tex;
+        }
+
+        /// <summary>
+        /// A tiling picture of one colour c: broad blotches `cells` across shading it up to amp
+        /// each way, a finer mottle and a speck of noise, and, with grain above 0, streaks along
+        /// its rows (grain is their strength as a share of full brightness: wood, rope, felt). It
+        /// is signed for the texture look as "CampMottled|size|r,g,b|seed".
+        /// </summary>
+        private static Texture2D CampMottled(int size, Color32 c, float amp, int cells, int seed, float grain)
+        {
+            float[] broad = CampBlotch(size, cells, seed);
+            float[] fine = CampBlotch(size, Mathf.Min(size, cells * 4), seed + 1);
+            // The streaks and the noise draw from one generator, streaks first, so a seed always
+            // gives the same picture.
+            System.Random rng = new System.Random(seed + 2);
+            float[] streak = new float[size];
+            float drift = 0f;
+            for (int y = 0; y < size; y++)
+            {
+                drift = drift * 0.8f + ((float)rng.NextDouble() - 0.5f) * 2f;
+                streak[y] = drift;
+            }
+            // The last eighth of the rows is eased toward the first, so the streaks tile (as the
+            // chest's pine grain does).
+            int ease = size / 8;
+            for (int i = 0; i < ease; i++)
+                streak[size - ease + i] = Mathf.Lerp(streak[size - ease + i], streak[0], (i + 1f) / (ease + 1f));
+            Color32[] px = new Color32[size * size];
+            for (int y = 0; y < size; y++)
+            {
+                for (int x = 0; x < size; x++)
+                {
+                    int i = y * size + x;
+                    // For example amp 8: the blotches give up to ±8, the mottle ±2.8 and the noise
+                    // ±1; grain 0.02 adds streaks of about ±5.
+                    float shade = broad[i] * amp + fine[i] * amp * 0.35f + ((float)rng.NextDouble() - 0.5f) * amp * 0.25f
+                        + streak[y] * grain * 255f;
+                    px[i] = new Color32(CampB(c.r + shade), CampB(c.g + shade), CampB(c.b + shade), 255);
+                }
+            }
+            Texture2D tex = CampFinish(new Texture2D(size, size, TextureFormat.RGB24, true)
+                { name = "tamarack camp mottled " + c.r + "," + c.g + "," + c.b + " (" + seed + ")" }, px);
+            return TextureLook.Sig(tex, "CampMottled", size, c, seed);
         }
     }
 }

@@ -10,6 +10,127 @@ namespace TamarackIsland
         readonly Dictionary<string, Transform> _campCabin = new Dictionary<string, Transform>();
         readonly Dictionary<string, CampBox> _campCabinBox = new Dictionary<string, CampBox>();
 
+        /// <summary>The Tamarack camp built anew on the island's root: its paints, then each of
+        /// CampBoxes (the cabins, the tent, the lumber and log piles; the sawmill's and the
+        /// stacking ground's pads stay bare ground), the trade office in its cabin and yard, the
+        /// public well and the lanterns; the add-ons are told. The portable tent is left to its
+        /// own tick (TentTick), which builds it on the camp's root once it stands. tX, tZ and
+        /// tFloor go on to BuildCampLamps. Returns a line for the log.</summary>
+        private string BuildCamp(Transform root, float tX, float tZ, float tFloor)
+        {
+            if (!CampOn) return "no Tamarack camp (switched off in F1)";
+            // An earlier camp goes first, with its tent, store goods, office and paints.
+            CampTakeDown();
+            CampLines();
+            _campRoot = CampFrame(root, "Tamarack camp", 0f, 0f, 0f, 0f);
+            // Every mesh the builders make is the camp's, destroyed with it.
+            CampMb.Own = _campOwn;
+            _campCabin.Clear();
+            _campCabinBox.Clear();
+            var said = new List<string>();
+
+            // ---- the paints: the bundle's and the ground's pictures where they are, else pictures made here ----
+            AssetBundle bundle = EnsureBundle();
+            Func<string, Texture> fromBundle = nm =>
+            {
+                Texture2D t = bundle != null ? bundle.LoadAsset<Texture2D>(nm) : null;
+                return t != null ? AlveLia.TextureLook.Sig(t, "bundle|" + nm) : null;
+            };
+            // The island's ground paints (grass, sand, rock, path), as the terrain was given them.
+            Func<int, TerrainLayer> ground = i => _dkLayersBare != null && i < _dkLayersBare.Length ? _dkLayersBare[i] : null;
+            _cOak = CampMat("oak", fromBundle("door_oak") ?? CampTex(CampMottled(DkChunk, new Color32(92, 70, 50, 255), 8f, 6, 7101, 0.02f)), Color.white, 0.06f);
+            _cFir = CampMat("boards", fromBundle("floor_boards") ?? CampTex(CampMottled(64, new Color32(170, 140, 104, 255), 8f, 6, 7103, 0.02f)), Color.white, 0.05f);
+            // The weathered boards are the bundle's boards greyed, as the lighthouse's gallery's.
+            Texture boards = fromBundle("floor_boards");
+            _cWeather = CampMat("weathered boards", boards ?? CampTex(CampMottled(64, new Color32(120, 112, 102, 255), 9f, 6, 7105, 0.03f)),
+                boards != null ? new Color(0.8f, 0.79f, 0.77f) : Color.white, 0.02f);
+            string barkSaid;
+            try { _cBark = DkLogBarkMat(out barkSaid); _campOwn.Add(_cBark); }
+            catch (Exception e)
+            {
+                barkSaid = "a bark made here (the larches' bark not made: " + e.Message + ")";
+                _cBark = CampMat("bark", CampTex(CampMottled(128, new Color32(94, 72, 52, 255), 10f, 6, 9313, 0.06f)), Color.white, 0.02f);
+            }
+            // The bark repeats once round a wall log (so its seam closes) and every
+            // CampLarchBarkV along it, as up the larches' trunks.
+            _cBarkU = 2f * Mathf.PI * CabR;
+            _cBarkV = CampLarchBarkV;
+            _cEnd = CampMat("log ends", CampTex(CampRings(64, 9315)), Color.white, 0.04f);
+            _cIron = CampMat("iron", CampTex(CampMottled(64, new Color32(60, 60, 62, 255), 6f, 5, 9311, 0f)), Color.white, 0.3f);
+            _cCanvas = CampMat("canvas", CampTex(CampCanvas(128, 9317)), Color.white, 0.03f);
+            TerrainLayer rock = ground(2), path = ground(3);
+            _cStone = CampMat("stone", (rock != null ? rock.diffuseTexture : null) ?? CampTex(CampMottled(64, new Color32(140, 136, 128, 255), 8f, 5, 7141, 0f)), Color.white, 0.05f);
+            _cRope = CampMat("rope", CampTex(CampMottled(32, new Color32(150, 128, 96, 255), 10f, 4, 9401, 0.08f)), Color.white, 0.03f);
+            _cTick = CampMat("straw ticking", CampTex(CampMottled(64, new Color32(170, 152, 116, 255), 8f, 6, 9411, 0.04f)), Color.white, 0.02f);
+            _cDark = CampMat("well's depth", null, new Color(0.02f, 0.02f, 0.02f), 0f);
+            _cWater = CampMat("water", null, new Color(0.1f, 0.16f, 0.17f, 0.9f), 0.9f);
+            // The earth is the island's path paint at its own tile, else a picture made here
+            // laid every 2 m.
+            Texture2D earth = path != null ? path.diffuseTexture : null;
+            _cEarth = CampMat("earth", earth ?? CampTex(CampMottled(64, new Color32(150, 128, 100, 255), 8f, 5, 7151, 0f)), Color.white, 0.02f);
+            _cEarthTile = earth != null ? path.tileSize : new Vector2(2f, 2f);
+            said.Add("its paints (" + (bundle != null ? "the bundle's oak and boards" : "oak and boards made here, no bundle") + "; the logs' bark " + barkSaid
+                + "; stone and earth " + (rock != null && rock.diffuseTexture != null ? "the island's own" : "made here") + ")");
+
+            // ---- the boxes: cabins, tent and piles, each on the ground at its middle ----
+            Action<string, Func<string>> build = (what, f) =>
+            {
+                try { said.Add(f()); }
+                catch (Exception ex)
+                {
+                    said.Add("WARNING: no " + what + " - " + ex.Message);
+                    Logger.LogWarning("Tamarack: the Tamarack camp's " + what + " - " + ex.Message + "\n" + ex.StackTrace);
+                }
+            };
+            Transform yard = null;
+            CampBox yardBox = default(CampBox);
+            foreach (CampBox b in CampBoxes)
+            {
+                CampBox box = b;
+                float g = CampGround(root, box.e, box.n, 21f);
+                switch (box.kind)
+                {
+                    case "store":
+                    case "office":
+                        build(box.kind, () => BuildCampCabin(_campRoot, box, g, box.kind));
+                        break;
+                    case "bunkhouse":
+                        // The inn is the bunkhouse whose ridge runs along its depth: its stove
+                        // stands by the side wall, clear of the inn's table and benches; the other
+                        // is shut up.
+                        string role = box.d > box.w ? "inn" : "shut";
+                        build("bunkhouse (" + role + ")", () => BuildCampCabin(_campRoot, box, g, role));
+                        break;
+                    case "tent":
+                        // The tent west of 25 m is the one for sale (SaleTentBox); the tent's tick
+                        // builds it there.
+                        if (box.e >= 25f) build("wall tent", () => BuildCampTent(_campRoot, box, g, "shut"));
+                        break;
+                    case "lumber pile":
+                        build("lumber pile", () => BuildCampLumber(_campRoot, box, g));
+                        break;
+                    case "log pile":
+                        build("log pile", () => BuildCampLogs(_campRoot, box, g));
+                        break;
+                    case "office yard":
+                        yard = CampFrame(_campRoot, "office yard (Tamarack camp)", box.e, g, box.n, box.yaw);
+                        yardBox = box;
+                        break;
+                }
+            }
+
+            // ---- the trade office in its cabin, its goods yard beside it ----
+            Transform office;
+            CampBox officeBox;
+            _campCabin.TryGetValue("office", out office);
+            _campCabinBox.TryGetValue("office", out officeBox);
+            build("trade office", () => BuildCampTrade(office, officeBox, yard, yardBox));
+            build("public well", () => BuildCampWell(_campRoot, root));
+            build("lanterns", () => BuildCampLamps(_campRoot, root, tX, tZ, tFloor));
+            said.Add("the add-ons told (CampBuilt): " + TamarackApi.RaiseCampBuilt(_campRoot, root));
+            return "the Tamarack camp: " + string.Join("; ", said.ToArray());
+        }
+
         /// <summary>Build one cabin of the camp: log walls with a door in the front and
         /// windows in the sides, a board roof on ridge and purlins, a boarded ceiling and
         /// gables, and its colliders. Returns a line for the build report.</summary>
@@ -302,6 +423,37 @@ namespace TamarackIsland
             // Only the casements that hung are counted here; shutters show up in greened.
             return pn;
         }
+        // The cabins' green boards (floor, ceiling, gables inside): the lighthouse's own green
+        // boards from the bundle (one material for the session), else the camp's plain boards.
+        private Material CampGreen()
+        {
+            return EnsureBundle() != null ? MatFor(new[] { "GreenBoards", "green_boards", "green_boards_n", "1.0 1.0 1.0 1.0", "0", "0.100", "GreenBoards" }) : _cFir;
+        }
+
+        // The door and window bucks: the lighthouse's green door frames, else the camp's oak.
+        private Material CampGreenFrame()
+        {
+            return EnsureBundle() != null ? MatFor(new[] { "DoorFrame", "green_boards", "-", "0.78 0.8 0.76 1.0", "0", "0.100", "DoorFrame" }) : _cOak;
+        }
+
+        /// <summary>A hung shutter's parts painted green: every part but its iron and glass (named
+        /// so, as LhRowGuess reads them) takes the green boards. Returns how many parts were
+        /// painted; none for a shutter that did not hang or no green.</summary>
+        private static int CampRecolour(Transform leaf, Material green)
+        {
+            if (leaf == null || green == null) return 0;
+            int n = 0;
+            foreach (MeshRenderer r in leaf.GetComponentsInChildren<MeshRenderer>(true))
+            {
+                if (r == null || r.name.Contains("Iron") || r.name.Contains("Glass")) continue;
+                Material[] ms = r.sharedMaterials;
+                for (int i = 0; i < ms.Length; i++) ms[i] = green;
+                r.sharedMaterials = ms;
+                n++;
+            }
+            return n;
+        }
+
         private static CampMb Oak4()
         {
             CampMb mb = new CampMb(0.5f, 2f, true);

@@ -420,6 +420,25 @@ namespace TamarackIsland
             CampText(g.transform, words, V(0f, 0f, -0.004f), charSize, new Color(0.9f, 0.86f, 0.76f));
             return "the sign '" + words + "' over the door";
         }
+        // an oak board over a cabin's door, its words carved into it (cut dark)
+        private string CampCarvedSign(Transform F, CampBox b, string words, float w, float h, float charSize)
+        {
+            // The door's head buck tops out 0.02 over the underside of the front wall's top
+            // course (BuildCampCabin: courses from 0.1, ten of them CabP apart); the board stands
+            // 0.03 over it, its back on the logs' outer face.
+            float headTop = 0.1f + 9f * CabP - CabR + 0.02f;
+            var g = new GameObject("carved sign '" + words + "'");
+            g.transform.SetParent(F, false);
+            g.transform.localPosition = V(0f, headTop + 0.03f + h * 0.5f, b.d * 0.5f + CabR + 0.045f);
+            // The board's local +Z faces the wall, so its front is the z=0 face, as CampSign's.
+            g.transform.localRotation = Quaternion.LookRotation(Vector3.back, Vector3.up);
+            var board = Oak4();
+            board.Box(V(-w * 0.5f, -h * 0.5f, 0f), V(w * 0.5f, h * 0.5f, 0.04f));
+            board.Make(g.transform, "board", _cOak);
+            // Carved letters read as their shadowed cuts: near black-brown, just proud of the face.
+            CampText(g.transform, words, V(0f, 0f, -0.002f), charSize, new Color(0.13f, 0.09f, 0.06f));
+            return "the carved sign '" + words + "' over the door";
+        }
 
         // ---------- words ----------
         private void CampText(Transform parent, string words, Vector3 at, float charSize, Color c)

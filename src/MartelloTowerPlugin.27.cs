@@ -9,6 +9,10 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        // no evidence: the game's item numbers for the store's oakum, peas and fishing rod (-1: none)
+        const int StoreOakum = -1;
+        const int StorePeas = -1;
+        const int StoreRod = -1;
         float _campStoreHx;
         float _campStoreCounterY;
         float _campStoreCounterZ;
@@ -344,6 +348,57 @@ namespace TamarackIsland
             if (mf == null || mf.sharedMesh == null)
                 return false;
             b = mf.sharedMesh.bounds;
+            return true;
+        }
+
+        /// <summary>
+        /// The item number of a good the camp sells: `want` when the game's item there is a good
+        /// carrying the name `what`, else the first good in the list whose name is `what` (an exact
+        /// name before one that only holds it). -1 when the game has no such good.
+        /// </summary>
+        private static int CampItem(GameObject[] dir, int want, string what)
+        {
+            Func<int, string> nameOf = i =>
+            {
+                ShipItem si = dir[i].GetComponent<ShipItem>();
+                string nm = si != null && !string.IsNullOrEmpty(si.name) ? si.name : dir[i].name;
+                return nm.Trim().ToLowerInvariant();
+            };
+            string key = what.Trim().ToLowerInvariant();
+            Func<int, bool> good = i => dir[i] != null && dir[i].GetComponent<Good>() != null && dir[i].GetComponent<ShipItem>() != null;
+            if (want >= 0 && want < dir.Length && good(want) && nameOf(want).Contains(key)) return want;
+            int holds = -1;
+            for (int i = 0; i < dir.Length; i++)
+            {
+                if (!good(i)) continue;
+                string nm = nameOf(i);
+                if (nm == key) return i;
+                if (holds < 0 && nm.Contains(key)) holds = i;
+            }
+            return holds;
+        }
+
+        /// <summary>
+        /// How an item lies on the ground: its mesh's box turned as CampSpawnerFlat lays a thing
+        /// (the longest side across, the shortest up), the size of that turned box, and the lift
+        /// from the ground to the item's pivot so the box's bottom rests on it. False when the item
+        /// has no mesh to measure.
+        /// </summary>
+        private static bool CampMeasure(GameObject prefab, out Vector3 size, out Quaternion lay, out float lift)
+        {
+            size = Vector3.zero; lay = Quaternion.identity; lift = 0f;
+            Bounds bounds;
+            if (!CampItemBounds(prefab, out bounds)) return false;
+            Vector3 s = bounds.size;
+            int[] axes = { 0, 1, 2 };
+            Array.Sort(axes, (p, q) => CampComp(s, p).CompareTo(CampComp(s, q)));
+            lay = CampTurn(CampAxis(axes[2]), CampAxis(axes[0]), Vector3.right, Vector3.up);
+            // The turn only swaps and flips the axes, so the turned box is the turned size,
+            // made positive.
+            Vector3 t = lay * s;
+            size = new Vector3(Mathf.Abs(t.x), Mathf.Abs(t.y), Mathf.Abs(t.z));
+            // The box's bottom after the turn lies its half height under its turned centre.
+            lift = size.y * 0.5f - (lay * bounds.center).y;
             return true;
         }
 

@@ -21,12 +21,21 @@ namespace TamarackIsland
     // scarlet material.
     public partial class MartelloTowerPlugin
     {
+        // the Tamarack chart: save number 32758, a copy of the map at index 165
+        const int ChartNumber = 32758;
+        const int ChartDonor = 165;
+        const string ChartName = "Tamarack chart";   // no evidence: the item's name
         // the coats' meshes and paints, each made once
         static Mesh _capFolded;
         static Material[] _capNavy;
         static Material[] _capScarlet;
         static Mesh _lcHungMesh;
         static Material _lcRedMat;
+        static Mesh _capWorn;
+        static Mesh _capHung;
+        static Mesh _lcFolded;
+        static Mesh _lcWorn;
+        static Material _lcMat;
         // the Tamarack chart
         ConfigEntry<bool> _chSale;
         ConfigEntry<int> _chPrice;
@@ -559,6 +568,241 @@ namespace TamarackIsland
             _lcHungMesh = mesh;
             return mesh;
         }
+        // The lieutenant's coat folded, as the captain's is (CaptainFoldedMesh): the hung coat
+        // turned to lie flat, pressed to LhStrength of its height and centred on itself; made once
+        private static Mesh CoatItemMesh()
+        {
+            if (_lcFolded != null) return _lcFolded;
+            var hung = CoatHungMesh();
+            var verts = hung.vertices;
+            var norms = hung.normals;
+            var turn = Quaternion.Euler(-90f, 0f, 0f);
+            for (int i = 0; i < verts.Length; i++)
+            {
+                var v = turn * verts[i];
+                verts[i] = new Vector3(v.x, v.y * LhStrength, v.z);
+                var n = turn * norms[i];
+                // The pressed height's inverse keeps the normals square to the pressed surface.
+                norms[i] = new Vector3(n.x, n.y / LhStrength, n.z).normalized;
+            }
+            var box = new Bounds(verts[0], Vector3.zero);
+            foreach (var v in verts) box.Encapsulate(v);
+            var centre = box.center;
+            for (int i = 0; i < verts.Length; i++) verts[i] -= centre;
+            var folded = new Mesh { name = "tamarack naval lieutenant's coat folded (Harlan, CC-BY 4.0)", vertices = verts, normals = norms, uv = hung.uv, triangles = hung.triangles };
+            folded.RecalculateBounds();
+            folded.RecalculateTangents();
+            _lcFolded = folded;
+            return folded;
+        }
+
+        // The lieutenant's coat as worn: what the lieutenant's uniform puts on for it (the scarlet
+        // and the navy one wear the same parts) - coat, sleeves, front and buckle, and the hips
+        // part with the skirts - all one mesh for the coat's one material, on CoatData.BoneNames;
+        // made once they are all there, null before
+        private static Mesh CoatWornMesh()
+        {
+            if (_lcWorn != null) return _lcWorn;
+            _lcWorn = CoatOnRig("tamarack lieutenant's coat worn", ULieutenantScarlet, CoatData.BoneNames, false);
+            return _lcWorn;
+        }
+
+        // The captain's coat as worn: what the captain's uniform puts on for it (the navy and the
+        // scarlet one wear the same parts) - coat, sleeves, cuffs and epaulettes as the coat, the
+        // hips part as the skirts, two submeshes for CaptainPaint's two materials - on the
+        // nineteen bones of CaptainData.BoneNames; made once they are all there, null before
+        private static Mesh CaptainWornMesh()
+        {
+            if (_capWorn != null) return _capWorn;
+            _capWorn = CoatOnRig("tamarack captain's coat worn", UCaptainScarlet, CaptainData.BoneNames, true);
+            return _capWorn;
+        }
+
+        // The captain's coat hung: the worn coat's shape as it was fitted to the rig (the rig's
+        // bind pose), without its skinning, the top of its collar at the middle on the peg (the
+        // mesh's origin); its two submeshes, coat and skirts, kept. Made once, null while the worn
+        // coat cannot be made
+        private static Mesh CaptainHungMesh()
+        {
+            if (_capHung != null) return _capHung;
+            var worn = CaptainWornMesh();
+            if (worn == null) return null;
+            var verts = worn.vertices;
+            var b = worn.bounds;
+            var peg = new Vector3(b.center.x, b.max.y, b.center.z);
+            for (int i = 0; i < verts.Length; i++) verts[i] -= peg;
+            var hung = new Mesh { name = "tamarack captain's coat hung", indexFormat = worn.indexFormat, vertices = verts, normals = worn.normals, uv = worn.uv, subMeshCount = 2 };
+            hung.SetTriangles(worn.GetTriangles(0), 0);
+            hung.SetTriangles(worn.GetTriangles(1), 1);
+            hung.RecalculateBounds();
+            _capHung = hung;
+            return hung;
+        }
+
+        /// <summary>
+        /// A coat as a uniform wears it, one skinned mesh on the bones named in `bones` (the names
+        /// it is given out with): the uniform's copies and pieces (our packed parts, made by
+        /// UniformMesh) and the game's hips part it names (the skirts, from the game's people in
+        /// memory) - the skirts a second submesh when skirtsApart, else all one. Each part's bone
+        /// numbers become places in `bones` by name; each bone's bind pose is the first riding
+        /// part's (a bone no part rides keeps none). Null while a part is not there, or when a part
+        /// is not whole or rides a bone `bones` does not name.
+        /// </summary>
+        private static Mesh CoatOnRig(string name, CampUniform u, string[] bones, bool skirtsApart)
+        {
+            var coat = new List<KeyValuePair<Mesh, string[]>>();
+            foreach (string key in (u.copies ?? new string[0]).Concat(u.pieces ?? new string[0]))
+            {
+                UniformData.Part d = UPart(key);
+                if (d == null || d.Bones == null) return null;
+                coat.Add(new KeyValuePair<Mesh, string[]>(UniformMesh(d), d.Bones));
+            }
+            var groups = new List<List<KeyValuePair<Mesh, string[]>>> { coat };
+            if (u.hips != null)
+            {
+                SkinnedMeshRenderer hips = GamePart(u.hips);
+                if (hips == null || hips.sharedMesh == null || hips.bones == null) return null;
+                var hb = new string[hips.bones.Length];
+                for (int k = 0; k < hb.Length; k++)
+                {
+                    if (hips.bones[k] == null) return null;
+                    hb[k] = hips.bones[k].name;
+                }
+                var skirts = new KeyValuePair<Mesh, string[]>(hips.sharedMesh, hb);
+                if (skirtsApart) groups.Add(new List<KeyValuePair<Mesh, string[]>> { skirts });
+                else coat.Add(skirts);
+            }
+            var v = new List<Vector3>();
+            var nrm = new List<Vector3>();
+            var uv = new List<Vector2>();
+            var w = new List<BoneWeight>();
+            var bind = new Matrix4x4[bones.Length];
+            var bound = new bool[bones.Length];
+            var tris = new List<List<int>>();
+            foreach (var group in groups)
+            {
+                var t = new List<int>();
+                foreach (var part in group)
+                {
+                    Mesh m = part.Key;
+                    string[] pb = part.Value;
+                    var map = new int[pb.Length];
+                    for (int k = 0; k < pb.Length; k++)
+                    {
+                        map[k] = Array.IndexOf(bones, pb[k]);
+                        if (map[k] < 0) return null;
+                    }
+                    Matrix4x4[] bp = m.bindposes;
+                    for (int k = 0; k < pb.Length && k < bp.Length; k++)
+                        if (!bound[map[k]]) { bind[map[k]] = bp[k]; bound[map[k]] = true; }
+                    Vector3[] mv = m.vertices, mn = m.normals;
+                    Vector2[] mu = m.uv;
+                    BoneWeight[] mw = m.boneWeights;
+                    if (mn.Length != mv.Length || mu.Length != mv.Length || mw.Length != mv.Length) return null;
+                    // A bone number past the part's bones carries no weight; it is set to the first bone.
+                    Func<int, int> re = bi => bi >= 0 && bi < map.Length ? map[bi] : 0;
+                    int at = v.Count;
+                    for (int i = 0; i < mv.Length; i++)
+                    {
+                        v.Add(mv[i]);
+                        nrm.Add(mn[i]);
+                        uv.Add(mu[i]);
+                        BoneWeight b = mw[i];
+                        b.boneIndex0 = re(b.boneIndex0);
+                        b.boneIndex1 = re(b.boneIndex1);
+                        b.boneIndex2 = re(b.boneIndex2);
+                        b.boneIndex3 = re(b.boneIndex3);
+                        w.Add(b);
+                    }
+                    for (int s = 0; s < m.subMeshCount; s++)
+                        foreach (int c in m.GetTriangles(s)) t.Add(c + at);
+                }
+                tris.Add(t);
+            }
+            for (int k = 0; k < bones.Length; k++) if (!bound[k]) bind[k] = Matrix4x4.identity;
+            var mesh = new Mesh { name = name };
+            // Past 65535 places the triangles need 32-bit numbers, set before the places are.
+            if (v.Count > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            mesh.SetVertices(v);
+            mesh.SetNormals(nrm);
+            mesh.SetUVs(0, uv);
+            mesh.boneWeights = w.ToArray();
+            mesh.bindposes = bind;
+            mesh.subMeshCount = tris.Count;
+            for (int s = 0; s < tris.Count; s++) mesh.SetTriangles(tris[s], s);
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+
+        // The lieutenant's coat's material: the coat's colour picture on the Standard shader, made
+        // once; null while the picture is not in the DLL
+        private static Material CoatMat()
+        {
+            if (_lcMat != null) return _lcMat;
+            var pic = CoatPicture("coat_colour.png", false);
+            if (pic == null) return null;
+            _lcMat = new Material(Shader.Find("Standard")) { name = "tamarack naval lieutenant's coat", mainTexture = pic, color = Color.white };
+            if (_lcMat.HasProperty("_Glossiness")) _lcMat.SetFloat("_Glossiness", 0.1f);
+            if (_lcMat.HasProperty("_Metallic")) _lcMat.SetFloat("_Metallic", 0f);
+            return _lcMat;
+        }
+
+        /// <summary>
+        /// One of the coat's pictures in the DLL, found by its file name at the end of the
+        /// resource's name (as the chart's picture is held: "TamarackIsland.chart.tamarack_chart.png"),
+        /// read as a PNG into a mipmapped picture; linear for a picture holding data rather than
+        /// colour. Null, with a warning, when it is not there or cannot be read.
+        /// </summary>
+        private static Texture2D CoatPicture(string file, bool linear)
+        {
+            try
+            {
+                var asm = typeof(MartelloTowerPlugin).Assembly;
+                string res = null;
+                foreach (string nm in asm.GetManifestResourceNames())
+                    if (nm.EndsWith("." + file, StringComparison.Ordinal)) { res = nm; break; }
+                if (res == null)
+                {
+                    if (Log != null) Log.LogWarning("Tamarack: the coat's picture '" + file + "' is not in the DLL.");
+                    return null;
+                }
+                using (Stream st = asm.GetManifestResourceStream(res))
+                {
+                    // Read may return fewer bytes than asked, so it runs until the buffer is full
+                    // or the stream ends.
+                    var data = new byte[st.Length];
+                    int got = 0;
+                    while (got < data.Length)
+                    {
+                        int n = st.Read(data, got, data.Length - got);
+                        if (n <= 0) break;
+                        got += n;
+                    }
+                    var src = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+                    if (!ImageConversion.LoadImage(src, data, false))
+                    {
+                        UnityEngine.Object.Destroy(src);
+                        if (Log != null) Log.LogWarning("Tamarack: the coat's picture '" + file + "' could not be read.");
+                        return null;
+                    }
+                    var t = new Texture2D(src.width, src.height, TextureFormat.RGBA32, true, linear) { name = "tamarack coat " + file };
+                    t.SetPixels32(src.GetPixels32());
+                    t.Apply(true, true);
+                    UnityEngine.Object.Destroy(src);
+                    // The coat's picture is laid out for its own places, so its edges do not wrap.
+                    t.wrapMode = TextureWrapMode.Clamp;
+                    t.filterMode = FilterMode.Trilinear;
+                    t.anisoLevel = 4;
+                    return t;
+                }
+            }
+            catch (Exception e)
+            {
+                if (Log != null) Log.LogWarning("Tamarack: the coat's picture '" + file + "' - " + e.Message);
+                return null;
+            }
+        }
+
         private static float[] CoatFloats(string s)
         {
             byte[] bytes = Convert.FromBase64String(s);

@@ -13,6 +13,8 @@ namespace TamarackIsland
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
         readonly List<IslandHorizon> _dkMarks = new List<IslandHorizon>();
+        const float FortDeckRepeat = 8f;   // no evidence: the stone deck's tile along the pier, as the sides' / 8f
+        int _tcrNotes;
         readonly List<IslandHorizon> _dkPlaces = new List<IslandHorizon>();
         int _dkTrySeen;
         int _dkLooseNotes;
@@ -203,6 +205,161 @@ namespace TamarackIsland
             _dkLandJoined = false;
             TamarackApi.RaiseTakenDown(why);
             Logger.LogInfo("Tamarack: Dalkey Island taken away (" + why + ").");
+        }
+
+        /* ---- building the island: its root, horizons and ground now, the rest a frame later ---- */
+        void BuildDalkey(Transform world)
+        {
+            _dkSw = System.Diagnostics.Stopwatch.StartNew();
+            _dkSteps.Clear();
+            _dkStepAt = 0;
+            string dir = Path.Combine(Path.GetDirectoryName(Info.Location), "dalkey");
+            // Read again, so a changed dalkey_info.txt counts at a rebuild.
+            DkReadPlaces(dir);
+            float lat = _dkLat.Value, lon = _dkLong.Value;
+            // The root's local +x is east and +z north, so it is never turned. Its height is the
+            // sea's, which the horizon then lowers as you sail away.
+            Vector3 at = FloatingOriginManager.instance.RealPosToShiftingPos(new Vector3(lon * 9000f, 0f, (lat - 36f) * 9000f));
+            at.y = 0f;
+            _dk = new GameObject("Dalkey Island (Martello Tower)");
+            _dk.transform.SetParent(world, false);
+            _dk.transform.position = at;
+            _dk.transform.rotation = Quaternion.identity;
+            Transform root = _dk.transform;
+
+            // The distances are those of the game's first island with a horizon, so Tamarack
+            // sinks, shows and hides as the game's own islands do.
+            IslandHorizon like = null;
+            if (Refs.islands != null) foreach (Transform i in Refs.islands)
+                {
+                    like = i != null ? i.GetComponent<IslandHorizon>() : null;
+                    if (like != null) break;
+                }
+            Action<IslandHorizon> track = hz =>
+            {
+                hz.islandIndex = -1;   // no island of the game's
+                if (like != null)
+                {
+                    hz.islandLoadDistance = like.islandLoadDistance;
+                    hz.fullyEmergedDistance = like.fullyEmergedDistance;
+                    hz.fullySunkDistance = like.fullySunkDistance;
+                }
+                // The tracker gets a new list, as IslandsOutSafely gives it one.
+                IslandDistanceTracker idt = IslandDistanceTracker.instance;
+                idt.islands = new List<IslandHorizon>(idt.islands) { hz };
+            };
+            _dkHorizon = _dk.AddComponent<IslandHorizon>();
+            track(_dkHorizon);
+            // A place's horizon only measures how near you are to it. It stands on the island's
+            // own ground, which sinks with the island's horizon, so it must never sink again on
+            // its own.
+            Func<string, Vector2, IslandHorizon> place = (name, p) =>
+            {
+                GameObject go = new GameObject(name);
+                go.transform.SetParent(root, false);
+                go.transform.localPosition = new Vector3(p.x, 0f, p.y);
+                IslandHorizon hz = go.AddComponent<IslandHorizon>();
+                track(hz);
+                hz.fullyEmergedDistance = float.MaxValue;
+                hz.fullySunkDistance = float.MaxValue;
+                return hz;
+            };
+            if (!float.IsNaN(_t3At.x)) _dkPlaces.Add(_dkPlaceT3 = place("Maiden Rock (its horizon)", new Vector2(_t3At.x, _t3At.z)));
+            if (!float.IsNaN(Lh1At.x)) _dkPlaces.Add(_dkPlaceLh = place("the last island (its horizon)", Lh1At));
+            for (int m = 0; m < _dkMarkAt.Count; m++) _dkMarks.Add(place("sea mark " + (m + 1) + " (its horizon)", _dkMarkAt[m]));
+            HashSet<Transform> kids0 = DkKids(root);
+
+            // dalkey_heights.bin: "DKHT", int32 nx, int32 nz, float32 G, X0, Z0, then nx*nz float32
+            // heights (m, the root's y; row r G*r south of Z0, column c G*c east of X0), then
+            // nx*nz bytes, not 0 where the cell was surveyed.
+            byte[] hb = File.ReadAllBytes(DkFile(dir, "dalkey_heights.bin"));
+            if (hb.Length < 24 || hb[0] != 'D' || hb[1] != 'K' || hb[2] != 'H' || hb[3] != 'T')
+                throw new Exception("dalkey_heights.bin holds no heights");
+            int nx = BitConverter.ToInt32(hb, 4), nz = BitConverter.ToInt32(hb, 8);
+            float G = BitConverter.ToSingle(hb, 12), X0 = BitConverter.ToSingle(hb, 16), Z0 = BitConverter.ToSingle(hb, 20);
+            if (nx < 2 || nz < 2 || !(G > 0f) || hb.Length < 24 + 5L * nx * nz)
+                throw new Exception("dalkey_heights.bin is cut short");
+            float[] h = new float[nx * nz];
+            bool[] ok = new bool[nx * nz];
+            int okAt = 24 + 4 * nx * nz;
+            for (int i = 0; i < h.Length; i++)
+            {
+                h[i] = BitConverter.ToSingle(hb, 24 + 4 * i);
+                ok[i] = hb[okAt + i] != 0;
+            }
+            DkStep("the heights read");
+
+            // The reef is lowered before any ground is made of the heights.
+            string reefSaid;
+            float low = DkReefLowWater(out reefSaid);
+            float drop = low + (_dkReefDeeper != null ? _dkReefDeeper.Value : 0f);
+            if (drop > 0f)
+            {
+                try { reefSaid += ", " + (drop - low).ToString("F2") + " m deeper again: " + DkLowerReef(dir, h, ok, nx, nz, G, drop); }
+                catch (Exception e) { reefSaid += " - NOT lowered (" + e.Message + ")"; }
+            }
+
+            // One height sample a grid cell: the square is 1024 cells wide, its north-west corner
+            // on the grid's, and the south square lies in line under it.
+            float S = 1024f * G;
+            float[] t2 = DkTowerAt();
+            string ground = BuildDalkeyTerrain(root, dir, h, ok, nx, nz, G, X0, Z0,
+                X0, Z0 - S, S, t2[0], t2[1], X0, Z0 - 2f * S, S, _dkPieces);
+            if (ground == null) throw new Exception("no ground - the game's ground paints are not in memory");
+            _dkGroundFrame = Time.frameCount;
+
+            // A frame later, once the ground stands: what shows with the island, what is built as
+            // you come near, and the word to add-ons.
+            _dkRest = () =>
+            {
+                // The ground and the sea marks are seen from afar; the rest the build laid shows
+                // within the load distance. The drifts and the clover are left to the winter,
+                // which shows and hides them.
+                HashSet<Transform> done = new HashSet<Transform>(kids0);
+                if (_dkSnowPatchGo != null) done.Add(_dkSnowPatchGo.transform);
+                if (_dkCloverGo != null) done.Add(_dkCloverGo.transform);
+                int far = 0;
+                foreach (Transform c in new List<Transform>(DkKids(root)))
+                {
+                    if (done.Contains(c) || (c.GetComponent<Terrain>() == null && c.name != "sea marks and moorings (Martello Tower)")) continue;
+                    done.Add(c);
+                    if (AlveLia.IslandLoad.Join(c.gameObject, true)) far++;
+                }
+                int near = DkJoinNew(root, done, false);
+                foreach (GameObject go in _apiLandmarks) AlveLia.IslandLoad.Join(go, true);
+                _apiLandmarks.Clear();
+                _dkLandJoined = true;
+
+                _dkPierA = PierA0;
+                _dkPierB = PierB0;
+                // A pier set longer than the real line runs on straight past its end.
+                Vector2 line = PierB0 - PierA0;
+                _dkPierHead = Mathf.Atan2(line.x, line.y) * Mathf.Rad2Deg;
+                _dkPierWant = _dkDock.Value;
+                // The camp is laid out round Tower 2's knoll.
+                _campAtX = t2[0];
+                _campAtZ = t2[1];
+                _campAtFloor = t2[2];
+                _campWant = true;
+                _t3DockWant = !float.IsNaN(_t3Dock.x);
+                _dkWoodRebuild = true;
+                _lhRebuild = true;
+                DkStep("shown with the island");
+                string told = TamarackApi.RaiseIslandBuilt(root);
+                Logger.LogInfo("Tamarack: Dalkey Island built at " + lat.ToString("F2") + " N, " + lon.ToString("F2") + " E - " + ground
+                    + "; " + reefSaid + "; " + far + " piece(s) seen from afar, " + near + " shown within " + _dkHorizon.islandLoadDistance.ToString("F0")
+                    + " m; the pier, the camp and the docks built as you come near; add-ons told (" + told + ") (" + string.Join(", ", _dkSteps.ToArray()) + ").");
+            };
+        }
+
+        // Takes the matching horizons out of the game's distance tracking. The tracker gets a new
+        // list instead of having its own changed, so a loop the game is running over the old one
+        // at this moment goes on unbroken.
+        static void IslandsOutSafely(Predicate<IslandHorizon> match)
+        {
+            IslandDistanceTracker idt = IslandDistanceTracker.instance;
+            if (idt == null || idt.islands == null) return;
+            idt.islands = idt.islands.FindAll(hz => hz == null || !match(hz));
         }
         Vector2 PierA { get { return _dkPierA; } }
         Vector2 PierB { get { return _dkPierB; } }
@@ -481,6 +638,15 @@ namespace TamarackIsland
             // Set after Apply, V is clamped while U still repeats.
             t.wrapModeV = TextureWrapMode.Clamp;
             return t;
+        }
+        // The shader a game island's own meshes are drawn with, so our pieces are lit as the
+        // game's are; null when the island shows no material.
+        static Shader GameShaderOf(Transform island)
+        {
+            foreach (MeshRenderer r in island.GetComponentsInChildren<MeshRenderer>(true))
+                foreach (Material m in r.sharedMaterials)
+                    if (m != null && m.shader != null) return m.shader;
+            return null;
         }
         static string DkFile(string dir, string name)
         {

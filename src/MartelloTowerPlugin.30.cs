@@ -16,6 +16,23 @@ using Object = UnityEngine.Object;
 
 namespace TamarackIsland {
     public partial class MartelloTowerPlugin : BaseUnityPlugin {
+        // the counter's far side and end (its timbers -1.6..-0.995, ends at TobZ0 and 2.78 + 0.04)
+        const float TobX1 = -0.995f;
+        const float TobZ1 = 2.82f;
+        ConfigEntry<bool> _tobOn;
+        ConfigEntry<int> _tobLumCap;
+        ConfigEntry<int> _tobLumStart;
+        ConfigEntry<int> _tobLogCap;
+        ConfigEntry<int> _tobLogStart;
+        ConfigEntry<int> _tobWant;
+        ConfigEntry<int> _tobLayers;
+        readonly HashSet<string> _tobWarned = new HashSet<string>();
+        Transform _tobYardT;
+        CampBox _tobYardBox;
+        bool _tobBuilt;
+        int _tobEpoch;
+        int _tobBlurb;
+
         // -------------------------------------------------------- [2] Tamarack's trade office
         private void TobConfig() {
             // Runs from both the patching and each camp build, so it must bind only once; once

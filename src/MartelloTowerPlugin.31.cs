@@ -15,6 +15,7 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        string _tobPortsSaid;   // null until the Aestrin ports are first listed
         // Economy Overhaul's loans and cargo rules, looked up once
         bool _eoLooked;
         bool _eoHere;

@@ -16,6 +16,10 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
     static bool _farmLooked;
     static Type _farmType;
     static System.Reflection.FieldInfo _farmBookOpen;
+    // the open ledger's page, selected entry and next refill
+    int _tobPage;
+    int _tobSel;
+    float _tobFillAt;
 
     bool TobBuildBook()
     {
@@ -172,6 +176,21 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
             _tobBroken = true;
             return false;
         }
+    }
+
+    /// <summary>
+    /// One of the ledger's buttons: its object and renderer, the material it came with (used when
+    /// the book's own are missing), its text and that text's colour (dimmed when it is off), and
+    /// the button the game clicks.
+    /// </summary>
+    sealed class TobBtn
+    {
+        public GameObject go;
+        public Renderer r;
+        public Material on;
+        public TextMesh text;
+        public Color tc;
+        public TradeOfficeButton btn;
     }
 
     TobBtn TobButton(Transform t, Transform text, HashSet<TextMesh> keep, HashSet<GameObject> used)

@@ -15,6 +15,10 @@ namespace TamarackIsland
     // flag outside to hail the office by.
     public partial class MartelloTowerPlugin
     {
+        // the office's inner wall faces, 0.145 in from its 6 x 9 box as the west wall's -2.855
+        const float OfpWallX = 2.855f;
+        const float OfpFrontZ = 4.355f;
+        const float OfpBackZ = -4.355f;
         Material _ofpPaper;
         Material _ofpWax;
         Material _ofpInk;

@@ -9,6 +9,7 @@ namespace TamarackIsland
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
         GameObject _ofpFlagKept;
+        const float OfpPostZ = 1.7f;   // ChartShop's copy "ofpPostZ = 1.70f", the officer's z
 
         static Texture2D OfpDialTex(int S)
         {
@@ -59,6 +60,26 @@ namespace TamarackIsland
             // Apply(true, true) builds the mipmaps and drops the CPU copy, so the texture can't be
             // written again.
             tx.SetPixels32(px); tx.Apply(true, true); return tx;
+        }
+        // a place on the office's walls for a chart: its middle, the way it faces, its
+        // width and height; best marks the wall that gets the finest picture first
+        sealed class OfpChart
+        {
+            public Vector3 at;
+            public Vector3 n;
+            public float w;
+            public float h;
+            public bool best;
+        }
+        // one of the game's map pictures: its material and the part of it the map fills, the
+        // map's width over its height, a name for the log, and whether it shows Aestrin's waters
+        sealed class OfpPic
+        {
+            public Material mat;
+            public Rect uv;
+            public float aspect;
+            public string name;
+            public bool aestrin;
         }
         // the game's map items' pictures: material, UV rectangle, aspect, name and whether it is an Aestrin/Mediterranean chart
         List<OfpPic> OfpGamePics()
@@ -152,7 +173,7 @@ namespace TamarackIsland
                 var rr = Vector3.Cross(Vector3.up, -inw).normalized; var dd = Vector3.up;
                 // The picture stands 0.03 off the wall point. Its board is 0.03 larger each side
                 // and TcT deep.
-                var r0 = pl.at + inw * 0.03f, c0 = pl.at - rr * (wp * 0.5f + 0.03f) - dd * (hp * 0.5f + 0.03f), c1 = pl.at + rr * (wp * 0.5f + 0.03f) + dd * (hp * 0.5f + 0.03f) + inw * TcT;
+                Vector3 r0 = pl.at + inw * 0.03f, c0 = pl.at - rr * (wp * 0.5f + 0.03f) - dd * (hp * 0.5f + 0.03f), c1 = pl.at + rr * (wp * 0.5f + 0.03f) + dd * (hp * 0.5f + 0.03f) + inw * TcT;
                 backing.Timber(Vector3.Min(c0, c1), Vector3.Max(c0, c1));                // backing board
                 foreach (var a2 in new[] { -1f, 1f }) foreach (var b2 in new[] { -1f, 1f })           // a pin at each corner
                 {

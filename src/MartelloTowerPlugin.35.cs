@@ -15,6 +15,24 @@ namespace TamarackIsland
     {
         bool _portGoodsRead;
         bool _portHaveYard;
+        // no evidence: Custom Island API's GUID, a port number it reserves, the game's goods count
+        // (over 64, which PortGoodsRead skips) and its demand table's length
+        const string CiapiGuid = "CustomIslandAPI";
+        const int PortBottleneck = -1;
+        const int PortGoodsCount = 70;
+        const int PortDemandSize = 70;
+        ConfigEntry<bool> _portListed;
+        ConfigEntry<float> _portLumStart;
+        ConfigEntry<float> _portLogStart;
+        ConfigEntry<float> _portUseStart;
+        readonly HashSet<string> _portWarned = new HashSet<string>();
+        Transform _portYard;
+        CampBox _portYardBox;
+        GameObject _portOfficer;
+        int _portMadeFrame;
+        float _portRetryAt;
+        float _portWriteAt;
+        bool _portNoIndexSaid;
 
         void PortConfig()
         {

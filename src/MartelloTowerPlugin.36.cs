@@ -14,6 +14,9 @@ namespace TamarackIsland
     {
         int _portDay;
         int _portBlurb;
+        int _portListWant = -1;   // -1: not listed, as PortListCheck's want
+        static int _portListSaid;
+        static Harmony HarmonyInst;   // the plug-in's Harmony, for PortEoGuard's late patches
         // Economy Overhaul's port rules, looked up once (static: the Harmony hooks read them)
         static bool _peLooked;
         static bool _peHere;

@@ -79,6 +79,31 @@ namespace TamarackIsland
                 Logger.LogInfo("Tamarack: the keeper's lighthouse - " + what + " (built as you came near the last island, in its own step: " + (stw3.ElapsedMilliseconds / 1000f).ToString("F1") + " s; " + (sh3 ? "shown within " + _dkPlaceLh.islandLoadDistance.ToString("F0") + " m of the island and hidden beyond - r812" : "always shown") + ").");
             }
         }
+        // Near enough to build a place's pieces. A place without its own horizon never holds a
+        // build back (the T3 dock then builds under the island's root, always shown).
+        static bool DkNear(IslandHorizon h)
+        {
+            return h == null || AlveLia.IslandLoad.Near(h);
+        }
+        // The root's children as they are before a build, so DkJoinNew can tell the new ones.
+        static HashSet<Transform> DkKids(Transform root)
+        {
+            HashSet<Transform> kids = new HashSet<Transform>();
+            foreach (Transform c in root) kids.Add(c);
+            return kids;
+        }
+        // Hands every child the build added to its island's show and hide; returns how many took.
+        static int DkJoinNew(Transform root, HashSet<Transform> before, bool landmark)
+        {
+            // Copied first: Join can switch a piece on or off, and nothing may change the list
+            // being walked.
+            List<Transform> now = new List<Transform>();
+            foreach (Transform c in root) now.Add(c);
+            int n = 0;
+            foreach (Transform c in now)
+                if (c != null && !before.Contains(c) && AlveLia.IslandLoad.Join(c.gameObject, landmark)) n++;
+            return n;
+        }
         string PierLamp(Transform frame, float outerLen, float deck)
         {
             GameObject prefab = null;

@@ -13,6 +13,10 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        // no evidence: the wall tent's flap group (not under "camp.", which the camp's take-down
+        // clears) and its place's save key
+        const string CtFlaps = "tent.flap";
+        const string TentPlaceKey = "MartelloTower.Tent.Place";
         Transform _ctTent;
         Transform _ctRoot;
         string _ctRootFor;
@@ -98,6 +102,35 @@ namespace TamarackIsland
             try { if (_ctEstGo != null && _ctNumberCfg != null && _ctTent != null) PutAway(_ctLi, _ctNumberCfg.Value, "the Tamarack tent", "the camp is rebuilt"); }
             catch (Exception) { }
             TentTakeDown(false);
+        }
+
+        /// <summary>
+        /// Takes the standing tent down. With putAway (the tent packed, or moved to another
+        /// place) the things left in it go into its store first, while it still stands; they come
+        /// back when it stands again. Its flaps' group, its for-sale board and its house volume go
+        /// with it (the game's current house let go first, so it never holds a switched-off
+        /// volume).
+        /// </summary>
+        void TentTakeDown(bool putAway)
+        {
+            if (putAway)
+            {
+                try { if (_ctEstGo != null && _ctNumberCfg != null && _ctTent != null) PutAway(_ctLi, _ctNumberCfg.Value, "the Tamarack tent", TentPacked ? "the tent is packed" : "the tent moves - now " + TentPlaceWords()); }
+                catch (Exception e) { Logger.LogWarning("Tamarack: putting away the things kept in the Tamarack tent - " + e.Message); }
+            }
+            if (_ctVol != null && _ctVol.enabled)
+            {
+                if (GameState.currentHouse == _ctVol) GameState.currentHouse = null;
+                _ctVol.enabled = false;
+            }
+            TowerLeaf.ClearGroups(CtFlaps);
+            // _ctRoot is the island place's holder, or the tent's frame itself.
+            if (_ctTent != null) Destroy(_ctTent.gameObject);
+            if (_ctRoot != null) Destroy(_ctRoot.gameObject);
+            _ctTent = null;
+            _ctRoot = null;
+            _ctRootFor = null;
+            _ctSign = null;
         }
 
         // A wall tent on its box: canvas roof and walls, ridge and door poles, guy ropes and stakes, two roll-up door
@@ -572,6 +605,58 @@ namespace TamarackIsland
             }
             else if (TentIsland() == null || FlatDistance(cam.transform.position, _ctEstGo.transform.position) > 1500f || !TentStands()) return;
             TentBuildNow();
+        }
+
+        /// <summary>
+        /// Builds the portable (sale) tent where its place says: on the camp's own place under the
+        /// camp's root, on its ground there ('c'); at its saved spot on the Dalkey Islands ('d');
+        /// or on an island ('i'), under a holder at the spot that divides the island's scale out,
+        /// as the tent's save entry does, so the tent keeps its size and its house volume's middle
+        /// stands 1.45 over the holder. Packed, nothing is built. The standing tent remembers the
+        /// place text it was built for, so TentTick takes it down when the place changes.
+        /// </summary>
+        void TentBuildNow()
+        {
+            CampBox own = SaleTentBox();
+            Transform parent;
+            CampBox place;
+            float ground;
+            Transform holder = null;
+            switch (_ctMode)
+            {
+                case 'c':
+                    if (_campRoot == null || _dk == null) return;
+                    parent = _campRoot;
+                    place = own;
+                    ground = CampGround(_dk.transform, own.e, own.n, 21f);
+                    break;
+                case 'd':
+                    if (_dk == null) return;
+                    parent = _dk.transform;
+                    place = new CampBox(own.kind, _ctAt.x, _ctAt.z, own.w, own.d, _ctYaw);
+                    ground = _ctAt.y;
+                    break;
+                case 'i':
+                    Transform island = TentIsland();
+                    if (island == null) return;
+                    holder = new GameObject("Tamarack wall tent (pitched on island " + _ctIsl + ")").transform;
+                    holder.SetParent(island, false);
+                    holder.localPosition = _ctAt;
+                    Vector3 bs = island.lossyScale;
+                    holder.localScale = new Vector3(Mathf.Abs(bs.x) > 0.0001f ? 1f / bs.x : 1f, Mathf.Abs(bs.y) > 0.0001f ? 1f / bs.y : 1f, Mathf.Abs(bs.z) > 0.0001f ? 1f / bs.z : 1f);
+                    // Set at once, so a build that fails is taken down with its holder.
+                    _ctRoot = holder;
+                    parent = holder;
+                    place = new CampBox(own.kind, 0f, 0f, own.w, own.d, _ctYaw);
+                    ground = 0f;
+                    break;
+                default:
+                    return;
+            }
+            string said = BuildCampTent(parent, place, ground, "sale");
+            _ctRoot = holder != null ? holder : _ctTent;
+            _ctRootFor = TentPlaceText();
+            Logger.LogInfo("Tamarack: the Tamarack tent " + TentPlaceWords() + " - " + said + ".");
         }
     }
 }

@@ -9,6 +9,25 @@ namespace TamarackIsland;
 
 public partial class MartelloTowerPlugin : BaseUnityPlugin
 {
+    // the packed tent's sign while held (no evidence: the words)
+    const string TgChooseWords = "Use it to choose where to pitch your tent.";
+    const string TgOkWords = "Use it again to pitch your tent here.";
+    // the held packed tent (static: TentGhostHeld and AfterHoldText are static)
+    static ShipItem _tgHeld;
+    static bool _tgGreen;
+    ShipItem _tgLast;
+    ShipItem _tgPlaceFor;
+    int _tgPlaceEpoch;
+    float _tgNext;
+    bool _tgHave;
+    // the placing ghost
+    GameObject _tgGo;
+    Material _tgMat;
+    Vector3 _tgLocal;
+    Quaternion _tgLocalRot;
+    Color _tgWant;
+    Color _tgCol;
+
     private TentSite TentFindSite()
     {
         var s = new TentSite
@@ -230,6 +249,9 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         _tgNext = 0f; // site it on the next tick
     }
 
+    // A note to the player about the tent (a refusal, or the tent pitched).
+    private static void TentNote(string s) => CampNote(s);
+
     private void TentPlaceEnd()
     {
         _tgPlaceFor = null;
@@ -423,6 +445,24 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         _tgGo = go;
     }
 
+    // A clear glass, the Standard shader's Fade mode set up as the lighthouse's own glass: a new
+    // material each call, for the caller to name and tint.
+    private static Material Glass()
+    {
+        var m = new Material(Shader.Find("Standard")) { name = "tamarack glass", color = new Color(0.72f, 0.85f, 0.95f, 0.32f) };
+        if (m.HasProperty("_Mode")) m.SetFloat("_Mode", 3f);
+        m.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
+        m.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
+        m.SetInt("_ZWrite", 0);
+        if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0.85f);
+        m.DisableKeyword("_ALPHATEST_ON");
+        m.EnableKeyword("_ALPHABLEND_ON");
+        m.DisableKeyword("_ALPHAPREMULTIPLY_ON");
+        // Unity's Transparent queue, drawn after the opaque world.
+        m.renderQueue = 3000;
+        return m;
+    }
+
     // on a good (green) site the held packed tent's hold text gets a "pitch tent"
     // control line
     private static void AfterHoldText(PickupableItem item, TextMesh ___controlsText, TextMesh ___textRIcon, ref bool ___showingIcon)
@@ -471,6 +511,40 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         return "the portable tent: its chest (the packed tent) at save number " + TentPackageNumber
             + " (put into the game's item list as it is filled), pitched with the game's use button; its placing ghost in placement mode (the use key with it in your hand, 0.22.3)"
             + (held != null ? " (with the game's use-button sign where it can be pitched)" : " (NO use-button sign: the game's LookUI.ShowHoldText not found)");
+    }
+
+    /// <summary>
+    /// Before the game's use of a held thing: the packed tent's use is ours, so the game's own is
+    /// skipped for it (a bought chest only; any other thing goes on to the game's). The chest is
+    /// noted as held for the placing ghost, and the postfix is told to act.
+    /// </summary>
+    private static bool BeforeItemUse(ShipItem __instance, out bool __state)
+    {
+        __state = false;
+        try
+        {
+            if (__instance == null || !__instance.sold || __instance.GetComponent<TentPackageMark>() == null) return true;
+            TentGhostHeld(__instance);
+            __state = true;
+            return false;
+        }
+        catch (System.Exception) { return true; }
+    }
+
+    /// <summary>
+    /// After it, the packed tent's use: the first press with the chest in hand starts choosing
+    /// the place (the ghost follows the gaze), the next pitches the tent where the ghost stands -
+    /// or notes why it cannot, and the chest is kept.
+    /// </summary>
+    private static void AfterItemUse(ShipItem __instance, bool __state)
+    {
+        if (!__state || Instance == null) return;
+        try
+        {
+            if (Instance.TentPlacing(__instance)) Instance.TentPitch(__instance);
+            else Instance.TentPlaceStart(__instance);
+        }
+        catch (System.Exception e) { Log?.LogWarning("Tamarack: using the tent's chest - " + e.Message + "\n" + e.StackTrace); }
     }
 
     /// <summary>

@@ -13,6 +13,15 @@ namespace TamarackIsland
     // list under a fixed save number, with a generated chest mesh and textures.
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        // The chest's plinth and lid heights. Weak evidence: the plinth's iron caps run down to
+        // -0.343 and its strip starts at -0.219 (a 0.016 strip as the lid's); the lid's 0.037
+        // boards rest on its skirt's top at TcLidY1.
+        const float TcFoot = -0.345f;
+        const float TcPlinth = -0.203f;
+        const float TcLidTop = 0.317f;
+        static bool _tentTplTried;
+        static bool _tentRepop;
+
         /// <summary>
         /// This is a Harmony patch on PrefabsDirectory. It puts the chest template at
         /// TentPackageNumber when that slot is free, then has the game repopulate its ship items.
@@ -59,6 +68,47 @@ namespace TamarackIsland
             }
             catch (Exception e) { Log?.LogError("Tamarack: the tent's chest - " + e); }
         }
+        // the lost chest's look: the next look, the load it waits out, and when that load settled
+        float _tcrNext;
+        int _tcrEpoch = int.MinValue;
+        float _tcrSettled;
+
+        /// <summary>
+        /// The packed tent's rescue: while the tent is packed, a look every 5 s, half a minute
+        /// after a load has settled into play, for its chest anywhere in the game - loose, held,
+        /// carried, in a crate, or kept in a house's or a boat's store. When there is none (it is
+        /// gone, or the game's item list could not take it), the tent stands again on its own
+        /// place in the camp, so it is not lost with its chest.
+        /// </summary>
+        void TentChestRescueTick()
+        {
+            if (!TentPacked || _ctEstGo == null || Time.time < _tcrNext) return;
+            _tcrNext = Time.time + 5f;
+            if (!GameState.playing || GameState.currentlyLoading || _dkLoadHold || SaveLoadManager.instance == null) return;
+            if (_tcrEpoch != TowerFireplace.LoadEpoch)
+            {
+                _tcrEpoch = TowerFireplace.LoadEpoch;
+                _tcrSettled = Time.time;
+                return;
+            }
+            // A load lays its things out over its first moments; the chest counts as lost only after.
+            if (Time.time - _tcrSettled < 30f) return;
+            foreach (SaveablePrefab p in SaveLoadManager.instance.GetCurrentPrefabs())
+                if (p != null && p.prefabIndex == TentPackageNumber) return;
+            foreach (BoatLocalItems li in UnityEngine.Object.FindObjectsOfType<BoatLocalItems>())
+            {
+                var kept = li != null ? li.GetCachedItems() : null;
+                if (kept == null) continue;
+                foreach (SavePrefabData d in kept)
+                    if (d != null && d.prefabIndex == TentPackageNumber) return;
+            }
+            _ctMode = 'c';
+            TentPlaceWrite();
+            TentPlaceEntry();
+            TentNote("Your tent's chest is nowhere to be found -\nyour tent stands again at the Tamarack camp.");
+            Logger.LogWarning("Tamarack: the tent's chest (the packed tent, save number " + TentPackageNumber + ") is nowhere in the game - the tent put back " + TentPlaceWords() + ", so it is not lost with its chest.");
+        }
+
         private static bool TentPlainKind(Type t)
         {
             // a plain carried kind: none of these handlers is overridden past ShipItem, PickupableItem and GoPointerButton
@@ -168,6 +218,80 @@ namespace TamarackIsland
                 return t;
             }
         }
+        // A chest's part in the making: boards with their grain, each board's own stretch of the
+        // wood (grain, an offset in the texture), and their narrow edges put in `worn` when one
+        // is given. A board's texture runs Along metres with the grain (v) and Across over it (u).
+        private sealed class ChestMb : LhMesh
+        {
+            const float Across = 0.5f, Along = 1.2f;
+
+            public ChestMb() : base(1f) { }
+
+            // One flat face: u from `right` over tileU, v from `up` over tileV, moved by grain.
+            public void Face(Vector3[] q, Vector3 normal, Vector3 up, Vector3 right, float tileU, float tileV, Vector2 grain)
+            {
+                var uvs = new Vector2[q.Length];
+                for (int i = 0; i < q.Length; i++)
+                    uvs[i] = new Vector2(Vector3.Dot(q[i], right) / tileU + grain.x, Vector3.Dot(q[i], up) / tileV + grain.y);
+                Poly(q, null, uvs, normal);
+            }
+
+            // A board whose outer face is q, `thick` deep towards `inward`, its grain along
+            // grainDir; its four edges go to worn.
+            public void Slab(Vector3[] q, Vector3 inward, float thick, Vector3 grainDir, Vector2 grain, ChestMb worn)
+            {
+                Vector3 n = inward.normalized;
+                Vector3 g = (grainDir - n * Vector3.Dot(grainDir, n)).normalized;
+                Vector3 x = Vector3.Cross(n, g);
+                var back = new Vector3[4];
+                Vector3 mid = Vector3.zero;
+                for (int i = 0; i < 4; i++) { back[i] = q[i] + n * thick; mid += (q[i] + back[i]) * 0.125f; }
+                Face(q, -n, g, x, Across, Along, grain);
+                Face(back, n, g, x, Across, Along, grain);
+                ChestMb edges = worn ?? this;
+                for (int i = 0; i < 4; i++)
+                {
+                    Vector3 p0 = q[i], p1 = q[(i + 1) % 4];
+                    Vector3 en = Vector3.Cross(p1 - p0, n).normalized;
+                    if (Vector3.Dot(en, (p0 + p1) * 0.5f - mid) < 0f) en = -en;
+                    Vector3 along = (p1 - p0).normalized;
+                    edges.Face(new[] { p0, p1, back[(i + 1) % 4], back[i] }, en, along, Vector3.Cross(en, along), Across, Along, grain);
+                }
+            }
+
+            // A box between two corners, square to the axes: its two broad faces are the board,
+            // the grain along its longest side; the four narrow ones go to worn.
+            public void Block(Vector3 lo, Vector3 hi, Vector2 grain, ChestMb worn)
+            {
+                Vector3 a = Vector3.Min(lo, hi), b = Vector3.Max(lo, hi);
+                Vector3 c = (a + b) * 0.5f, h = (b - a) * 0.5f;
+                int thin = h.x <= h.y && h.x <= h.z ? 0 : h.y <= h.z ? 1 : 2;
+                int o1 = (thin + 1) % 3, o2 = (thin + 2) % 3;
+                int len = h[o1] >= h[o2] ? o1 : o2, wide = 3 - thin - len;
+                Vector3[] ax = { Vector3.right, Vector3.up, Vector3.forward };
+                for (int k = 0; k < 3; k++)
+                {
+                    // v with the grain wherever the face holds it, else across the board
+                    int up = k != len ? len : wide, right = 3 - k - up;
+                    Vector3 B = ax[up] * h[up], C = ax[right] * h[right];
+                    foreach (float s in new[] { 1f, -1f })
+                    {
+                        Vector3 f = c + ax[k] * (h[k] * s);
+                        (k == thin ? this : worn ?? this).Face(new[] { f - B - C, f + B - C, f + B + C, f - B + C }, ax[k] * s, ax[up], ax[right], Across, Along, grain);
+                    }
+                }
+            }
+
+            // The mesh, kept in CampMb.Own when that is set (the caller clears it for a mesh that
+            // must outlive the camp).
+            public Mesh Mesh(string name)
+            {
+                Mesh m = ToMesh(name);
+                if (CampMb.Own != null) CampMb.Own.Add(m);
+                return m;
+            }
+        }
+
         // The chest as one mesh of four submeshes - pine, plinth, iron and worn edges; body is
         // the bounds of all four.
         private static Mesh TentChestMesh(out Bounds body)

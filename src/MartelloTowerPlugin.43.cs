@@ -10,6 +10,14 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        const string TricornName = "Tamarack tricorn";   // no evidence: the hat's object name
+        ConfigEntry<bool> _tcOnPeople;
+        ConfigEntry<bool> _tcUniforms;
+        // the tricorn's meshes and paints, each made once (static: their static makers keep them)
+        static Mesh _tcMesh;
+        static Mesh _tcItemMesh;
+        static Material[] _tcMats;
+
         // Weathered plank texture for the tent chest: a drifting grain across the boards, blotches, cracks and a grey bleach.
         private static Texture2D TentChestWood(int size, int seed)
         {

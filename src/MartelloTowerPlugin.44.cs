@@ -12,6 +12,8 @@ namespace TamarackIsland
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
         Material _ironMat;
+        Dictionary<string, int> _towerNums;   // read once, by TowerNumber
+        readonly Dictionary<int, GameObject> _towerSlots = new Dictionary<int, GameObject>();
 
         // Plans the uniform: each of our copies takes over one of his own parts, each
         // piece is built on his bones, and the game's torso, hips and legs named in the

@@ -10,6 +10,47 @@ namespace TamarackIsland
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
         static int _idtBusyFrame;
+        static float _windApplied;
+        static int _worldBtnLayer;
+        static readonly Dictionary<Font, Material> _textMats;
+        static Color DkTwigCol;
+        static readonly string[] DkFlowers;
+        static readonly string[] DkGreens;
+        static readonly float[] DkGreenShare;
+        static readonly string[] DkSnowModes;
+        // The sawmill's and stacking ground's north: 17.5, the middle of the pile rows at 15.3 and
+        // 19.7 (weak: the layout, no stated value).
+        const float CampSawN = 17.5f;
+        // A provision's item number: 13, the one number between 9 and 14 not in TobStores (weak).
+        const int IslandIndex = 13;
+        static Color KpRed;
+        static Color KpBuff;
+        static Color KpWhite;
+        static Color KpPewter;
+        // the uniforms' colours
+        static Color UNavy;
+        static Color UCream;
+        static Color UGold;
+        static Color URed;
+        static Color UWhite;
+        static Color UBlack;
+        static Color UBrass;
+        static Color UCrimson;
+        static Color ULinen;
+        static Color USlops;
+        static Color UDark;
+        static Color UPewter;
+        static Color UNavySun;
+        static Color UScarlet;
+        static Color UNavyDark;
+        static Color URedDark;
+        static Color UCloth;
+        static Color UNearBlack;
+        static Color UTan;
+        static Color UBrown;
+        static Color UGreyWhite;
+        static Color ULightGrey;
+        static CampUniform ULieutenantNavy;
 
         /// <summary>
         /// Every static field is set here, and the runtime runs this once, before the type is first
@@ -532,6 +573,376 @@ namespace TamarackIsland
             public float y1;
         }
 
+        /// <summary>
+        /// One building's meshes, one per material, with what they are built into: the frame, the
+        /// layers for solid parts and for buttons, the prefix of its leaf groups ("lh.1.",
+        /// "lh.2.", "camp.store."), the list that keeps any mesh made outside LhObj (null for the
+        /// lighthouses, the camp's own list for a cabin), the count of dressed stones laid and the
+        /// lines of the build's report. The meshes made with col feed it as well (LhNewSet).
+        /// </summary>
+        internal sealed class LhSet
+        {
+            public Transform frame;
+            public int layer;
+            public int btn;
+            public string gp;
+            public List<UnityEngine.Object> own;
+            public int stones;
+            public readonly List<string> said = new List<string>();
+            public LhMesh col, stone, stoneV, boards, boardsV, wood, woodV, copper, copperV, tiles, iron, soot;
+            public LhMesh lglass, wglass, treadCol, rampCol, ext, plaster, brick, ashlar, green, greenF;
+            public LhMesh dark, darkV, hearth, ceil, brickSoot, mortar, floorB, joist, gal;
+            public LhMesh[] arch;
+        }
+
+        /// <summary>
+        /// A mesh in the making: v, n and uv hold one entry per vertex and t three indices per
+        /// triangle. Every face is wound so that it shows on the side its normal names, whichever
+        /// way its points were listed. Without UVs of their own, faces take them from their plane:
+        /// metres over the tile sizes tu (across) and tv (up the face, or along the grain). A mesh
+        /// made with col adds every face it takes to col too, so col grows into one collider.
+        /// </summary>
+        internal class LhMesh
+        {
+            public readonly List<Vector3> v = new List<Vector3>();
+            public readonly List<Vector3> n = new List<Vector3>();
+            public readonly List<Vector2> uv = new List<Vector2>();
+            public readonly List<int> t = new List<int>();
+            private readonly float _tu;
+            private readonly float _tv;
+            private readonly LhMesh _col;
+
+            public LhMesh() : this(1f, 1f, null) { }
+            public LhMesh(float tu) : this(tu, tu, null) { }
+            public LhMesh(float tu, LhMesh col) : this(tu, tu, col) { }
+            public LhMesh(float tu, float tv) : this(tu, tv, null) { }
+            public LhMesh(float tu, float tv, LhMesh col)
+            {
+                _tu = tu;
+                _tv = tv;
+                _col = col;
+            }
+
+            public int Tris => t.Count / 3;
+
+            /// <summary>
+            /// Where p lies in the plane facing n, in metres: across the face and up it. Upright
+            /// faces run u to the right as seen from the front and v up; level ones run u along x
+            /// and v along z.
+            /// </summary>
+            public static Vector2 Proj(Vector3 p, Vector3 n)
+            {
+                Vector3 a, b;
+                Axes(n, out a, out b);
+                return new Vector2(Vector3.Dot(p, a), Vector3.Dot(p, b));
+            }
+
+            private static void Axes(Vector3 n, out Vector3 a, out Vector3 b)
+            {
+                n = n.normalized;
+                if (Mathf.Abs(n.y) > 0.99f) { a = Vector3.right; b = Vector3.forward; return; }
+                a = Vector3.Cross(n, Vector3.up).normalized;
+                b = Vector3.Cross(a, n).normalized;
+            }
+
+            /// <summary>
+            /// One flat face: its points go round a convex outline. Null normals give every point
+            /// faceN; null uvs project the points on the face's plane. A face with no area is
+            /// dropped.
+            /// </summary>
+            public void Poly(Vector3[] pts, Vector3[] normals, Vector2[] uvs, Vector3 faceN)
+            {
+                if (pts == null || pts.Length < 3) return;
+                if (uvs == null)
+                {
+                    uvs = new Vector2[pts.Length];
+                    for (int i = 0; i < pts.Length; i++)
+                    {
+                        Vector2 pr = Proj(pts[i], faceN);
+                        uvs[i] = new Vector2(pr.x / _tu, pr.y / _tv);
+                    }
+                }
+                if (Fan(v, n, uv, t, pts, normals, uvs, faceN) && _col != null) _col.Poly(pts, normals, null, faceN);
+            }
+
+            /// <summary>
+            /// Adds one flat face to parallel lists, its points fanned from the first. The fan is
+            /// wound so the face shows on faceN's side: Unity shows a face whose points go
+            /// clockwise as seen, and Newell's sum of the edges' cross products then points at the
+            /// viewer. False, and nothing added, for a face with no area; slivers inside the fan
+            /// (a corner given twice) are left out.
+            /// </summary>
+            internal static bool Fan(List<Vector3> v, List<Vector3> n, List<Vector2> uv, List<int> t,
+                                     Vector3[] pts, Vector3[] normals, Vector2[] uvs, Vector3 faceN)
+            {
+                Vector3 w = Vector3.zero;
+                for (int i = 0; i < pts.Length; i++) w += Vector3.Cross(pts[i], pts[(i + 1) % pts.Length]);
+                if (w.sqrMagnitude < 1e-14f) return false;
+                bool flip = Vector3.Dot(w, faceN) < 0f;
+                Vector3 fn = faceN.normalized;
+                int b0 = v.Count;
+                for (int i = 0; i < pts.Length; i++)
+                {
+                    v.Add(pts[i]);
+                    n.Add(normals != null && i < normals.Length ? normals[i] : fn);
+                    uv.Add(uvs[i]);
+                }
+                for (int i = 1; i + 1 < pts.Length; i++)
+                {
+                    if (Vector3.Cross(pts[i] - pts[0], pts[i + 1] - pts[0]).sqrMagnitude < 1e-14f) continue;
+                    t.Add(b0);
+                    t.Add(b0 + (flip ? i + 1 : i));
+                    t.Add(b0 + (flip ? i : i + 1));
+                }
+                return true;
+            }
+
+            public void Flat(Vector3 faceN, Vector3[] pts) { Poly(pts, null, null, faceN); }
+
+            // Seen from both sides: glass, a sail of cloth.
+            public void Both(Vector3 faceN, Vector3[] pts)
+            {
+                Flat(faceN, pts);
+                Flat(-faceN, pts);
+            }
+
+            public void Box(Vector3 min, Vector3 max)
+            {
+                Vector3 h = (max - min) * 0.5f;
+                OBox((min + max) * 0.5f, new Vector3(h.x, 0f, 0f), new Vector3(0f, h.y, 0f), new Vector3(0f, 0f, h.z));
+            }
+
+            /// <summary>
+            /// A box round c with half-edges ha, hb and hc, which need not be square to each other.
+            /// Each face looks out along the half-edge it sits on; a zero half-edge gives a sheet
+            /// seen from both sides.
+            /// </summary>
+            public void OBox(Vector3 c, Vector3 ha, Vector3 hb, Vector3 hc)
+            {
+                Vector3[] e = { ha, hb, hc };
+                for (int k = 0; k < 3; k++)
+                {
+                    Vector3 A = e[k], B = e[(k + 1) % 3], C = e[(k + 2) % 3];
+                    Vector3 fn = Vector3.Cross(B, C).normalized;
+                    if (Vector3.Dot(fn, A) < 0f) fn = -fn;
+                    foreach (float s in new[] { 1f, -1f })
+                    {
+                        Vector3 f = c + A * s;
+                        Flat(fn * s, new[] { f - B - C, f + B - C, f + B + C, f - B + C });
+                    }
+                }
+            }
+
+            public void Cyl(Vector3 a, Vector3 b, float r, int sides) { Cone(a, b, r, r, sides, true); }
+
+            /// <summary>
+            /// A round shaft from a (radius r0) to b (radius r1), smooth round its sides; cap closes
+            /// each end that has a radius. u runs round it in metres of its girth, v along it.
+            /// </summary>
+            public void Cone(Vector3 a, Vector3 b, float r0, float r1, int sides, bool cap)
+            {
+                Vector3 d = b - a;
+                float len = d.magnitude;
+                if (len < 1e-6f || sides < 3) return;
+                Vector3 ax = d / len;
+                Vector3 p = Vector3.Cross(ax, Mathf.Abs(ax.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
+                Vector3 q = Vector3.Cross(ax, p);
+                var ring0 = new Vector3[sides];
+                var ring1 = new Vector3[sides];
+                var rad = new Vector3[sides + 1];
+                for (int i = 0; i <= sides; i++)
+                {
+                    float ang = i * Mathf.PI * 2f / sides;
+                    rad[i] = p * Mathf.Cos(ang) + q * Mathf.Sin(ang);
+                    if (i < sides) { ring0[i] = a + rad[i] * r0; ring1[i] = b + rad[i] * r1; }
+                }
+                // The side's normal leans along the axis as far as the shaft narrows.
+                float lean = (r0 - r1) / len;
+                float girth = Mathf.PI * (r0 + r1) / sides;
+                float v0 = Vector3.Dot(a, ax) / _tv, v1 = v0 + len / _tv;
+                for (int i = 0; i < sides; i++)
+                {
+                    Vector3 n0 = (rad[i] + ax * lean).normalized, n1 = (rad[i + 1] + ax * lean).normalized;
+                    Vector3 a1 = i + 1 < sides ? ring0[i + 1] : ring0[0], b1 = i + 1 < sides ? ring1[i + 1] : ring1[0];
+                    float u0 = i * girth / _tu, u1 = (i + 1) * girth / _tu;
+                    Poly(new[] { ring0[i], a1, b1, ring1[i] }, new[] { n0, n1, n1, n0 },
+                        new[] { new Vector2(u0, v0), new Vector2(u1, v0), new Vector2(u1, v1), new Vector2(u0, v1) },
+                        (rad[i] + rad[i + 1]).normalized);
+                }
+                if (!cap) return;
+                if (r0 > 0f) Flat(-ax, ring0);
+                if (r1 > 0f) Flat(ax, ring1);
+            }
+
+            public void Beam(Vector3 a, Vector3 b, Vector3 hu, Vector3 hv) { Timber(a, b, hu, hv, 0f); }
+
+            /// <summary>
+            /// A squared timber from a to b, hu and hv its half-sizes across. Its grain runs along
+            /// it in v; uOff moves each piece to its own stretch of the wood across.
+            /// </summary>
+            public void Timber(Vector3 a, Vector3 b, Vector3 hu, Vector3 hv, float uOff)
+            {
+                Vector3 d = b - a;
+                float len = d.magnitude;
+                if (len < 1e-6f) return;
+                Vector3 ax = d / len;
+                float v0 = Vector3.Dot(a, ax) / _tv, v1 = v0 + len / _tv;
+                // the four long faces: each looks along one half-size and spans the other
+                foreach (Vector3[] pair in new[] { new[] { hu, hv }, new[] { hv, hu } })
+                    foreach (float s in new[] { 1f, -1f })
+                    {
+                        Vector3 o = pair[0] * s, w = pair[1];
+                        Vector3 fn = Vector3.Cross(ax, w).normalized;
+                        if (Vector3.Dot(fn, pair[0]) < 0f) fn = -fn;
+                        fn *= s;
+                        float wl = w.magnitude / _tu;
+                        Poly(new[] { a + o - w, a + o + w, b + o + w, b + o - w }, null,
+                            new[] { new Vector2(uOff - wl, v0), new Vector2(uOff + wl, v0), new Vector2(uOff + wl, v1), new Vector2(uOff - wl, v1) },
+                            fn);
+                    }
+                // the two ends, end grain
+                Flat(-ax, new[] { a - hu - hv, a + hu - hv, a + hu + hv, a - hu + hv });
+                Flat(ax, new[] { b - hu - hv, b + hu - hv, b + hu + hv, b - hu + hv });
+            }
+
+            /// <summary>
+            /// A board: pts its face, looking along n, the board thick behind it. The grain runs
+            /// along `along` (in v); idx gives each board its own stretch of the wood across and
+            /// off shifts it along, so no two boards side by side match.
+            /// </summary>
+            public void Board(Vector3[] pts, Vector3 n, float thick, Vector3 along, int idx, float off)
+            {
+                if (pts == null || pts.Length < 3) return;
+                Vector3 fn = n.normalized;
+                Vector3 g = (along - fn * Vector3.Dot(along, fn)).normalized;
+                Vector3 x = Vector3.Cross(fn, g);
+                // the golden ratio spreads the boards' stretches evenly over the texture
+                float u0 = Mathf.Repeat(idx * 0.618034f, 1f);
+                System.Func<Vector3, Vector2> UV = p => new Vector2(Vector3.Dot(p, x) / _tu + u0, Vector3.Dot(p, g) / _tv + off);
+                int m = pts.Length;
+                var back = new Vector3[m];
+                var uvF = new Vector2[m];
+                var uvB = new Vector2[m];
+                Vector3 mid = Vector3.zero;
+                for (int i = 0; i < m; i++)
+                {
+                    back[i] = pts[i] - fn * thick;
+                    uvF[i] = UV(pts[i]);
+                    uvB[i] = UV(back[i]);
+                    mid += pts[i] / m;
+                }
+                Poly(pts, null, uvF, fn);
+                Poly(back, null, uvB, -fn);
+                for (int i = 0; i < m; i++)
+                {
+                    Vector3 p0 = pts[i], p1 = pts[(i + 1) % m];
+                    Vector3 en = Vector3.Cross(p1 - p0, fn).normalized;
+                    if (Vector3.Dot(en, (p0 + p1) * 0.5f - mid) < 0f) en = -en;
+                    Poly(new[] { p0, p1, back[(i + 1) % m], back[i] }, null, null, en);
+                }
+            }
+
+            public Mesh ToMesh(string name) { return Build(name, v, n, uv, t); }
+
+            /// <summary>
+            /// A mesh from parallel vertex lists, with 32-bit indices past 65000 vertices and the
+            /// tangents the game's normal-mapped materials need.
+            /// </summary>
+            internal static Mesh Build(string name, List<Vector3> v, List<Vector3> n, List<Vector2> uv, List<int> t)
+            {
+                var m = new Mesh { name = name };
+                if (v.Count > 65000) m.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                m.SetVertices(v);
+                m.SetNormals(n);
+                m.SetUVs(0, uv);
+                m.SetTriangles(t, 0);
+                m.RecalculateBounds();
+                m.RecalculateTangents();
+                return m;
+            }
+        }
+
+        /// <summary>
+        /// A stone the turf holds (dalkey_rocks.txt, or laid by the camp): a slab or a block, L
+        /// long, W wide and H high, turned yaw degrees, bury (0 to 0.9) of it sunk, its shape from
+        /// seed.
+        /// </summary>
+        internal sealed class DkStone
+        {
+            public bool slab;
+            public float x;
+            public float z;
+            public float L;
+            public float W;
+            public float H;
+            public float yaw;
+            public float bury;
+            public int seed;
+
+            /// <summary>
+            /// The radius of its footprint, half its longer side: the stone mesh reaches half its
+            /// length and width either way of its middle.
+            /// </summary>
+            public float Rad => 0.5f * Mathf.Max(L, W);
+        }
+
+        /// <summary>
+        /// A ground piece beyond the island's plain (dalkey_info.txt "piece"): its corner (x0, z0),
+        /// its size (sx, sz) and the paint file it is drawn from.
+        /// </summary>
+        internal sealed class DkPiece
+        {
+            public string name;
+            public string file;
+            public float x0;
+            public float z0;
+            public float sx;
+            public float sz;
+        }
+
+        /// <summary>
+        /// A uniform for the camp's people: our copies that take over parts of his (copies), the
+        /// pieces built beside them (pieces), the game's parts swapped in (torso, hips, legs; null
+        /// leaves his own), and the seven colours of the coat, the skirts and breeches, and the
+        /// legs, each in the order of Slots.
+        /// </summary>
+        internal sealed class CampUniform
+        {
+            /// <summary>
+            /// The game's character paint's colour slots, in the order every colour array keeps:
+            /// cloth, trim, the two metals, the two leathers, dark metal.
+            /// </summary>
+            public static readonly string[] Slots =
+            {
+                "_Color_Primary", "_Color_Secondary", "_Color_Metal_Primary", "_Color_Metal_Secondary",
+                "_Color_Leather_Primary", "_Color_Leather_Secondary", "_Color_Metal_Dark",
+            };
+
+            public string who;
+            public string torso;
+            public string hips;
+            public string legRight;
+            public string legLeft;
+            public string[] copies;
+            public string[] pieces;
+            public Color[] coat;
+            public Color[] hipsCols;
+            public Color[] legs;
+        }
+
+        /// <summary>
+        /// One planned part of a uniform: its data, its mesh, his bones it rides, its root bone,
+        /// and the part of his it takes over (null for a piece built beside his torso).
+        /// </summary>
+        internal sealed class UStep
+        {
+            public UniformData.Part d;
+            public Mesh mesh;
+            public Transform[] bones;
+            public Transform root;
+            public SkinnedMeshRenderer r;
+        }
+
         internal sealed partial class CampMb
         {
             /// <summary>
@@ -573,10 +984,7 @@ namespace TamarackIsland
             /// </summary>
             private Vector2 Uv(Vector3 p, Vector3 u, Vector3 v)
             {
-                float along = Vector3.Dot(p, u);
-                float across = Vector3.Dot(p, v);
-                Vector2 flat = _turned ? new Vector2(across, along) : new Vector2(along, across);
-                return new Vector2(flat.x / _tile, flat.y / _tileV);
+                return UvAt(Vector3.Dot(p, u), Vector3.Dot(p, v));
             }
 
             /// <summary>
@@ -584,6 +992,198 @@ namespace TamarackIsland
             /// vertex will get.
             /// </summary>
             public int Count => _v.Count;
+
+            /// <summary>
+            /// The texture place of a point `along` metres with the grain and `across` metres over
+            /// it, turned and tiled as this builder's wood is.
+            /// </summary>
+            private Vector2 UvAt(float along, float across)
+            {
+                Vector2 flat = _turned ? new Vector2(across, along) : new Vector2(along, across);
+                return new Vector2(flat.x / _tile, flat.y / _tileV);
+            }
+
+            private static Vector3 Axis(int i) { return i == 0 ? Vector3.right : i == 1 ? Vector3.up : Vector3.forward; }
+
+            // One face of this builder's, wound to show on n's side (LhMesh.Fan).
+            private void Add(Vector3[] pts, Vector3[] normals, Vector2[] uvs, Vector3 n)
+            {
+                if (pts != null && pts.Length >= 3) LhMesh.Fan(_v, _n, _uv, _t, pts, normals, uvs, n);
+            }
+
+            /// <summary>
+            /// A flat outline facing n, its texture laid with the grain along u and across it
+            /// along v.
+            /// </summary>
+            public void Poly(Vector3[] pts, Vector3 n, Vector3 u, Vector3 v)
+            {
+                if (pts == null || pts.Length < 3) return;
+                var uvs = new Vector2[pts.Length];
+                for (int i = 0; i < pts.Length; i++) uvs[i] = Uv(pts[i], u, v);
+                Add(pts, null, uvs, n);
+            }
+
+            public void Face(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 n, Vector3 u, Vector3 v)
+            {
+                Poly(new[] { a, b, c, d }, n, u, v);
+            }
+
+            /// <summary>
+            /// A quad (a, b, c, d) facing n whose texture is laid about `centre`: the cap of a
+            /// turned shape, a slice from its axis out to the rim (c and d both the centre).
+            /// </summary>
+            public void PatchQ(Vector3 centre, Vector3 a, Vector3 b, Vector3 n, Vector3 c, Vector3 d)
+            {
+                Vector3 nn = n.normalized;
+                Vector3 u = Vector3.Cross(nn, Mathf.Abs(nn.y) < 0.9f ? Vector3.up : Vector3.forward).normalized;
+                Vector3 v = Vector3.Cross(u, nn).normalized;
+                Vector3[] pts = { a, b, c, d };
+                var uvs = new Vector2[4];
+                for (int i = 0; i < 4; i++) uvs[i] = Uv(pts[i] - centre, u, v);
+                Add(pts, null, uvs, n);
+            }
+
+            // A box between two corners, square to the axes. Box lays every face's texture the
+            // same way whatever its shape; Timber runs the grain along its longest side, BoxLong
+            // along its longer level side (a table top, a bench).
+            public void Box(Vector3 lo, Vector3 hi) { Block(lo, hi, -1); }
+
+            public void Timber(Vector3 lo, Vector3 hi)
+            {
+                Vector3 s = hi - lo;
+                float x = Mathf.Abs(s.x), y = Mathf.Abs(s.y), z = Mathf.Abs(s.z);
+                Block(lo, hi, y >= x && y >= z ? 1 : x >= z ? 0 : 2);
+            }
+
+            public void BoxLong(Vector3 lo, Vector3 hi)
+            {
+                Vector3 s = hi - lo;
+                Block(lo, hi, Mathf.Abs(s.x) >= Mathf.Abs(s.z) ? 0 : 2);
+            }
+
+            /// <summary>
+            /// The six faces of a box. grain is the axis (0 x, 1 y, 2 z) the texture's along runs
+            /// on, wherever a face holds it; on the ends, and on every face when grain is -1, a
+            /// level face runs along x and an upright one along its level side. A side of no
+            /// thickness leaves a sheet seen from both faces.
+            /// </summary>
+            private void Block(Vector3 lo, Vector3 hi, int grain)
+            {
+                Vector3 a = Vector3.Min(lo, hi), b = Vector3.Max(lo, hi);
+                Vector3 c = (a + b) * 0.5f, h = (b - a) * 0.5f;
+                for (int ax = 0; ax < 3; ax++)
+                {
+                    int uAx = grain >= 0 && grain != ax ? grain : (ax == 0 ? 2 : 0);
+                    int vAx = 3 - ax - uAx;
+                    Vector3 B = Axis(uAx) * h[uAx], C = Axis(vAx) * h[vAx];
+                    foreach (float s in new[] { 1f, -1f })
+                    {
+                        Vector3 f = c + Axis(ax) * (h[ax] * s);
+                        Poly(new[] { f - B - C, f + B - C, f + B + C, f - B + C }, Axis(ax) * s, Axis(uAx), Axis(vAx));
+                    }
+                }
+            }
+
+            /// <summary>
+            /// A round log from a to b of radius r, smooth round its `sides` faces, the bark along
+            /// it. Its two ends go to `ends` with their rings centred (the ring picture is clamped
+            /// at its edge), or, with no ends given, to this builder's own wood.
+            /// </summary>
+            public void Log(Vector3 a, Vector3 b, float r, int sides, CampMb ends)
+            {
+                Vector3 d = b - a;
+                float len = d.magnitude;
+                if (len < 1e-6f || r <= 0f || sides < 3) return;
+                Vector3 ax = d / len;
+                Vector3 p = Vector3.Cross(ax, Mathf.Abs(ax.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
+                Vector3 q = Vector3.Cross(ax, p);
+                // Measured from the origin along the axis, so logs on one line share their bark.
+                float s0 = Vector3.Dot(a, ax), s1 = s0 + len, arc = 2f * Mathf.PI * r / sides;
+                var rad = new Vector3[sides + 1];
+                for (int i = 0; i <= sides; i++)
+                {
+                    float ang = (i % sides) * Mathf.PI * 2f / sides;
+                    rad[i] = p * Mathf.Cos(ang) + q * Mathf.Sin(ang);
+                }
+                for (int i = 0; i < sides; i++)
+                {
+                    Vector3 r0 = rad[i], r1 = rad[i + 1];
+                    Add(new[] { a + r0 * r, a + r1 * r, b + r1 * r, b + r0 * r }, new[] { r0, r1, r1, r0 },
+                        new[] { UvAt(s0, i * arc), UvAt(s0, (i + 1) * arc), UvAt(s1, (i + 1) * arc), UvAt(s1, i * arc) },
+                        (r0 + r1).normalized);
+                }
+                CampMb cap = ends ?? this;
+                cap.LogEnd(a, -ax, p, q, rad, r, ends != null);
+                cap.LogEnd(b, ax, p, q, rad, r, ends != null);
+            }
+
+            private void LogEnd(Vector3 o, Vector3 n, Vector3 p, Vector3 q, Vector3[] rad, float r, bool rings)
+            {
+                int m = rad.Length - 1;
+                var pts = new Vector3[m];
+                var uvs = new Vector2[m];
+                for (int i = 0; i < m; i++)
+                {
+                    pts[i] = o + rad[i] * r;
+                    uvs[i] = rings ? new Vector2(0.5f + 0.5f * Vector3.Dot(rad[i], p), 0.5f + 0.5f * Vector3.Dot(rad[i], q)) : Uv(pts[i], p, q);
+                }
+                Add(pts, null, uvs, n);
+            }
+
+            /// <summary>
+            /// A flat sheet on the quad (a, b, c, d), standing `thick` above it on its upper side
+            /// (roof boards over the roof line), the grain from a towards d.
+            /// </summary>
+            public void Sheet(Vector3 a, Vector3 b, Vector3 c, Vector3 d, float thick)
+            {
+                Vector3[] lo = { a, b, c, d };
+                Vector3 w = Vector3.zero;
+                for (int i = 0; i < 4; i++) w += Vector3.Cross(lo[i], lo[(i + 1) % 4]);
+                if (w.sqrMagnitude < 1e-14f) return;
+                Vector3 n = w.normalized;
+                if (n.y < 0f) n = -n;
+                // the grain up the slope, from the eave (a, b) to the ridge (d, c)
+                Vector3 u = (d - a).normalized;
+                Vector3 v = (b - a) - u * Vector3.Dot(b - a, u);
+                v = v.sqrMagnitude > 1e-12f ? v.normalized : Vector3.Cross(n, u);
+                var hi = new Vector3[4];
+                Vector3 mid = Vector3.zero;
+                for (int i = 0; i < 4; i++) { hi[i] = lo[i] + n * thick; mid += lo[i] * 0.25f; }
+                Poly(hi, n, u, v);
+                Poly(lo, -n, u, v);
+                for (int i = 0; i < 4; i++)
+                {
+                    Vector3 e0 = lo[i], e1 = lo[(i + 1) % 4];
+                    Vector3 en = Vector3.Cross(e1 - e0, n).normalized;
+                    if (Vector3.Dot(en, (e0 + e1) * 0.5f - mid) < 0f) en = -en;
+                    Poly(new[] { e0, e1, hi[(i + 1) % 4], hi[i] }, en, (e1 - e0).normalized, n);
+                }
+            }
+
+            /// <summary>
+            /// The mesh of everything added so far, kept in Own when that list is set (the camp's
+            /// own things, destroyed with it).
+            /// </summary>
+            public Mesh Mesh(string name)
+            {
+                Mesh m = LhMesh.Build(name, _v, _n, _uv, _t);
+                if (Own != null) Own.Add(m);
+                return m;
+            }
+
+            /// <summary>
+            /// The mesh put into the scene under parent, drawn in m. Null when nothing was added or
+            /// there is no material.
+            /// </summary>
+            public GameObject Make(Transform parent, string name, Material m)
+            {
+                if (_t.Count == 0 || m == null) return null;
+                var go = new GameObject(name);
+                go.transform.SetParent(parent, false);
+                go.AddComponent<MeshFilter>().sharedMesh = Mesh("tamarack camp " + name);
+                go.AddComponent<MeshRenderer>().sharedMaterial = m;
+                return go;
+            }
         }
     }
 }

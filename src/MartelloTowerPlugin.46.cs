@@ -14,6 +14,37 @@ namespace TamarackIsland
         private struct TcrFind { public int live; public int lostCount; public int stored; public ShipItem lost; public string lostWhy; public Vector3 lostAt; }
         private struct TentSite { public string why; public bool placed; public bool onDk; public Vector3 mid; public Quaternion turn; public float gLo; public float gHi; public float floor; public Transform island; public int idx; }
         private struct TobEntry { public int guide; public int group; public TobGood good; }
+        /// <summary>
+        /// The game's props gathered for one room: the readable parts per material, to be joined
+        /// into one mesh each (join), the parts that cannot be joined and go in whole (loose), and
+        /// the number of items put in (things).
+        /// </summary>
+        private sealed class PropBag
+        {
+            public readonly Dictionary<Material, List<CombineInstance>> join = new Dictionary<Material, List<CombineInstance>>();
+            public readonly List<PropPart> loose = new List<PropPart>();
+            public int things;
+        }
+        /// <summary>
+        /// A good in the trade office's ledger: its item and good numbers, its ledger group (0
+        /// what the office sells, 1 provisions, 2 stores), its name and prefab, and - measured once,
+        /// the first time a bundle of it is laid in the yard - its size, the turn it lies at and
+        /// the lift off the ground.
+        /// </summary>
+        internal sealed class TobGood
+        {
+            public int item;
+            public int good;
+            public int group;
+            public bool sells;
+            public string name;
+            public GameObject prefab;
+            public ShipItem proto;
+            public bool measured;
+            public Vector3 size;
+            public Quaternion lay = Quaternion.identity;
+            public float lift;
+        }
         private static class LhK
         {
             public const float TR0 = 4.9f, TR1 = 3.2f, TTOP = 16.5f;

@@ -12,6 +12,12 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        // The bark picture in a game file: a 512 square of DXT1 with its mips is 174776 bytes.
+        // Its file, offset and print are not known here (0: the print check refuses it).
+        const string CloverFile = "sharedassets24.assets.resS";
+        const long BarkAt = 0;
+        const int BarkBytes = 174776;
+        const uint BarkPrint = 0;
         Texture2D _dkLogBarkTex;
         string _dkBarkSaid;
         Color _dkBarkLin;
@@ -461,11 +467,11 @@ namespace TamarackIsland
                             float rw = upro * (1f - CreekBank * wi * 0.5f);
                             Vector3 c = pt(ww);
                             var ftan = (pt(Mathf.Min(1f, ww + CreekFilm)) - pt(Mathf.Max(0f, ww - CreekFilm))).normalized;
-                            var e1 = Vector3.Cross(ftan, up).normalized, e2 = Vector3.Cross(ftan, e1);
+                            Vector3 e1 = Vector3.Cross(ftan, up).normalized, e2 = Vector3.Cross(ftan, e1);
                             for (int j = 0; j < 3; j++)
                             {
-                                float ang = j * 2f * Mathf.PI / 3f;
-                                var nor = e1 * Mathf.Cos(ang) + e2 * Mathf.Sin(ang);
+                                float an = j * 2f * Mathf.PI / 3f;
+                                var nor = e1 * Mathf.Cos(an) + e2 * Mathf.Sin(an);
                                 stems.v.Add(c + nor * rw); stems.n.Add(nor);
                                 // v is scaled by roughly the branch's length, so stem bark is
                                 // sized like the trunk bark.

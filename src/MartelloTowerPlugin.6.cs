@@ -620,6 +620,20 @@ namespace TamarackIsland
             }
         }
 
+        // How dark it is for the far lights and the keepers' stoves, 0 by day to 1 at night: the
+        // lamps' own reading of the sun, so everything lights up together.
+        internal static float FarNight()
+        {
+            float lit = 1f;
+            try
+            {
+                // Without a sun it counts as full night, as the lamps do.
+                if (Sun.sun != null) lit = Mathf.Clamp01((Sun.sun.GetNightLerp() - 0.1f) / 0.4f);
+            }
+            catch (Exception) { }
+            return lit;
+        }
+
         // --- textures taken from the game itself: one already loaded, or the raw pixels read out of the game's
         //     resource file at a known offset and checked against a print of their bytes; any failed check gives null.
         private static uint LhPrint(byte[] b)

@@ -9,6 +9,13 @@ namespace TamarackIsland
     {
         Material _lhRoof;
         string _lhPaintSaid;
+        // Brick_02 (256 square DXT1 with its mips: 43704 bytes) and its normal map in the game's
+        // files. Their offsets and prints are not known here (0: the print check refuses them).
+        const long LhBrickAt = 0;
+        const int LhBrickLen = 43704;
+        const uint LhBrickPrint = 0;
+        const long LhBrickNrmAt = 0;
+        const uint LhBrickNrmPrint = 0;
 
         // Materials for the keeper's lighthouse: the game's own stone where it is loaded,
         // otherwise rebuilt from the game's pictures; the rest made here.

@@ -8,6 +8,10 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
+        // no evidence: the fire's light's reach and the far glows' holder's name
+        const float LhReach = 40f;
+        const string LhFarName = "Dalkey lighthouse far glows (Martello Tower)";
+
         /// <summary>
         /// Builds the keeper's cabin against the tower and returns a one-line description of it. gf
         /// gives the ground height at an (x, z) point, and dy is the cabin floor's height against
@@ -465,6 +469,46 @@ namespace TamarackIsland
             var h = new GameObject(LhFarName);
             h.transform.SetParent(_dk.transform, false);
             return h.transform;
+        }
+
+        // The game's far lighthouse glow: one standing in a loaded scene with a renderer to copy
+        // (FindObjectsOfTypeAll also returns prefabs), or null when none is in memory.
+        internal static LighthouseHalo GameHalo()
+        {
+            foreach (LighthouseHalo h in Resources.FindObjectsOfTypeAll<LighthouseHalo>())
+            {
+                if (h != null && h.gameObject.scene.IsValid() && h.GetComponent<Renderer>() != null) return h;
+            }
+            return null;
+        }
+
+        // A copy of the game's far glow under parent. The game's script comes off, so only
+        // FarLightApply moves and lights it. The copy gets a material of its own for the caller to
+        // own (null when it has no renderer or material); scale is its own size and diam its width
+        // across at that size, square on.
+        internal static GameObject FarGlowCopy(LighthouseHalo src, Transform parent, string name, out Material mat, out Vector3 scale, out float diam)
+        {
+            var go = Object.Instantiate(src.gameObject, parent);
+            go.name = name;
+            go.transform.localRotation = Quaternion.identity;
+            var lh = go.GetComponent<LighthouseHalo>();
+            // DestroyImmediate, so the script is gone before it runs a frame on the copy.
+            if (lh != null) Object.DestroyImmediate(lh);
+            scale = go.transform.localScale;
+            mat = null;
+            diam = 0f;
+            var r = go.GetComponent<Renderer>();
+            if (r != null)
+            {
+                Vector3 size = r.bounds.size;
+                diam = Mathf.Max(size.x, Mathf.Max(size.y, size.z));
+                if (r.sharedMaterial != null)
+                {
+                    mat = new Material(r.sharedMaterial) { name = r.sharedMaterial.name + " (" + name + ")" };
+                    r.sharedMaterial = mat;
+                }
+            }
+            return go;
         }
     }
 }

@@ -14,10 +14,23 @@ namespace TamarackIsland
 public partial class MartelloTowerPlugin : BaseUnityPlugin
 {
     readonly DockLamp _lhDockLamp = new DockLamp();
+    readonly DockLamp _t3DockLamp = new DockLamp();
+    const float DinghyHead = 90f;   // no evidence but "the last island's east shore": the dock runs out east
+    // the footsteps on the islands' ground
+    Collider _stepCol;
+    Vector3 _stepAt;
+    float _stepNext;
+    int _stepKind;
+    float _stepBaseVol = -1f;   // -1: the game's level not yet taken (DkStepVolume puts back only >= 0)
+    bool _stepWasSnow;
+    bool _stepToldOnce;
+    static AudioClip[] _snowClips;
+    static bool _snowClipsTried;
     Transform _dkStepRoot;
     ConfigEntry<bool> _dkSnowSteps;
     ConfigEntry<int> _dkSnowStepVol;
-    static AccessTools.FieldRef<FootstepsAudio, AudioClip[]> _fsSand;
+    static AccessTools.FieldRef<FootstepsAudio, AudioClip[]> _fsSand, _fsCurrent, _fsStone;
+    static AccessTools.FieldRef<FootstepsAudio, AudioSource> _fsAudio;
 
     // The dinghy dock on the last island's east shore: built under the
     // tower's frame, and taken down with its lamp.

@@ -454,6 +454,47 @@ namespace TamarackIsland
             TowerLeaf.Register(group, pivot, HatchTurn(pivot, 95f), true);
         }
 
+        // A trapdoor's swing, in its pivot's own axes like the doors' turns: the pivot sits out on
+        // the radial at the hinge, and the lid lies inward from it, so turning by deg about
+        // Cross(up, radial) lifts the free end up and over toward the wall (past 90, it leans there).
+        private static Quaternion HatchTurn(Transform pivot, float deg)
+        {
+            Vector3 radial = pivot.localPosition;
+            radial.y = 0f;
+            Vector3 hinge = Vector3.Cross(Vector3.up, radial.normalized);
+            return Quaternion.AngleAxis(deg, Quaternion.Inverse(pivot.localRotation) * hinge);
+        }
+
+        // A ladder's wood or iron: square bars, each with its grain along it, put into the
+        // scene as one object.
+        private sealed class BoxMesh : LhMesh
+        {
+            public BoxMesh() : base(1f) { }
+
+            // A bar from a to b, w wide along `across` and d deep square to both.
+            public void Box(Vector3 a, Vector3 b, float w, float d, Vector3 across)
+            {
+                Vector3 ax = b - a;
+                if (ax.sqrMagnitude < 1e-12f) return;
+                Vector3 x = (across - ax.normalized * Vector3.Dot(across, ax.normalized)).normalized;
+                Vector3 y = Vector3.Cross(ax.normalized, x);
+                Timber(a, b, x * (w * 0.5f), y * (d * 0.5f), 0f);
+            }
+
+            // Always an object, even with nothing in it, so callers can take its mesh.
+            public GameObject Make(Transform parent, string name, Material mat, int layer, bool shadows)
+            {
+                var go = new GameObject(name);
+                go.transform.SetParent(parent, false);
+                go.layer = layer;
+                go.AddComponent<MeshFilter>().sharedMesh = ToMesh("tamarack lighthouse " + name);
+                MeshRenderer r = go.AddComponent<MeshRenderer>();
+                r.sharedMaterial = mat;
+                if (!shadows) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                return go;
+            }
+        }
+
         // A climbable ladder from foot to head, rungs every 26cm.
         private GameObject LhLadderDown(LhSet k, string name, Vector3 foot, Vector3 head, Vector3 across, Vector3 top, Vector3 bottom)
         {

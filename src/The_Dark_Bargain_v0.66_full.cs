@@ -335,6 +335,28 @@ namespace TamarackIsland
         }
 
         /// <summary>
+        /// A log cabin's roof line as BuildCampCabin draws it (its RoofTop), for a stove's
+        /// chimney to reach through: yE the eave course, half the half-span across the ridge,
+        /// ridgeZ whether the ridge runs along z. The roof rises 0.7 per metre in from the eave
+        /// line.
+        /// </summary>
+        private class CabinStoveRoof
+        {
+            public bool ridgeZ;
+            public float yE;
+            public float half;
+
+            public float Height(Vector3 p)
+            {
+                float across = ridgeZ ? p.x : p.z;
+                return yE + CabR + CreekFilm + (half - Mathf.Abs(across)) * 0.7f;
+            }
+        }
+
+        // The tiny stove's roof is a cabin roof the same way.
+        private sealed class TinyStoveRoof : CabinStoveRoof { }
+
+        /// <summary>
         /// Places a cabin stove on an iron board against one wall. With the ridge along z it goes
         /// against the +x wall turned 90; otherwise it goes against the -z wall turned 180.
         /// </summary>

@@ -7,6 +7,175 @@ using UnityEngine;
 namespace TamarackIsland
 {
     /// <summary>
+    /// A clickable piece of a door, casement, shutter, trapdoor or tent flap. Pieces belong to a
+    /// named group, and a click swings every hinge of the group between its home turn and its
+    /// other one. Where each group stands is kept in the save - a hatch under its ladder's key,
+    /// as LadderRig keeps it, anything else under "MartelloTower.Leaf." and the group's name -
+    /// and put back once after every load.
+    /// </summary>
+    public sealed class TowerLeaf : GoPointerButton
+    {
+        public string group;
+
+        /// <summary>
+        /// A group's hinges with their two turns (home, other: same index as hinges), where it
+        /// stands (atOther), what it started at when built, and its pieces.
+        /// </summary>
+        public sealed class Group
+        {
+            public bool atOther;
+            public readonly List<Transform> hinges = new List<Transform>();
+            public readonly List<Quaternion> home = new List<Quaternion>();
+            public readonly List<Quaternion> other = new List<Quaternion>();
+            internal readonly List<TowerLeaf> pieces = new List<TowerLeaf>();
+            internal bool start;
+            internal int swungFrame = -1;   // one swing step a frame, however many pieces
+            internal int epoch = -1;        // the load its saved place was last read for
+        }
+
+        public static readonly Dictionary<string, Group> Groups = new Dictionary<string, Group>();
+
+        // A leaf swings 130 degrees a second: a door's 90 in about 0.7 s.
+        private const float Swing = 130f;
+        private const string KeyStem = "MartelloTower.Leaf.";
+        private int _clickFrame = -1;
+
+        public override void Start()
+        {
+            base.Start();
+        }
+
+        private static Group Find(string name)
+        {
+            Group g;
+            if (!Groups.TryGetValue(name, out g)) { g = new Group(); Groups[name] = g; }
+            return g;
+        }
+
+        /// <summary>A piece made clickable for its group (its group must be set first).</summary>
+        public static void AddPiece(TowerLeaf piece)
+        {
+            if (piece == null || piece.group == null) return;
+            Find(piece.group).pieces.Add(piece);
+        }
+
+        /// <summary>
+        /// A hinge for the group: home is the turn it has now, other that turned further by
+        /// `turn` about the hinge's own axes (as HatchTurn and the doors' yaw give it). The first
+        /// hinge of a group sets where the group starts; later ones are put where it stands.
+        /// </summary>
+        public static void Register(string group, Transform hinge, Quaternion turn, bool startOpen)
+        {
+            if (group == null || hinge == null) return;
+            Group g = Find(group);
+            if (g.hinges.Count == 0) { g.atOther = startOpen; g.start = startOpen; }
+            Quaternion home = hinge.localRotation;
+            g.hinges.Add(hinge);
+            g.home.Add(home);
+            g.other.Add(home * turn);
+            hinge.localRotation = g.atOther ? home * turn : home;
+        }
+
+        /// <summary>Forgets every group whose name starts with prefix (its building taken down).</summary>
+        public static void ClearGroups(string prefix)
+        {
+            var gone = new List<string>();
+            foreach (string k in Groups.Keys)
+                if (prefix == null || k.StartsWith(prefix, StringComparison.Ordinal)) gone.Add(k);
+            foreach (string k in gone) Groups.Remove(k);
+        }
+
+        public override void OnActivate() { Toggle(); }
+
+        public override void OnActivate(GoPointer activatingPointer) { Toggle(); }
+
+        private void Toggle()
+        {
+            // The game may call both forms of OnActivate for one click.
+            if (_clickFrame == Time.frameCount) return;
+            _clickFrame = Time.frameCount;
+            try
+            {
+                Group g;
+                if (group == null || !Groups.TryGetValue(group, out g)) return;
+                bool open = !g.atOther;
+                // Light 1's main door (LhMainDoor's group) stays shut while the lighthouse is for sale.
+                MartelloTowerPlugin p = MartelloTowerPlugin.Instance;
+                if (open && group == "lh.1.door.main" && p != null && p.LhLocked)
+                {
+                    Note("Locked. The lighthouse is for sale - see the board on the door.");
+                    return;
+                }
+                // A hatch with its ladder let down through it cannot shut.
+                LadderRig rig;
+                if (!open && LadderRig.ByTrap.TryGetValue(group, out rig) && rig != null && !rig.isStowed && !rig.locked)
+                {
+                    Note("The ladder stands in the hatch. Stow it from the top first.");
+                    return;
+                }
+                g.atOther = open;
+                Keep(group, g);
+                if (UISoundPlayer.instance != null) UISoundPlayer.instance.PlayUIClickSound();
+            }
+            catch (Exception e)
+            {
+                if (MartelloTowerPlugin.Log != null) MartelloTowerPlugin.Log.LogWarning("Tamarack: the " + description + " (" + group + ") - " + e.Message);
+            }
+        }
+
+        private static void Keep(string name, Group g)
+        {
+            if (LadderRig.ByTrap.ContainsKey(name)) { LadderRig.KeepHatch(name, g.atOther); return; }
+            if (GameState.modData == null) return;
+            try { GameState.modData[KeyStem + name] = g.atOther ? "open" : "shut"; } catch (Exception) { }
+        }
+
+        // Once per load: the group put where the save has it, or where it started when the save
+        // has nothing. A hatch under a ladder is left to LadderKeeper.
+        private void Restore(Group g)
+        {
+            if (g.epoch == TowerFireplace.LoadEpoch || GameState.modData == null || GameState.currentlyLoading || !GameState.playing) return;
+            g.epoch = TowerFireplace.LoadEpoch;
+            if (LadderRig.ByTrap.ContainsKey(group)) return;
+            string v;
+            bool open = GameState.modData.TryGetValue(KeyStem + group, out v) && !string.IsNullOrEmpty(v) ? v == "open" : g.start;
+            if (open == g.atOther) return;
+            g.atOther = open;
+            for (int i = 0; i < g.hinges.Count; i++)
+                if (g.hinges[i] != null) g.hinges[i].localRotation = open ? g.other[i] : g.home[i];
+        }
+
+        private void Update()
+        {
+            Group g;
+            if (group == null || !Groups.TryGetValue(group, out g) || g.swungFrame == Time.frameCount) return;
+            g.swungFrame = Time.frameCount;
+            try
+            {
+                Restore(g);
+                // Each hinge turns towards where the group stands, at most Swing degrees a second.
+                float step = Swing * Time.deltaTime;
+                for (int i = 0; i < g.hinges.Count; i++)
+                {
+                    Transform h = g.hinges[i];
+                    if (h == null) continue;
+                    Quaternion want = g.atOther ? g.other[i] : g.home[i], now = h.localRotation;
+                    float dot = Mathf.Min(1f, Mathf.Abs(now.x * want.x + now.y * want.y + now.z * want.z + now.w * want.w));
+                    float left = 2f * Mathf.Acos(dot) * Mathf.Rad2Deg;
+                    if (left < 0.01f) { if (dot < 1f) h.localRotation = want; continue; }
+                    h.localRotation = Quaternion.Slerp(now, want, Mathf.Min(1f, step / left));
+                }
+            }
+            catch (Exception) { }
+        }
+
+        private static void Note(string s)
+        {
+            try { if (NotificationUi.instance != null) NotificationUi.instance.ShowNotification(s); } catch (Exception) { }
+        }
+    }
+
+    /// <summary>
     /// A ladder with a down position and a stowed one. "stow" and "let down"
     /// swap between them, and where it was left is kept in the save.
     /// </summary>
@@ -318,6 +487,45 @@ namespace TamarackIsland
                     if (MartelloTowerPlugin.Log != null)
                         MartelloTowerPlugin.Log.LogWarning("Tamarack: the " + r.name + " from the save - " + e.Message);
                 }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Rides a stowed ladder: should the player turn up in the room under its hatch - feet
+    /// between yLo and yHi in the tower's frame, within rMax of its axis - while the ladder lies
+    /// stowed above with no way up, the ladder is let down.
+    /// </summary>
+    internal sealed class LhLadderGuard : MonoBehaviour
+    {
+        internal Transform frame;
+        internal LadderRig rig;
+        internal float yLo;
+        internal float yHi;
+        internal float rMax;
+        private float _next;
+
+        private void Update()
+        {
+            // Twice a second is soon enough for someone standing below.
+            if (Time.time < _next) return;
+            _next = Time.time + 0.5f;
+            try
+            {
+                if (rig == null || frame == null || !rig.isStowed || rig.locked || GameState.currentlyLoading || !GameState.playing) return;
+                CharacterController cc = Refs.charController;
+                if (cc == null) return;
+                Transform t = cc.transform;
+                float h = cc.height * Mathf.Abs(t.lossyScale.y);
+                Vector3 feet = frame.InverseTransformPoint(t.TransformPoint(cc.center) - Vector3.up * (h * 0.5f));
+                if (feet.y < yLo || feet.y > yHi || feet.x * feet.x + feet.z * feet.z > rMax * rMax) return;
+                rig.LetDown();
+                if (MartelloTowerPlugin.Log != null)
+                    MartelloTowerPlugin.Log.LogInfo("Tamarack: the " + rig.name + " let down - you were below it with it stowed above.");
+            }
+            catch (Exception e)
+            {
+                if (MartelloTowerPlugin.Log != null) MartelloTowerPlugin.Log.LogWarning("Tamarack: the " + (rig != null ? rig.name : "ladder") + "'s guard - " + e.Message);
             }
         }
     }

@@ -527,3 +527,71 @@ namespace AlveLia
         private static void Say(string s) { try { if (_log != null) _log(s); } catch (Exception) { } }
     }
 }
+
+namespace AlveLia
+{
+    using BepInEx.Configuration;
+
+    /// <summary>
+    /// the block of save numbers our mods keep their houses in, 1200 to 1399 - above the
+    /// game's own - and the game's save table (SaveLoadManager's objects, indexed by save
+    /// number) made long enough to hold it. Until the table is grown, a house numbered in
+    /// the block is outside it and cannot be saved.
+    /// </summary>
+    internal static class SaveBlock
+    {
+        internal const int Lowest = 1200, Highest = 1399;
+
+        private static FieldInfo _table;
+        private static bool _looked;
+
+        /// <summary>
+        /// An F1 setting holding the save number `what` is kept under, limited to the block.
+        /// The number must be fresh - one nothing else in the game or another mod saves under.
+        /// </summary>
+        internal static ConfigEntry<int> Fresh(ConfigFile cfg, string section, string key, int number, string what)
+        {
+            return cfg.Bind(section, key, number, new ConfigDescription(
+                "The number " + what + " is kept under in the game's save (" + Lowest + " to " + Highest
+                + ", a block above the game's own). Change it only when another mod uses the same number, "
+                + "and before a new game: what a save holds under the old number stays there. Read when the game starts.",
+                new AcceptableValueRange<int>(Lowest, Highest)));
+        }
+
+        /// <summary>
+        /// Grows the save table to hold every number of the block, keeping what it holds.
+        /// False while there is no SaveLoadManager yet, or when its table cannot be found.
+        /// Cheap once grown, so it may be called before every use of the table.
+        /// </summary>
+        internal static bool EnsureTable()
+        {
+            SaveLoadManager m = SaveLoadManager.instance;
+            if (m == null) return false;
+            SaveableObject[] t = m.GetCurrentObjects();
+            if (t != null && t.Length > Highest) return true;
+            FieldInfo f = Table();
+            if (f == null) return false;
+            var grown = new SaveableObject[Highest + 1];
+            if (t != null) Array.Copy(t, grown, t.Length);
+            f.SetValue(m, grown);
+            return true;
+        }
+
+        // The table's private field: "currentObjects", or else the manager's one array of
+        // saveable objects.
+        private static FieldInfo Table()
+        {
+            if (_looked) return _table;
+            _looked = true;
+            FieldInfo f = AccessTools.Field(typeof(SaveLoadManager), "currentObjects");
+            if (f == null || f.FieldType != typeof(SaveableObject[]))
+            {
+                f = null;
+                foreach (FieldInfo c in typeof(SaveLoadManager).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                    if (c.FieldType == typeof(SaveableObject[])) { f = c; break; }
+            }
+            _table = f;
+            return f;
+        }
+    }
+}

@@ -73,6 +73,8 @@ namespace UnityEngine
         // What the bundle holds, by asset name.
         public readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
         public T LoadAsset<T>(string name) where T : Object => assets.TryGetValue(name, out var o) ? o as T : null;
+        // No bundle format is read here: a file that is there gives an empty bundle, none gives null.
+        public static AssetBundle LoadFromFile(string path) => System.IO.File.Exists(path) ? new AssetBundle { name = System.IO.Path.GetFileName(path) } : null;
     }
 
     // The meshes and components of GameObject.CreatePrimitive, sized as Unity's: cube 1, sphere and cylinder

@@ -168,6 +168,14 @@ namespace UnityEngine
             public float startLifetime;
         }
 
+        public struct EmitParams
+        {
+            public Vector3 position;
+            public Vector3 velocity;
+            public float startSize;
+            public float startLifetime;
+        }
+
         private MainModule _main;
         private EmissionModule _emission;
         private ShapeModule _shape;
@@ -236,6 +244,17 @@ namespace UnityEngine
             int n = Math.Min(particles.Length, _particles.Length);
             Array.Copy(_particles, particles, n);
             return n;
+        }
+
+        // Adds count particles as the params give them (up to maxParticles); nothing moves them.
+        public void Emit(EmitParams emitParams, int count)
+        {
+            int n = Math.Max(0, Math.Min(count, main.maxParticles - _particles.Length));
+            var p = new Particle[_particles.Length + n];
+            Array.Copy(_particles, p, _particles.Length);
+            for (int i = _particles.Length; i < p.Length; i++)
+                p[i] = new Particle { position = emitParams.position, velocity = emitParams.velocity, startLifetime = emitParams.startLifetime, remainingLifetime = emitParams.startLifetime };
+            _particles = p;
         }
 
         // The first size particles of the array become the live ones (up to maxParticles).

@@ -118,7 +118,7 @@ namespace UnityEngine
         public float yMax => y + height;
         public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
 
-        public bool Contains(Vector3 p) => Contains((Vector2)p);
+        public bool Contains(Vector3 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
 
         public static bool operator ==(Rect p, Rect q) => p.Equals(q);
         public static bool operator !=(Rect p, Rect q) => !p.Equals(q);

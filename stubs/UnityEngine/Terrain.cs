@@ -163,7 +163,33 @@ namespace UnityEngine
         {
             this.detailResolution = Mathf.Clamp(detailResolution, 0, 4048);
             detailResolutionPerPatch = Mathf.Clamp(resolutionPerPatch, 8, 128);
+            _detail.Clear();
         }
+
+        // The grass and flower kinds, and per kind a density map of detailResolution squared ([y, x]).
+        public DetailPrototype[] detailPrototypes { get; set; } = new DetailPrototype[0];
+        readonly Dictionary<int, int[,]> _detail = new Dictionary<int, int[,]>();
+        public void SetDetailLayer(int xBase, int yBase, int layer, int[,] details)
+        {
+            if (!_detail.TryGetValue(layer, out var map)) _detail[layer] = map = new int[detailResolution, detailResolution];
+            for (int j = 0; j < details.GetLength(0); j++)
+                for (int i = 0; i < details.GetLength(1); i++)
+                    if (yBase + j < detailResolution && xBase + i < detailResolution) map[yBase + j, xBase + i] = details[j, i];
+        }
+        public int[,] GetDetailLayer(int xBase, int yBase, int width, int height, int layer)
+        {
+            var r = new int[height, width];
+            if (_detail.TryGetValue(layer, out var map))
+                for (int j = 0; j < height; j++)
+                    for (int i = 0; i < width; i++) r[j, i] = map[yBase + j, xBase + i];
+            return r;
+        }
+    }
+
+    public class DetailPrototype
+    {
+        public Texture2D prototypeTexture { get; set; }
+        public GameObject prototype { get; set; }
     }
 
     public class TerrainLayer : Object
