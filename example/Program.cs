@@ -16,9 +16,9 @@ namespace Example
                 return 2;
             }
             World.Build();
-            // A save is loaded and the player is at the helm.
-            GameState.playing = true;
             World.LoadPlugin();
+            // A save is loaded and the player is at the helm.
+            World.StartGame();
             EngineLoop.Frames(frames);
             Console.WriteLine("example: " + frames + " frames run, " + Time.time.ToString("F1") + " s of game time.");
             return 0;

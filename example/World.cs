@@ -95,6 +95,14 @@ namespace Example
             return Chainloader.Load(plugin, plugin.Assembly.Location);
         }
 
+        // Starts a game as the game's own load does: the save's needs read back (the plug-in's load hook
+        // runs), then play.
+        public static void StartGame(SaveContainer save = null)
+        {
+            SaveLoadManager.instance.LoadNeeds(save ?? new SaveContainer());
+            GameState.playing = true;
+        }
+
         // An island under the shifting world at its real place, with its horizon, its rock and, if it
         // has one, its port and market.
         static void Island(Layout s, int index, string name, float lat, float lon, PortRegion? region)
