@@ -92,7 +92,7 @@ namespace TamarackIsland
 
             }
 
-            if (_lhWinGlass == null) _lhWinGlass = MatFor(new [] { "G", "-", "-", "0.55 0.65 0.7 0.35", "1", "0.450", "Glass" });
+            if (_lhWinGlass == null) _lhWinGlass = AlveLia.GameGlass.Follow(MatFor(new [] { "G", "-", "-", "0.55 0.65 0.7 0.35", "1", "0.450", "Glass" }));
 
             if (_lhLampGlass == null)
 

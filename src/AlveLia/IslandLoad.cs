@@ -316,8 +316,8 @@ namespace AlveLia
         private readonly List<GameObject> _full = new List<GameObject>();
         private IslandHorizon _h;
         private bool _partShown = true, _fullShown = true, _started;
-        private bool _partFlag;
-        private bool _fullFlag;
+        private bool _partFlag = true;
+        private bool _fullFlag = true;
         /// <summary>
         /// Runs once. It starts ours from the game switcher's current state so they match the
         /// game's objects; the field lookups are shared by all islands.
@@ -345,9 +345,9 @@ namespace AlveLia
                     _fFullList = st.GetField("fullHideObjects", any);
                 }
                 if (_fPartFlag != null)
-                    _partFlag = (bool)_fPartFlag.GetValue(sw);
+                    _partFlag = !(bool)_fPartFlag.GetValue(sw);
                 if (_fFullFlag != null)
-                    _fullFlag = (bool)_fFullFlag.GetValue(sw);
+                    _fullFlag = !(bool)_fFullFlag.GetValue(sw);
                 _partShown = Sample(_fPartList, sw, _partFlag);
                 _fullShown = Sample(_fFullList, sw, _fullFlag);
             }
