@@ -54,6 +54,7 @@ namespace Example
             Island(s, 15, "island 15", 41.5f, 4f, PortRegion.medi);
             Island(s, AbbeyIsland, "island 34 (Aestra Abbey)", 40f, 6f, null);
             AbbeyGround(s.islands[AbbeyIsland]);
+            GameLighthouse(s.islands[1]);
             Refs.islands = s.islands;
             Port.ports = s.ports;
             // The tracker takes its islands from Refs.islands when it wakes.
@@ -206,6 +207,31 @@ namespace Example
             go.transform.localPosition = new Vector3(-256f, -5f, -256f);
         }
 
+        // The game's own lighthouse in an island's scenery: its lamp with the halo light, and its far
+        // glow (a quad the halo script shows from afar), both of which the plug-in copies.
+        static void GameLighthouse(Transform island)
+        {
+            new GameObject("light halo manager").AddComponent<LightHaloManager>();
+            var scenery = new GameObject("scenery backup");
+            scenery.transform.SetParent(island, false);
+            var lamp = new GameObject("lighthouse lamp");
+            lamp.transform.SetParent(scenery.transform, false);
+            lamp.transform.localPosition = new Vector3(0f, 45f, 0f);
+            var light = lamp.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.range = 40f;
+            lamp.AddComponent<LightHalo>();
+            var glow = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            glow.name = "lighthouse far glow";
+            UnityEngine.Object.DestroyImmediate(glow.GetComponent<Collider>());
+            glow.transform.SetParent(lamp.transform, false);
+            glow.transform.localScale = new Vector3(6f, 6f, 6f);
+            var paint = new Material(Shader.Find("Standard")) { name = "lighthouse glow" };
+            paint.SetColor("_EmissionColor", new Color(2.9f, 2.0f, 0.55f));
+            glow.GetComponent<MeshRenderer>().sharedMaterial = paint;
+            glow.AddComponent<LighthouseHalo>();
+        }
+
         static TerrainLayer Paint(string name, Color32 colour)
         {
             return new TerrainLayer { name = name, diffuseTexture = Plain(colour, name + " diffuse"), tileSize = new Vector2(8f, 8f) };
@@ -238,6 +264,8 @@ namespace Example
             Item<ShipItem>(dir, 40, "firewood", 4).AddComponent<StoveFuel>();
             Item<ShipItemStove>(dir, 41, "stove", 300);
             Item<ShipItem>(dir, 42, "blanket", 12);
+            // the cooking pot the camp's cook sets on his stove
+            Item<ShipItemSoup>(dir, 157, "cooking pot", 30);
             Map(dir);
 
             var pd = new GameObject("prefabs directory").AddComponent<PrefabsDirectory>();

@@ -403,11 +403,13 @@ namespace TamarackIsland
             _lhSale = Config.Bind(S, "Lighthouse for sale", true, "Dalkey Lighthouse (Light 1) is bought like a house: its main door shut, the for sale board on it, until it is paid; once yours, the door stands open and things left in the tower and the cabin are kept in the save. Off: its door stands open to anyone.");
             _lhPrice = Config.Bind(S, "Lighthouse price in gold", 600, new ConfigDescription("What the board on the main door asks, in gold.", new AcceptableValueRange<int>(1, 100000)));
             _lhNumberCfg = AlveLia.SaveBlock.Fresh(Config, S, "Lighthouse save number", 1252, "Dalkey Lighthouse");
+            _logs = Config.Bind(S, "Keeper's fireplace logs", 4, new ConfigDescription("How many logs the keeper's fireplace holds at once.", new AcceptableValueRange<int>(1, 12)));
+            _hoursPerLog = Config.Bind(S, "Keeper's fireplace hours a log", 3f, new ConfigDescription("How many game hours one log burns in the keeper's fireplace.", new AcceptableValueRange<float>(0.5f, 24f)));
             Config.SettingChanged += (s, e) =>
             {
-                // A new price goes straight onto the board. Either setting also flags a rebuild.
+                // A new price goes straight onto the board. Each of these settings also flags a rebuild.
                 if (e.ChangedSetting == _lhPrice && _lhPb != null) _lhPb.price = _lhPrice.Value;
-                if (e.ChangedSetting == _lhSale || e.ChangedSetting == _lhPrice) _lhRebuild = true;
+                if (e.ChangedSetting == _lhSale || e.ChangedSetting == _lhPrice || e.ChangedSetting == _logs || e.ChangedSetting == _hoursPerLog) _lhRebuild = true;
             };
         }
     }

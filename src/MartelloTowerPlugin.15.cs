@@ -50,7 +50,7 @@ namespace TamarackIsland
                 Logger.LogWarning("Tamarack: the lighthouse's save number " + n + " is one of 241 to 246 - it is NOT for sale. Choose another in F1 > Tamarack lighthouses and restart.");
                 _lhEstDead = true; return;
             }
-            if (n == TowerNumber("hb") || n == TowerNumber("dk"))
+            if (n == TowerNumber("hb") || n == TowerNumber("dk") || n == TowerNumber("t3"))
             {
                 Logger.LogWarning("Tamarack: the lighthouse's save number " + n + " is a tower's too - it is NOT for sale. Choose another in F1 and restart.");
                 _lhEstDead = true; return;

@@ -2,7 +2,7 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BepInEx.BaseUnityPlugin
     {
-        // the lighthouse fireplace's stock (no binder sets these)
+        // the lighthouse fireplace's stock (bound in BindLhSale)
         BepInEx.Configuration.ConfigEntry<int> _logs;
         BepInEx.Configuration.ConfigEntry<float> _hoursPerLog;
 
@@ -355,7 +355,7 @@ namespace TamarackIsland
             LhCol(root2, "stair walk", s.rampCol, layer);
             // Must list every mesh in the set. A mesh added to the set but not here is left out of
             // the count.
-            int tris = stone.Tris + stoneV.Tris + boards.Tris + boardsV.Tris + wood.Tris + woodV.Tris + copper.Tris + copperV.Tris + tiles.Tris + iron.Tris + soot.Tris + s.ext.Tris + s.plaster.Tris + s.brick.Tris + s.ashlar.Tris + s.green.Tris + s.greenF.Tris + s.dark.Tris + s.darkV.Tris + s.hearth.Tris + s.ceil.Tris + s.lglass.Tris + s.wglass.Tris + s.floorB.Tris + s.joist.Tris + s.gal.Tris;
+            int tris = stone.Tris + stoneV.Tris + boards.Tris + boardsV.Tris + wood.Tris + woodV.Tris + copper.Tris + copperV.Tris + tiles.Tris + iron.Tris + soot.Tris + s.ext.Tris + s.plaster.Tris + s.brick.Tris + s.ashlar.Tris + s.green.Tris + s.greenF.Tris + s.dark.Tris + s.darkV.Tris + s.hearth.Tris + s.ceil.Tris + s.brickSoot.Tris + s.mortar.Tris + s.arch[0].Tris + s.arch[1].Tris + s.arch[2].Tris + s.lglass.Tris + s.wglass.Tris + s.floorB.Tris + s.joist.Tris + s.gal.Tris;
             string fighish;
             try
             {
@@ -375,9 +375,8 @@ namespace TamarackIsland
                 smo.transform.SetParent(root2, false);
                 smo.transform.localPosition = new UnityEngine.Vector3(4.4799995f, dz + 5.6f + 0.8f - 0.1f, 7.925f);
                 tf.smokeAt = smo.transform;
-                // The key is fixed, so every lighthouse built here shares one saved fire state,
-                // whatever its name.
-                tf.saveKey = "MartelloTower.Fire.lh";
+                // One saved fire state a light, keyed by its number as its ladders are.
+                tf.saveKey = "MartelloTower.Fire.lh" + s.gp.Substring(3, 1);
                 fighish = tf.Init(WorldButtonLayer());
             }
             catch (System.Exception ex2)

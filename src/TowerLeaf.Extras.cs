@@ -479,7 +479,7 @@ namespace TamarackIsland
                         r.RestoreHatch();
                         bool now = TowerLeaf.Groups.TryGetValue(r.trapGroup, out g) && g.atOther;
                         if (was2 != now && MartelloTowerPlugin.Log != null)
-                            MartelloTowerPlugin.Log.LogInfo("Tamarack: the basement hatch as it was saved - " + (now ? "open" : "shut") + ".");
+                            MartelloTowerPlugin.Log.LogInfo("Tamarack: the " + r.name + "'s hatch as it was saved - " + (now ? "open" : "shut") + ".");
                     }
                 }
                 catch (Exception e)
