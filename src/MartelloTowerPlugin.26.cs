@@ -369,6 +369,8 @@ namespace TamarackIsland
                 new[] { "Supper's on the stove. Eat your fill - the Crown pays for it.",
                     "Sleep here the night and you'll wake fed and watered.",
                     "Keep that door shut, the fire's for all of us." }, bits);
+            // the board with the rest button on the front wall's logs, beside the door
+            bits.Add(CampInnBoard(F, V(1.1f, 1.35f, b.d * 0.5f + CabR + 0.01f), Vector3.forward));
             bits.Add(CampCarvedSign(F, b, "PUBLIC BUNK HOUSE", 2.05f, 0.42f, 0.026f));
             return "the free inn: " + string.Join("; ", bits.ToArray());
         }

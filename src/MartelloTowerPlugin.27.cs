@@ -84,7 +84,7 @@ namespace TamarackIsland
             float mult = _campStoreMult != null ? _campStoreMult.Value : 1.25f;
             Func<int, Vector3, bool> place = (item, p) => CampSpawner(F, item, p, mult);
             GameObject[] dir = PrefabsDirectory.instance.directory;
-            Func<int, bool> isItem = id => id < dir.Length && dir[id] != null && dir[id].GetComponent<ShipItem>() != null;
+            Func<int, bool> isItem = id => id >= 0 && id < dir.Length && dir[id] != null && dir[id].GetComponent<ShipItem>() != null;
             Action turnLast = () =>
             {
                 // This turns the last spawner added a quarter turn about the vertical. It is only

@@ -469,6 +469,9 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
         try
         {
+            // The game shows the hold text each frame an item is held: the packed tent is noted
+            // as held for the placing ghost.
+            if (item is ShipItem si && si.sold && item.GetComponent<TentPackageMark>() != null) TentGhostHeld(si);
             // The control line appears only on a green site and only for the packed tent.
             if (!_tgGreen || item == null || !Settings.controlsTextEnabled || ___controlsText == null || ___textRIcon == null || item.GetComponent<TentPackageMark>() == null) return;
             ___textRIcon.gameObject.SetActive(true); ___showingIcon = true;
