@@ -20,8 +20,8 @@ namespace TamarackIsland
         int _dkLooseNotes;
         bool _dkSurfFailedSaid;
         // the pier
-        Vector2 _dkPierA = PierA0;
-        Vector2 _dkPierB = PierB0;
+        Vector2 _dkPierA;
+        Vector2 _dkPierB;
         float _dkPierHead;
         bool _dkPierSteps = true;   // the pier comes "with steps up the bank at its head" (the text of the 'Pier at Boat Harbour' setting, BindDalkey)
 

@@ -86,6 +86,7 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
 
     private void T3DockTakeDown()
     {
+        if (_t3DockGo != null) Destroy(_t3DockGo);
         _t3DockGo = null;
         _t3DockLamp.Clear();
         _t3DockWant = false;
