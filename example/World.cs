@@ -3,6 +3,7 @@
 // and the game's own assets that the plug-in copies (terrain paints, item prefabs, ports). The tests
 // build the same world through this class.
 using System;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -33,6 +34,8 @@ namespace Example
         public const int Goods = 70;
         // Item numbers the plug-in looks up in the game's list: its Medi lantern and a plain picture map.
         public const int LanternItem = 114, MapItem = 165;
+        // The game's bundles of lumber and logs (trade goods the trade office sells).
+        public const int LumberItem = 19, LogsItem = 20;
 
         // The game's real (globe) position of a latitude and longitude.
         public static Vector3 Real(float lat, float lon) { return new Vector3(lon * 9000f, 0f, (lat - 36f) * 9000f); }
@@ -75,6 +78,12 @@ namespace Example
             area.isTrigger = true;
             area.radius = 60000f;
             new GameObject("region blender").AddComponent<RegionBlender>();
+            // The game's UI: notices, its sounds, the day's accounts, the start menu and the trading book.
+            new GameObject("notification ui").AddComponent<NotificationUi>();
+            new GameObject("ui sound player").AddComponent<UISoundPlayer>();
+            new GameObject("day logs").AddComponent<DayLogs>();
+            new GameObject("start menu").AddComponent<StartMenu>();
+            TradeBook();
 
             s.prefabs = Items();
 
@@ -264,6 +273,8 @@ namespace Example
             Item<ShipItem>(dir, 40, "firewood", 4).AddComponent<StoveFuel>();
             Item<ShipItemStove>(dir, 41, "stove", 300);
             Item<ShipItem>(dir, 42, "blanket", 12);
+            Item<ShipItem>(dir, LumberItem, "lumber", 8000).AddComponent<Good>();
+            Item<ShipItem>(dir, LogsItem, "logs", 12000).AddComponent<Good>();
             // the cooking pot the camp's cook sets on his stove
             Item<ShipItemSoup>(dir, 157, "cooking pot", 30);
             Map(dir);
@@ -271,6 +282,59 @@ namespace Example
             var pd = new GameObject("prefabs directory").AddComponent<PrefabsDirectory>();
             pd.directory = dir;
             return pd;
+        }
+
+        // The game's trading book: its pages (hidden until opened) with the goods list, buy and sell, page
+        // arrows and close buttons, their texts and the book's four button looks.
+        static void TradeBook()
+        {
+            var book = new GameObject("economy ui").AddComponent<EconomyUI>();
+            var pages = new GameObject("trade book pages");
+            pages.transform.SetParent(book.transform, false);
+            pages.SetActive(false);
+            Func<string, TextMesh> text = name =>
+            {
+                var t = new GameObject(name).AddComponent<TextMesh>();
+                t.transform.SetParent(pages.transform, false);
+                return t;
+            };
+            Func<string, EconomyUIButton.ButtonFunction, EconomyUIButton> button = (name, what) =>
+            {
+                var g = GameObject.CreatePrimitive(PrimitiveType.Quad);
+                g.name = name;
+                g.transform.SetParent(pages.transform, false);
+                var b = g.AddComponent<EconomyUIButton>();
+                var t = new GameObject("text").AddComponent<TextMesh>();
+                t.transform.SetParent(g.transform, false);
+                Set(b, "buttonFunction", what);
+                Set(b, "text", t);
+                return b;
+            };
+            var rows = new EconomyUIButton[8];
+            for (int i = 0; i < rows.Length; i++) rows[i] = button("goods button " + i, EconomyUIButton.ButtonFunction.goodsListButton);
+            var islands = text("island names");
+            islands.anchor = TextAnchor.UpperRight;
+            Set(book, "ui", pages);
+            Set(book, "buttonMaterials", new[] { "button", "button off", "button selected", "button in warehouse" }
+                .Select(n => new Material(Shader.Find("Standard")) { name = n }).ToArray());
+            Set(book, "goodsListButtons", rows);
+            Set(book, "textGoodName", text("good name"));
+            Set(book, "textIslandNames", islands);
+            Set(book, "textPageNumber", text("page number"));
+            Set(book, "textCurrency", text("currency"));
+            Set(book, "buyButton", button("buy", EconomyUIButton.ButtonFunction.buy));
+            Set(book, "sellButton", button("sell", EconomyUIButton.ButtonFunction.sell));
+            button("page left", EconomyUIButton.ButtonFunction.pageLeft);
+            button("page right", EconomyUIButton.ButtonFunction.pageRight);
+            button("close", EconomyUIButton.ButtonFunction.closeUI);
+            var bar = new GameObject("island highlight bar");
+            bar.transform.SetParent(pages.transform, false);
+            Set(book, "islandHighlightBar", bar.transform);
+        }
+
+        static void Set(object o, string field, object value)
+        {
+            o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, value);
         }
 
         // An item prefab (out of the scene) at its save number.

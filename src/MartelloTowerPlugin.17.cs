@@ -355,8 +355,8 @@ namespace TamarackIsland
         const float LhSpotReach = 300f;
         const float TcSkirt = 0.02f;          // under the dial's 0.035 strokes, over the chest's 0.013 taper
         const int TentPackageNumber = 32757;  // a free save number beside the chart's 32758
-        const int TobLumber = -1;             // the game's item numbers for lumber and logs (-1, -2: none)
-        const int TobLogs = -2;
+        const int TobLumber = 19;             // the game's item numbers for lumber and logs (CampItem tries them first, then the names)
+        const int TobLogs = 20;
         const int StoreBeef = -1;             // the game's item numbers for the store's beef, cabbage and candles (-1: none)
         const int StoreCabbage = -1;
         const int StoreCandles = -1;

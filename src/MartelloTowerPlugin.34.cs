@@ -9,7 +9,7 @@ namespace TamarackIsland
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
         GameObject _ofpFlagKept;
-        const float OfpPostZ = 1.7f;   // ChartShop's copy "ofpPostZ = 1.70f", the officer's z
+        const float OfpPostZ = 6f;     // the flag post out front: 1.5 m before the front wall (z 4.5, the door's), beside the door
 
         static Texture2D OfpDialTex(int S)
         {
