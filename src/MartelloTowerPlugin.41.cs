@@ -162,6 +162,26 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         Logger.LogInfo("Tamarack: the Tamarack wall tent pitched - " + TentPlaceWords() + ", its door to compass " + eulY.ToString("F0") + " (its ground " + gLo.ToString("F2") + " to " + gHi.ToString("F2") + " m); its house " + _ctNumberCfg.Value + " there.");
     }
 
+    // TentPitch's reverse (the use key on a flap of the bought tent): the things left in it put
+    // away, the place written as packed, and its chest set down before you, yours.
+    internal void TentPack()
+    {
+        if (TentPacked) { TentNote("Your tent is packed already."); return; }
+        if (_ctPb == null || !_ctPb.isPurchased()) { TentNote("Buy the tent first."); return; }
+        var cam = Camera.main; if (cam == null) return;
+        var tpl = TentTemplate();
+        if (tpl == null) { TentNote("The tent cannot be packed (see the log)."); Logger.LogWarning("Tamarack: the tent cannot be packed - its chest is not in the game's item list."); return; }
+        _ctMode = 'p';
+        TentTakeDown(true);
+        TentPlaceWrite();
+        TentPlaceEntry();
+        var chest = UnityEngine.Object.Instantiate(tpl, cam.transform.position + cam.transform.forward * 0.8f, Quaternion.Euler(0f, cam.transform.eulerAngles.y, 0f));
+        chest.GetComponent<ShipItem>().sold = true;
+        chest.GetComponent<SaveablePrefab>().RegisterToSave();
+        TentNote("Your tent is packed in its chest.");
+        Logger.LogInfo("Tamarack: the Tamarack wall tent packed into its chest (save number " + TentPackageNumber + "); the things left in it kept in its house " + _ctNumberCfg.Value + ".");
+    }
+
     // the ONE rule for where the tent may go: near-level land, off the water, and
     // clear of anything standing there (another house, a wall, a boat). Returns null
     // when good; fills gLo/gHi.

@@ -23,7 +23,14 @@ namespace Tests
             return (under ?? CampRoot).GetComponentsInChildren<Transform>(true).First(t => t.name == name);
         }
 
-        // The game's notice board for the player, made for a test and taken away after it.
+        // The game's notice board for the player, its notice cleared: the world's (made once if it has none, and kept, as
+        // other tests read it).
+        static NotificationUi NoteUi()
+        {
+            if (NotificationUi.instance == null) new GameObject("notification ui").AddComponent<NotificationUi>();
+            Traverse.Create(NotificationUi.instance).Field("notification").SetValue(null);
+            return NotificationUi.instance;
+        }
         static string Noted(NotificationUi ui) { return Traverse.Create(ui).Field("notification").GetValue<string>(); }
 
         static T Made<T>(string name) where T : Component { return new GameObject(name).AddComponent<T>(); }
@@ -72,7 +79,7 @@ namespace Tests
         public void CampC3_BunksBoardAndCotPutThePlayerToRest()
         {
             var sleep = Made<Sleep>("sleep (test)");
-            var ui = Made<NotificationUi>("notifications (test)");
+            var ui = NoteUi();
             try
             {
                 InnBunk bunk = Part("bunk (inn)").GetComponent<InnBunk>();
@@ -91,30 +98,26 @@ namespace Tests
                 Part("cot (bed)").GetComponent<CampBed>().OnActivate();
                 Assert.True((bool)GameState.inBed);
             }
-            finally { GameState.sleeping = GameState.sleepingInTavern = false; GameState.inBed = false; Gone(sleep, ui); }
+            finally { GameState.sleeping = GameState.sleepingInTavern = false; GameState.inBed = false; Gone(sleep); }
         }
 
         [Fact]
         public void CampC4_TheInnkeeperAndTheCookTalkInTurn()
         {
-            var ui = Made<NotificationUi>("notifications (test)");
-            try
-            {
-                Transform inn = Part("bunkhouse - inn (Tamarack camp)");
-                // The keepers are the game's figures copied and dressed.
-                Assert.NotNull(Part("Modular NPC (the Gold Rock innkeeper, in uniform)", inn));
-                Assert.NotNull(Part("Modular NPC (the Oasis port's trade man, in uniform)", inn));
-                CampTalk keeper = Part("ask the innkeeper", inn).GetComponent<CampTalk>();
-                keeper.OnActivate();
-                string first = Noted(ui);
-                Assert.StartsWith("Welcome, sailor.", first);
-                EngineLoop.Frames(30);
-                keeper.OnActivate();
-                Assert.NotEqual(first, Noted(ui));
-                Part("ask the cook", inn).GetComponent<CampTalk>().OnActivate();
-                Assert.StartsWith("Supper's on the stove.", Noted(ui));
-            }
-            finally { Gone(ui); }
+            var ui = NoteUi();
+            Transform inn = Part("bunkhouse - inn (Tamarack camp)");
+            // The keepers are the game's figures copied and dressed.
+            Assert.NotNull(Part("Modular NPC (the Gold Rock innkeeper, in uniform)", inn));
+            Assert.NotNull(Part("Modular NPC (the Oasis port's trade man, in uniform)", inn));
+            CampTalk keeper = Part("ask the innkeeper", inn).GetComponent<CampTalk>();
+            keeper.OnActivate();
+            string first = Noted(ui);
+            Assert.StartsWith("Welcome, sailor.", first);
+            EngineLoop.Frames(30);
+            keeper.OnActivate();
+            Assert.NotEqual(first, Noted(ui));
+            Part("ask the cook", inn).GetComponent<CampTalk>().OnActivate();
+            Assert.StartsWith("Supper's on the stove.", Noted(ui));
         }
 
         [Fact]
@@ -217,7 +220,7 @@ namespace Tests
         [Fact]
         public void CampC7_TheTentAsksItsPriceInGold()
         {
-            var ui = Made<NotificationUi>("notifications (test)");
+            var ui = NoteUi();
             int gold = PlayerGold.currency[3];
             try
             {
@@ -233,7 +236,7 @@ namespace Tests
                 Assert.True(TentSale.isPurchased());
                 Assert.Equal(0, PlayerGold.currency[3]);
             }
-            finally { PlayerGold.currency[3] = gold; Unbuy(); Gone(ui); }
+            finally { PlayerGold.currency[3] = gold; Unbuy(); }
         }
 
         // A live copy of one of the game's items, bought.
@@ -287,7 +290,7 @@ namespace Tests
         {
             Transform stoveT = Part("Tiny Stove (the tent's own)");
             CampTentStove stove = stoveT.GetComponent<CampTentStove>();
-            var ui = Made<NotificationUi>("notifications (test)");
+            var ui = NoteUi();
             Sun sun = Sun.sun;
             float was = sun.globalTime; int day = GameState.day;
             var logs = new List<ShipItem>();
@@ -313,7 +316,6 @@ namespace Tests
             {
                 sun.globalTime = was; GameState.day = day;
                 Gone(logs.ToArray());
-                Gone(ui);
                 Traverse.Create(stove).Field("_logs").SetValue(0);
                 Traverse.Create(stove).Field("_nextKeep").SetValue(0f);
                 Unbuy();
@@ -379,6 +381,21 @@ namespace Tests
             finally { UnityEngine.Object.DestroyImmediate(crate); }
         }
 
+        // The chest in hand, the player on level ground west of the camp, looking south at the ground 4 m on: the use key
+        // starts the placing, and the game shows the hold text each frame it is held.
+        static void HoldToPitch(ShipItem chest, GoPointer hand, LookUI look)
+        {
+            hand.heldItem = chest; chest.held = hand;
+            RaycastHit ground;
+            Physics.Raycast(CampRoot.TransformPoint(new Vector3(-90f, 200f, 50f)), Vector3.down, out ground, 400f);
+            Host.World.player.transform.position = ground.point + new Vector3(0f, 0.5f, 4f);
+            Host.World.player.transform.rotation = Quaternion.LookRotation(Vector3.back);
+            Transform cam = Host.World.camera.transform;
+            cam.rotation = Quaternion.LookRotation(ground.point - cam.position);
+            chest.OnAltActivate();
+            for (int i = 0; i < 20; i++) { look.ShowHoldText(chest); EngineLoop.Frame(); }
+        }
+
         [Fact]
         public void CampC9_ThePackedTentIsPitchedFromItsChestWithThePlacingGhost()
         {
@@ -389,7 +406,7 @@ namespace Tests
             Vector3 stood = player.transform.position; Quaternion faced = player.transform.rotation;
             Transform cam = Host.World.camera.transform;
             Quaternion looked = cam.localRotation;
-            var ui = Made<NotificationUi>("notifications (test)");
+            var ui = NoteUi();
             var look = Made<LookUI>("look ui (test)");
             var hand = Made<GoPointer>("hand (test)");
             ShipItem chest = null;
@@ -401,16 +418,7 @@ namespace Tests
                 EngineLoop.Frames(2);
                 Assert.True(tent == null);
                 chest = Bought(32757);
-                hand.heldItem = chest; chest.held = hand;
-                // The player on level ground west of the camp, looking south at the ground 4 m on.
-                RaycastHit ground;
-                Physics.Raycast(CampRoot.TransformPoint(new Vector3(-90f, 200f, 50f)), Vector3.down, out ground, 400f);
-                player.transform.position = ground.point + new Vector3(0f, 0.5f, 4f);
-                player.transform.rotation = Quaternion.LookRotation(Vector3.back);
-                cam.rotation = Quaternion.LookRotation(ground.point - cam.position);
-                // The use key starts the placing; the game shows the hold text each frame it is held.
-                chest.OnAltActivate();
-                for (int i = 0; i < 20; i++) { look.ShowHoldText(chest); EngineLoop.Frame(); }
+                HoldToPitch(chest, hand, look);
                 GameObject ghost = Tr.Field("_tgGo").GetValue<GameObject>();
                 Assert.NotNull(ghost);
                 Assert.Equal("Use it again to pitch your tent here.", chest.lookText);
@@ -428,7 +436,59 @@ namespace Tests
             {
                 if (chest != null) Gone(chest);
                 player.transform.position = stood; player.transform.rotation = faced; cam.localRotation = looked;
-                Gone(ui, look, hand);
+                Gone(look, hand);
+                BackToCamp();
+            }
+            Assert.Equal("wall tent - sale (Tamarack camp)", Tr.Field("_ctTent").GetValue<Transform>().name);
+        }
+
+        [Fact]
+        public void CampC9_TheBoughtTentIsPackedIntoItsChestByItsFlapAndPitchedFromIt()
+        {
+            Transform tent = Part("wall tent - sale (Tamarack camp)");
+            TowerLeaf flap = Part("tent flap", tent).GetComponent<TowerLeaf>();
+            int gold = PlayerGold.currency[3];
+            GameObject player = Host.World.player;
+            Vector3 stood = player.transform.position; Quaternion faced = player.transform.rotation;
+            Transform cam = Host.World.camera.transform;
+            Quaternion looked = cam.localRotation;
+            var ui = NoteUi();
+            var look = Made<LookUI>("look ui (test)");
+            var hand = Made<GoPointer>("hand (test)");
+            ShipItem chest = null;
+            try
+            {
+                // For sale, the use key on its flap packs nothing.
+                flap.OnAltActivate(null);
+                Assert.Equal("Buy the tent first.", Noted(ui));
+                Assert.Equal("", PlaceText);
+                PlayerGold.currency[3] = 75;
+                P.CampTentBuy();
+                flap.OnAltActivate(null);
+                Assert.Equal("Your tent is packed in its chest.", Noted(ui));
+                Assert.Equal("packed", GameState.modData["MartelloTower.Tent.Place"]);
+                // Its chest is the player's, in the save, and the tent is down.
+                chest = SaveLoadManager.instance.GetCurrentPrefabs().Last(p => p.prefabIndex == 32757).GetComponent<ShipItem>();
+                Assert.NotNull(chest.GetComponent<TentPackageMark>());
+                Assert.True(chest.sold);
+                EngineLoop.Frames(2);
+                Assert.True(tent == null);
+                P.TentPack();
+                Assert.Equal("Your tent is packed already.", Noted(ui));
+                HoldToPitch(chest, hand, look);
+                chest.OnAltActivate();
+                Assert.Equal("Your tent is pitched.", Noted(ui));
+                Assert.StartsWith("dk;", PlaceText);
+                EngineLoop.Frames(3);
+                Assert.True(chest == null);
+            }
+            finally
+            {
+                if (chest != null) Gone(chest);
+                PlayerGold.currency[3] = gold;
+                player.transform.position = stood; player.transform.rotation = faced; cam.localRotation = looked;
+                Gone(look, hand);
+                Unbuy();
                 BackToCamp();
             }
             Assert.Equal("wall tent - sale (Tamarack camp)", Tr.Field("_ctTent").GetValue<Transform>().name);

@@ -238,11 +238,14 @@ namespace Tests
             try
             {
                 GameState.day = 52;   // mid-July in the islands' 92-day year
-                string log = Frames(150);
-                Assert.Contains("Dalkey's larches - 22 changed; the snow gone from the boughs", log);
+                // The wood and the winter each look every 2 s, so the snow may leave the boughs a look later.
+                string log = Frames(300);
+                Assert.Contains("Dalkey's larches - 22 changed", log);
+                Assert.Contains("the snow gone from the boughs", log);
+                Assert.False(F<bool>("_dkWoodSnow"));
                 Assert.All(stages(), s => Assert.True(s == 1 || s == 6));
             }
-            finally { GameState.day = day; EngineLoop.Frames(150); }
+            finally { GameState.day = day; EngineLoop.Frames(300); }
             Assert.True(F<bool>("_dkWoodSnow"));
             Assert.All(stages(), s => Assert.True(s == 5 || s == 6));
         }
