@@ -149,42 +149,62 @@ internal sealed class CampTentStove : MonoBehaviour
 
     private void Burn()
     {
+        if (BurnLogs(HoursGone(ref _lastClock, ref _clockSet), ref _logs, ref _burnt, hoursPerLog)) _nextKeep = 0f;
+    }
+
+    // The game hours gone since the last call, 0 when none are to burn (shared with the keeper's fire).
+    internal static float HoursGone(ref double lastClock, ref bool clockSet)
+    {
         // Game time in hours; day 2 at 5.5 gives 53.5.
         double now = Sun.sun != null ? GameState.day * 24.0 + Sun.sun.globalTime : -1.0;
         // After a load, or while there is no sun, only the baseline is taken, so time spent
         // loading burns nothing.
-        if (now < 0.0 || GameState.currentlyLoading || !_clockSet)
+        if (now < 0.0 || GameState.currentlyLoading || !clockSet)
         {
-            _lastClock = now;
-            _clockSet = now >= 0.0;
-            return;
+            lastClock = now;
+            clockSet = now >= 0.0;
+            return 0f;
         }
-        float elapsed = (float)(now - _lastClock);
-        _lastClock = now;
+        float elapsed = (float)(now - lastClock);
+        lastClock = now;
         // Gaps over 72 hours and backward jumps are dropped, not burnt.
-        if (elapsed <= 0f || elapsed > 72f || _logs <= 0) return;
-        _burnt += elapsed;
+        return elapsed <= 0f || elapsed > 72f ? 0f : elapsed;
+    }
+
+    // Burns the logs for `elapsed` game hours; true when one burnt out (shared with the keeper's fire).
+    internal static bool BurnLogs(float elapsed, ref int logs, ref float burnt, float hoursPerLog)
+    {
+        if (elapsed <= 0f || logs <= 0) return false;
+        burnt += elapsed;
+        bool gone = false;
         // Each full hoursPerLog uses one log. With 3 hours per log and 3 logs, 7 hours leaves 1
         // log with 1 hour burnt.
-        while (_logs > 0 && _burnt >= hoursPerLog)
+        while (logs > 0 && burnt >= hoursPerLog)
         {
-            _burnt -= hoursPerLog;
-            _logs--;
-            _nextKeep = 0f;
+            burnt -= hoursPerLog;
+            logs--;
+            gone = true;
         }
         // An empty stove keeps no partial burn.
-        if (_logs == 0) _burnt = 0f;
+        if (logs == 0) burnt = 0f;
+        return gone;
     }
 
     private void Consume()
     {
-        foreach (ShipItem ss in _pending)
+        Consume(_pending);
+    }
+
+    // Drops and destroys the logs put in (shared with the keeper's fire).
+    internal static void Consume(List<ShipItem> pending)
+    {
+        foreach (ShipItem ss in pending)
         {
             if (ss == null) continue;
             if (ss.held != (UnityEngine.Object)null) ss.held.DropItem();
             ss.DestroyItem();
         }
-        _pending.Clear();
+        pending.Clear();
     }
 
     private void KeepTick()
@@ -203,9 +223,15 @@ internal sealed class CampTentStove : MonoBehaviour
     private void Keep()
     {
         _nextKeep = Time.time + 5f;
-        // Saved as "logs;burnt" in invariant culture, with "R" so the float reads back exactly.
-        try { GameState.modData[saveKey] = _logs.ToString(CultureInfo.InvariantCulture) + ";" + _burnt.ToString("R", CultureInfo.InvariantCulture); }
+        try { GameState.modData[saveKey] = KeptText(_logs, _burnt); }
         catch (Exception) { }
+    }
+
+    // A fire's save text (shared with the keeper's fire): "logs;burnt" in invariant culture,
+    // with "R" so the float reads back exactly.
+    internal static string KeptText(int logs, float burnt)
+    {
+        return logs.ToString(CultureInfo.InvariantCulture) + ";" + burnt.ToString("R", CultureInfo.InvariantCulture);
     }
 
     private void Restore()
@@ -219,16 +245,29 @@ internal sealed class CampTentStove : MonoBehaviour
             Keep();
             return;
         }
+        int L;
+        float b;
+        // An unreadable log count leaves the current state unchanged.
+        if (!ReadKept(raw, cap, out L, out b)) return;
+        _logs = L;
+        _burnt = b;
+        if (_logs > 0) Info("Tamarack: the Tamarack tent's stove as it was saved - " + _logs.ToString() + " / " + cap.ToString() + " logs, burning.");
+    }
+
+    // Reads KeptText back; false, nothing read, for an unreadable count (shared with the keeper's fire).
+    internal static bool ReadKept(string raw, int cap, out int logs, out float burnt)
+    {
         string[] p = raw.Split(';');
         int L;
         float b = 0f;
-        // An unreadable log count leaves the current state unchanged.
-        if (p.Length < 1 || !int.TryParse(p[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out L)) return;
+        logs = 0;
+        burnt = 0f;
+        if (p.Length < 1 || !int.TryParse(p[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out L)) return false;
         if (p.Length > 1) float.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out b);
         // A saved count above cap is cut to cap.
-        _logs = Mathf.Clamp(L, 0, cap);
-        _burnt = Mathf.Max(0f, b);
-        if (_logs > 0) Info("Tamarack: the Tamarack tent's stove as it was saved - " + _logs.ToString() + " / " + cap.ToString() + " logs, burning.");
+        logs = Mathf.Clamp(L, 0, cap);
+        burnt = Mathf.Max(0f, b);
+        return true;
     }
 
     private void OnDestroy()
@@ -263,30 +302,16 @@ internal sealed class CampTentStove : MonoBehaviour
 
 /// <summary>
 /// The tent stove's click box: a held log goes into the fire, held food onto the stove. Its hover
-/// text follows the stove (as TowerFireplaceMouth does for the keeper's fire).
+/// text follows the stove by TowerFireplaceMouth.Refresh, as the keeper's fire's does.
 /// </summary>
 internal sealed class CampTentStoveButton : GoPointerButton
 {
     internal CampTentStove stove;
     private float _next;
 
-    public override void Start()
-    {
-        base.Start();
-    }
-
     private void Update()
     {
-        // Ten times a second while looked at, once a second otherwise.
-        if (Time.time < _next) return;
-        _next = Time.time + (isLookedAt ? 0.1f : 1f);
-        try
-        {
-            PickupableItem held = isLookedAt && pointedAtBy != null ? pointedAtBy.GetHeldItem() : null;
-            if (stove != null) description = stove.LookText(held);
-            lookText = "";
-        }
-        catch (Exception) { }
+        TowerFireplaceMouth.Refresh(this, ref _next, stove, (s, held) => s.LookText(held));
     }
 
     public override bool OnItemClick(PickupableItem heldItem)

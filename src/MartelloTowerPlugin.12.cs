@@ -331,19 +331,9 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         m.color = new Color(Flt(c[0], 1f), Flt(c[1], 1f), Flt(c[2], 1f), c.Length > 3 ? Flt(c[3], 1f) : 1f);
         m.SetFloat("_Glossiness", Flt(row[5], 0f));
         m.SetFloat("_Metallic", 0f);
+        // Glass: the Standard shader's Fade mode, set up as the lighthouse's own glass is.
         if (row[4] == "1")
-        {
-            // Glass: the Standard shader's Fade mode, set up as the lighthouse's own glass is.
-            if (m.HasProperty("_Mode"))
-                m.SetFloat("_Mode", 3f);
-            m.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
-            m.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
-            m.SetInt("_ZWrite", 0);
-            m.DisableKeyword("_ALPHATEST_ON");
-            m.EnableKeyword("_ALPHABLEND_ON");
-            m.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-            m.renderQueue = 3000;
-        }
+            Blended(m, 3f);
         // A plain-coloured row of the map (Iron, Soot, ...) is known to the texture look by its
         // name; the textured ones by their pictures, signed above.
         _lhRowMats[key] = AlveLia.TextureLook.SigMat(m, "map|" + row[0]);

@@ -54,6 +54,20 @@ namespace TamarackIsland
         {
             if (_capFolded != null) return _capFolded;
             var hung = CaptainHungMesh();
+            var folded = Folded(hung, "tamarack captain's coat lying");
+            folded.subMeshCount = 2;
+            // The two submeshes are copied as they are, so the hung mesh must have at least two.
+            folded.SetTriangles(hung.GetTriangles(0), 0);
+            folded.SetTriangles(hung.GetTriangles(1), 1);
+            folded.RecalculateBounds();
+            _capFolded = folded;
+            return folded;
+        }
+        // A hung coat (the captain's or the lieutenant's) turned to lie flat, pressed to LhStrength
+        // of its height and centred on itself: its places, normals and uv, named `name`, with no
+        // triangles yet
+        private static Mesh Folded(Mesh hung, string name)
+        {
             var verts = hung.vertices;
             var norms = hung.normals;
             // A turn of -90° about x lays the hung coat flat, so y after the turn is the height
@@ -77,13 +91,7 @@ namespace TamarackIsland
             // The coat is centred on its own middle, so it rests around its pivot wherever it is
             // placed.
             for (int i = 0; i < verts.Length; i++) verts[i] -= centre;
-            var folded = new Mesh { name = "tamarack captain's coat lying", vertices = verts, normals = norms, uv = hung.uv, subMeshCount = 2 };
-            // The two submeshes are copied as they are, so the hung mesh must have at least two.
-            folded.SetTriangles(hung.GetTriangles(0), 0);
-            folded.SetTriangles(hung.GetTriangles(1), 1);
-            folded.RecalculateBounds();
-            _capFolded = folded;
-            return folded;
+            return new Mesh { name = name, vertices = verts, normals = norms, uv = hung.uv };
         }
         // The captain's coat's paint: two copies of the game's worn male tunic material (coat and skirts),
         // recoloured with the uniform's colours, each made once
@@ -568,28 +576,14 @@ namespace TamarackIsland
             _lcHungMesh = mesh;
             return mesh;
         }
-        // The lieutenant's coat folded, as the captain's is (CaptainFoldedMesh): the hung coat
+        // The lieutenant's coat folded, as the captain's is (Folded): the hung coat
         // turned to lie flat, pressed to LhStrength of its height and centred on itself; made once
         private static Mesh CoatItemMesh()
         {
             if (_lcFolded != null) return _lcFolded;
             var hung = CoatHungMesh();
-            var verts = hung.vertices;
-            var norms = hung.normals;
-            var turn = Quaternion.Euler(-90f, 0f, 0f);
-            for (int i = 0; i < verts.Length; i++)
-            {
-                var v = turn * verts[i];
-                verts[i] = new Vector3(v.x, v.y * LhStrength, v.z);
-                var n = turn * norms[i];
-                // The pressed height's inverse keeps the normals square to the pressed surface.
-                norms[i] = new Vector3(n.x, n.y / LhStrength, n.z).normalized;
-            }
-            var box = new Bounds(verts[0], Vector3.zero);
-            foreach (var v in verts) box.Encapsulate(v);
-            var centre = box.center;
-            for (int i = 0; i < verts.Length; i++) verts[i] -= centre;
-            var folded = new Mesh { name = "tamarack naval lieutenant's coat folded (Harlan, CC-BY 4.0)", vertices = verts, normals = norms, uv = hung.uv, triangles = hung.triangles };
+            var folded = Folded(hung, "tamarack naval lieutenant's coat folded (Harlan, CC-BY 4.0)");
+            folded.triangles = hung.triangles;
             folded.RecalculateBounds();
             folded.RecalculateTangents();
             _lcFolded = folded;

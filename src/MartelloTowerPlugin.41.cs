@@ -470,17 +470,24 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
     private static Material Glass()
     {
         var m = new Material(Shader.Find("Standard")) { name = "tamarack glass", color = new Color(0.72f, 0.85f, 0.95f, 0.32f) };
-        if (m.HasProperty("_Mode")) m.SetFloat("_Mode", 3f);
+        Blended(m, 3f);
+        if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0.85f);
+        return m;
+    }
+
+    // A Standard material switched to a blended mode (_Mode 2 fade, 3 transparent) as the
+    // lighthouse's glass is: alpha blending, no depth write, in Unity's Transparent queue, drawn
+    // after the opaque world.
+    internal static void Blended(Material m, float mode)
+    {
+        if (m.HasProperty("_Mode")) m.SetFloat("_Mode", mode);
         m.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
         m.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
         m.SetInt("_ZWrite", 0);
-        if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0.85f);
         m.DisableKeyword("_ALPHATEST_ON");
         m.EnableKeyword("_ALPHABLEND_ON");
         m.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-        // Unity's Transparent queue, drawn after the opaque world.
         m.renderQueue = 3000;
-        return m;
     }
 
     // on a good (green) site the held packed tent's hold text gets a "pitch tent"

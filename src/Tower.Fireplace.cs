@@ -20,17 +20,24 @@ namespace TamarackIsland
 
         private void Update()
         {
+            Refresh(this, ref _next, fire, (f, held) => f.LookText(held));
+        }
+
+        // A click box's hover text from its owner's look, none while there is no owner (shared
+        // with the camp's stove button).
+        internal static void Refresh<T>(GoPointerButton b, ref float next, T owner, Func<T, PickupableItem, string> look) where T : UnityEngine.Object
+        {
             // Refreshes ten times a second while looked at, once a second otherwise.
-            if (Time.time < _next) return;
-            _next = Time.time + (isLookedAt ? 0.1f : 1f);
+            if (Time.time < next) return;
+            next = Time.time + (b.isLookedAt ? 0.1f : 1f);
 
             try
             {
                 // A held item counts only while this is looked at with a pointer on it.
-                PickupableItem held = isLookedAt && pointedAtBy != null ? pointedAtBy.GetHeldItem() : null;
-                if (fire != null) description = fire.LookText(held);
+                PickupableItem held = b.isLookedAt && b.pointedAtBy != null ? b.pointedAtBy.GetHeldItem() : null;
+                if (owner != null) b.description = look(owner, held);
                 // The game's hover-hint is left blank.
-                lookText = "";
+                b.lookText = "";
             }
             catch (Exception) { }
         }
@@ -176,45 +183,18 @@ namespace TamarackIsland
             try { KeepTick(); } catch (Exception) { }
             if (_pending.Count > 0)
             {
-                try { Consume(); } catch (Exception) { _pending.Clear(); }
+                try { CampTentStove.Consume(_pending); } catch (Exception) { _pending.Clear(); }
             }
             try { Burn(); } catch (Exception) { }
             try { Show(); } catch (Exception) { }
         }
 
-        // Game time in hours (day 2 at 5.5 gives 53.5). Time spent loading, gaps over 72 hours
-        // and the clock going back burn nothing.
+        // Burns by game hours as the tent's stove does (time spent loading, gaps over 72 hours and
+        // the clock going back burn nothing); with no hours to a log the clock goes on, unburnt.
         private void Burn()
         {
-            double now = Sun.sun != null ? GameState.day * 24.0 + Sun.sun.globalTime : -1.0;
-            if (now < 0.0 || GameState.currentlyLoading || !_clockSet)
-            {
-                _lastClock = now;
-                _clockSet = now >= 0.0;
-                return;
-            }
-            float gone = (float)(now - _lastClock);
-            _lastClock = now;
-            if (gone <= 0f || gone > 72f || _logs <= 0 || hoursPerLog <= 0f) return;
-            _burnt += gone;
-            while (_logs > 0 && _burnt >= hoursPerLog)
-            {
-                _burnt -= hoursPerLog;
-                _logs--;
-                _nextKeep = 0f;
-            }
-            if (_logs == 0) _burnt = 0f;
-        }
-
-        private void Consume()
-        {
-            foreach (ShipItem si in _pending)
-            {
-                if (si == null) continue;
-                if (si.held != null) si.held.DropItem();
-                si.DestroyItem();
-            }
-            _pending.Clear();
+            float gone = CampTentStove.HoursGone(ref _lastClock, ref _clockSet);
+            if (hoursPerLog > 0f && CampTentStove.BurnLogs(gone, ref _logs, ref _burnt, hoursPerLog)) _nextKeep = 0f;
         }
 
         // After each load the fire is read back from the save before anything is written;
@@ -230,8 +210,7 @@ namespace TamarackIsland
             }
             if (Time.time < _nextKeep) return;
             _nextKeep = Time.time + 5f;
-            // "logs;burnt", invariant, "R" so the burn reads back exactly
-            try { GameState.modData[saveKey] = _logs.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + _burnt.ToString("R", System.Globalization.CultureInfo.InvariantCulture); }
+            try { GameState.modData[saveKey] = CampTentStove.KeptText(_logs, _burnt); }
             catch (Exception) { }
         }
 
@@ -241,13 +220,11 @@ namespace TamarackIsland
             _nextKeep = 0f;
             string raw;
             int n;
+            float b;
             if (!GameState.modData.TryGetValue(saveKey, out raw) || string.IsNullOrEmpty(raw)) { _logs = 0; _burnt = 0f; return; }
-            string[] p = raw.Split(';');
-            if (!int.TryParse(p[0], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out n)) return;
-            float b = 0f;
-            if (p.Length > 1) float.TryParse(p[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out b);
-            _logs = Mathf.Clamp(n, 0, logsHeld);
-            _burnt = Mathf.Max(0f, b);
+            if (!CampTentStove.ReadKept(raw, logsHeld, out n, out b)) return;
+            _logs = n;
+            _burnt = b;
             if (_logs > 0 && MartelloTowerPlugin.Log != null)
                 MartelloTowerPlugin.Log.LogInfo("Tamarack: the keeper's fire as it was saved - " + _logs + " / " + logsHeld + " logs, burning.");
         }
@@ -368,23 +345,14 @@ namespace TamarackIsland
             main.startSize = new ParticleSystem.MinMaxCurve(0.12f, 0.24f);
             main.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 0.55f, 0.18f, 0.8f), new Color(1f, 0.8f, 0.4f, 0.8f));
             main.maxParticles = 120;
-            // a wide, low cone turned to rise straight up
-            var shape = ps.shape;
-            shape.enabled = true;
-            shape.shapeType = ParticleSystemShapeType.Cone;
-            shape.angle = 6f;
-            shape.radius = 0.16f;
-            shape.rotation = new Vector3(-90f, 0f, 0f);
+            // a wide, low cone
+            RiseCone(ps, 6f, 0.16f);
             var em = ps.emission;
             em.enabled = true;
             em.rateOverTime = 40f;
-            var col = ps.colorOverLifetime;
-            col.enabled = true;
-            var grad = new Gradient();
-            grad.SetKeys(
+            FadeOver(ps,
                 new[] { new GradientColorKey(new Color(1f, 0.85f, 0.5f), 0f), new GradientColorKey(new Color(0.9f, 0.3f, 0.08f), 1f) },
                 new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(0.9f, 0.15f), new GradientAlphaKey(0f, 1f) });
-            col.color = new ParticleSystem.MinMaxGradient(grad);
             var pr = fl.GetComponent<ParticleSystemRenderer>();
             var mat = new Material(sh) { name = "tamarack keeper's fire flames", mainTexture = Puff() };
             _own.Add(mat);
@@ -410,22 +378,13 @@ namespace TamarackIsland
             main.startSize = new ParticleSystem.MinMaxCurve(0.3f, 0.5f);
             main.startColor = new ParticleSystem.MinMaxGradient(new Color(0.3f, 0.3f, 0.31f), new Color(0.55f, 0.55f, 0.57f));
             main.maxParticles = 200;
-            var shape = ps.shape;
-            shape.enabled = true;
-            shape.shapeType = ParticleSystemShapeType.Cone;
-            shape.angle = 8f;
-            shape.radius = 0.08f;
-            shape.rotation = new Vector3(-90f, 0f, 0f);
+            RiseCone(ps, 8f, 0.08f);
             var sol = ps.sizeOverLifetime;
             sol.enabled = true;
             sol.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 4f)));
-            var col = ps.colorOverLifetime;
-            col.enabled = true;
-            var grad = new Gradient();
-            grad.SetKeys(
+            FadeOver(ps,
                 new[] { new GradientColorKey(new Color(0.86f, 0.86f, 0.87f), 0f), new GradientColorKey(Color.white, 1f) },
                 new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(0.7f, 0.08f), new GradientAlphaKey(0.4f, 0.6f), new GradientAlphaKey(0f, 1f) });
-            col.color = new ParticleSystem.MinMaxGradient(grad);
             var em = ps.emission;
             em.enabled = true;
             em.rateOverTime = 0f;
@@ -436,9 +395,30 @@ namespace TamarackIsland
             return ps;
         }
 
+        // A cone `angle` degrees wide with a `radius` foot, turned to rise straight up.
+        private static void RiseCone(ParticleSystem ps, float angle, float radius)
+        {
+            var shape = ps.shape;
+            shape.enabled = true;
+            shape.shapeType = ParticleSystemShapeType.Cone;
+            shape.angle = angle;
+            shape.radius = radius;
+            shape.rotation = new Vector3(-90f, 0f, 0f);
+        }
+
+        // The colour and alpha a particle goes through over its life.
+        private static void FadeOver(ParticleSystem ps, GradientColorKey[] colours, GradientAlphaKey[] alphas)
+        {
+            var col = ps.colorOverLifetime;
+            col.enabled = true;
+            var grad = new Gradient();
+            grad.SetKeys(colours, alphas);
+            col.color = new ParticleSystem.MinMaxGradient(grad);
+        }
+
         private void OnDestroy()
         {
-            try { if (_pending.Count > 0) Consume(); } catch (Exception) { }
+            try { if (_pending.Count > 0) CampTentStove.Consume(_pending); } catch (Exception) { }
             // The smoke hangs under the chimney top, outside this object.
             if (_smoke != null) Destroy(_smoke.gameObject);
             foreach (UnityEngine.Object o in _own)
@@ -513,14 +493,7 @@ namespace TamarackIsland
         {
             if (_unseen != null) return _unseen;
             _unseen = new Material(Shader.Find("Standard")) { name = "tamarack unseen (click boxes)", color = new Color(0f, 0f, 0f, 0f) };
-            if (_unseen.HasProperty("_Mode")) _unseen.SetFloat("_Mode", 2f);
-            _unseen.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
-            _unseen.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
-            _unseen.SetInt("_ZWrite", 0);
-            _unseen.DisableKeyword("_ALPHATEST_ON");
-            _unseen.EnableKeyword("_ALPHABLEND_ON");
-            _unseen.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-            _unseen.renderQueue = 3000;
+            MartelloTowerPlugin.Blended(_unseen, 2f);
             return _unseen;
         }
 

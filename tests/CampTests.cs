@@ -396,19 +396,26 @@ namespace Tests
             for (int i = 0; i < 20; i++) { look.ShowHoldText(chest); EngineLoop.Frame(); }
         }
 
+        // The player and the camera as they stood, the notice board, a look ui and a hand, for a test that pitches the
+        // tent from its chest; Done puts the player and camera back and takes the look ui and hand away.
+        sealed class Pitching
+        {
+            readonly Transform player = Host.World.player.transform, cam = Host.World.camera.transform;
+            readonly Vector3 stood; readonly Quaternion faced, looked;
+            internal readonly NotificationUi ui = NoteUi();
+            internal readonly LookUI look = Made<LookUI>("look ui (test)");
+            internal readonly GoPointer hand = Made<GoPointer>("hand (test)");
+            internal Pitching() { stood = player.position; faced = player.rotation; looked = cam.localRotation; }
+            internal void Done() { player.position = stood; player.rotation = faced; cam.localRotation = looked; Gone(look, hand); }
+        }
+
         [Fact]
         public void CampC9_ThePackedTentIsPitchedFromItsChestWithThePlacingGhost()
         {
             GameObject chestPrefab = PrefabsDirectory.instance.directory[32757];
             Assert.NotNull(chestPrefab.GetComponent<TentPackageMark>());
             Transform tent = Part("wall tent - sale (Tamarack camp)");
-            GameObject player = Host.World.player;
-            Vector3 stood = player.transform.position; Quaternion faced = player.transform.rotation;
-            Transform cam = Host.World.camera.transform;
-            Quaternion looked = cam.localRotation;
-            var ui = NoteUi();
-            var look = Made<LookUI>("look ui (test)");
-            var hand = Made<GoPointer>("hand (test)");
+            var at = new Pitching();
             ShipItem chest = null;
             try
             {
@@ -418,13 +425,13 @@ namespace Tests
                 EngineLoop.Frames(2);
                 Assert.True(tent == null);
                 chest = Bought(32757);
-                HoldToPitch(chest, hand, look);
+                HoldToPitch(chest, at.hand, at.look);
                 GameObject ghost = Tr.Field("_tgGo").GetValue<GameObject>();
                 Assert.NotNull(ghost);
                 Assert.Equal("Use it again to pitch your tent here.", chest.lookText);
                 Assert.True(ghost.activeSelf);
                 chest.OnAltActivate();
-                Assert.Equal("Your tent is pitched.", Noted(ui));
+                Assert.Equal("Your tent is pitched.", Noted(at.ui));
                 Assert.StartsWith("dk;", PlaceText);
                 Assert.StartsWith("dk;", GameState.modData["MartelloTower.Tent.Place"]);
                 EngineLoop.Frames(3);
@@ -435,8 +442,7 @@ namespace Tests
             finally
             {
                 if (chest != null) Gone(chest);
-                player.transform.position = stood; player.transform.rotation = faced; cam.localRotation = looked;
-                Gone(look, hand);
+                at.Done();
                 BackToCamp();
             }
             Assert.Equal("wall tent - sale (Tamarack camp)", Tr.Field("_ctTent").GetValue<Transform>().name);
@@ -448,24 +454,18 @@ namespace Tests
             Transform tent = Part("wall tent - sale (Tamarack camp)");
             TowerLeaf flap = Part("tent flap", tent).GetComponent<TowerLeaf>();
             int gold = PlayerGold.currency[3];
-            GameObject player = Host.World.player;
-            Vector3 stood = player.transform.position; Quaternion faced = player.transform.rotation;
-            Transform cam = Host.World.camera.transform;
-            Quaternion looked = cam.localRotation;
-            var ui = NoteUi();
-            var look = Made<LookUI>("look ui (test)");
-            var hand = Made<GoPointer>("hand (test)");
+            var at = new Pitching();
             ShipItem chest = null;
             try
             {
                 // For sale, the use key on its flap packs nothing.
                 flap.OnAltActivate(null);
-                Assert.Equal("Buy the tent first.", Noted(ui));
+                Assert.Equal("Buy the tent first.", Noted(at.ui));
                 Assert.Equal("", PlaceText);
                 PlayerGold.currency[3] = 75;
                 P.CampTentBuy();
                 flap.OnAltActivate(null);
-                Assert.Equal("Your tent is packed in its chest.", Noted(ui));
+                Assert.Equal("Your tent is packed in its chest.", Noted(at.ui));
                 Assert.Equal("packed", GameState.modData["MartelloTower.Tent.Place"]);
                 // Its chest is the player's, in the save, and the tent is down.
                 chest = SaveLoadManager.instance.GetCurrentPrefabs().Last(p => p.prefabIndex == 32757).GetComponent<ShipItem>();
@@ -474,10 +474,10 @@ namespace Tests
                 EngineLoop.Frames(2);
                 Assert.True(tent == null);
                 P.TentPack();
-                Assert.Equal("Your tent is packed already.", Noted(ui));
-                HoldToPitch(chest, hand, look);
+                Assert.Equal("Your tent is packed already.", Noted(at.ui));
+                HoldToPitch(chest, at.hand, at.look);
                 chest.OnAltActivate();
-                Assert.Equal("Your tent is pitched.", Noted(ui));
+                Assert.Equal("Your tent is pitched.", Noted(at.ui));
                 Assert.StartsWith("dk;", PlaceText);
                 EngineLoop.Frames(3);
                 Assert.True(chest == null);
@@ -486,8 +486,7 @@ namespace Tests
             {
                 if (chest != null) Gone(chest);
                 PlayerGold.currency[3] = gold;
-                player.transform.position = stood; player.transform.rotation = faced; cam.localRotation = looked;
-                Gone(look, hand);
+                at.Done();
                 Unbuy();
                 BackToCamp();
             }
