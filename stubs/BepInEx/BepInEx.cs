@@ -93,8 +93,5 @@ namespace BepInEx
             System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bepinex-standin-" + Environment.ProcessId);
         public static string BepInExRootPath { get { return System.IO.Path.Combine(GameRootPath, "BepInEx"); } }
         public static string ConfigPath { get { return System.IO.Path.Combine(BepInExRootPath, "config"); } }
-        public static string PluginPath { get { return System.IO.Path.Combine(BepInExRootPath, "plugins"); } }
-
-        public static void SetGameRoot(string path) { GameRootPath = System.IO.Path.GetFullPath(path); }
     }
 }

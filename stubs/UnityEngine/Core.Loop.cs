@@ -28,7 +28,6 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
     // The engine's frame loop: the one entry point that the example and tests call to run frames.
@@ -62,20 +61,6 @@ namespace UnityEngine
             Input.keysDown.Clear();
         }
         public static void Frames(int n, float deltaTime = 1f / 60f) { for (int i = 0; i < n; i++) Frame(deltaTime); }
-
-        // Destroys everything (OnDisable/OnDestroy still sent), forgets every object and resets the clock and input.
-        public static void Reset()
-        {
-            foreach (var o in Object.Snapshot())
-                if (o is GameObject g && !g._destroyed && g._transform._parent is null) DestroyNow(g);
-            foreach (var o in Object.All) o._destroyed = true;
-            Object.All.Clear();
-            Object.Dirty = false;
-            _behaviours.Clear(); _routines.Clear(); _pending.Clear();
-            Time.time = Time.deltaTime = Time.unscaledTime = 0f;
-            Time.frameCount = 0;
-            Input.keysDown.Clear();
-        }
 
         // Marks a hierarchy as a prefab asset: out of the scene (scene invalid), not found by FindObjectsOfType or
         // GameObject.Find, no messages; Instantiate makes scene copies of it.

@@ -27,7 +27,6 @@ namespace UnityEngine
     public static class Debug
     {
         static void Write(string level, object message) => Console.WriteLine("[" + level.PadRight(7) + ": Unity Log] " + message);
-        public static void Log(object message) => Write("Message", message);
         public static void LogWarning(object message) => Write("Warning", message);
         public static void LogError(object message) => Write("Error", message);
         public static void LogException(Exception exception) => Write("Error", exception.GetType().Name + ": " + exception.Message + "\n" + exception.StackTrace);

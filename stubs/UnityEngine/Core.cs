@@ -31,7 +31,6 @@ namespace UnityEngine
         static bool Gone(Object o) => o is null || o._destroyed;
         public static bool operator ==(Object a, Object b) => Gone(a) ? Gone(b) : !Gone(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Gone(o);
 
         // Live objects of the registry (compacted when something was destroyed).
         internal static Object[] Snapshot()
@@ -43,7 +42,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) { if (!Gone(obj)) EngineLoop.QueueDestroy(obj, t); }
         public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => EngineLoop.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject g = target as GameObject ?? (target as Component)?._go;
@@ -77,11 +75,6 @@ namespace UnityEngine
             foreach (var o in Snapshot()) if (o is T t && InScene(o, false)) r.Add(t);
             return r.ToArray();
         }
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (var o in Snapshot()) if (o is T t && InScene(o, false)) return t;
-            return null;
-        }
     }
 
     public class GameObject : Object
@@ -99,13 +92,8 @@ namespace UnityEngine
             _transform = new Transform { _go = this };
             _components.Add(_transform);
         }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
-        }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy
         {
@@ -177,7 +165,6 @@ namespace UnityEngine
             var r = GetComponentsInChildren<T>(includeInactive);
             return r.Length > 0 ? r[0] : default;
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = _transform; t is not null; t = t._parent)
@@ -232,10 +219,8 @@ namespace UnityEngine
         internal GameObject _go;
         public GameObject gameObject => _go;
         public Transform transform => _go?._transform;
-        public string tag { get => _go.tag; set => _go.tag = value; }
         public bool CompareTag(string t) => _go.tag == t;
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type type) => _go.GetComponent(type);
         public Component GetComponent(string type) => _go.GetComponent(type);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
         public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>(false);
@@ -261,8 +246,6 @@ namespace UnityEngine
     {
         internal bool _awoken, _started, _live;
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartRoutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine is not null) routine.done = true; }
-        public void StopAllCoroutines() => EngineLoop.StopRoutines(this);
     }
 
     public class Transform : Component, IEnumerable
@@ -275,7 +258,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => _lp; set => _lp = value; }
         public Quaternion localRotation { get => _lr; set => _lr = value; }
         public Vector3 localScale { get => _ls; set => _ls = value; }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -291,7 +273,6 @@ namespace UnityEngine
         // Rotation and non-uniform scale together are approximated as Unity does: the product of the scales.
         public Vector3 lossyScale => _parent is null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
         public Matrix4x4 localToWorldMatrix
         {
@@ -309,7 +290,6 @@ namespace UnityEngine
             var v = _parent is null ? p : _parent.InverseTransformPoint(p);
             return Unscale(Quaternion.Inverse(_lr) * (v - _lp));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v)
         {
@@ -320,15 +300,11 @@ namespace UnityEngine
         Vector3 Unscale(Vector3 v) => new Vector3(_ls.x != 0f ? v.x / _ls.x : 0f, _ls.y != 0f ? v.y / _ls.y : 0f, _ls.z != 0f ? v.z / _ls.z : 0f);
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void Rotate(Vector3 eulers) => _lr = _lr * Quaternion.Euler(eulers);
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position, Vector3.up);
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t._parent is not null) t = t._parent; return t; } }
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p is not null && p._destroyed) p = null;

@@ -281,9 +281,9 @@ namespace UnityEngine
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemScalingMode { Hierarchy, Local }
     public enum ParticleSystemSortMode { None }
-    public enum ParticleSystemAnimationType { WholeSheet, SingleRow }
-    public enum ParticleSystemAnimationMode { Grid, Sprites }
-    public enum ParticleSystemAnimationRowMode { Custom, Random }
+    public enum ParticleSystemAnimationType { WholeSheet }
+    public enum ParticleSystemAnimationMode { Grid }
+    public enum ParticleSystemAnimationRowMode { Custom }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
 
     // Cloth settings; nothing is simulated. The coefficients, one per vertex of the skinned mesh
@@ -329,11 +329,6 @@ namespace UnityEngine
         private float[] _data = new float[0];
         private int _channels, _frequency;
 
-        public int samples => _channels > 0 ? _data.Length / _channels : 0;
-        public int channels => _channels;
-        public int frequency => _frequency;
-        public float length => _frequency > 0 ? (float)samples / _frequency : 0f;
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             if (channels <= 0 || frequency <= 0 || lengthSamples < 0) throw new ArgumentException("bad clip format");
@@ -348,14 +343,6 @@ namespace UnityEngine
             for (int i = 0; i < data.Length && i < _data.Length; i++) _data[(start + i) % _data.Length] = data[i];
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || _data.Length == 0) return false;
-            int start = offsetSamples * _channels;
-            for (int i = 0; i < data.Length; i++) data[i] = _data[(start + i) % _data.Length];
-            return true;
-        }
     }
 
     // A sound source's settings; Play/Stop only set the playing flag.
@@ -366,7 +353,6 @@ namespace UnityEngine
         public AudioClip clip;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
         public float volume = 1f;
-        public float pitch = 1f;
         public bool loop;
         public bool playOnAwake = true;
         public float spatialBlend;
@@ -382,8 +368,6 @@ namespace UnityEngine
 
         public void Play() { _playing = clip != null; }
         public void Stop() { _playing = false; }
-        public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null) _playing = true; }
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve)
         {
@@ -394,6 +378,6 @@ namespace UnityEngine
         public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => _curves[(int)type];
     }
 
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+    public enum AudioSourceCurveType { CustomRolloff }
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 }

@@ -87,12 +87,9 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : shader != null && shader.colors.TryGetValue(name, out c) ? c : new Color(0f, 0f, 0f, 0f);
-        public void SetVector(string name, Vector4 value) => _colors[name] = new Color(value.x, value.y, value.z, value.w);
-        public Vector4 GetVector(string name) { Color c = GetColor(name); return new Vector4(c.r, c.g, c.b, c.a); }
         public void SetFloat(string name, float value) => _floats[name] = value;
         public float GetFloat(string name) => _floats.TryGetValue(name, out float f) ? f : shader != null && shader.floats.TryGetValue(name, out f) ? f : 0f;
         public void SetInt(string name, int value) => _floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture t) ? t : null;
         public void SetTextureScale(string name, Vector2 value) { Vector4 s = ST(name); _st[name] = new Vector4(value.x, value.y, s.z, s.w); }

@@ -116,39 +116,6 @@ namespace UnityEngine
             for (int i = 0; i < px.Length; i++) r[i] = px[i];
             return r;
         }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel = 0)
-        {
-            var px = Readable(miplevel, out int w, out int h);
-            if (x < 0 || y < 0 || blockWidth < 0 || blockHeight < 0 || x + blockWidth > w || y + blockHeight > h) throw new ArgumentException("GetPixels: the block is outside the texture");
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = px[(y + j) * w + x + i];
-            return r;
-        }
-        public void SetPixels(Color[] colors, int miplevel = 0)
-        {
-            var px = Writable(miplevel, out int w, out int h);
-            SetPixels(0, 0, w, h, colors, miplevel);
-        }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel = 0)
-        {
-            var px = Writable(miplevel, out int w, out int h);
-            if (x < 0 || y < 0 || blockWidth < 0 || blockHeight < 0 || x + blockWidth > w || y + blockHeight > h) throw new ArgumentException("SetPixels: the block is outside the texture");
-            if (colors == null || colors.Length < blockWidth * blockHeight) throw new ArgumentException("SetPixels: array size must be at least the block's");
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) px[(y + j) * w + x + i] = Fit(colors[j * blockWidth + i]);
-        }
-        public Color GetPixel(int x, int y)
-        {
-            var px = Readable(0, out int w, out int h);
-            x = wrapModeU == TextureWrapMode.Clamp ? Math.Clamp(x, 0, w - 1) : ((x % w) + w) % w;
-            y = wrapModeV == TextureWrapMode.Clamp ? Math.Clamp(y, 0, h - 1) : ((y % h) + h) % h;
-            return px[y * w + x];
-        }
-        public void SetPixel(int x, int y, Color color)
-        {
-            var px = Writable(0, out int w, out int h);
-            if (x >= 0 && y >= 0 && x < w && y < h) px[y * w + x] = Fit(color);
-        }
-        public Color GetPixelBilinear(float u, float v) { Readable(0, out _, out _); var f = filterMode; filterMode = FilterMode.Bilinear; var c = Sample(u, v); filterMode = f; return c; }
 
         // Rebuilds the smaller levels from level 0 (2 x 2 box average) when asked; may drop the CPU copy.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
@@ -222,13 +189,6 @@ namespace UnityEngine
                 off += LevelBytes(_format, w, h);
             }
         }
-        public byte[] GetRawTextureData()
-        {
-            if (Compressed(_format)) return (byte[])(_raw ?? new byte[RawSize()]).Clone();
-            var d = new byte[RawSize()]; int off = 0;
-            for (int l = 0; l < _mips.Length; l++) { var px = Level(l, out _, out _); foreach (var c in px) { Write(c, d, off); off += Bpp(_format); } }
-            return d;
-        }
 
         private static byte B(float v) => (byte)Math.Clamp((int)Math.Round(v * 255f), 0, 255);
         private Color32 Read(byte[] d, int o)
@@ -244,21 +204,6 @@ namespace UnityEngine
                 case TextureFormat.RGBAHalf: return new Color32(B((float)BitConverter.ToHalf(d, o)), B((float)BitConverter.ToHalf(d, o + 2)), B((float)BitConverter.ToHalf(d, o + 4)), B((float)BitConverter.ToHalf(d, o + 6)));
                 case TextureFormat.RGBAFloat: return new Color32(B(BitConverter.ToSingle(d, o)), B(BitConverter.ToSingle(d, o + 4)), B(BitConverter.ToSingle(d, o + 8)), B(BitConverter.ToSingle(d, o + 12)));
                 default: return new Color32(d[o], d[o + 1], d[o + 2], d[o + 3]);
-            }
-        }
-        private void Write(Color32 c, byte[] d, int o)
-        {
-            switch (_format)
-            {
-                case TextureFormat.Alpha8: d[o] = c.a; break;
-                case TextureFormat.RGB24: d[o] = c.r; d[o + 1] = c.g; d[o + 2] = c.b; break;
-                case TextureFormat.ARGB32: d[o] = c.a; d[o + 1] = c.r; d[o + 2] = c.g; d[o + 3] = c.b; break;
-                case TextureFormat.BGRA32: d[o] = c.b; d[o + 1] = c.g; d[o + 2] = c.r; d[o + 3] = c.a; break;
-                case TextureFormat.ARGB4444: { int v = (c.a >> 4) << 12 | (c.r >> 4) << 8 | (c.g >> 4) << 4 | c.b >> 4; d[o] = (byte)v; d[o + 1] = (byte)(v >> 8); break; }
-                case TextureFormat.RGBA4444: { int v = (c.r >> 4) << 12 | (c.g >> 4) << 8 | (c.b >> 4) << 4 | c.a >> 4; d[o] = (byte)v; d[o + 1] = (byte)(v >> 8); break; }
-                case TextureFormat.RGBAHalf: { byte[] ch = { c.r, c.g, c.b, c.a }; for (int i = 0; i < 4; i++) BitConverter.TryWriteBytes(new Span<byte>(d, o + 2 * i, 2), (Half)(ch[i] / 255f)); break; }
-                case TextureFormat.RGBAFloat: { byte[] ch = { c.r, c.g, c.b, c.a }; for (int i = 0; i < 4; i++) BitConverter.TryWriteBytes(new Span<byte>(d, o + 4 * i, 4), ch[i] / 255f); break; }
-                default: d[o] = c.r; d[o + 1] = c.g; d[o + 2] = c.b; d[o + 3] = c.a; break;
             }
         }
 
@@ -313,7 +258,6 @@ namespace UnityEngine
             _w = width; _h = height; this.depth = depth; this.format = format;
         }
         internal override Color32[] Level(int l, out int w, out int h) { w = _w; h = _h; return _px ??= new Color32[_w * _h]; }
-        public bool Create() => true;
         // Frees the contents; the next use starts blank.
         public void Release() { _px = null; }
 

@@ -17,15 +17,10 @@ namespace UnityEngine
         public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t); }
 
         public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-        public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-        public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
         public static Color operator *(Color x, float d) => new Color(x.r * d, x.g * d, x.b * d, x.a * d);
-        public static Color operator *(float d, Color x) => x * d;
         public static Color operator /(Color x, float d) => new Color(x.r / d, x.g / d, x.b / d, x.a / d);
         public static bool operator ==(Color x, Color y) { float r = x.r - y.r, g = x.g - y.g, b = x.b - y.b, a = x.a - y.a; return r * r + g * g + b * b + a * a < 9.99999944E-11f; }
         public static bool operator !=(Color x, Color y) => !(x == y);
-        public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
         public bool Equals(Color o) => r.Equals(o.r) && g.Equals(o.g) && b.Equals(o.b) && a.Equals(o.a);
         public override bool Equals(object o) => o is Color c && Equals(c);
@@ -63,7 +58,6 @@ namespace UnityEngine
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
         public void Expand(float amount) { m_extents += new Vector3(amount, amount, amount) * 0.5f; }
-        public void Expand(Vector3 amount) { m_extents += amount * 0.5f; }
         public bool Contains(Vector3 p)
         {
             Vector3 mn = min, mx = max;
@@ -77,7 +71,6 @@ namespace UnityEngine
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         // Slab test; distance is along the ray to the entry point (0 when the origin is inside).
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
         public bool IntersectRay(Ray ray, out float distance)
         {
             float t0 = float.NegativeInfinity, t1 = float.PositiveInfinity;
@@ -119,9 +112,6 @@ namespace UnityEngine
         public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
 
         public bool Contains(Vector3 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-
-        public static bool operator ==(Rect p, Rect q) => p.Equals(q);
-        public static bool operator !=(Rect p, Rect q) => !p.Equals(q);
         public bool Equals(Rect o) => x.Equals(o.x) && y.Equals(o.y) && width.Equals(o.width) && height.Equals(o.height);
         public override bool Equals(object o) => o is Rect r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(x, y, width, height);
@@ -234,7 +224,6 @@ namespace UnityEngine
     {
         static System.Random rng = new System.Random();
         public static float Range(float min, float max) => min + (max - min) * (float)rng.NextDouble();
-        public static int Range(int min, int max) => max > min ? rng.Next(min, max) : min;
     }
 
     public static class ColorUtility
@@ -261,23 +250,6 @@ namespace UnityEngine
             return new AnimationCurve(new Keyframe(t0, v0, 0f, s), new Keyframe(t1, v1, s, 0f));
         }
         public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
-
-        // Cubic Hermite between neighbouring keys using their tangents; clamped outside the key range.
-        public float Evaluate(float t)
-        {
-            if (k.Count == 0) return 0f;
-            if (t <= k[0].time) return k[0].value;
-            if (t >= k[k.Count - 1].time) return k[k.Count - 1].value;
-            int i = 0;
-            while (k[i + 1].time < t) i++;
-            Keyframe a = k[i], b = k[i + 1];
-            float dt = b.time - a.time;
-            if (dt <= 0f) return b.value;
-            float s = (t - a.time) / dt, s2 = s * s, s3 = s2 * s;
-            if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
-            return (2f * s3 - 3f * s2 + 1f) * a.value + (s3 - 2f * s2 + s) * dt * a.outTangent
-                 + (-2f * s3 + 3f * s2) * b.value + (s3 - s2) * dt * b.inTangent;
-        }
     }
 
     public struct GradientColorKey
@@ -300,26 +272,5 @@ namespace UnityEngine
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { ck = Sorted(colorKeys, x => x.time); ak = Sorted(alphaKeys, x => x.time); }
 
         static T[] Sorted<T>(T[] a, Func<T, float> time) { T[] c = (T[])a.Clone(); Array.Sort(c, (p, q) => time(p).CompareTo(time(q))); return c; }
-
-        // Linear blend between the keys on each side of t (colour and alpha separately).
-        public Color Evaluate(float t)
-        {
-            Color c = Color.white;
-            if (ck.Length > 0)
-            {
-                int i = 0; while (i < ck.Length - 1 && ck[i + 1].time < t) i++;
-                if (t <= ck[0].time || i == ck.Length - 1) c = ck[t <= ck[0].time ? 0 : i].color;
-                else { var p = ck[i]; var q = ck[i + 1]; c = Color.Lerp(p.color, q.color, q.time > p.time ? (t - p.time) / (q.time - p.time) : 1f); }
-            }
-            float a = 1f;
-            if (ak.Length > 0)
-            {
-                int i = 0; while (i < ak.Length - 1 && ak[i + 1].time < t) i++;
-                if (t <= ak[0].time || i == ak.Length - 1) a = ak[t <= ak[0].time ? 0 : i].alpha;
-                else { var p = ak[i]; var q = ak[i + 1]; a = Mathf.Lerp(p.alpha, q.alpha, q.time > p.time ? (t - p.time) / (q.time - p.time) : 1f); }
-            }
-            c.a = a;
-            return c;
-        }
     }
 }

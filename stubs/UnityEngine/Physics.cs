@@ -19,7 +19,6 @@ namespace UnityEngine
         internal virtual bool RayHit(Vector3 o, Vector3 d, float max, out float t, out Vector3 n) { t = 0f; n = Vector3.zero; return false; }
         internal virtual bool OverlapsBox(PhysicsBox box) => false;
         internal virtual Vector3 Closest(Vector3 p) => p;
-        internal virtual bool OverlapsSphere(Vector3 c, float r) => (Closest(c) - c).sqrMagnitude <= r * r;
         // Active, enabled and not destroyed.
         internal bool Live => this != null && enabled && gameObject.activeInHierarchy;
         internal Rigidbody Body => GetComponentInParent<Rigidbody>();
@@ -129,8 +128,6 @@ namespace UnityEngine
         public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
     }
 
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
@@ -189,10 +186,6 @@ namespace UnityEngine
             return all.Length > 0;
         }
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation,
             int layerMask = ~0, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -201,16 +194,6 @@ namespace UnityEngine
             var found = new List<Collider>();
             foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
                 if (c.WorldBounds().Intersects(aabb) && c.OverlapsBox(box)) found.Add(c);
-            return found.ToArray();
-        }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius,
-            int layerMask = ~0, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var aabb = new Bounds(position, Vector3.one * (2f * radius));
-            var found = new List<Collider>();
-            foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
-                if (c.WorldBounds().Intersects(aabb) && c.OverlapsSphere(position, radius)) found.Add(c);
             return found.ToArray();
         }
 

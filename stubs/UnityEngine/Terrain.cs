@@ -176,14 +176,6 @@ namespace UnityEngine
                 for (int i = 0; i < details.GetLength(1); i++)
                     if (yBase + j < detailResolution && xBase + i < detailResolution) map[yBase + j, xBase + i] = details[j, i];
         }
-        public int[,] GetDetailLayer(int xBase, int yBase, int width, int height, int layer)
-        {
-            var r = new int[height, width];
-            if (_detail.TryGetValue(layer, out var map))
-                for (int j = 0; j < height; j++)
-                    for (int i = 0; i < width; i++) r[j, i] = map[yBase + j, xBase + i];
-            return r;
-        }
     }
 
     public class DetailPrototype
@@ -279,8 +271,6 @@ namespace UnityEngine
             for (int z = z0; z <= z1; z++) for (int x = x0; x <= x1; x++) if (td.Raw(x, z) * s.y >= bottom) return true;
             return false;
         }
-
-        internal override bool OverlapsSphere(Vector3 c, float r) => OverlapsBox(PhysicsBox.Of(c, Vector3.one * r, Quaternion.identity));
 
         // The point straight below or above on the ground.
         internal override Vector3 Closest(Vector3 p)
