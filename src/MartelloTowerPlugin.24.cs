@@ -127,8 +127,68 @@ namespace TamarackIsland
             build("trade office", () => BuildCampTrade(office, officeBox, yard, yardBox));
             build("public well", () => BuildCampWell(_campRoot, root));
             build("lanterns", () => BuildCampLamps(_campRoot, root, tX, tZ, tFloor));
+            build("creek water", () => BuildCampCreek(_campRoot));
             said.Add("the add-ons told (CampBuilt): " + TamarackApi.RaiseCampBuilt(_campRoot, root));
             return "the Tamarack camp: " + string.Join("; ", said.ToArray());
+        }
+
+        /// <summary>The creek's water: a ribbon down the stream at _campWater's levels, CreekEdge
+        /// wide each side, its picture scrolled downstream by a CampFlow, and a ring of foam round
+        /// each stone standing out of it. Returns (and keeps in _cCreekSaid) a line for the build
+        /// report.</summary>
+        private string BuildCampCreek(Transform camp)
+        {
+            int ns = _campStream != null ? _campStream.Length : 0;
+            if (_campWater == null || _campWater.Length != ns || ns < 2) return _cCreekSaid = "no creek water (the stream's ground not shaped)";
+            _cCreek = CampMat("creek water", CampTex(CampMottled(64, new Color32(70, 98, 100, 255), 12f, 4, 7161, 0.08f)), new Color(1f, 1f, 1f, 0.85f), 0.92f);
+            _cCreekFoam = CampMat("creek foam", null, new Color(0.88f, 0.91f, 0.9f, 0.8f), 0.3f);
+            // One quad a stretch between stream points; the picture's V runs downstream (4 m a
+            // tile), its U across (2 m a tile).
+            var water = new LhMesh();
+            for (int i = 0; i + 1 < ns; i++)
+            {
+                Vector3[] q = new Vector3[4];
+                Vector2[] uv = new Vector2[4];
+                for (int k = 0; k < 2; k++)
+                {
+                    int j = i + k;
+                    Vector2 dir = (_campStream[Mathf.Min(j + 1, ns - 1)] - _campStream[Mathf.Max(j - 1, 0)]).normalized;
+                    float half = CreekEdge(_campStreamS[j]);
+                    Vector2 side = new Vector2(-dir.y, dir.x) * half, p = _campStream[j];
+                    q[k * 3] = new Vector3(p.x - side.x, _campWater[j], p.y - side.y);
+                    q[1 + k] = new Vector3(p.x + side.x, _campWater[j], p.y + side.y);
+                    uv[k * 3] = new Vector2(-half / 2f, _campStreamS[j] / 4f);
+                    uv[1 + k] = new Vector2(half / 2f, _campStreamS[j] / 4f);
+                }
+                water.Poly(q, null, uv, Vector3.up);
+            }
+            var go = new GameObject("creek water (Tamarack camp)");
+            go.transform.SetParent(camp, false);
+            Mesh mesh = water.ToMesh("tamarack camp creek water");
+            _campOwn.Add(mesh);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            MeshRenderer rend = go.AddComponent<MeshRenderer>();
+            rend.sharedMaterial = _cCreek;
+            // A flat ring 0.3 m wide round each stone, 1 cm over the water there.
+            CampMb foam = new CampMb(1f);
+            foreach (Vector4 f in _creekStoneFoam)
+            {
+                float y = CampAlong(_campWater, _campStreamS, f.w) + 0.01f;
+                for (int i = 0; i < 12; i++)
+                {
+                    Vector3 a = new Vector3(Mathf.Cos(i * Mathf.PI / 6f), 0f, Mathf.Sin(i * Mathf.PI / 6f)), b = new Vector3(Mathf.Cos((i + 1) * Mathf.PI / 6f), 0f, Mathf.Sin((i + 1) * Mathf.PI / 6f));
+                    Vector3 c = new Vector3(f.x, y, f.y);
+                    foam.Face(c + a * f.z, c + b * f.z, c + b * (f.z + 0.3f), c + a * (f.z + 0.3f), Vector3.up, Vector3.right, Vector3.forward);
+                }
+            }
+            GameObject rings = foam.Make(camp, "creek foam", _cCreekFoam);
+            CampFlow flow = go.AddComponent<CampFlow>();
+            flow.mat = _cCreek;
+            flow.rend = rend;
+            flow.more = rings != null ? new Renderer[] { rings.GetComponent<MeshRenderer>() } : null;
+            _cCreekSaid = "the creek's water " + _campStreamS[ns - 1].ToString("F0") + " m down the stream (" + _campWater[0].ToString("F1") + " to " + _campWater[ns - 1].ToString("F1")
+                + " m), flowing; " + _creekStoneFoam.Count + " foam rings round the stones standing out of it";
+            return _cCreekSaid;
         }
 
         /// <summary>Build one cabin of the camp: log walls with a door in the front and

@@ -53,6 +53,28 @@ namespace Tests
         }
 
         [Fact]
+        public void CampC1_TheCreeksWaterFlowsDownTheStreamAndHidesUnderwater()
+        {
+            CampFlow flow = Part("creek water (Tamarack camp)").GetComponent<CampFlow>();
+            Assert.NotNull(flow);
+            Assert.Same(Tr.Field("_cCreek").GetValue<Material>(), flow.mat);
+            Assert.Same(flow.mat, flow.rend.sharedMaterial);
+            Assert.True(flow.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+            EngineLoop.Frames(2);
+            Vector2 was = flow.mat.mainTextureOffset;
+            EngineLoop.Frame(0.5f);
+            Assert.NotEqual(was, flow.mat.mainTextureOffset);
+            try
+            {
+                SwimEffects.isUnderwater = true;
+                EngineLoop.Frames(1);
+                Assert.False(flow.rend.enabled);
+            }
+            finally { SwimEffects.isUnderwater = false; EngineLoop.Frames(1); }
+            Assert.True(flow.rend.enabled);
+        }
+
+        [Fact]
         public void CampC2_LanternsLightAtNightAndTheStovesBurnByTheirRule()
         {
             Sun sun = Sun.sun;
