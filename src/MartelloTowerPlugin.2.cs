@@ -302,11 +302,8 @@ namespace TamarackIsland
             if (Instance == null) return;
             Instance._dkLoadHold = true;
             Instance._dkLoadHoldUntil = -1f;
-            try
-            {
-                AlveLia.SaveBlock.EnsureTable();
-                Instance.KeepTowerSlotsFromFile(ReadSaveFile(0));
-            }
+            // KeepTowerSlots makes the save table long enough itself.
+            try { Instance.KeepTowerSlotsFromFile(ReadSaveFile(0)); }
             catch (Exception e) { Log.LogWarning("Tamarack: the towers' save entries from the save file - " + e.Message); }
         }
 
