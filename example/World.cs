@@ -161,7 +161,19 @@ namespace Example
         static readonly string[] FigureParts = ("Torso_Male_04 ArmUpperRight_Male_20 ArmUpperLeft_Male_20 ArmLowerRight_Male_18 "
             + "ArmLowerLeft_Male_18 Hips_Male_05 LegRight_Male_19 LegLeft_Male_19 Head_Male_00 Eyebrow_Male_01 "
             + "HandRight_Male_00 HandLeft_Male_00 Hair_02 HeadCoverings_Base_Hair_02 Eyebrow_Male_04 Eyebrow_Male_06 "
-            + "FacialHair_Male_01 FacialHair_Male_12 HandRight_Male_03 HandLeft_Male_03 Hair_05 Hair_06 Hair_12 Hair_18").Split(' ');
+            + "FacialHair_Male_01 FacialHair_Male_12 HandRight_Male_03 HandLeft_Male_03 Hair_05 Hair_06 Hair_12 Hair_18 "
+            + "Hips_Male_07 Hips_Male_14 Torso_Male_10 Torso_Male_27 Torso_Male_28 Hips_Male_18 LegRight_Male_03 LegLeft_Male_03").Split(' ');
+
+        // The game's one rig under every figure, each bone after its parent ("bone:parent").
+        static readonly string[] Rig = ("Hips Spine_01:Hips Spine_02:Spine_01 Spine_03:Spine_02 Neck:Spine_03 Head_Attachment:Neck "
+            + "Clavicle_L:Spine_03 Shoulder_L:Clavicle_L Elbow_L:Shoulder_L Hand_L:Elbow_L Shoulder_Attachment_L:Shoulder_L "
+            + "Clavicle_R:Spine_03 Shoulder_R:Clavicle_R Elbow_R:Shoulder_R Hand_R:Elbow_R Shoulder_Attachment_R:Shoulder_R "
+            + "UpperLeg_L:Hips LowerLeg_L:UpperLeg_L UpperLeg_R:Hips LowerLeg_R:UpperLeg_R").Split(' ');
+
+        // The bones a part rides, by its kind; the head's parts ride the neck.
+        static readonly string[] Rides = ("Torso Spine_01 Spine_02 Spine_03 Neck Clavicle_L Clavicle_R|ArmUpperRight Shoulder_R|ArmUpperLeft Shoulder_L|"
+            + "ArmLowerRight Elbow_R Hand_R|ArmLowerLeft Elbow_L Hand_L|HandRight Hand_R|HandLeft Hand_L|Hips Hips UpperLeg_R UpperLeg_L|"
+            + "LegRight UpperLeg_R LowerLeg_R|LegLeft UpperLeg_L LowerLeg_L").Split('|');
 
         // A port's officer: the game's modular figure in the Al'Ankh NPC paint.
         static void PortOfficer(Port port)
@@ -176,16 +188,31 @@ namespace Example
             fig.transform.SetParent(dude.transform, false);
             fig.AddComponent<PsychoticLab.CharacterCustomizer>();
             fig.AddComponent<NPCAnimations>();
-            var mesh = new Mesh { name = "figure part" };
-            mesh.vertices = new[] { new Vector3(-0.1f, 0f, 0f), new Vector3(0.1f, 0f, 0f), new Vector3(0f, 0.3f, 0f) };
-            mesh.triangles = new[] { 0, 1, 2 };
-            mesh.RecalculateBounds();
+            var bones = new System.Collections.Generic.Dictionary<string, Transform>();
+            foreach (string b in Rig)
+            {
+                string[] w = b.Split(':');
+                bones[w[0]] = new GameObject(w[0]).transform;
+                bones[w[0]].SetParent(w.Length > 1 ? bones[w[1]] : fig.transform, false);
+            }
             for (int i = 0; i < FigureParts.Length; i++)
             {
                 var part = new GameObject("Chr_" + FigureParts[i]);
                 part.transform.SetParent(fig.transform, false);
+                string[] rides = (Rides.FirstOrDefault(r => FigureParts[i].StartsWith(r.Split(' ')[0] + "_")) ?? "Head Neck").Split(' ').Skip(1).ToArray();
+                // Three places wholly on the first bone, each bone's bind pose the identity.
+                var mesh = new Mesh { name = "figure part" };
+                mesh.vertices = new[] { new Vector3(-0.1f, 0f, 0f), new Vector3(0.1f, 0f, 0f), new Vector3(0f, 0.3f, 0f) };
+                mesh.normals = new[] { Vector3.back, Vector3.back, Vector3.back };
+                mesh.uv = new Vector2[3];
+                mesh.triangles = new[] { 0, 1, 2 };
+                mesh.boneWeights = Enumerable.Repeat(new BoneWeight { weight0 = 1f }, 3).ToArray();
+                mesh.bindposes = Enumerable.Repeat(Matrix4x4.identity, rides.Length).ToArray();
+                mesh.RecalculateBounds();
                 var skin = part.AddComponent<SkinnedMeshRenderer>();
                 skin.sharedMesh = mesh;
+                skin.bones = rides.Select(b => bones[b]).ToArray();
+                skin.rootBone = bones["Hips"];
                 skin.sharedMaterial = paint;
                 // The first thirteen make the figure as it stands; the rest are other looks.
                 part.SetActive(i < 13);

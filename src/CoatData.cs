@@ -35,6 +35,7 @@ namespace TamarackIsland
         internal static readonly string HungNormals = HungPositions;
         internal static readonly string Uvs = Convert.ToBase64String(new byte[4 * 2 * Vertices]);
         internal static readonly string Triangles = Convert.ToBase64String(new byte[2 * 3]);
-        internal static readonly string[] BoneNames = new string[0];
+        // The lieutenant's coat rides the game's one rig, as the captain's does.
+        internal static readonly string[] BoneNames = (string[])CaptainData.BoneNames.Clone();
     }
 }

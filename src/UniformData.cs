@@ -4,6 +4,9 @@ namespace TamarackIsland
 {
     internal static partial class UniformData
     {
+        // The bones the game's torso rides (of the rig's, CaptainData.BoneNames), set before Parts.
+        static readonly string[] TorsoBones = { "Spine_01", "Spine_02", "Spine_03", "Neck", "Clavicle_L", "Clavicle_R" };
+
         /// <summary>
         /// Entries run trunk, head, arms, legs, then pcap, and the table is built once when the
         /// class is first initialized. readonly fixes only the array reference, so elements can
@@ -35,6 +38,25 @@ namespace TamarackIsland
             new Part("pRightLowerLeg", new Vector3(-3.2000f, 0.0000f, 7.0000f), new Vector3(5f, 13f, 6f),    true),
             new Part("pRightFoot", new Vector3(-3.2000f, 0.0000f, 11.9000f), new Vector3(3f, 5f, 15f),    true),
             new Part("pcap", new Vector3(0f, 3.0000f, -6.1000f), new Vector3(8f, 8f, 7f),    true),
+            // The uniforms' copies (each made from the game part it takes over) and pieces: placeholders of missing art.
+            Blank("captain coat", "Chr_Torso_Male_04", "Chr_Torso_", TorsoBones),
+            Blank("lieutenant coat", "Chr_Torso_Male_04", "Chr_Torso_", TorsoBones),
+            Blank("soldier coat", "Chr_Torso_Male_04", "Chr_Torso_", TorsoBones),
+            Blank("sailor jacket", "Chr_Torso_Male_04", "Chr_Torso_", TorsoBones),
+            Blank("plain upper sleeve R", "Chr_ArmUpperRight_Male_20", "Chr_ArmUpperRight_", "Shoulder_R"),
+            Blank("plain upper sleeve L", "Chr_ArmUpperLeft_Male_20", "Chr_ArmUpperLeft_", "Shoulder_L"),
+            Blank("plain lower sleeve R", "Chr_ArmLowerRight_Male_18", "Chr_ArmLowerRight_", "Elbow_R", "Hand_R"),
+            Blank("plain lower sleeve L", "Chr_ArmLowerLeft_Male_18", "Chr_ArmLowerLeft_", "Elbow_L", "Hand_L"),
+            Blank("white cuff R", "Chr_ArmLowerRight_Male_18", "Chr_ArmLowerRight_", "Elbow_R", "Hand_R"),
+            Blank("white cuff L", "Chr_ArmLowerLeft_Male_18", "Chr_ArmLowerLeft_", "Elbow_L", "Hand_L"),
+            Blank("sailor leg R", "Chr_LegRight_Male_19", "Chr_LegRight_", "UpperLeg_R", "LowerLeg_R"),
+            Blank("sailor leg L", "Chr_LegLeft_Male_19", "Chr_LegLeft_", "UpperLeg_L", "LowerLeg_L"),
+            Blank("epaulette R", null, null, "Shoulder_Attachment_R"),
+            Blank("epaulette L", null, null, "Shoulder_Attachment_L"),
+            Blank("front buckle", null, null, "Spine_02"),
+            Blank("lieutenant coat front", null, null, "Spine_02", "Spine_03"),
+            Blank("soldier coat front", null, null, "Spine_02", "Spine_03"),
+            Blank("neckerchief", null, null, "Neck", "Spine_03"),
         };
     }
 }

@@ -129,8 +129,14 @@ namespace Tests
             var ui = NoteUi();
             Transform inn = Part("bunkhouse - inn (Tamarack camp)");
             // The keepers are the game's figures copied and dressed.
-            Assert.NotNull(Part("Modular NPC (the Gold Rock innkeeper, in uniform)", inn));
+            Transform innkeeper = Part("Modular NPC (the Gold Rock innkeeper, in uniform)", inn);
             Assert.NotNull(Part("Modular NPC (the Oasis port's trade man, in uniform)", inn));
+            // The innkeeper in his lieutenant's uniform, its coat scarlet, a tricorn on his head.
+            SkinnedMeshRenderer coat = Part("Chr_Torso_Male_04 (Tamarack lieutenant coat)", innkeeper).GetComponent<SkinnedMeshRenderer>();
+            Assert.Equal(new Color(0.48f, 0.12f, 0.11f, 1f), coat.sharedMaterial.GetColor("_Color_Primary"));
+            Assert.NotNull(Part("Tamarack uniform lieutenant coat front", innkeeper).GetComponent<SkinnedMeshRenderer>());
+            Assert.NotNull(Part("Chr_Hips_Male_07", innkeeper));
+            Assert.Equal("Head_Attachment", Part("Tamarack tricorn", innkeeper).parent.name);
             CampTalk keeper = Part("ask the innkeeper", inn).GetComponent<CampTalk>();
             keeper.OnActivate();
             string first = Noted(ui);

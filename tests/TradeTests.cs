@@ -432,6 +432,14 @@ namespace Tests
             Assert.Equal(2, scarlet.Length);
             Assert.StartsWith("tamarack captain's coat (scarlet", scarlet[0].name);
             Assert.Equal(19, TamarackApi.CaptainBoneNames.Length);
+            // The captain's coat made from the uniform's parts: worn, hung and folded, and on its peg; the lieutenant's worn.
+            Assert.NotNull(TamarackApi.CaptainWornMesh);
+            Assert.NotNull(TamarackApi.CaptainFoldedMesh);
+            Assert.NotNull(TamarackApi.CoatWornMesh);
+            GameObject captains = UnityEngine.Object.FindObjectsOfType<MeshFilter>().Select(f => f.gameObject)
+                .First(g => g.name == "scarlet captain's coat (scenery)");
+            Assert.Same(TamarackApi.CaptainHungMesh, captains.GetComponent<MeshFilter>().sharedMesh);
+            Assert.Equal(scarlet, captains.GetComponent<MeshRenderer>().sharedMaterials);
             // The lieutenant's scarlet coat on the store's peg rail.
             GameObject peg = UnityEngine.Object.FindObjectsOfType<MeshFilter>().Select(f => f.gameObject)
                 .First(g => g.name.StartsWith("scarlet lieutenant's coat"));

@@ -23,6 +23,8 @@ namespace UnityEngine
             ["UI/Default"] = "_MainTex t|_Color c 1 1 1 1|_StencilComp f 8|_Stencil f 0|_StencilOp f 0|_StencilWriteMask f 255|_StencilReadMask f 255|_ColorMask f 15",
             ["Transparent/Cutout/Diffuse"] = "_Color c 1 1 1 1|_MainTex t|_Cutoff f .5",
             ["Legacy Shaders/Transparent/Cutout/Diffuse"] = "_Color c 1 1 1 1|_MainTex t|_Cutoff f .5",
+            ["CustomCharacter"] = "_Color_Primary c 1 1 1 1|_Color_Secondary c 1 1 1 1|_Color_Metal_Primary c 1 1 1 1|_Color_Metal_Secondary c 1 1 1 1|"
+                + "_Color_Leather_Primary c 1 1 1 1|_Color_Leather_Secondary c 1 1 1 1|_Color_Metal_Dark c 1 1 1 1",
         };
 
         internal readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
