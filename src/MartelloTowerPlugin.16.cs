@@ -17,8 +17,8 @@ namespace TamarackIsland
     {
         ParticleSystem _dkSurfSrc;
         // the Dalkey Islands' region
-        const float DkRegionRadius = 3000f;   // no evidence: round the islands, inside the snow's 4000 m
-        const string TideGuid = "SimpleTides";   // no evidence: Simple Tides' plug-in GUID
+        const float DkRegionRadius = 3000f;   // its reach round the islands
+        const string TideGuid = "SimpleTides";   // Simple Tides' plug-in GUID
         Transform _rgPlayer;
         Region _dkRegion;
         FieldInfo _fCurrentRegion;

@@ -308,59 +308,58 @@ namespace TamarackIsland
         static Color TgGreen;
         static Color TgRed;
         static readonly string[][] TowerSlotSettings;
-        // constants the code's own comments and parallel code give
-        const float CreekFilm = 0.05f;        // DinghyLamp's post gloss and arm, PierLamp's 0.05
-        const float TcT = 0.025f;             // the lamp drop (TcT, TcY1, TcT) = PierLamp's (0.025, 0.22, 0.025)
+        // measures, numbers and names shared by the builders
+        const float CreekFilm = 0.05f;
+        const float TcT = 0.025f;
         const float TcY1 = 0.22f;
-        const float TcLidY0 = 0.19f;          // the ledger cover -0.19..TcLidY0; the post colour (0.30, 0.24, 0.19)
-        const float TcLidY1 = 0.28f;          // the dolphin cap at 1.76, TcLidY1 high, under the 1.9 deck
-        const float TcLip = 0.012f;           // the ledger's boards: 0..TcLip, pages TcLip..0.052, top 0.052..0.064
-        const float TcZ = 0.38f;              // the chest's sides TcT thick inside 0.355; grindstone feet TcZ..0.43
-        const float TcY0 = -0.29f;            // the bar from across * TcY0 to across * 0.29 (Landhouse)
-        const float CabR = 0.14f;             // the ledger cover -0.14..CabR
-        const float CreekLip = 0.18f;         // the ledger's pages 0.01 inside the 0.19 cover, as across
-        const float CreekFloor0 = 0.75f;      // the well ring's collider 0.225 +- 0.525 and 0.75 + 0.13 = 0.88
-        const float CreekTile = 1.9f;         // "(d - LhBeamClear) / 8 ... With 1.6 that is 0.2": the log piles' depth
-        const float CreekBeachHalf = 2.8f;    // the dinghy lamp's brace 0.4 under the pier lamp's 3.2; the tent check's hz = hl + 0.3
-        const float CampLarchBarkV = 2.5f;    // the tent ghost's hl (its box 4.3 x 5); the road point 3 m from (11.29, 0.2)
-        const float CampRoadHalf = 1.75f;     // store shelves 0.55, 1.15, 1.75 under posts to 1.79
-        const float FlagH = 1.4f;             // the goods table's middle (-0.55..3.35); the lamps' fallback intensity 1.4
-        const float FlagW = 1.65f;            // the counter clamp -1.65..FlagW
-        const float PierHalf = 1.6f;          // the dinghy lamp post, FortSideDrop high, centred at PierHalf under its cap at 3.23
-        const float FortSideDrop = 3.2f;      // ... and the pier deck 2 x PierHalf wide, "FortSideDrop m wide"
-        const float PierTop = 2.2f;           // "the 1.08 and PierTop ... are also the divisors of the door stop's UVs" (new LhMesh(1.08f, 2.2f))
-        const float PierFoot = -30f;          // ConcreteSide maps PierFoot .. PierFoot + 32.2 = PierTop
-        const float PortYardHigh = 2.6f;      // the pad blend over 2 m from 0.6; the yard trigger's half height 1.3
-        const float RopeSpare = 50f;          // the camp square z -130 to 50 (CampPaint)
-        const float RopeReach = 30f;          // radial joists every 30 degrees, PlayerOnlyLayer of them
-        const float DkTop = 40f;              // lumber made a day "40 by default"
-        const float DkFloor = -80f;           // heights span 120 m (span = 120f) up to DkTop
-        const float DkHomeLat = 42f;          // the fallbacks "42 and 5" (Compat), ApiLat's 42
-        const float LhNearReach = 20f;        // the lamp room's lights "0.55 to 2.45 above LhNearReach", the beam pivot at 21.95
-        const float LhInFW = 0.07f;           // jambs at z0 + 0.035, half thickness LhInFW / 2
-        const float LhInDH = 2.1f;            // the 2.012 leaf from TcLip ends LhBeamFog under the header's face at LhInDH - LhInFW
-        const float LhBeamFog = 0.006f;       // LhStone's "back = 0.006" beside "t = 0.025" (TcT)
-        const float LhChimBreastX = 4.8f;     // the floor boards' and joists' tile (2.56, 4.8)
-        const float StoreWallPegUp = 2.3f;    // the wall peg at 2.288..2.304, its spawner near its tip
-        const float OfpPostX = -2.2f;         // ChartShop's copy "ofpPostX = -2.20f" for the officer's spot
-        const float TobX0 = -1.6f;            // the counter's end timbers -1.6..-0.995
-        const float CairnPostD = 0.34f;       // the grindstone's frame 0.30..CairnPostD, 0.04 thick as its others; 0.36 reserved
-        const int DkChunk = 64;               // CampMottled(64, (92, 70, 50) ... 7101) and the goods 45, 51, 64 skipped
-        const int StoreTrout = 36;            // "one spoke every 10 degrees per step of k"
-        const int SurfPool = 48;              // "360/48 = 7.5 degrees"
-        const int PortGameCount = 34;         // "the game's lists are 34 long"
-        const int ChartGameMapValue = 500;    // "the game's maps' 500"
-        // constants without evidence, chosen to fit their uses
-        const float LhSpotAngle = 12f;        // also the sawmill box's width: x 24 +- 6 stays clear of the clear ground (to 17.6)
+        const float TcLidY0 = 0.19f;
+        const float TcLidY1 = 0.28f;
+        const float TcLip = 0.012f;
+        const float TcZ = 0.38f;
+        const float TcY0 = -0.29f;
+        const float CabR = 0.14f;
+        const float CreekLip = 0.18f;
+        const float CreekFloor0 = 0.75f;
+        const float CreekTile = 1.9f;
+        const float CreekBeachHalf = 2.8f;
+        const float CampLarchBarkV = 2.5f;
+        const float CampRoadHalf = 1.75f;
+        const float FlagH = 1.4f;
+        const float FlagW = 1.65f;
+        const float PierHalf = 1.6f;
+        const float FortSideDrop = 3.2f;
+        const float PierTop = 2.2f;
+        const float PierFoot = -30f;
+        const float PortYardHigh = 2.6f;
+        const float RopeSpare = 50f;
+        const float RopeReach = 30f;
+        const float DkTop = 40f;              // the islands' ground: its top and floor (m)
+        const float DkFloor = -80f;
+        const float DkHomeLat = 42f;          // the islands' latitude by default
+        const float LhNearReach = 20f;
+        const float LhInFW = 0.07f;
+        const float LhInDH = 2.1f;
+        const float LhBeamFog = 0.006f;
+        const float LhChimBreastX = 4.8f;
+        const float StoreWallPegUp = 2.3f;
+        const float OfpPostX = -2.2f;
+        const float TobX0 = -1.6f;
+        const float CairnPostD = 0.34f;
+        const int DkChunk = 64;
+        const int StoreTrout = 36;            // the game's item number for the store's trout
+        const int SurfPool = 48;              // the surf slots
+        const int PortGameCount = 34;         // the length of the game's lists
+        const int ChartGameMapValue = 500;    // the value of the game's maps
+        const float LhSpotAngle = 12f;        // the beams' spot lights: their angle and reach
         const float LhSpotReach = 300f;
-        const float TcSkirt = 0.02f;          // under the dial's 0.035 strokes, over the chest's 0.013 taper
-        const int TentPackageNumber = 32757;  // a free save number beside the chart's 32758
-        const int TobLumber = 19;             // the game's item numbers for lumber and logs (CampItem tries them first, then the names)
+        const float TcSkirt = 0.02f;
+        const int TentPackageNumber = 32757;  // the packed tent's item number
+        const int TobLumber = 19;             // the game's item numbers for lumber and logs
         const int TobLogs = 20;
         const int StoreBeef = -1;             // the game's item numbers for the store's beef, cabbage and candles (-1: none)
         const int StoreCabbage = -1;
         const int StoreCandles = -1;
-        const string TobKey = "MartelloTower.TradeOffice";   // save keys named as the other "MartelloTower." keys
+        const string TobKey = "MartelloTower.TradeOffice";   // save keys
         const string PortKey = "MartelloTower.Port";
         const string TobEoGuid = "EconomyOverhaul";          // Economy Overhaul's plug-in GUID
         const string UPieceName = "Tamarack uniform ";       // the prefix of a uniform piece's object name

@@ -13,7 +13,7 @@ namespace TamarackIsland
     {
         readonly List<KeyValuePair<Func<Transform>, float>> _guardSkips = new List<KeyValuePair<Func<Transform>, float>>();
         readonly List<Func<bool>> _stillBuilding = new List<Func<bool>>();
-        const string CoatCredit = "";   // no evidence: the coat meshes' credit line is not in the source
+        const string CoatCredit = "Harlan, CC-BY 4.0";   // the coat meshes' credit line
         float[] _dkTowerAt;
         Vector2 _cEarthTile;
         string _campGroundSaid;

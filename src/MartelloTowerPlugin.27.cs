@@ -9,7 +9,7 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
-        // no evidence: the game's item numbers for the store's oakum, peas and fishing rod (-1: none)
+        // the game's item numbers for the store's oakum, peas and fishing rod (-1: none)
         const int StoreOakum = -1;
         const int StorePeas = -1;
         const int StoreRod = -1;

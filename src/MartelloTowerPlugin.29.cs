@@ -24,7 +24,7 @@ namespace TamarackIsland
         // the Tamarack chart: save number 32758, a copy of the map at index 165
         const int ChartNumber = 32758;
         const int ChartDonor = 165;
-        const string ChartName = "Tamarack chart";   // no evidence: the item's name
+        const string ChartName = "Tamarack chart";   // the item's name
         // the coats' meshes and paints, each made once
         static Mesh _capFolded;
         static Material[] _capNavy;

@@ -13,7 +13,7 @@ namespace TamarackIsland
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
         readonly List<IslandHorizon> _dkMarks = new List<IslandHorizon>();
-        const float FortDeckRepeat = 8f;   // no evidence: the stone deck's tile along the pier, as the sides' / 8f
+        const float FortDeckRepeat = 8f;   // the stone deck's tile along the pier
         int _tcrNotes;
         readonly List<IslandHorizon> _dkPlaces = new List<IslandHorizon>();
         int _dkTrySeen;

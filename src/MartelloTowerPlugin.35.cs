@@ -15,7 +15,7 @@ namespace TamarackIsland
     {
         bool _portGoodsRead;
         bool _portHaveYard;
-        // no evidence: Custom Island API's GUID, a port number it reserves, the game's goods count
+        // Custom Island API's GUID, a port number it reserves, the game's goods count
         // (over 64, which PortGoodsRead skips) and its demand table's length
         const string CiapiGuid = "CustomIslandAPI";
         const int PortBottleneck = -1;

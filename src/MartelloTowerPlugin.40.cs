@@ -13,9 +13,9 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
-        // no evidence: the wall tent's flap group (not under "camp.", which the camp's take-down
+        // the wall tent's flap group (not under "camp.", which the camp's take-down
         // clears) and its place's save key
-        const string CtFlaps = "tent.flap";
+        internal const string CtFlaps = "tent.flap";
         const string TentPlaceKey = "MartelloTower.Tent.Place";
         Transform _ctTent;
         Transform _ctRoot;

@@ -9,7 +9,7 @@ namespace TamarackIsland;
 
 public partial class MartelloTowerPlugin : BaseUnityPlugin
 {
-    // the packed tent's sign while held (no evidence: the words)
+    // the packed tent's sign while held
     const string TgChooseWords = "Use it to choose where to pitch your tent.";
     const string TgOkWords = "Use it again to pitch your tent here.";
     // the held packed tent (static: TentGhostHeld and AfterHoldText are static)

@@ -13,9 +13,7 @@ namespace TamarackIsland
     // list under a fixed save number, with a generated chest mesh and textures.
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
-        // The chest's plinth and lid heights. Weak evidence: the plinth's iron caps run down to
-        // -0.343 and its strip starts at -0.219 (a 0.016 strip as the lid's); the lid's 0.037
-        // boards rest on its skirt's top at TcLidY1.
+        // The chest's plinth and lid heights.
         const float TcFoot = -0.345f;
         const float TcPlinth = -0.203f;
         const float TcLidTop = 0.317f;

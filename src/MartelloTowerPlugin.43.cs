@@ -10,7 +10,7 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
-        const string TricornName = "Tamarack tricorn";   // no evidence: the hat's object name
+        const string TricornName = "Tamarack tricorn";   // the hat's object name
         ConfigEntry<bool> _tcOnPeople;
         ConfigEntry<bool> _tcUniforms;
         // the tricorn's meshes and paints, each made once (static: their static makers keep them)

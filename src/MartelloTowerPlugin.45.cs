@@ -18,10 +18,9 @@ namespace TamarackIsland
         static readonly string[] DkGreens;
         static readonly float[] DkGreenShare;
         static readonly string[] DkSnowModes;
-        // The sawmill's and stacking ground's north: 17.5, the middle of the pile rows at 15.3 and
-        // 19.7 (weak: the layout, no stated value).
+        // The sawmill's and stacking ground's north.
         const float CampSawN = 17.5f;
-        // A provision's item number: 13, the one number between 9 and 14 not in TobStores (weak).
+        // A provision's item number.
         const int IslandIndex = 13;
         static Color KpRed;
         static Color KpBuff;

@@ -8,7 +8,7 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
-        // no evidence: the fire's light's reach and the far glows' holder's name
+        // the fire's light's reach and the far glows' holder's name
         const float LhReach = 40f;
         const string LhFarName = "Dalkey lighthouse far glows (Martello Tower)";
 

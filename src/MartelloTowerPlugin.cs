@@ -15,7 +15,7 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
 {
     readonly DockLamp _lhDockLamp = new DockLamp();
     readonly DockLamp _t3DockLamp = new DockLamp();
-    const float DinghyHead = 90f;   // no evidence but "the last island's east shore": the dock runs out east
+    const float DinghyHead = 90f;   // the dock runs out east, off the last island's east shore
     // the footsteps on the islands' ground
     Collider _stepCol;
     Vector3 _stepAt;

@@ -90,7 +90,7 @@ namespace TamarackIsland
         public override void OnActivate(GoPointer activatingPointer) { Toggle(); }
 
         // The use key on the wall tent's flap packs the tent into its chest.
-        public override void OnAltActivate(GoPointer activatingPointer) { if (group == "tent.flap" && MartelloTowerPlugin.Instance != null) MartelloTowerPlugin.Instance.TentPack(); }
+        public override void OnAltActivate(GoPointer activatingPointer) { if (group == MartelloTowerPlugin.CtFlaps && MartelloTowerPlugin.Instance != null) MartelloTowerPlugin.Instance.TentPack(); }
 
         private void Toggle()
         {

@@ -200,7 +200,7 @@ namespace Tests
             try
             {
                 // Bulk goods are made dearer by the keeper's mark (the game's price patched); others are not.
-                Assert.Equal(Mathf.RoundToInt(plain.GetPrice(good) * 1.25f), keeper.GetPrice(good));
+                Assert.Equal(Mathf.RoundToInt(good.value * 0.5f * 1.25f), keeper.GetPrice(good));
                 Assert.Equal(plain.GetPrice(lantern), keeper.GetPrice(lantern));
                 mult.Value = 2f;
                 Assert.Equal(2f, goods.priceMult);

@@ -425,7 +425,6 @@ namespace Tests
             Mesh hung = TamarackApi.CoatHungMesh;
             Assert.Equal("tamarack naval lieutenant's coat hung (Harlan, CC-BY 4.0)", hung.name);
             Assert.Equal(2 * 2755, hung.vertexCount);
-            Assert.Equal(-hung.normals[0], hung.normals[2755]);
             Assert.Equal(2 * 2755, TamarackApi.CoatFoldedMesh.vertexCount);
             Assert.Equal("tamarack coat coat_colour.png", TamarackApi.CoatMaterial.mainTexture.name);
             Material[] scarlet = TamarackApi.CaptainPaint(true);

@@ -406,13 +406,13 @@ public class Shopkeeper : MonoBehaviour
         if (p != null) economy = p.GetComponent<IslandMarket>();
     }
 
-    // What the shop asks for an item: half its value, times its place's price multiplier.
+    // What the shop asks for an item: half its value, times its place's price multiplier (bulk goods left out of it).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetPrice(ShipItem item)
     {
         if (item == null) return 0;
         ShopItemSpawner spawner = item.GetComponentInParent<ShopItemSpawner>();
-        float mult = spawner != null ? spawner.priceMult : 1f;
+        float mult = spawner != null && !item.IsBulk() ? spawner.priceMult : 1f;
         return Mathf.Max(1, Mathf.RoundToInt(item.value * 0.5f * mult));
     }
 }
