@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using BepInEx.Configuration;
 using HarmonyLib;
 using TamarackIsland;
@@ -398,6 +400,35 @@ namespace Tests
                 EngineLoop.Frames(5);
             }
             Assert.Null(SaveLoadManager.instance.GetCurrentObjects()[n]);
+        }
+
+        [Fact]
+        public void TowersL9TheEntriesAreHeldFromTheSaveFileAsTheGameWroteIt()
+        {
+            int n = P.TowerNumber("hb");
+            var data = new Dictionary<string, string>(GameState.modData);
+            string path = SaveSlots.GetCurrentSavePath();
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            // The file holds the tower's entry and a thing kept in it; the save the game hands the load does not.
+            var file = new SaveContainer { savedObjects = new[] { new SaveObjectData { sceneIndex = n } }, modData = data,
+                savedPrefabs = new[] { new SavePrefabData { itemParentObject = n, position = new float[3], rotation = new[] { 0f, 0f, 0f, 1f } } } };
+            using (FileStream f = File.Create(path)) new BinaryFormatter().Serialize(f, file);
+            GameObject held = null;
+            try
+            {
+                string log = Trade.Logged(() => SaveLoadManager.instance.LoadNeeds(new SaveContainer { modData = data }));
+                Assert.Contains("Tamarack: the save file holds Happy Bay's Martello tower's entry (number 1232, not bought) and 1 thing(s) kept in it", log);
+                Assert.DoesNotContain("[Warning", log);
+                held = SaveLoadManager.instance.GetCurrentObjects()[n].gameObject;
+                Assert.StartsWith("Martello tower save entry 1232", held.name);
+            }
+            finally
+            {
+                File.Delete(path);
+                if (held != null) { Field<Dictionary<int, GameObject>>("_towerSlots").Remove(n); UnityEngine.Object.Destroy(held); }
+                GameState.modData = data;
+                EngineLoop.Frames(5);
+            }
         }
 
         [Fact]

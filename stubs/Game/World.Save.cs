@@ -73,7 +73,8 @@ public class SaveObjectData
     public bool extraSetting;
 }
 
-// A saved item: its prefab, the object it is kept in, and its place in that object's frame.
+// A saved item: its prefab, the object it is kept in, and its place in that object's frame (x, y, z and
+// its turn x, y, z, w as plain floats, which BinaryFormatter takes).
 [Serializable]
 public class SavePrefabData
 {
@@ -82,8 +83,8 @@ public class SavePrefabData
     public int instanceId;
     public int currentCrateId;
     public bool sold;
-    public Vector3 position;
-    public Quaternion rotation;
+    public float[] position;
+    public float[] rotation;
 }
 
 // A scene object with a fixed save number; it takes its slot in the save table when it wakes.
@@ -134,6 +135,8 @@ public class SaveablePrefab : MonoBehaviour
     {
         Transform frame = ParentFrame(itemParentObject);
         ShipItem item = GetComponent<ShipItem>();
+        Vector3 p = frame != null ? frame.InverseTransformPoint(transform.position) : transform.position;
+        Quaternion r = frame != null ? Quaternion.Inverse(frame.rotation) * transform.rotation : transform.rotation;
         return new SavePrefabData
         {
             prefabIndex = prefabIndex,
@@ -141,8 +144,8 @@ public class SaveablePrefab : MonoBehaviour
             instanceId = instanceId,
             currentCrateId = currentCrateId,
             sold = item != null && item.sold,
-            position = frame != null ? frame.InverseTransformPoint(transform.position) : transform.position,
-            rotation = frame != null ? Quaternion.Inverse(frame.rotation) * transform.rotation : transform.rotation
+            position = new[] { p.x, p.y, p.z },
+            rotation = new[] { r.x, r.y, r.z, r.w }
         };
     }
 
@@ -183,8 +186,10 @@ public class BoatLocalItems : MonoBehaviour
         {
             if (dir == null || d.prefabIndex < 0 || d.prefabIndex >= dir.Length || dir[d.prefabIndex] == null) continue;
             Transform frame = SaveablePrefab.ParentFrame(d.itemParentObject);
-            Vector3 pos = frame != null ? frame.TransformPoint(d.position) : d.position;
-            Quaternion rot = frame != null ? frame.rotation * d.rotation : d.rotation;
+            Vector3 at = new Vector3(d.position[0], d.position[1], d.position[2]);
+            Quaternion turn = new Quaternion(d.rotation[0], d.rotation[1], d.rotation[2], d.rotation[3]);
+            Vector3 pos = frame != null ? frame.TransformPoint(at) : at;
+            Quaternion rot = frame != null ? frame.rotation * turn : turn;
             GameObject go = Instantiate(dir[d.prefabIndex], pos, rot);
             go.transform.SetParent(frame != null ? frame : transform, true);
             ShipItem item = go.GetComponent<ShipItem>();
