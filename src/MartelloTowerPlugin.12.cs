@@ -151,6 +151,7 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
             info.back = Mathf.Max(0f, -minSide);
 
             var pts = new List<Vector3>();
+            bool readAll = true;
             foreach (MeshFilter mf in copy.GetComponentsInChildren<MeshFilter>(true))
             {
                 if (mf == null || mf.sharedMesh == null)
@@ -175,6 +176,7 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
                 }
                 else
                 {
+                    readAll = false;
                     Bounds mb = mf.sharedMesh.bounds;
                     for (int c = 0; c < 8; c++)
                     {
@@ -246,9 +248,10 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
                 if (Vector3.Angle(along, ax) < 1f)
                     square = true;
             }
-            // A leaf within 1 degree of a world axis keeps the bounding-box measure. Anything more
-            // tilted is measured again after being turned square onto +X.
-            if (!square && pts.Count > 0)
+            // A leaf within 1 degree of a world axis, or with a mesh whose vertices can't be read
+            // and so can't be baked, keeps the bounding-box measure. Anything more tilted is
+            // measured again after being turned square onto +X.
+            if (!square && readAll && pts.Count > 0)
             {
                 var tilted = new LhTplInfo { offAxis = true, sgn = info.sgn, A = Vector3.right };
                 tilted.align = Quaternion.Euler(0f, Vector3.SignedAngle(along, Vector3.right, Vector3.up), 0f);
