@@ -68,7 +68,7 @@ namespace TamarackIsland
                             Object.DestroyImmediate(comp);
                     // Child particle systems are dropped, so one copy is one system.
                     foreach (var ps in go.GetComponentsInChildren<ParticleSystem>(true))
-                        if (ps.gameObject != go) Object.DestroyImmediate(ps.gameObject);
+                        if (ps != null && ps.gameObject != go) Object.DestroyImmediate(ps.gameObject);
                     go.transform.SetParent(parent, false);
                 }
                 finally { Object.DestroyImmediate(holder); }
