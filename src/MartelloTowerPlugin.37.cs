@@ -9,7 +9,7 @@ namespace TamarackIsland
 {
     public partial class MartelloTowerPlugin : BaseUnityPlugin
     {
-        // Builds a thin blade whose edge is toothed and whose height tapers from h0 at the centre to h1 at the ends.
+        // Builds a thin blade whose edge is toothed and whose height tapers from h1 at the centre to h0 at the ends.
         private static void PropBlade(CampMb mb, Vector3 mid, Vector3 along, Vector3 outw, float L, float h0, float h1, float tooth)
         {
             List<Vector3> top = new List<Vector3>();
