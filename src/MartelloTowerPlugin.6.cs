@@ -426,6 +426,21 @@ namespace TamarackIsland
             _dkWoodGen++;
             if (_dkWoodGo != null)
             {
+                // The block, stem and trunk meshes were made for the wood, so they go with it.
+                foreach (MeshFilter mf in _dkWoodGo.GetComponentsInChildren<MeshFilter>(true))
+                {
+                    if (mf.sharedMesh != null)
+                    {
+                        UnityEngine.Object.Destroy(mf.sharedMesh);
+                    }
+                }
+                foreach (MeshCollider mc in _dkWoodGo.GetComponentsInChildren<MeshCollider>(true))
+                {
+                    if (mc.sharedMesh != null)
+                    {
+                        UnityEngine.Object.Destroy(mc.sharedMesh);
+                    }
+                }
                 UnityEngine.Object.Destroy(_dkWoodGo);
             }
             _dkWoodGo = null;
