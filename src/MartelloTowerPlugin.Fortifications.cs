@@ -29,7 +29,7 @@ namespace TamarackIsland
                 {
                     Vector3 p1 = P(k, j), p2 = P(k, j + 1),
                         p3 = P(k + 1, j + 1), p4 = P(k + 1, j);
-                    float a = turn + (j + 0.5f) * 2f * Mathf.PI / n;
+                    float a = turn + (j + 1f) * 2f * Mathf.PI / n;
                     // On a ring stretched by sx and sz, the outward normal scales x by sz and z by
                     // sx.
                     Vector3 outDir = new Vector3(Mathf.Cos(a) * sz,
