@@ -233,11 +233,11 @@ namespace TamarackIsland
             // A lowered ladder always means an open hatch; with the ladder
             // stowed the hatch follows what was saved.
             bool open = !isStowed || !hasSave || v != "shut";
-            // With no hatch entry, the current hatch state is recorded. A stowed ladder then
+            // With no hatch entry, the state the hatch is left in is recorded. A stowed ladder then
             // leaves the hatch as shown, and a lowered one still forces it open.
             if (!hasSave)
             {
-                KeepHatch(trapGroup, g.atOther);
+                KeepHatch(trapGroup, g.atOther || !isStowed);
                 if (isStowed) return;
             }
             g.atOther = open;

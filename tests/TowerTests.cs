@@ -160,6 +160,15 @@ namespace Tests
                 EngineLoop.Frame();
             }
             Assert.False(ladder.rig.isStowed);
+
+            // With no hatch entry, the hatch is recorded as the lowered ladder leaves it: open.
+            TowerLeaf.Group hatch = TowerLeaf.Groups[ladder.rig.trapGroup];
+            hatch.atOther = false;
+            GameState.modData.Remove("MartelloTower.Hatch.lh.1.hatch.landing");
+            TowerFireplace.LoadEpoch++;
+            EngineLoop.Frame();
+            Assert.True(hatch.atOther);
+            Assert.Equal("open", GameState.modData["MartelloTower.Hatch.lh.1.hatch.landing"]);
         }
 
         [Fact]
