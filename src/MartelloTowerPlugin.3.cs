@@ -416,7 +416,7 @@ namespace TamarackIsland
             Transform legA = dkAt("pier leg 1", PierA, (PierB - PierA).normalized);
             string dkNote1 = TowerWalk.WoodPierLeg(legA, _sh, "timber pier (Martello Tower)", -3f, dkLen, PierHalf, 1.90f, dkBd(legA));
             /* the length: one leg along the real line, then a second leg turned to the configured heading */
-            string dkNote2D2 = "";
+            string dkNoteLeg2 = "";
             Transform legLast = legA;
             float dkLen2 = dkLen;
             float dkZ0 = -3.0f;
@@ -430,7 +430,7 @@ namespace TamarackIsland
                 legLast = dkAt("pier leg 2", PierB, dkDir2);
                 dkZ0 = -0.8f;
                 dkLen2 = dkExt;
-                dkNote2D2 = TowerWalk.WoodPierLeg(legLast, _sh, "timber pier (Martello Tower)", dkZ0, dkExt, PierHalf, 1.91f, dkBd(legLast));
+                dkNoteLeg2 = TowerWalk.WoodPierLeg(legLast, _sh, "timber pier (Martello Tower)", dkZ0, dkExt, PierHalf, 1.91f, dkBd(legLast));
             }
             /* the mooring posts near the end, every 11 m down both faces */
             List<Vector3> dkBmPos = new List<Vector3>();
@@ -446,23 +446,23 @@ namespace TamarackIsland
                     dkBmRot.Add(90f);
                 }
             string dkPullies = TowerWalk.PlaceGameMoorings(legLast, root, _sh, 1.9f, dkBmPos, dkBmRot);
-            string dkNote2;
+            string dkLampNote;
             // A lamp failure does not stop the pier; it ends up in the returned report.
-            try { dkNote2 = PierLamp(legLast, dkLen2, 1.9f); }
-            catch (Exception e) { dkNote2 = "WARNING: no lantern on the pier - " + e.Message; }
-            string dkNote5a = "";
+            try { dkLampNote = PierLamp(legLast, dkLen2, 1.9f); }
+            catch (Exception e) { dkLampNote = "WARNING: no lantern on the pier - " + e.Message; }
+            string dkStepsNote = "";
             if (_dkPierSteps) try
                 {                /* steps down from the pier's head to the foreshore */
                     // The steps stand at the landward end, facing away from PierB.
                     Transform dkSt = dkAt("pier head steps", PierA, (PierA - PierB).normalized);
-                    dkNote5a = "; " + TowerWalk.DalkeyBankSteps(dkSt, _sh, 1.9f, 1.0f, dkBd(dkSt));
+                    dkStepsNote = "; " + TowerWalk.DalkeyBankSteps(dkSt, _sh, 1.9f, 1.0f, dkBd(dkSt));
                 }
-                catch (Exception e) { dkNote5a = "; WARNING: no steps at the pier's head - " + e.Message; }
+                catch (Exception e) { dkStepsNote = "; WARNING: no steps at the pier's head - " + e.Message; }
             Vector3 dkEnd2 = legLast.localPosition + legLast.localRotation * new Vector3(0f, 0f, dkLen2);
             return "the pier: timber, " + dkLenW.ToString("F0") + " m (the real one's line " + dkLen.ToString("F0") + " m from the shore at (" + PierA.x
                 + ", " + PierA.y + "), then " + dkExt.ToString("F0") + " m on to its end at (" + dkEnd2.x.ToString("F0") + ", " + dkEnd2.z.ToString("F0") + ")), " + FortSideDrop.ToString("F1") + " m wide, its deck "
                 + 1.9f.ToString("F1") + " m over the sea; leg 1 " + dkNote1
-                + (dkNote2D2.Length > 0 ? "; leg 2 " + dkNote2D2 : "") + "; " + dkPullies + "; " + dkNote2 + dkNote5a;
+                + (dkNoteLeg2.Length > 0 ? "; leg 2 " + dkNoteLeg2 : "") + "; " + dkPullies + "; " + dkLampNote + dkStepsNote;
         }
         Transform PierLeg(Transform root, string name, Vector2 from, Vector2 dir, float s0, float s1, bool endFace, float lift,
             Material mt, Material ms, bool fort)
@@ -539,9 +539,8 @@ namespace TamarackIsland
             MeshRenderer mr2 = go.AddComponent<MeshRenderer>();
             mr2.sharedMaterials = new[] { mt, ms };
             mr2.shadowCastingMode = ShadowCastingMode.TwoSided;
-            MeshCollider mc2 = go.AddComponent<MeshCollider>();
             // The collider uses the whole mesh, deck and sides alike.
-            mc2.sharedMesh = m;
+            go.AddComponent<MeshCollider>().sharedMesh = m;
             return t;
         }
         Material PierMat(string name, Texture2D tex)

@@ -23,10 +23,10 @@ namespace TamarackIsland
             if (_dk == null) return;
             Transform root = _dk.transform;
             // This is the distance text for the log; 1800 is shown when there is no horizon.
-            string file = _dkHorizon != null ? _dkHorizon.islandLoadDistance.ToString("F0") : "1800";
+            string loadDist = _dkHorizon != null ? _dkHorizon.islandLoadDistance.ToString("F0") : "1800";
             /* Tamarack's own pieces (the pier, the camp) build as you come near the island; the docks - the keeper's at Dalkey
                and Tower 3's sea mark on Maiden Rock, each on another island - as you come near THAT island, each in its own
-               frame's gap. (r812) */
+               frame's gap. */
             if ((_dkPierWant || _campWant) && DkNear(_dkHorizon))
             {
                 // A build waits for a turn the shared loader grants, so two heavy builds never
@@ -54,7 +54,7 @@ namespace TamarackIsland
                     catch (Exception ex) { what = "WARNING: no Tamarack camp - " + ex.Message; Logger.LogWarning("Tamarack: the Tamarack camp - " + ex.Message + "\n" + ex.StackTrace); }
                 }
                 int sh0 = DkJoinNew(root, kids0, false);
-                Logger.LogInfo("Tamarack: Dalkey - " + what + " (built as you came near, in its own step: " + (stw0.ElapsedMilliseconds / 1000f).ToString("F1") + " s; " + sh0 + " piece(s) shown within " + file + " m of the island's middle and hidden beyond, as the game's own docks and towns - r812).");
+                Logger.LogInfo("Tamarack: Dalkey - " + what + " (built as you came near, in its own step: " + (stw0.ElapsedMilliseconds / 1000f).ToString("F1") + " s; " + sh0 + " piece(s) shown within " + loadDist + " m of the island's middle and hidden beyond, as the game's own docks and towns - r812).");
                 return;
             }
             if (_t3DockWant && DkNear(_dkPlaceT3))
@@ -129,7 +129,7 @@ namespace TamarackIsland
             // Glossiness is set only where the shader has it, since the fallback shader may not.
             if (mIron.HasProperty("_Glossiness")) mIron.SetFloat("_Glossiness", 0.35f);
             if (mPost.HasProperty("_Glossiness")) mPost.SetFloat("_Glossiness", 0.05f);
-            Func<string, Vector3, Vector3, Material, bool, GameObject> cz = delegate (string n, Vector3 c, Vector3 size, Material m, bool solid)
+            Func<string, Vector3, Vector3, Material, bool, GameObject> bar = delegate (string n, Vector3 c, Vector3 size, Material m, bool solid)
             {
                 GameObject g = GameObject.CreatePrimitive(PrimitiveType.Cube);
                 g.name = n;
@@ -141,12 +141,12 @@ namespace TamarackIsland
                 if (!solid) UnityEngine.Object.Destroy(g.GetComponent<Collider>());
                 return g;
             };
-            cz("post", new Vector3(0f, 1.8f, 0f), new Vector3(0.16f, 3.6f, 0.16f), mPost, true);
-            cz("cap", new Vector3(0f, 3.63f, 0f), new Vector3(0.22f, 0.06f, 0.22f), mIron, false);
-            cz("arm", new Vector3(-0.425f, 3.42f, 0f), new Vector3(0.85f, 0.05f, 0.05f), mIron, false);
+            bar("post", new Vector3(0f, 1.8f, 0f), new Vector3(0.16f, 3.6f, 0.16f), mPost, true);
+            bar("cap", new Vector3(0f, 3.63f, 0f), new Vector3(0.22f, 0.06f, 0.22f), mIron, false);
+            bar("arm", new Vector3(-0.425f, 3.42f, 0f), new Vector3(0.85f, 0.05f, 0.05f), mIron, false);
             // Spans from the post up to the arm, tilted 40 degrees.
-            cz("brace", new Vector3(-0.22f, 3.20f, 0f), new Vector3(0.62f, 0.04f, 0.04f), mIron, false).transform.localRotation = Quaternion.Euler(0f, 0f, -40f);
-            cz("drop", new Vector3(-0.81f, 3.30f, 0f), new Vector3(0.025f, 0.22f, 0.025f), mIron, false);
+            bar("brace", new Vector3(-0.22f, 3.20f, 0f), new Vector3(0.62f, 0.04f, 0.04f), mIron, false).transform.localRotation = Quaternion.Euler(0f, 0f, -40f);
+            bar("drop", new Vector3(-0.81f, 3.30f, 0f), new Vector3(0.025f, 0.22f, 0.025f), mIron, false);
             Transform lit = new GameObject("Medi lantern (looks only)").transform;
             lit.SetParent(post, false);
             int pieces = 0; var lights = new List<Light>(); var flames = new List<ParticleSystem>();
@@ -222,10 +222,9 @@ namespace TamarackIsland
                 L.range = 10f; L.intensity = 1.4f; L.shadows = LightShadows.None;
                 lights.Add(L);
             }
-            Vector3 want = new Vector3(-0.81f, 3.18f, 0f);
             // Hangs the copied lantern so the top centre of its bounds sits at (-0.81, 3.18), just
             // under the drop, whose 0.22 m centred at 3.30 ends at 3.19.
-            lit.localPosition = want - (pbAny ? new Vector3(pb.center.x, pb.max.y, pb.center.z) : Vector3.zero);
+            lit.localPosition = new Vector3(-0.81f, 3.18f, 0f) - (pbAny ? new Vector3(pb.center.x, pb.max.y, pb.center.z) : Vector3.zero);
             _dkLampLights = lights.ToArray();
             // The base intensities are recorded so the clock can scale them, not overwrite them.
             _dkLampBase = new float[_dkLampLights.Length];
@@ -239,14 +238,14 @@ namespace TamarackIsland
         void DalkeyLampByTime(bool force)
         {
             if (_dkLampLights.Length == 0 && _dkLampFlames.Length == 0) return;
-            float afternoon = 1f;
+            float night = 1f;
             // The night lerp maps 0.10 to 0 and 0.50 to 1, so 0.30 lights the lamp at half
             // strength. With no sun, or if the call throws, the lamp stays fully lit.
-            try { if (Sun.sun != null) afternoon = Mathf.Clamp01((Sun.sun.GetNightLerp() - 0.10f) / 0.4f); }
+            try { if (Sun.sun != null) night = Mathf.Clamp01((Sun.sun.GetNightLerp() - 0.10f) / 0.4f); }
             catch (Exception) { }
-            bool lit = afternoon > 0.02f;
+            bool lit = night > 0.02f;
             for (int i = 0; i < _dkLampLights.Length; i++)
-                if (_dkLampLights[i] != null) { _dkLampLights[i].enabled = lit; _dkLampLights[i].intensity = _dkLampBase[i] * afternoon; }
+                if (_dkLampLights[i] != null) { _dkLampLights[i].enabled = lit; _dkLampLights[i].intensity = _dkLampBase[i] * night; }
             // Flames are only switched on a change or when forced, so Play is not restarted on
             // every call while the lights dim smoothly.
             if (lit != _dkLampLit || force)
@@ -261,7 +260,7 @@ namespace TamarackIsland
             }
         }
 
-        /* Dalkey's larch wood - r1025: the wood is one single build, so a setting only marks a rebuild here, taken in the
+        /* Dalkey's larch wood: the wood is one single build, so a setting only marks a rebuild here, taken in the
            build's own turn (a click never builds) */
         void BindDkWood()
         {

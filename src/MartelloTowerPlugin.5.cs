@@ -337,12 +337,12 @@ namespace TamarackIsland
             // layout is not a thinned copy of the full mesh.
             var rnd = new System.Random(t.seed * 7 + (lod1 ? 3 : 0));
             Func<float, float, float> Dev = (a, b) => a + (float)rnd.NextDouble() * (b - a);
-            float H = t.h, yaw = t.g;
-            var at = new Vector3(t.x, yaw, t.z);
+            float H = t.h, foot = t.g;
+            var at = new Vector3(t.x, foot, t.z);
             var up = Vector3.up;
-            bool csgo = t.kind == 'o', dug = t.kind == 'y', fort = t.kind == 'f';
-            float baseFat = (csgo ? 0.021f : dug ? 0.024f : 0.016f) * H;
-            float barkU = csgo ? 0.5f : 0f;
+            bool old = t.kind == 'o', young = t.kind == 'y', fir = t.kind == 'f';
+            float baseFat = (old ? 0.021f : young ? 0.024f : 0.016f) * H;
+            float barkU = old ? 0.5f : 0f;
             float[] ys = lod1 ? new[] { 0f, CreekFloor0 * H } : new[] { 0f, 0.7f, 0.32f * H, 0.68f * H, H };
             int segs = lod1 ? 3 : 6;
             int trunkStart = v.Count;
@@ -374,43 +374,42 @@ namespace TamarackIsland
                     Tri(v, bark, a, dd, cc, n[a]);
                     Tri(v, bark, a, cc, b, n[a]);
                 }
-            float LHmax, LHr;
-            int Lcasts;
-            if (fort) { LHmax = H * Dev(0.15f, CabP); LHr = 0.135f * H * Dev(0.9f, 1.1f); Lcasts = H > LhNearReach ? 11 : StoreBarrel; }
-            else if (dug) { LHmax = Mathf.Max(0.7f, H * Dev(0.16f, 0.26f)); LHr = TcLidY0 * H * Dev(0.9f, 1.1f); Lcasts = Mathf.Clamp((int)(H / 1.1f), 5, 8); }
-            else if (csgo) { LHmax = H * Dev(0.5f, 0.62f); LHr = 0.125f * H * Dev(0.85f, 1.1f); Lcasts = 9; }
-            else { LHmax = H * Dev(LhBeamClear, TobDayHi); LHr = CabR * H * Dev(0.9f, 1.1f); Lcasts = H > LhNearReach ? 11 : StoreBarrel; }
+            float crownBase, baseReach;
+            int whorls;
+            if (fir) { crownBase = H * Dev(0.15f, CabP); baseReach = 0.135f * H * Dev(0.9f, 1.1f); whorls = H > LhNearReach ? 11 : StoreBarrel; }
+            else if (young) { crownBase = Mathf.Max(0.7f, H * Dev(0.16f, 0.26f)); baseReach = TcLidY0 * H * Dev(0.9f, 1.1f); whorls = Mathf.Clamp((int)(H / 1.1f), 5, 8); }
+            else if (old) { crownBase = H * Dev(0.5f, 0.62f); baseReach = 0.125f * H * Dev(0.85f, 1.1f); whorls = 9; }
+            else { crownBase = H * Dev(LhBeamClear, TobDayHi); baseReach = CabR * H * Dev(0.9f, 1.1f); whorls = H > LhNearReach ? 11 : StoreBarrel; }
             // LOD1 keeps a third of the whorls, never fewer than 3.
-            if (lod1) Lcasts = Mathf.Max(3, Lcasts / 3);
-            // y runs from LHmax at the first whorl up toward H, so LHmax is the crown's base
-            // height and LHmin its length. For example, with H 10 and LHmax 2, whorl k=4 of 8 sits
-            // near 6.
-            float LHmin = H - LHmax, spin = t.yaw;
+            if (lod1) whorls = Mathf.Max(3, whorls / 3);
+            // y runs from crownBase at the first whorl up toward H, over the crown's length
+            // crownLen. For example, with H 10 and crownBase 2, whorl k=4 of 8 sits near 6.
+            float crownLen = H - crownBase, spin = t.yaw;
             ndlStart = v.Count;
             int LCrings = lod1 ? 1 : 2;
-            for (int k = 0; k < Lcasts; k++)
+            for (int k = 0; k < whorls; k++)
             {
-                float h = (k + Dev(-0.15f, 0.15f)) / Lcasts;
-                float y = LHmax + LHmin * h;
+                float h = (k + Dev(-0.15f, 0.15f)) / whorls;
+                float y = crownBase + crownLen * h;
                 // The +0.15 keeps the top whorls from shrinking to nothing.
-                float r = (LHr * Mathf.Pow(Mathf.Max(0, 1f - h), 1.08f) + 0.15f) * (csgo ? Dev(0.7f, 1.15f) : 1f);
-                float drop = r * (csgo ? Dev(0.65f, 0.9f) : Dev(LhGlowDeg, 0.78f));
+                float r = (baseReach * Mathf.Pow(Mathf.Max(0, 1f - h), 1.08f) + 0.15f) * (old ? Dev(0.7f, 1.15f) : 1f);
+                float drop = r * (old ? Dev(0.65f, 0.9f) : Dev(LhGlowDeg, 0.78f));
                 // Successive whorls turn by 137.5 degrees so their branches do not stack above one
                 // another. The spin and the Dev draws above happen before the skip below, so a
                 // skipped whorl still turns the next one. Reordering these calls changes every
                 // later random draw and so every tree's shape.
                 spin += 137.5f;
                 // Each branch droops at least past the spacing between whorls.
-                drop = Mathf.Max(drop, LHmin / Lcasts * Dev(1.3f, PierHalf));
-                if (csgo && k > 0 && rnd.NextDouble() < 0.2) continue;
-                int nleg = lod1 ? 3 : (csgo ? 2 + rnd.Next(2) : fort ? 5 : 4);
+                drop = Mathf.Max(drop, crownLen / whorls * Dev(1.3f, PierHalf));
+                if (old && k > 0 && rnd.NextDouble() < 0.2) continue;
+                int nleg = lod1 ? 3 : (old ? 2 + rnd.Next(2) : fir ? 5 : 4);
                 for (int i = 0; i < nleg; i++)
                 {
                     float ang = (spin + i * 360f / nleg + Dev(-18f, 18f)) * Mathf.Deg2Rad;
                     var rr = new Vector3(Mathf.Cos(ang), 0, Mathf.Sin(ang));
                     var side = new Vector3(-rr.z, 0, rr.x);
                     float w0 = r * LhBeamClear,
-                        w1 = r * (csgo ? Dev(0.95f, 1.2f) : fort ? Dev(1f, 1.2f) : Dev(1.05f, 1.3f)) * (lod1 ? 1.3f : 1f);
+                        w1 = r * (old ? Dev(0.95f, 1.2f) : fir ? Dev(1f, 1.2f) : Dev(1.05f, 1.3f)) * (lod1 ? 1.3f : 1f);
                     float yBase = y;
                     // The tip ends no lower than the larger of LhStrength and half the branch's
                     // height, but any branch may always droop 0.2.
@@ -437,10 +436,10 @@ namespace TamarackIsland
                             float span = Mathf.Lerp(w0, w1, s);
                             // The u span widens from 0.35 to 0.65 at the trunk to 0 to 1 at the
                             // tip.
-                            float v0 = 0.15f + 0.35f * s;
+                            float halfU = 0.15f + 0.35f * s;
                             v.Add(c - side * span * 0.5f); v.Add(c + side * span * 0.5f);
                             n.Add(nor); n.Add(nor);
-                            uv.Add(new Vector2(0.5f - v0, s)); uv.Add(new Vector2(0.5f + v0, s));
+                            uv.Add(new Vector2(0.5f - halfU, s)); uv.Add(new Vector2(0.5f + halfU, s));
                             top.Add(side2 == 0); top.Add(side2 == 0);
                         }
                         for (int q = 0; q < LCrings; q++)
@@ -452,19 +451,19 @@ namespace TamarackIsland
                             Tri(v, ndl, a, b, dd, want); Tri(v, ndl, a, dd, cc, want);
                         }
                     }
-                    if (stems != null && !fort && r > 1f)
+                    if (stems != null && !fir && r > 1f)
                     {
                         int st0 = stems.v.Count;
-                        float dull = r + fall;
+                        float branchLen = r + fall;
                         float u0 = CabP / (r + CabP);
                         // The stem radius is at most 0.7 of the trunk radius at that height, and
                         // never less than TcLip.
-                        float upro = Mathf.Max(TcLip, Mathf.Min(0.035f + 0.01f * r,
+                        float stemR = Mathf.Max(TcLip, Mathf.Min(0.035f + 0.01f * r,
                             0.7f * baseFat * (1f - 0.9f * (y / H))));
                         for (int wi = 0; wi < 3; wi++)
                         {
                             float ww = u0 + (1f - u0) * wi * 0.5f;
-                            float rw = upro * (1f - CreekBank * wi * 0.5f);
+                            float rw = stemR * (1f - CreekBank * wi * 0.5f);
                             Vector3 c = pt(ww);
                             var ftan = (pt(Mathf.Min(1f, ww + CreekFilm)) - pt(Mathf.Max(0f, ww - CreekFilm))).normalized;
                             Vector3 e1 = Vector3.Cross(ftan, up).normalized, e2 = Vector3.Cross(ftan, e1);
@@ -475,7 +474,7 @@ namespace TamarackIsland
                                 stems.v.Add(c + nor * rw); stems.n.Add(nor);
                                 // v is scaled by roughly the branch's length, so stem bark is
                                 // sized like the trunk bark.
-                                stems.uv.Add(new Vector2(barkU + 0.5f * j / 3f, ww * dull / CampLarchBarkV));
+                                stems.uv.Add(new Vector2(barkU + 0.5f * j / 3f, ww * branchLen / CampLarchBarkV));
                             }
                         }
                         // Three-sided tube of two segments, with no end caps.

@@ -146,7 +146,7 @@ namespace TamarackIsland
                     List<Vector3> nm = new List<Vector3>();
                     List<Vector2> uv = new List<Vector2>();
                     List<bool> top = new List<bool>();
-                    List<int> tn = new List<int>(), tb = new List<int>();
+                    List<int> tBark = new List<int>(), tNeedle = new List<int>();
                     DkWoodLod l = new DkWoodLod
                     {
                         start = new int[blk.trees.Count],
@@ -156,7 +156,7 @@ namespace TamarackIsland
                     {
                         DkLarch t = blk.trees[i];
                         // Stems are gathered only for the near copy, so the far copy has none.
-                        DkLarchMesh(t, lodi == 1, v, nm, uv, top, tn, tb,
+                        DkLarchMesh(t, lodi == 1, v, nm, uv, top, tBark, tNeedle,
                             out l.start[i], out l.count[i],
                             lodi == 0 ? stems : null);
                     }
@@ -183,21 +183,21 @@ namespace TamarackIsland
                     mesh.SetVertices(v);
                     mesh.SetNormals(nm);
                     mesh.uv = l.uv;
-                    // Submesh 0 (tn) draws with _dkBarkMat and submesh 1 (tb) with _dkNeedleMat,
-                    // following the material order below.
+                    // Submesh 0 (tBark) draws with _dkBarkMat and submesh 1 (tNeedle) with
+                    // _dkNeedleMat, following the material order below.
                     mesh.subMeshCount = 2;
-                    mesh.SetTriangles(tn, 0);
-                    mesh.SetTriangles(tb, 1);
+                    mesh.SetTriangles(tBark, 0);
+                    mesh.SetTriangles(tNeedle, 1);
                     mesh.RecalculateBounds();
                     l.mesh = mesh;
                     blk.lod[lodi] = l;
                     if (lodi == 0)
                     {
-                        tris0 += (tn.Count + tb.Count) / 3;
+                        tris0 += (tBark.Count + tNeedle.Count) / 3;
                     }
                     else
                     {
-                        tris1 += (tn.Count + tb.Count) / 3;
+                        tris1 += (tBark.Count + tNeedle.Count) / 3;
                     }
                     GameObject tg = new GameObject(lodi == 0 ? "larches" : "larches (far)");
                     tg.transform.SetParent(go.transform, false);

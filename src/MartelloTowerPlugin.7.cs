@@ -197,7 +197,7 @@ namespace TamarackIsland
             // This builds the mipmaps for trilinear filtering, then makes the texture unreadable,
             // so its pixels cannot be changed afterwards.
             tex.Apply(true, true);
-            return AlveLia.TextureLook.Sig<Texture2D>(tex, "LhPlanks");
+            return AlveLia.TextureLook.Sig(tex, "LhPlanks");
         }
 
         private string BuildDkLights(Transform root)
@@ -258,13 +258,13 @@ namespace TamarackIsland
             // 1.7 * 0.5 = 4.05.
             if (y <= 0f)
             {
-                return 4.9f;
+                return LhK.TR0;
             }
-            if (y < 16.5f)
+            if (y < LhK.TTOP)
             {
-                return 4.9f - 1.7f * y / 16.5f;
+                return LhK.TR0 - 1.7f * y / LhK.TTOP;
             }
-            return 3.2f;
+            return LhK.TR1;
         }
 
         // Inner radius: the wall thins from 1 m at the foot to 0.6 m at the top of the taper.
@@ -272,7 +272,7 @@ namespace TamarackIsland
         {
             float h = Mathf.Max(0f, y);
             // The inner radius runs from 3.9 at the foot to 2.6 at 16.5 m.
-            float wall = h < 16.5f ? 1f - 0.39999998f * h / 16.5f : 0.6f;
+            float wall = h < LhK.TTOP ? LhK.TW0 - 0.39999998f * h / LhK.TTOP : LhK.TW1;
             return LhROut(h) - wall;
         }
 
@@ -298,7 +298,7 @@ namespace TamarackIsland
             // Bands always break at 0 and 16.5, where the taper kinks, so each band's straight
             // quads follow the radius profile. Breaking at every opening's y0/y1 means any opening
             // covers a band either fully or not at all.
-            List<float> levels = new List<float> { yLo, yHi, 0f, 16.5f };
+            List<float> levels = new List<float> { yLo, yHi, 0f, LhK.TTOP };
             foreach (LhOp op in ops)
             {
                 levels.Add(op.y0);
@@ -458,9 +458,9 @@ namespace TamarackIsland
             {
                 levels.Add(0f);
             }
-            if (o.y0 < 16.5f && o.y1 > 16.5f)
+            if (o.y0 < LhK.TTOP && o.y1 > LhK.TTOP)
             {
-                levels.Add(16.5f);
+                levels.Add(LhK.TTOP);
             }
             levels.Sort();
             foreach (float side in new float[] { -1f, 1f })

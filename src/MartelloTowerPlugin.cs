@@ -119,19 +119,17 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         Transform fr = new GameObject(name + " frame").transform;
         fr.SetParent(go.transform, false);
         // The frame sits at the shore point at the root's zero height, turned by the heading.
-        Vector3 start = root.TransformPoint(new Vector3(shore.x, 0f, shore.y));
-        fr.position = start;
+        fr.position = root.TransformPoint(new Vector3(shore.x, 0f, shore.y));
         fr.rotation = root.rotation * Quaternion.Euler(0f, head, 0f);
         // The ground's height under a point of the frame, in the frame's own
         // terms (-20 where there is no ground).
-        System.Func<float, float, float> waterOf = (x, z) =>
+        System.Func<float, float, float> groundOf = (x, z) =>
         {
             Vector3 w = fr.TransformPoint(new Vector3(x, 0f, z));
             Vector3 wr = root.InverseTransformPoint(w);
             float gy = LhGround(root, wr.x, wr.z);
             if (float.IsNaN(gy)) return -20f;
-            Vector3 gl = fr.InverseTransformPoint(root.TransformPoint(new Vector3(wr.x, gy, wr.z)));
-            return gl.y;
+            return fr.InverseTransformPoint(root.TransformPoint(new Vector3(wr.x, gy, wr.z))).y;
         };
         // The pier's inner end: where the shore comes up to the deck, or
         // PierFoot at most.
@@ -141,7 +139,7 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         // the ground never reaches that, the foot stops at the last step above PierFoot.
         for (float xn = 0f; xn > PierFoot; xn -= 0.1f)
         {
-            float h3 = Mathf.Max(waterOf(-0.9f, xn), Mathf.Max(waterOf(0f, xn), waterOf(0.9f, xn)));
+            float h3 = Mathf.Max(groundOf(-0.9f, xn), Mathf.Max(groundOf(0f, xn), groundOf(0.9f, xn)));
             if (h3 >= 1.86f)
             {
                 railFoot = xn - LhBeamClear;
@@ -149,7 +147,7 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
             }
             railFoot = xn;
         }
-        string wood = TowerWalk.WoodPierLeg(fr, _sh, name, railFoot, outLen, 0.9f, 1.9f, waterOf);
+        string wood = TowerWalk.WoodPierLeg(fr, _sh, name, railFoot, outLen, 0.9f, 1.9f, groundOf);
         List<Vector3> moorings = new List<Vector3>
         {
             new Vector3(0.54999995f, 1.9f, outLen - PierTop),
@@ -166,7 +164,7 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         {
             lanternWord = "WARNING: no lantern on the dock - " + e.Message;
         }
-        float depthV = -waterOf(0f, outLen);
+        float depthV = -groundOf(0f, outLen);
         // For example, outLen 10 and a foot at -3.2 make the dock 13 m long. The depth is how far
         // the ground at the end lies below the frame's zero.
         return PortDudeReach.ToString("F1") + " m wide, its deck " + 1.9f.ToString("F1")
@@ -533,9 +531,9 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         // edge texel. For example, 500 m across a 1000 m terrain with 513 texels gives texel 256.
         int ax = Mathf.Clamp(Mathf.RoundToInt(r.x / d.size.x * (d.alphamapWidth - 1)),
             0, d.alphamapWidth - 1);
-        int ax2 = Mathf.Clamp(Mathf.RoundToInt(r.z / d.size.z * (d.alphamapHeight - 1)),
+        int az = Mathf.Clamp(Mathf.RoundToInt(r.z / d.size.z * (d.alphamapHeight - 1)),
             0, d.alphamapHeight - 1);
-        float[,,] map = d.GetAlphamaps(ax, ax2, 1, 1);
+        float[,,] map = d.GetAlphamaps(ax, az, 1, 1);
         int n = map.GetLength(2);
         float[] a = new float[n];
         for (int i = 0; i < n; i++) a[i] = map[0, 0, i];
@@ -601,7 +599,7 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         // result then leaves the game's own steps in place.
         _snowClipsTried = true;
         var list = new List<AudioClip>();
-        string path = "";
+        string fault = "";
         try
         {
             var asm = typeof(MartelloTowerPlugin).Assembly;
@@ -621,12 +619,12 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
                         if (c != null) list.Add(c);
                     }
                 }
-                catch (Exception e) { path = "; " + nm + ": " + e.Message; }
+                catch (Exception e) { fault = "; " + nm + ": " + e.Message; }
             }
         }
-        catch (Exception e) { path = "; " + e.Message; }
+        catch (Exception e) { fault = "; " + e.Message; }
         _snowClips = list.Count > 0 ? list.ToArray() : null;
-        _snowClipsSaid = list.Count + " snow step(s) ('Footsteps in the snow' by FieldTaper, Pixabay)" + path;
+        _snowClipsSaid = list.Count + " snow step(s) ('Footsteps in the snow' by FieldTaper, Pixabay)" + fault;
         return _snowClips;
     }
 
