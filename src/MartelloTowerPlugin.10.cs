@@ -88,23 +88,23 @@ namespace TamarackIsland
             }
             // Fog thickens the sweeps: fog density lifts the beam from its
             // clear-air floor up to full strength.
-            float d025 = 0f;
+            float density = 0f;
             // If reading fog throws, density stays 0 and the beam is treated as clear air.
-            try { d025 = RenderSettings.fog ? RenderSettings.fogDensity : 0f; }
+            try { density = RenderSettings.fog ? RenderSettings.fogDensity : 0f; }
             catch (System.Exception) { }
             // Fog density at LhBeamFog maps to 0 and at 0.018 to 1. LhBeamClear is the floor in
             // clear air, and the result scales with night.
-            float fEl = Mathf.Max(LhBeamClear, Mathf.InverseLerp(LhBeamFog, 0.018f, d025)) * night;
-            if (L.beamR != null) { L.beamR.enabled = fEl > 0.005f; }
+            float beamLevel = Mathf.Max(LhBeamClear, Mathf.InverseLerp(LhBeamFog, 0.018f, density)) * night;
+            if (L.beamR != null) { L.beamR.enabled = beamLevel > 0.005f; }
             // Vertex colors are rebuilt only when the level moves by more than 0.004, so no new
             // array is made every frame. beamLit starts at -1, so the first lit tick always
             // writes.
-            if (L.beamMesh != null && Mathf.Abs(fEl - L.beamLit) > 0.004f)
+            if (L.beamMesh != null && Mathf.Abs(beamLevel - L.beamLit) > 0.004f)
             {
-                L.beamLit = fEl;
-                // At full level fEl = 1, q = 140. Blue is raised by 6, capped at 255, for a slight
-                // cold tint.
-                byte q = (byte)Mathf.RoundToInt(255f * Mathf.Clamp01(fEl * 0.55f));
+                L.beamLit = beamLevel;
+                // At full level beamLevel = 1, q = 140. Blue is raised by 6, capped at 255, for a
+                // slight cold tint.
+                byte q = (byte)Mathf.RoundToInt(255f * Mathf.Clamp01(beamLevel * 0.55f));
                 var cols = new Color32[L.beamMesh.vertexCount];
                 for (int i = 0; i < cols.Length; i++) { cols[i] = new Color32(q, q, (byte)Mathf.Min(255, q + 6), q); }
                 L.beamMesh.colors32 = cols;
@@ -116,30 +116,30 @@ namespace TamarackIsland
             Vector3 toCam = cam.transform.position - L.beamPivot.position;
             // Heights are dropped so only the horizontal bearing counts; the camera's height
             // relative to the pivot does not dim the flash.
-            Vector3 yoked = L.beamPivot.forward; yoked.y = 0f; toCam.y = 0f;
-            // If either flattened vector is near zero, the angle falls back to 90°, where eclipse
+            Vector3 beamDir = L.beamPivot.forward; beamDir.y = 0f; toCam.y = 0f;
+            // If either flattened vector is near zero, the angle falls back to 90°, where aim
             // is effectively zero.
-            float ang = yoked.sqrMagnitude > 1e-6f && toCam.sqrMagnitude > 1e-6f
-                ? Vector3.Angle(yoked, toCam) : 90f;
+            float ang = beamDir.sqrMagnitude > 1e-6f && toCam.sqrMagnitude > 1e-6f
+                ? Vector3.Angle(beamDir, toCam) : 90f;
             // Folds the angle to 0..90 so the camera flashes when either of the two opposed beams
             // faces it; 170° counts as 10°.
             ang = Mathf.Min(ang, 180f - ang);
             bool outside = !GameState.indoors;
             // A narrow peak plus a faint wide skirt. At 0° the sum 1.15 clamps to 1; at 3° it is
             // about 0.61 + 0.14; at 8° about 0.03 + 0.09 ≈ 0.12.
-            float eclipse = Mathf.Clamp01(
+            float aim = Mathf.Clamp01(
                 Mathf.Exp(-(ang * ang) / 18f) +
                 0.15f * Mathf.Exp(-(ang * ang) / 128f));
-            float li = eclipse * night * (outside ? 1f : 0f);
+            float li = aim * night * (outside ? 1f : 0f);
 
             if (!L.flash.gameObject.activeSelf) { L.flash.gameObject.SetActive(true); }
             Renderer fr = L.flash.GetComponent<Renderer>();
-            // The flash grows with eclipse: its size factor runs from LhGlowDeg at eclipse 0 to
+            // The flash grows with aim: its size factor runs from LhGlowDeg at aim 0 to
             // LhGlowDeg + CreekTile at 1.
-            float s = LhGlowDeg + CreekTile * eclipse;
+            float s = LhGlowDeg + CreekTile * aim;
             FarLightApply(L.flash, fr, L.flashMat, new Color(9f, 9.2f, 9.6f),
                 L.beamPivot.position, L.flashScale * s, L.flashDiam * s,
-                LhGlowDeg + 3.4f * eclipse, 25f, 70f, 6.5f, li);
+                LhGlowDeg + 3.4f * aim, 25f, 70f, 6.5f, li);
         }
 
         // A far glow for this frame: at the light, pulled toward the eye so the lantern's own glass
@@ -218,31 +218,31 @@ namespace TamarackIsland
 
             // Additive beam material: copy the stock afterburner particle
             // material, else fall back to an additive particle shader.
-            Material flame = null;
+            Material beamMat = null;
             foreach (var m in Resources.FindObjectsOfTypeAll<Material>())
-                if (m != null && m.name == "ParticleAfterburner" && m.HasProperty("_TintColor")) { flame = new Material(m); break; }
-            if (flame == null)
+                if (m != null && m.name == "ParticleAfterburner" && m.HasProperty("_TintColor")) { beamMat = new Material(m); break; }
+            if (beamMat == null)
             {
                 Shader sh = Shader.Find("Legacy Shaders/Particles/Additive")
                     ?? Shader.Find("Particles/Additive")
                     ?? Shader.Find("Mobile/Particles/Additive");
-                if (sh != null) flame = new Material(sh);
+                if (sh != null) beamMat = new Material(sh);
             }
-            if (flame == null)
+            if (beamMat == null)
             {
                 foreach (var m in Resources.FindObjectsOfTypeAll<Material>())
                     if (m != null && m.shader != null && m.shader.name == "Mobile/Particles/Additive")
-                        { flame = new Material(m); break; }
+                        { beamMat = new Material(m); break; }
             }
             // With no additive material the rig keeps its spots but gets no beam mesh; the tick
             // checks beamMesh and beamR for null.
-            if (flame == null) return;
+            if (beamMat == null) return;
             // The beam texture is cached in a static field, so only the first call's size is ever
             // used.
-            flame.mainTexture = LhBeamTex(DkChunk, 128);
-            if (flame.HasProperty("_TintColor")) flame.SetColor("_TintColor", new Color(0.5f, 0.5f, 0.5f, 0.5f));
-            flame.name = "tamarack lighthouse beam";
-            _lhOwnMats.Add(flame);
+            beamMat.mainTexture = LhBeamTex(DkChunk, 128);
+            if (beamMat.HasProperty("_TintColor")) beamMat.SetColor("_TintColor", new Color(0.5f, 0.5f, 0.5f, 0.5f));
+            beamMat.name = "tamarack lighthouse beam";
+            _lhOwnMats.Add(beamMat);
 
             var fanGo = new GameObject("beams");
             fanGo.transform.SetParent(beams.transform, false);
@@ -282,7 +282,7 @@ namespace TamarackIsland
             _lhOwnMeshes.Add(fan);
             fanGo.AddComponent<MeshFilter>().sharedMesh = fan;
             var r2 = fanGo.AddComponent<MeshRenderer>();
-            r2.sharedMaterial = flame;
+            r2.sharedMaterial = beamMat;
             r2.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             r2.receiveShadows = false;
             L.beamMesh = fan; L.beamR = r2; L.beamLit = -1f;
@@ -431,15 +431,15 @@ namespace TamarackIsland
                         float drift = (Mathf.PerlinNoise(ny * 3.1f - wx + 7.3f, nx * 1.3f + wy + LhInDH) - 0.5f) * 0.55f * ny;
                         // The half-width is 0.485 at the base and shrinks to 0.02 at the tip; the
                         // 0.02 keeps the division in taper finite.
-                        float half_ = 0.62f * Mathf.Pow(Mathf.Max(0f, 1f - ny), 0.65f)
+                        float half = 0.62f * Mathf.Pow(Mathf.Max(0f, 1f - ny), 0.65f)
                             * (0.75f + 0.25f * Mathf.Sin(ny * 3.1f)) + 0.02f;
-                        float taper = (nx + drift) / half_;
+                        float taper = (nx + drift) / half;
                         float core = 1f - taper * taper;
-                        float fring = Mathf.PerlinNoise(nx * 2.7f + wx * 1.3f + 11f, ny * 4.2f - wy * 1.3f + 4f);
+                        float fringe = Mathf.PerlinNoise(nx * 2.7f + wx * 1.3f + 11f, ny * 4.2f - wy * 1.3f + 4f);
                         // The bottom sixth fades in, and the fringe noise eats into the upper part
                         // unevenly.
                         float inten = Mathf.Clamp01(core) * Mathf.Clamp01(ny * 6f)
-                            * Mathf.Clamp01(1.25f - ny * ny * (0.6f + fring));
+                            * Mathf.Clamp01(1.25f - ny * ny * (0.6f + fringe));
                         inten = Mathf.Clamp01(inten * 1.35f);
                         // A smoothstep after the 1.35 boost sharpens the flame's edge.
                         inten = inten * inten * (3f - 2f * inten);

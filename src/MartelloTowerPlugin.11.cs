@@ -112,10 +112,10 @@ namespace TamarackIsland
             {   // The tower's ladder, textured with the bundle's oak.
 
                 // With no bundle the ladder gets no texture and shows only its tint.
-                Texture2D it = _bundle != null ? _bundle.LoadAsset<Texture2D>("door_oak") : null;
+                Texture2D oak = _bundle != null ? _bundle.LoadAsset<Texture2D>("door_oak") : null;
 
                 // Relies on _sh, which was set at the top.
-                _ladderMat = new Material(_sh) { name = "martello tower ladder", mainTexture = it, color = new Color(0.8f, 0.76f, 0.7f) };
+                _ladderMat = new Material(_sh) { name = "martello tower ladder", mainTexture = oak, color = new Color(0.8f, 0.76f, 0.7f) };
 
                 // Guarded because _sh may be a game shader without this property.
                 if (_ladderMat.HasProperty("_Glossiness")) _ladderMat.SetFloat("_Glossiness", 0.05f);
@@ -144,9 +144,9 @@ namespace TamarackIsland
             // without k.col stay out of the collider.
             k.col   = new LhMesh(1f);    // collider
 
-            k.stone = new LhMesh(5f, k.col);
+            k.stone = new LhMesh(LhK.STONE_TILE, k.col);
 
-            k.stoneV= new LhMesh(5f);
+            k.stoneV= new LhMesh(LhK.STONE_TILE);
 
             k.boards = new LhMesh(1f, k.col); k.boardsV = new LhMesh(1f);
 
@@ -160,7 +160,7 @@ namespace TamarackIsland
 
             k.treadCol = new LhMesh(1f); k.rampCol = new LhMesh(1f);
 
-            k.ext   = new LhMesh(3.76f, 3.6f, k.col);
+            k.ext   = new LhMesh(LhK.EXT_U, LhK.EXT_V, k.col);
 
             k.plaster= new LhMesh(2f, k.col);
 
@@ -203,41 +203,41 @@ namespace TamarackIsland
 
         {
 
-            Transform B = k.frame; int a = k.layer;
+            Transform frame = k.frame; int layer = k.layer;
 
-            LhObj(B, "render", k.ext,   _lhExt,     a, true); LhObj(B, "plaster", k.plaster, _lhPlaster, a, true);
+            LhObj(frame, "render", k.ext,   _lhExt,     layer, true); LhObj(frame, "plaster", k.plaster, _lhPlaster, layer, true);
 
-            LhObj(B, "brick", k.brick, _lhBrick, a, true); LhObj(B, "dressed stone", k.ashlar, _lhAshlar, a, true);
+            LhObj(frame, "brick", k.brick, _lhBrick, layer, true); LhObj(frame, "dressed stone", k.ashlar, _lhAshlar, layer, true);
 
-            LhObj(B, "green boards",      k.green,  _lhGreen,  a, true);
+            LhObj(frame, "green boards",      k.green,  _lhGreen,  layer, true);
 
-            LhObj(B, "green door frames", k.greenF, _lhGreenFrame,  a, true);
+            LhObj(frame, "green door frames", k.greenF, _lhGreenFrame,  layer, true);
 
-            LhObj(B, "dark wood",   k.dark,   _lhDark,   a, true);
+            LhObj(frame, "dark wood",   k.dark,   _lhDark,   layer, true);
 
-            LhObj(B, "dark wood (2)", k.darkV,  _lhDark,   a, true);
+            LhObj(frame, "dark wood (2)", k.darkV,  _lhDark,   layer, true);
 
-            LhObj(B, "hearth",      k.hearth, _lhHearth, a, true);
+            LhObj(frame, "hearth",      k.hearth, _lhHearth, layer, true);
 
-            LhObj(B, "ceiling boards", k.ceil, _lhCeil, a, true);
+            LhObj(frame, "ceiling boards", k.ceil, _lhCeil, layer, true);
 
-            LhObj(B, "fireplace brick (sooted)", k.brickSoot, _lhBrickSoot, a, true);
-            LhObj(B, "arch mortar", k.mortar, _lhMortar, a, true);
+            LhObj(frame, "fireplace brick (sooted)", k.brickSoot, _lhBrickSoot, layer, true);
+            LhObj(frame, "arch mortar", k.mortar, _lhMortar, layer, true);
 
             // The three arch meshes pair up by index with the three arch materials. With no
             // material array each gets null.
-            for (int c = 0; c < 3; c++) LhObj(B, "arch bricks " + ((char)('A' + c)), k.arch[c], _lhArch != null ? _lhArch[c] : null, a, true);
+            for (int c = 0; c < 3; c++) LhObj(frame, "arch bricks " + ((char)('A' + c)), k.arch[c], _lhArch != null ? _lhArch[c] : null, layer, true);
 
-            LhObj(B, "floor boards", k.floorB, _lhFloorB, a, true);
+            LhObj(frame, "floor boards", k.floorB, _lhFloorB, layer, true);
 
-            LhObj(B, "joists", k.joist, _lhJoist, a, true);
+            LhObj(frame, "joists", k.joist, _lhJoist, layer, true);
 
-            LhObj(B, "gallery boards",       k.gal,    _lhGalBoards != null ? _lhGalBoards : _lhBoards, a, true);
+            LhObj(frame, "gallery boards",       k.gal,    _lhGalBoards != null ? _lhGalBoards : _lhBoards, layer, true);
 
             // Both glass meshes pass false where every other mesh passes true.
-            LhObj(B, "lamp room glass",      k.lglass, _lhLampGlass != null ? _lhLampGlass : _lhGlass, a, false);
+            LhObj(frame, "lamp room glass",      k.lglass, _lhLampGlass != null ? _lhLampGlass : _lhGlass, layer, false);
 
-            LhObj(B, "window glass",         k.wglass, _lhWinGlass != null ? _lhWinGlass : _lhGlass, a, false);
+            LhObj(frame, "window glass",         k.wglass, _lhWinGlass != null ? _lhWinGlass : _lhGlass, layer, false);
 
         }
 
@@ -331,11 +331,11 @@ namespace TamarackIsland
         {   // The dressed-stone plinth wrapped round the tower from yB up to yP, leaving
             // a gap either side of the angle 0; its top is capped and its two ends closed.
             float gap = Mathf.Asin(Mathf.Min(0.99f, 0.7773279f)) * 57.29578f;
-            float era = gap;
-            float wes = 360f - gap;
+            float aStart = gap;
+            float aEnd = 360f - gap;
             const float Y = 4.94f;
             // Segments of at most 3.75 degrees. For example a 90 degree span gives 24.
-            int n = UnityEngine.Mathf.CeilToInt((wes - era) / 3.75f);
+            int n = UnityEngine.Mathf.CeilToInt((aEnd - aStart) / 3.75f);
             var ys = new System.Collections.Generic.List<float> { yB };
             // When the plinth crosses y = 0, each segment is split there, so one row ends and the
             // next starts at that height.
@@ -343,11 +343,11 @@ namespace TamarackIsland
             ys.Add(yP);
             for (int i = 0; i < n; i++)
             {
-                float a = era + (wes - era) * i / n, b = era + (wes - era) * (i + 1) / n;
+                float a = aStart + (aEnd - aStart) * i / n, b = aStart + (aEnd - aStart) * (i + 1) / n;
                 UnityEngine.Vector3 v = LhPol(1f, a, 0f), w = LhPol(1f, b, 0f);
                 // u is arc length on a 4.94 radius divided by the atlas's 4-unit width, so the
                 // texture runs on round the tower.
-                float u = a * 0.017453292f * Y / 4f, ua = b * 0.017453292f * Y / 4f;
+                float u = a * Mathf.Deg2Rad * Y / 4f, ua = b * Mathf.Deg2Rad * Y / 4f;
                 for (int j = 0; j + 1 < ys.Count; j++)
                 {
                     float lo = ys[j], hi = ys[j + 1];
@@ -361,17 +361,17 @@ namespace TamarackIsland
                         new UnityEngine.Vector2(u, hi / 1.05f)
                     }, v + w);
                 }
-                float JJ = LhROut(yP);
+                float rTop = LhROut(yP);
                 // The top cap runs from 0.006 inside the wall face to the plinth's front.
-                k.ashlar.Flat(UnityEngine.Vector3.up, new[] { LhPol(JJ - 0.006f, a, yP), LhPol(JJ + 0.04f, a, yP),
-                                LhPol(JJ + 0.04f, b, yP), LhPol(JJ - 0.006f, b, yP) });
+                k.ashlar.Flat(UnityEngine.Vector3.up, new[] { LhPol(rTop - 0.006f, a, yP), LhPol(rTop + 0.04f, a, yP),
+                                LhPol(rTop + 0.04f, b, yP), LhPol(rTop - 0.006f, b, yP) });
             }
-            foreach (float f in new[] { era, wes })
+            foreach (float f in new[] { aStart, aEnd })
             {
                 UnityEngine.Vector3 qo = Vector3.Cross(UnityEngine.Vector3.up, LhPol(1f, f, 0f));
-                // The end face at era is negated so the two ends face opposite ways along the
+                // The end face at aStart is negated so the two ends face opposite ways along the
                 // ring.
-                if (f == era) qo = -qo;
+                if (f == aStart) qo = -qo;
                 k.ashlar.Flat(qo, new[] { LhPol(LhROut(yB) - 0.006f, f, yB), LhPol(LhROut(yB) + 0.04f, f, yB),
                             LhPol(LhROut(yP) + 0.04f, f, yP), LhPol(LhROut(yP) - 0.006f, f, yP) });
             }
@@ -453,8 +453,8 @@ namespace TamarackIsland
             float yC, rise;
             // Everything below goes into m: k is replaced by a set whose only dark mesh is m.
             k = new LhSet { dark = m };
-            float hw = 0.6f;
-            LhArchOf(2.3f, out yC, out rise);
+            float hw = LhK.MD_HW;
+            LhArchOf(LhK.MD_H, out yC, out rise);
             foreach (float e in new[] { -1f, 1f })
                 k.dark.Timber(new Vector3(e * (hw + 0.01f - 0.02f), dy, zs + 0.015f), new Vector3(e * (hw + 0.01f - 0.02f), dy + yC, zs + 0.015f),
                     UnityEngine.Vector3.right * 0.02f, UnityEngine.Vector3.forward * 0.015f, 0.2f + 0.3f * e);
@@ -499,9 +499,9 @@ namespace TamarackIsland
             Func<float, float, Vector3> S = (l, bob) => dir * dg + right * l + UnityEngine.Vector3.up * bob;
             float inR = o.w - 0.002f, y0 = o.y0 + 0.002f, y1 = o.y1 - 0.002f;
             float mid = (y0 + y1) * 0.5f;
-            foreach (float width in new[] { -1f, 1f })
-                k.dark.Timber(S(width * (inR - 0.03f), y0), S(width * (inR - 0.03f), y1),
-                    right * 0.03f, dir * 0.04f, 0.1f + 0.3f * width);
+            foreach (float side in new[] { -1f, 1f })
+                k.dark.Timber(S(side * (inR - 0.03f), y0), S(side * (inR - 0.03f), y1),
+                    right * 0.03f, dir * 0.04f, 0.1f + 0.3f * side);
             k.dark.Timber(S(-inR + 0.06f, y1 - 0.03f), S(inR - 0.06f, y1 - 0.03f), UnityEngine.Vector3.up * 0.03f, dir * 0.04f, 0.2f);
             k.dark.Timber(S(-inR + 0.06f, y0 + 0.03f), S(inR - 0.06f, y0 + 0.03f), UnityEngine.Vector3.up * 0.03f, dir * 0.04f, 0.6f); k.dark.Timber(S(-inR + 0.06f, mid), S(inR - 0.06f, mid), UnityEngine.Vector3.up * 0.02f, dir * 0.024f, 0.4f);
             // Only a window wider than 0.45 on each side gets a mullion. It is split by the middle

@@ -610,17 +610,17 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         System.Func<float, float, float, Vector3> P = (float x, float d, float yy) =>
             o + an * x - outw * d + UP * yy;          // d = depth INTO the drum, + inward
         // The outer frame timbers sit at half of T plus 1 cm into the wall.
-        float cbkD = (T + 0.01f) * 0.5f;
+        float outerD = (T + 0.01f) * 0.5f;
         float inner = sx - 0.002f - TcT;
 
         // outer frame: two posts, head and sill
         foreach (float side in new float[] { -1f, 1f })
         {
-            k.dark.Timber(P(side * (sx - 0.002f - 0.0125f), cbkD, 0.027f), P(side * (sx - 0.002f - 0.0125f), cbkD, H - 0.002f - TcT),
-                          an * 0.0125f, outw * cbkD, 0.15f + TobDayHi * side);
+            k.dark.Timber(P(side * (sx - 0.002f - 0.0125f), outerD, 0.027f), P(side * (sx - 0.002f - 0.0125f), outerD, H - 0.002f - TcT),
+                          an * 0.0125f, outw * outerD, 0.15f + TobDayHi * side);
         }
-        k.dark.Timber(P(-sx + 0.002f, cbkD, H - 0.002f - 0.0125f), P(sx - 0.002f, cbkD, H - 0.002f - 0.0125f), UP * 0.0125f, outw * cbkD, LhBeamClear);
-        k.dark.Timber(P(-sx + 0.002f, cbkD, 0.0145f), P(sx - 0.002f, cbkD, 0.0145f), UP * 0.0125f, outw * cbkD, 0.7f);
+        k.dark.Timber(P(-sx + 0.002f, outerD, H - 0.002f - 0.0125f), P(sx - 0.002f, outerD, H - 0.002f - 0.0125f), UP * 0.0125f, outw * outerD, LhBeamClear);
+        k.dark.Timber(P(-sx + 0.002f, outerD, 0.0145f), P(sx - 0.002f, outerD, 0.0145f), UP * 0.0125f, outw * outerD, 0.7f);
 
         // inner frame at the glass line
         float glassD = 0.175f;
@@ -644,16 +644,16 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         // This leaves 8.5 cm of frame above and below the sash. For example, H 1.2 gives a sash
         // 1.03 high.
         float sashH = H - 2f * sashY;
-        int J0 = 0;
+        int hung = 0;
         foreach (float side in new float[] { -1f, 1f })
         {
             // Casements open into the room (-outw), up to 88 degrees.
             if (LhHang(k, "win", k.gp + "win" + idx, "window", P(side * (paneHW + TcLip), 0.258f, sashY), -an * side, -outw,
                        sashW, sashH, 88f, false, false) != null)
-                J0++;
+                hung++;
         }
         // If even one casement fails to hang, the full flat pane is still added at the glass line.
-        if (J0 < 2)
+        if (hung < 2)
         {
             k.wglass.Both(outw, new Vector3[] { P(-paneHW, glassD, sashY), P(paneHW, glassD, sashY), P(paneHW, glassD, sashY + sashH), P(-paneHW, glassD, sashY + sashH) });
         }

@@ -15,9 +15,9 @@ namespace TamarackIsland
 
         private static void LhMainDoorStones(LhSet k, float dy, float yP)
         {
-            float hw = LhGlowDeg, b = 12.7f, a = 12.3f; LhArchOf(2.3f, out float D, out float rise);
-            LhSpandrel(k.ext, k.plaster, k.ext, new Vector3(0, dy, 0), Vector3.right, Vector3.forward, a, b, hw, D, rise, 2.32f);
-            Vector3 hC = new Vector3(0, dy + D, b);
+            float hw = LhGlowDeg, zOut = LhK.CZN, zIn = LhK.CZNI; LhArchOf(LhK.MD_H, out float yC, out float rise);
+            LhSpandrel(k.ext, k.plaster, k.ext, new Vector3(0, dy, 0), Vector3.right, Vector3.forward, zIn, zOut, hw, yC, rise, 2.32f);
+            Vector3 hC = new Vector3(0, dy + yC, zOut);
             for (int j = 0; j < 9; j++)
             {
                 // j == 4 is the middle of the nine voussoirs, so only the crown stone reaches out
@@ -29,10 +29,10 @@ namespace TamarackIsland
                 LhStone(k, new Vector3[] { P(a0, 0.002f), P(a1, 0.002f), P(a1, outer), P(a0, outer) }, Vector3.forward, LhBeamFog, TcT);
             }
             // Jambs from the walkway head up to the springing line, coursed from the height.
-            float yH = yP, yS = dy + D; if (yS - yH < 0.15f) return;
+            float yH = yP, yS = dy + yC; if (yS - yH < 0.15f) return;
             // There is at least one course, about 0.33 tall. A 1.0 rise gives 3 courses of 0.333.
             int ns = Mathf.Max(1, Mathf.RoundToInt((yS - yH) / 0.33f)); float sH = (yS - yH) / ns;
-            Vector3 dL = new Vector3(0, 0, b);
+            Vector3 dL = new Vector3(0, 0, zOut);
             for (int j = 0; j < ns; j++)
                 foreach (float side in new float[] { -1f, 1f })
                 {   // long and short blocks alternate per course and side
@@ -44,13 +44,13 @@ namespace TamarackIsland
         }
         private static void LhCabinPlinth(LhSet k, float yb, float yP)
         {
-            float dH = 3.8f, til = 12.7f, mL = LhGlowDeg;
+            float wx = LhK.CXO, frontZ = LhK.CZN, doorHW = LhGlowDeg;
             foreach (float side in new[] { -1f, 1f })
             {
-                k.ashlar.Box(new Vector3(side * (dH - LhBeamFog), yb, 2.9f), new Vector3(side * (dH + 0.04f), yP, til - LhBeamFog));
+                k.ashlar.Box(new Vector3(side * (wx - LhBeamFog), yb, 2.9f), new Vector3(side * (wx + 0.04f), yP, frontZ - LhBeamFog));
                 // Each strip stops at LhGlowDeg + 0.002 from the axis, which is the half-width the
                 // main door arch uses, so the doorway stays open.
-                k.ashlar.Box(new Vector3(side * (mL + 0.002f), yb, til - LhBeamFog), new Vector3(side * (dH + 0.04f), yP, til + 0.04f)); // fore (+Z) face
+                k.ashlar.Box(new Vector3(side * (doorHW + 0.002f), yb, frontZ - LhBeamFog), new Vector3(side * (wx + 0.04f), yP, frontZ + 0.04f)); // fore (+Z) face
             }
         }
         private void LhInnerDoor(LhSet k, string name, float z0, float z1, float dy, Vector3 room)
@@ -77,8 +77,8 @@ namespace TamarackIsland
         }
         private static void LhCabinLining(LhSet k, float dy, float pDoor1)
         {
-            float til = 3.4f, sd = 0.6315789f;
-            System.Func<float, float> omega = x => dy + 5.6f - Mathf.Abs(x) * sd - 0.15f;
+            float hx = LhK.CXI, sd = 0.6315789f;
+            System.Func<float, float> topY = x => dy + 5.6f - Mathf.Abs(x) * sd - 0.15f;
             System.Func<float, float, Vector3> lp = (x, y) =>
             {
                 // Max(0) keeps Sqrt defined when |x| exceeds the radius, and puts such points at z
@@ -86,7 +86,7 @@ namespace TamarackIsland
                 float rj = LhROut(y) + TcLip; return new Vector3(x, y, Mathf.Sqrt(Mathf.Max(0f, rj * rj - x * x)));
             };
             var xs = new List<float>();
-            for (int i = 0; i <= 68; i++) xs.Add(-til + 2f * til * i / 68f);
+            for (int i = 0; i <= 68; i++) xs.Add(-hx + 2f * hx * i / 68f);
             xs.Add(0f); xs.Add(-0.8f); xs.Add(CreekBank);
             xs.Sort();
             var ys = new List<float> { dy, pDoor1 };
@@ -99,7 +99,7 @@ namespace TamarackIsland
                 // Cells whose centre lies within CreekBank of the axis start at pDoor1 instead of
                 // dy.
                 float xm = (x0 + x1) / 2f, d = Mathf.Abs(xm) < CreekBank ? pDoor1 : dy;
-                float t0 = omega(x0), t1v = omega(x1);
+                float t0 = topY(x0), t1v = topY(x1);
                 float top = Mathf.Max(t0, t1v);
                 if (top - d < 1e-2f) continue;                // whole cell under the floor line
                 var yl = new List<float> { d };
@@ -123,9 +123,9 @@ namespace TamarackIsland
         private static void LhCabinCeiling(LhSet k, float dy, Func<float, float, float> zc)
         {
             // This slope, 2.4 / 3.8 ≈ 0.6316, matches sd in LhCabinLining. The yS formula below is
-            // the lining's omega, so the two must change together.
-            float lv = 3.8f, ha = 3.4f, sd = 2.3999999f / lv;
-            float tilt = 0.35f, zEnd = 12.7f + tilt, run = lv + tilt, yBeam = dy + FortSideDrop;
+            // the lining's topY, so the two must change together.
+            float wx = LhK.CXO, hx = LhK.CXI, sd = 2.3999999f / wx;
+            float overhang = 0.35f, zEnd = LhK.CZN + overhang, run = wx + overhang, yBeam = dy + FortSideDrop;
             var rr = new System.Random(4127);
             System.Func<float, float, float> zOf = (x, r) => Mathf.Sqrt(Mathf.Max(0f, r * r - x * x)) - 0.03f;
             foreach (float side in new float[] { -1f, 1f })
@@ -160,7 +160,7 @@ namespace TamarackIsland
             // fi gives each beam its own texture offset of 0, 0.17 and 0.34.
             foreach (float zt in new float[] { 6.6749997f, 8.675f, 10.675f })
             {
-                k.darkV.Timber(new Vector3(-ha - CreekFilm, yBeam - 0.1f, zt), new Vector3(ha + CreekFilm, yBeam - 0.1f, zt),
+                k.darkV.Timber(new Vector3(-hx - CreekFilm, yBeam - 0.1f, zt), new Vector3(hx + CreekFilm, yBeam - 0.1f, zt),
                     Vector3.up * 0.1f, Vector3.forward * 0.08f, 0.17f * fi++);
             }
             float yRidge = dy + 5.6f - CabP;
@@ -168,7 +168,7 @@ namespace TamarackIsland
         }
         private static void LhBrickFireplace(LhSet k, float fx0, float fxb, float xi, float dy, float yt, float fy, float fzm)
         {
-            float z0 = fzm - 0.55f, z1 = fzm + 0.55f, zA = 7.15f, zB = 8.7f;
+            float z0 = fzm - 0.55f, z1 = fzm + 0.55f, zA = LhK.FPZ0, zB = LhK.FPZ1;
             float ySpring = fy + 0.95f, yCrown = fy + 1.15f, rise = yCrown - ySpring;
             // The arch is a circle through both springing points and the crown. 0.3025 is 0.55²,
             // the square of the mouth's half-width (z0 and z1 sit at fzm ± 0.55), and R = (a² +
@@ -267,7 +267,7 @@ namespace TamarackIsland
             float x0 = LhChimStackX0, x1 = LhChimStackX1, z0 = fzm - TcZ, z1 = fzm + TcZ;
             float yTop = dy + 5.6f + CreekBank, yCap = yTop - 1f;
             float xm = (x0 + x1) / 2f, fx0 = xm - 0.13f, fx1 = xm + 0.13f, fz0 = fzm - 0.15f, fz1 = fzm + 0.15f;
-            float xw = 3.8f, xb = LhChimBreastX, za = 7.15f, zb = 8.7f, ys = dy + PierTop;
+            float xw = LhK.CXO, xb = LhChimBreastX, za = LhK.FPZ0, zb = LhK.FPZ1, ys = dy + PierTop;
             // breast below the weathering
             k.ext.Flat(Vector3.right, new Vector3[] { new Vector3(xb, yLow, za), new Vector3(xb, ys, za), new Vector3(xb, ys, zb), new Vector3(xb, yLow, zb) });
             k.ext.Flat(Vector3.back, new Vector3[] { new Vector3(xw, yLow, za), new Vector3(xb, yLow, za), new Vector3(xb, ys, za), new Vector3(xw, ys, za) });

@@ -56,21 +56,21 @@ namespace TamarackIsland
             }
             // The lintel: a segmental arch over the leaf, its head running up to LhNearReach + 2.45 - 0.02.
             float lhy = LhNearReach + 2.45f - 0.02f, lhh = lhy - LhNearReach;
-            LhArchOf(lhh, out float lhkd, out float lhct);
-            LhSpandrel(k.woodV, k.woodV, k.woodV, c + up * LhNearReach, an, outw, -0.035f, 0.035f, 0.50f, lhkd, lhct, lhy - LhNearReach + 0.02f);
+            LhArchOf(lhh, out float yc, out float rise);
+            LhSpandrel(k.woodV, k.woodV, k.woodV, c + up * LhNearReach, an, outw, -0.035f, 0.035f, 0.50f, yc, rise, lhy - LhNearReach + 0.02f);
             Transform ld = LhArchDoor(k, k.gp + "door.lamp", c + up * LhNearReach - outw * 0.035f, an, -outw, 1f, lhh, 90f);
             // The lamp door's stop: the door's tall pieces mark how far in the head sits, and the arch's frame starts 3 mm past it.
             try
             {
                 Vector3 lhc = c + up * LhNearReach;
-                float lhIn = -0.035f, lhIn2 = lhIn + 0.06f;          // the frame's own inner edge and the default start of the stop
+                float lhIn = -0.035f, stopAt = lhIn + 0.06f;          // the frame's own inner edge and the default start of the stop
                 if (ld != null)
                 {
                     float lhTopIn = float.MinValue; Matrix4x4 iw = k.frame.worldToLocalMatrix;
-                    foreach (MeshFilter x2 in ld.GetComponentsInChildren<MeshFilter>(true))
+                    foreach (MeshFilter mf in ld.GetComponentsInChildren<MeshFilter>(true))
                     {
-                        if (x2 == null || x2.sharedMesh == null) continue;
-                        Bounds b = x2.sharedMesh.bounds; Matrix4x4 mm = iw * x2.transform.localToWorldMatrix;
+                        if (mf == null || mf.sharedMesh == null) continue;
+                        Bounds b = mf.sharedMesh.bounds; Matrix4x4 mm = iw * mf.transform.localToWorldMatrix;
                         float zi = float.MaxValue, zo = float.MinValue, si = float.MinValue;
                         for (int i = 0; i < 8; i++)
                         {
@@ -87,9 +87,9 @@ namespace TamarackIsland
                     // The found face replaces the default start of the stop only when it lies
                     // inside the frame's inner edge and less than CabP past it. Otherwise the stop
                     // starts 6 cm in.
-                    if (lhTopIn > lhIn && lhTopIn < lhIn + CabP) lhIn2 = lhTopIn + 0.003f;
+                    if (lhTopIn > lhIn && lhTopIn < lhIn + CabP) stopAt = lhTopIn + 0.003f;
                 }
-                LhArchStop(k.woodV, lhc, an, outw, 0.5f, lhkd, lhct, lhIn2);
+                LhArchStop(k.woodV, lhc, an, outw, 0.5f, yc, rise, stopAt);
             }
             catch (Exception e) { Logger.LogWarning("Tamarack: the lamp room door's stop - " + e.Message); }
         }
@@ -176,18 +176,18 @@ namespace TamarackIsland
             {
                 float y = LhFl.Y[fl];
                 float a0 = LhFl.A[fl];
-                float dA = 5.25f;
+                float dA = LhFl.DA;
                 // At least two steps. A 3 m rise gives 15 steps, of which 14 get treads, so aTop =
                 // a0 + 73.5°.
-                int nT = Mathf.Max(2, Mathf.RoundToInt((y - yPrev) / 0.2f));
+                int nT = Mathf.Max(2, Mathf.RoundToInt((y - yPrev) / LhFl.STEP));
                 float aTop = a0 + (nT - 1) * dA;
                 LhFlight(k, yPrev, y, a0, nT, dA);
                 // The floor's opening starts 8 steps (42°) past the flight's foot and ends over
                 // its top tread.
-                float o0 = a0 + 8f * dA;
+                float o0 = a0 + LhFl.HEAD_FROM * dA;
                 // The well's edge lines up with the flight's inner edge (the wall radius less 0.85
                 // m), less one board's thickness.
-                float r0 = LhRIn(y) - 0.85f - CreekFilm;
+                float r0 = LhRIn(y) - LhFl.WIDE - CreekFilm;
                 LhRoomFloor(k, y, o0, aTop, r0);
                 parts.Add((fl + 1 < LhFl.Y.Length ? "floor " + (fl + 1) : "the top room (the old landing)") + " at " + y.ToString("F1") + " m (" + (nT - 1) + " treads up from " + yPrev.ToString("F1") + ", " + a0.ToString("F0") + " to " + aTop.ToString("F0") + " degrees)");
                 yPrev = y;
@@ -203,7 +203,7 @@ namespace TamarackIsland
             // The seed comes from the flight's base height, so each flight gets its own pattern.
             // The second pattern value always lies in [0, 0.99].
             int seed = Mathf.RoundToInt(yb * 10f);
-            Func<float, float> inner = yy => LhRIn(yy) - 0.85f;
+            Func<float, float> inner = yy => LhRIn(yy) - LhFl.WIDE;
             // Angle a0 maps to the first tread's height, clamped to [yb, yt], so the ramp starting
             // one step earlier begins at yb.
             Func<float, float> yAt = ang => Mathf.Clamp(yb + rise * ((ang - a0) / dA + 1f), yb, yt);
@@ -365,7 +365,7 @@ namespace TamarackIsland
             float railOut = railR - 0.09f;     // the ring beam just inside it
             int treadSegs = 96, stageSegs = 24;
             // 2.35 × cos 22.5° ≈ 2.171 m.
-            float apoBox = 2.35f * Mathf.Cos(Mathf.PI / 8f); // edge-to-edge across the deck's eight flat sides
+            float apoBox = LhK.LAN * Mathf.Cos(Mathf.PI / 8f); // edge-to-edge across the deck's eight flat sides
             for (int i = 0; i < treadSegs; i++)
             {
                 // 96 wedges of 3.75°, twelve to each side of the octagon.
@@ -387,9 +387,9 @@ namespace TamarackIsland
                 k.joist.Timber(LhPol(2.95f, a0, railY), LhPol(railOut, a0, railY), Vector3.up * 0.11f, ee * LhInFW, Mathf.Repeat(a0 * 0.017f, 1f));
                 k.joist.Timber(LhPol(railOut, a0, railY), LhPol(railOut, a1, railY), Vector3.up * 0.11f, LhPol(CreekFilm, (a0 + a1) * 0.5f, 0f), Mathf.Repeat(0.37f * i, 1f));
                 // 26 cm wide stone corbels 3.16 m out, reaching 55 cm down from under the joists.
-                Vector3 nrm = LhPol(3.16f, a0, 0f);
+                Vector3 corbel = LhPol(3.16f, a0, 0f);
                 float bLo = zBot - 0.55f;
-                LhStone(k, new[] { nrm - ee * 0.13f + Vector3.up * bLo, nrm + ee * 0.13f + Vector3.up * bLo, nrm + ee * 0.13f + Vector3.up * zBot, nrm - ee * 0.13f + Vector3.up * zBot }, tb, 0f, 0.56f);
+                LhStone(k, new[] { corbel - ee * 0.13f + Vector3.up * bLo, corbel + ee * 0.13f + Vector3.up * bLo, corbel + ee * 0.13f + Vector3.up * zBot, corbel - ee * 0.13f + Vector3.up * zBot }, tb, 0f, 0.56f);
             }
         }
 

@@ -235,7 +235,7 @@ namespace TamarackIsland
             Transform frame = k.frame;
             string group = k.gp + "door.main";
             float doorZ = 12.35f;
-            Transform leaf = LhArchDoor(k, group, new Vector3(0f, dy, doorZ), Vector3.right, Vector3.back, 1.2f, 2.3f, 90f);
+            Transform leaf = LhArchDoor(k, group, new Vector3(0f, dy, doorZ), Vector3.right, Vector3.back, 1.2f, LhK.MD_H, 90f);
             string said = leaf != null ? "its main door the tower's front door (" + leaf.name + ")" : "WARNING: no main door leaf";
             try
             {

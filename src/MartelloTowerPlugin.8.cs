@@ -69,8 +69,7 @@ namespace TamarackIsland
             // Each floor sits 0.15 m above the highest ground under its own part, so no terrain
             // pokes through it.
             float fT = maxT + 0.15f;
-            float fC0 = maxC + 0.15f;
-            float fC = fC0;
+            float fC = maxC + 0.15f;
             // Keeps the two floors within 1 m of each other by raising only the lower one, so
             // neither floor drops below its ground. Example: fT 5, fC 7 raises fT to 6, giving dz
             // = 1.
@@ -85,11 +84,11 @@ namespace TamarackIsland
             // The cabin floor's height relative to the tower floor. The passage steps, cabin,
             // fireplace and door are all placed from it.
             float dz = fC - fT;
-            UnityEngine.Transform root2 = new UnityEngine.GameObject(name).transform;
-            root2.SetParent(_lhGo.transform, false);
+            UnityEngine.Transform frame = new UnityEngine.GameObject(name).transform;
+            frame.SetParent(_lhGo.transform, false);
             // The root sits at the tower floor height, so local y = 0 is the tower floor.
-            root2.localPosition = new UnityEngine.Vector3(at.x, fT, at.y);
-            root2.localRotation = r;
+            frame.localPosition = new UnityEngine.Vector3(at.x, fT, at.y);
+            frame.localRotation = r;
             // Ground height under a local point, relative to the tower floor. Where there is no
             // ground, world y -1 is used instead.
             System.Func<float, float, float> floorY = (float x, float z) => {
@@ -97,7 +96,7 @@ namespace TamarackIsland
                 return (float.IsNaN(gr) ? -1f : gr) - fT;
             };
             LhPaints2();
-            LhSet s = LhNewSet(root2, layer, sale ? "lh.1." : "lh.2.");
+            LhSet s = LhNewSet(frame, layer, sale ? "lh.1." : "lh.2.");
             LhMesh solid = s.col;
             LhMesh stone = s.stone;
             LhMesh stoneV = s.stoneV;
@@ -110,33 +109,32 @@ namespace TamarackIsland
             LhMesh tiles = s.tiles;
             LhMesh iron = s.iron;
             LhMesh soot = s.soot;
-            System.Collections.Generic.List<string> r0 = s.said;
-            float minTop = UnityEngine.Mathf.Min(minT, minC);
+            System.Collections.Generic.List<string> said = s.said;
             // The outer shell reaches LhGlowDeg below the lowest ground under either part, so it
             // never shows a gap at the foot.
-            float glowY = minTop - fT - LhGlowDeg;
+            float footY = UnityEngine.Mathf.Min(minT, minC) - fT - LhGlowDeg;
             // The passage opening runs from the lower of the two floors to StoreWallPegUp above
             // the higher one.
             float plLo = UnityEngine.Mathf.Min(0f, dz);
-            float peg = UnityEngine.Mathf.Max(0f, dz) + StoreWallPegUp;
+            float plHi = UnityEngine.Mathf.Max(0f, dz) + StoreWallPegUp;
             System.Collections.Generic.List<LhOp> tower = new System.Collections.Generic.List<LhOp>
             {
-                new LhOp(0f, 0.8f, plLo, peg, false, false),
+                new LhOp(0f, 0.8f, plLo, plHi, false, false),
                 new LhOp(140f, 0.3f, 5f, 6f, true, true),
                 new LhOp(260f, 0.3f, 9.5f, 10.5f, true, true),
                 new LhOp(20f, 0.3f, 13.5f, 14.5f, true, true),
                 new LhOp(90f, 0.6f, 17.1f, 18.7f, true, true),
                 new LhOp(270f, 0.6f, 17.1f, 18.7f, true, true)
             };
-            LhShell(s.ext, true, glowY, 19.95f, tower, 4.19f, 3.76f, 3.6f);
-            System.Collections.Generic.List<LhOp> stubE = new System.Collections.Generic.List<LhOp>();
+            LhShell(s.ext, true, footY, 19.95f, tower, LhK.EXT_UR, LhK.EXT_U, LhK.EXT_V);
+            System.Collections.Generic.List<LhOp> innerOps = new System.Collections.Generic.List<LhOp>();
             // The inner brick shell starts at y = 0, so each opening's bottom is clamped to 0.
             // Only the passage opening can reach below 0, when dz < 0.
             foreach (LhOp op in tower)
             {
-                stubE.Add(new LhOp(op.a, op.w, UnityEngine.Mathf.Max(0f, op.y0), op.y1, op.sill, op.glass));
+                innerOps.Add(new LhOp(op.a, op.w, UnityEngine.Mathf.Max(0f, op.y0), op.y1, op.sill, op.glass));
             }
-            LhShell(s.brick, false, 0f, 19.7f, stubE, 2.992f, 3.76f, 3.6f);
+            LhShell(s.brick, false, 0f, LhK.CEIL, innerOps, LhK.BRICK_UR, 3.76f, 3.6f);
             foreach (LhOp op2 in tower)
             {
                 // Only the openings at 90 and 270 degrees also add to the solid collider mesh.
@@ -153,8 +151,8 @@ namespace TamarackIsland
             }
             // dz + 0.5 rounded up to a whole number of 0.35 runs. Example: dz 0.6 gives 1.1 / 0.35
             // = 3.14, which rounds up to 4 runs, or 1.4.
-            float firstRun0 = UnityEngine.Mathf.Ceil((dz + 0.5f) / 0.35f) * 0.35f;
-            LhTowerPlinth(s, glowY, firstRun0);
+            float plinthTop = UnityEngine.Mathf.Ceil((dz + 0.5f) / 0.35f) * 0.35f;
+            LhTowerPlinth(s, footY, plinthTop);
             LhDisc(stone, 0f, new float[]
             {
                 0f,
@@ -185,42 +183,42 @@ namespace TamarackIsland
                 // with the sign of dz.
                 if (dz < 0f)
                 {
-                    LhRamp(root2, "passage steps walk", new UnityEngine.Vector3(0f, dz + 0.01f, 5.05f), new UnityEngine.Vector3(0f, 0f, 3.85f), UnityEngine.Vector3.right, 1.5500001f, 0.3f, layer);
+                    LhRamp(frame, "passage steps walk", new UnityEngine.Vector3(0f, dz + 0.01f, 5.05f), new UnityEngine.Vector3(0f, 0f, 3.85f), UnityEngine.Vector3.right, 1.5500001f, 0.3f, layer);
                 }
                 else
                 {
-                    LhRamp(root2, "passage steps walk", new UnityEngine.Vector3(0f, 0.01f, 3.85f - sl), new UnityEngine.Vector3(0f, dz, 5.05f - sl), UnityEngine.Vector3.right, 1.5500001f, 0.3f, layer);
+                    LhRamp(frame, "passage steps walk", new UnityEngine.Vector3(0f, 0.01f, 3.85f - sl), new UnityEngine.Vector3(0f, dz, 5.05f - sl), UnityEngine.Vector3.right, 1.5500001f, 0.3f, layer);
                 }
-                r0.Add(n.ToString() + " steps in the passage (" + (dz > 0f ? "up" : "down") + " " + UnityEngine.Mathf.Abs(dz).ToString("F2") + " m to the cabin)");
+                said.Add(n.ToString() + " steps in the passage (" + (dz > 0f ? "up" : "down") + " " + UnityEngine.Mathf.Abs(dz).ToString("F2") + " m to the cabin)");
             }
             else
             {
                 stone.Box(new UnityEngine.Vector3(-0.8f, -0.4f, 3.8f), new UnityEngine.Vector3(0.8f, -0.002f, 5.05f));
             }
-            r0.Add(LhFloors(s));
+            said.Add(LhFloors(s));
             // LhPol puts 0 degrees on +z, the cabin side. The landing hatch is at 200 degrees,
             // matching the landing ladder below.
-            UnityEngine.Vector2 di = new UnityEngine.Vector2(UnityEngine.Mathf.Sin(200f * UnityEngine.Mathf.PI / 180f), UnityEngine.Mathf.Cos(200f * UnityEngine.Mathf.PI / 180f));
+            UnityEngine.Vector2 di = new UnityEngine.Vector2(UnityEngine.Mathf.Sin(LhK.H1_A * UnityEngine.Mathf.PI / 180f), UnityEngine.Mathf.Cos(LhK.H1_A * UnityEngine.Mathf.PI / 180f));
             UnityEngine.Vector2 cEx = di * 1.85f;
             float hw = 0.5500001f;
-            LhHoleFloor(boards, 16.5f, LhRIn(16.5f) + 0.1f, true, cEx, di, hw, 0.52f, 0.2f, boards);
-            LhHoleFloor(_bundle != null ? s.floorB : boardsV, 16.3f, LhRIn(16.3f) + 0.1f, false, cEx, di, hw, 0.52f, 0f, null);
-            LhServiceJoists(s, cEx, di, hw, 0.52f, 16.3f, LhRIn(16.0f));
-            UnityEngine.Vector2 dh = new UnityEngine.Vector2(UnityEngine.Mathf.Sin(135f * UnityEngine.Mathf.PI / 180f), UnityEngine.Mathf.Cos(135f * UnityEngine.Mathf.PI / 180f));
+            LhHoleFloor(boards, 16.5f, LhRIn(16.5f) + 0.1f, true, cEx, di, hw, LhK.H1_HW, 0.2f, boards);
+            LhHoleFloor(_bundle != null ? s.floorB : boardsV, 16.3f, LhRIn(16.3f) + 0.1f, false, cEx, di, hw, LhK.H1_HW, 0f, null);
+            LhServiceJoists(s, cEx, di, hw, LhK.H1_HW, 16.3f, LhRIn(16.0f));
+            UnityEngine.Vector2 dh = new UnityEngine.Vector2(UnityEngine.Mathf.Sin(LhK.H2_A * UnityEngine.Mathf.PI / 180f), UnityEngine.Mathf.Cos(LhK.H2_A * UnityEngine.Mathf.PI / 180f));
             UnityEngine.Vector2 cE = dh * 1.1f;
             float hw2 = 0.54999995f;
             // With _bundle present, the lamp deck uses floorB with joists. Otherwise it uses
             // boards over brick.
             if (_bundle != null)
             {
-                LhDeck(s.floorB, null, 20f, 3.91f, 2.35f, cE, dh, hw2, 0.5f, 0.29999924f, s.joist);
-                LhHoleFloor(s.floorB, 19.7f, LhRIn(16.5f) + 0.12f, false, cE, dh, hw2, 0.5f, 0f, null);
-                LhServiceJoists(s, cE, dh, hw2, 0.5f, 19.7f, LhRIn(16.5f));
+                LhDeck(s.floorB, null, LhK.DECK, 3.91f, LhK.LAN, cE, dh, hw2, LhK.H2_HW, 0.29999924f, s.joist);
+                LhHoleFloor(s.floorB, LhK.CEIL, LhRIn(16.5f) + 0.12f, false, cE, dh, hw2, LhK.H2_HW, 0f, null);
+                LhServiceJoists(s, cE, dh, hw2, LhK.H2_HW, LhK.CEIL, LhRIn(16.5f));
             }
             else
             {
-                LhDeck(boards, null, 20f, 3.91f, 2.35f, cE, dh, hw2, 0.5f, 0.29999924f, s.brick);
-                LhHoleFloor(s.brick, 19.7f, LhRIn(16.5f) + 0.12f, false, cE, dh, hw2, 0.5f, 0f, null);
+                LhDeck(boards, null, LhK.DECK, 3.91f, LhK.LAN, cE, dh, hw2, LhK.H2_HW, 0.29999924f, s.brick);
+                LhHoleFloor(s.brick, LhK.CEIL, LhRIn(16.5f) + 0.12f, false, cE, dh, hw2, LhK.H2_HW, 0f, null);
             }
             LhGalleryWood(s);
             System.Collections.Generic.List<UnityEngine.Vector3> circle = new System.Collections.Generic.List<UnityEngine.Vector3>();
@@ -228,7 +226,7 @@ namespace TamarackIsland
             // valid for all 32 segments.
             for (int m = 0; m <= 32; m++)
             {
-                circle.Add(LhPol(3.7800002f, m * 360f / 32f, 20f));
+                circle.Add(LhPol(3.7800002f, m * 360f / 32f, LhK.DECK));
             }
             for (int m2 = 0; m2 < 32; m2++)
             {
@@ -247,16 +245,16 @@ namespace TamarackIsland
                 float a0 = 22.5f + 45f * (i2 - 1);
                 float a1 = a0 + 45f;
                 float mid = a0 + 22.5f;
-                UnityEngine.Vector3 p0 = LhPol(2.35f, a0, 0f);
-                UnityEngine.Vector3 p2 = LhPol(2.35f, a1, 0f);
+                UnityEngine.Vector3 p0 = LhPol(LhK.LAN, a0, 0f);
+                UnityEngine.Vector3 p2 = LhPol(LhK.LAN, a1, 0f);
                 UnityEngine.Vector3 outs = LhPol(1f, mid, 0f);
                 UnityEngine.Vector3 d2 = (p2 - p0) * 0.5f;
                 UnityEngine.Vector3 c = (p0 + p2) * 0.5f;
                 UnityEngine.Vector3 t = d2.normalized;
                 float half = d2.magnitude;
-                woodV.Beam(p0 + UnityEngine.Vector3.up * 20f, p0 + UnityEngine.Vector3.up * 22.6f, UnityEngine.Vector3.right * 0.05f, UnityEngine.Vector3.forward * 0.05f);
+                woodV.Beam(p0 + UnityEngine.Vector3.up * LhK.DECK, p0 + UnityEngine.Vector3.up * LhK.LTOP, UnityEngine.Vector3.right * 0.05f, UnityEngine.Vector3.forward * 0.05f);
                 copperV.OBox(c + UnityEngine.Vector3.up * 22.525002f, d2, UnityEngine.Vector3.up * 0.07499981f, outs * 0.06f);
-                LhGreenBand(s.green, c, t, outs, half - 0.05f, 22.45f, 22.6f, 0.063f);
+                LhGreenBand(s.green, c, t, outs, half - 0.05f, LhK.HEAD, LhK.LTOP, 0.063f);
                 if (UnityEngine.Mathf.Abs(UnityEngine.Mathf.DeltaAngle(mid, 0f)) < 1f)
                 {
                     LhLampDoorSide(s, c, t, outs, half);
@@ -264,50 +262,50 @@ namespace TamarackIsland
                 else
                 {
                     copperV.OBox(c + UnityEngine.Vector3.up * 20.275f, d2, UnityEngine.Vector3.up * 0.27499962f, outs * 0.03f);
-                    LhGreenBand(s.green, c, t, outs, half - 0.05f, 20f, 20.55f, 0.033f);
+                    LhGreenBand(s.green, c, t, outs, half - 0.05f, LhK.DECK, LhK.SILL, 0.033f);
                     LhLampLights(s, c, t, outs, -half + 0.05f, half - 0.05f, 3);
                     solid.OBox(c + UnityEngine.Vector3.up * 21.5f, d2, UnityEngine.Vector3.up * 0.95000076f, outs * 0.03f);
                 }
             }
             // Octagon corners under the lamp room roof at 22.6 m, drawn facing down.
-            UnityEngine.Vector3[] I = new UnityEngine.Vector3[8];
+            UnityEngine.Vector3[] corners = new UnityEngine.Vector3[8];
             for (int i3 = 0; i3 < 8; i3++)
             {
-                I[i3] = LhPol(2.35f, 22.5f + 45f * i3, 22.6f);
+                corners[i3] = LhPol(LhK.LAN, 22.5f + 45f * i3, LhK.LTOP);
             }
-            s.green.Flat(UnityEngine.Vector3.down, I);
+            s.green.Flat(UnityEngine.Vector3.down, corners);
             for (int i4 = 0; i4 < 8; i4++)
             {
-                float a02 = 22.5f + 45f * i4;
-                float a3 = a02 + 45f;
-                float mid2 = a02 + 22.5f;
+                float a0 = 22.5f + 45f * i4;
+                float a1 = a0 + 45f;
+                float mid = a0 + 22.5f;
                 // Roof: a 0.12 m fascia at radius 2.8, a soffit back to 2.35, and a triangle up to
                 // the apex at 24.3.
-                UnityEngine.Vector3 p3 = LhPol(2.8f, a02, 22.6f);
-                UnityEngine.Vector3 p4 = LhPol(2.8f, a3, 22.6f);
-                UnityEngine.Vector3 p4l = p3 + UnityEngine.Vector3.up * 0.12f;
-                UnityEngine.Vector3 p1l = p4 + UnityEngine.Vector3.up * 0.12f;
-                copperV.Flat(LhPol(1f, mid2, 0f), new UnityEngine.Vector3[]
+                UnityEngine.Vector3 p3 = LhPol(LhK.ROOFR, a0, LhK.LTOP);
+                UnityEngine.Vector3 p4 = LhPol(LhK.ROOFR, a1, LhK.LTOP);
+                UnityEngine.Vector3 p3Up = p3 + UnityEngine.Vector3.up * 0.12f;
+                UnityEngine.Vector3 p4Up = p4 + UnityEngine.Vector3.up * 0.12f;
+                copperV.Flat(LhPol(1f, mid, 0f), new UnityEngine.Vector3[]
                 {
                     p3,
                     p4,
-                    p1l,
-                    p4l
+                    p4Up,
+                    p3Up
                 });
                 copperV.Flat(UnityEngine.Vector3.down, new UnityEngine.Vector3[]
                 {
-                    LhPol(2.35f, a02, 22.6f),
-                    LhPol(2.35f, a3, 22.6f),
+                    LhPol(LhK.LAN, a0, LhK.LTOP),
+                    LhPol(LhK.LAN, a1, LhK.LTOP),
                     p4,
                     p3
                 });
-                UnityEngine.Vector3 top = new UnityEngine.Vector3(0f, 24.3f, 0f);
-                UnityEngine.Vector3 n = UnityEngine.Vector3.Cross(p1l - p4l, top - p4l);
+                UnityEngine.Vector3 top = new UnityEngine.Vector3(0f, LhK.ROOFTOP, 0f);
+                UnityEngine.Vector3 n = UnityEngine.Vector3.Cross(p4Up - p3Up, top - p3Up);
                 // The normal is flipped when needed, so every roof face points upward.
                 copperV.Flat(n.normalized.y > 0f ? n : -n, new UnityEngine.Vector3[]
                 {
-                    p4l,
-                    p1l,
+                    p3Up,
+                    p4Up,
                     top
                 });
             }
@@ -317,50 +315,49 @@ namespace TamarackIsland
             try
             {
                 // Reuses a LadderKeeper already on the root instead of adding a second one.
-                LadderKeeper lk = root2.GetComponent<LadderKeeper>();
+                LadderKeeper lk = frame.GetComponent<LadderKeeper>();
                 if (lk == null)
                 {
-                    lk = root2.gameObject.AddComponent<LadderKeeper>();
+                    lk = frame.gameObject.AddComponent<LadderKeeper>();
                 }
-                UnityEngine.Vector3 cLnd = LhPol(1f, 200f, 0f);
+                UnityEngine.Vector3 cLnd = LhPol(1f, LhK.H1_A, 0f);
                 UnityEngine.Vector3 cLndOut = UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, cLnd);
-                UnityEngine.Vector3 cClr = LhPol(1f, 135f, 0f);
+                UnityEngine.Vector3 cClr = LhPol(1f, LhK.H2_A, 0f);
                 UnityEngine.Vector3 cClrOut = UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, cClr);
                 UnityEngine.Vector3 cTop = LhPol(1f, 245f, 0f);
                 UnityEngine.Vector3 cTopOut = LhPol(1f, 180f, 0f);
-                r0.Add(LhHatchLadder(s, lk, "landing", "landing ladder", 200f, 1.3f, 2.4f, 0.52f, 12.6f, 16.5f, 1.15f, 2.25f, cLnd * 1.85f + cLndOut * 0.85f + UnityEngine.Vector3.up * 16.52f, cLnd * 0.7f + UnityEngine.Vector3.up * (12.6f + 0.02f), cTop * LhRIn(16.5f) + UnityEngine.Vector3.up * (16.5f + 0.12f), -cTop, true, LhRIn(12.6f)));
-                r0.Add(LhHatchLadder(s, lk, "deck", "lamp room ladder", 135f, 0.55f, 1.65f, 0.5f, 16.5f, 20f, 0.35f, 1.5f, cClr * 1.1f + cClrOut * 0.85f + UnityEngine.Vector3.up * (17f + 3f + 0.02f), -cClr * 0.1f + UnityEngine.Vector3.up * (16.5f + 0.02f), cTopOut * (2.35f * UnityEngine.Mathf.Cos(22.5f * UnityEngine.Mathf.PI / 180f) - 0.035f) + UnityEngine.Vector3.up * (20f + 0.12f), -cTopOut, false, LhRIn(16.5f)));
+                said.Add(LhHatchLadder(s, lk, "landing", "landing ladder", LhK.H1_A, LhK.H1_R0, LhK.H1_R1, LhK.H1_HW, LhK.LANDING, 16.5f, 1.15f, 2.25f, cLnd * 1.85f + cLndOut * 0.85f + UnityEngine.Vector3.up * 16.52f, cLnd * 0.7f + UnityEngine.Vector3.up * (LhK.LANDING + 0.02f), cTop * LhRIn(16.5f) + UnityEngine.Vector3.up * (16.5f + 0.12f), -cTop, true, LhRIn(LhK.LANDING)));
+                said.Add(LhHatchLadder(s, lk, "deck", "lamp room ladder", LhK.H2_A, LhK.H2_R0, LhK.H2_R1, LhK.H2_HW, 16.5f, LhK.DECK, 0.35f, 1.5f, cClr * 1.1f + cClrOut * 0.85f + UnityEngine.Vector3.up * (17f + 3f + 0.02f), -cClr * 0.1f + UnityEngine.Vector3.up * (16.5f + 0.02f), cTopOut * (LhK.LAN * UnityEngine.Mathf.Cos(22.5f * UnityEngine.Mathf.PI / 180f) - 0.035f) + UnityEngine.Vector3.up * (LhK.DECK + 0.12f), -cTopOut, false, LhRIn(16.5f)));
             }
             catch (System.Exception ex2)
             {
-                r0.Add("WARNING: the ladders and hatches - " + ex2.Message);
+                said.Add("WARNING: the ladders and hatches - " + ex2.Message);
                 Logger.LogWarning("Tamarack: the lighthouse's ladders - " + ex2.Message + "\n" + ex2.StackTrace);
             }
-            string keeper = LhCabin(s, dz, minC - fT, floorY, firstRun0, peg);
-            r0.Add(keeper);
-            LhObj(root2, "stone", stone, _lhCliff, layer, true);
-            LhObj(root2, "stone (inside)", stoneV, _lhCliff, layer, true);
-            LhObj(root2, "boards", boards, _lhBoards, layer, true);
-            LhObj(root2, "boards (2)", boardsV, _lhBoards, layer, true);
-            LhObj(root2, "wood", wood, _lhWood, layer, true);
-            LhObj(root2, "wood (2)", woodV, _lhWood, layer, true);
-            LhObj(root2, "copper", copper, _lhCopper, layer, true);
-            LhObj(root2, "copper (2)", copperV, _lhCopper, layer, true);
-            LhObj(root2, "tiles", tiles, _lhTiles, layer, true);
-            LhObj(root2, "iron", iron, _lhIron, layer, true);
-            LhObj(root2, "soot", soot, _lhSoot, layer, true);
+            said.Add(LhCabin(s, dz, minC - fT, floorY, plinthTop, plHi));
+            LhObj(frame, "stone", stone, _lhCliff, layer, true);
+            LhObj(frame, "stone (inside)", stoneV, _lhCliff, layer, true);
+            LhObj(frame, "boards", boards, _lhBoards, layer, true);
+            LhObj(frame, "boards (2)", boardsV, _lhBoards, layer, true);
+            LhObj(frame, "wood", wood, _lhWood, layer, true);
+            LhObj(frame, "wood (2)", woodV, _lhWood, layer, true);
+            LhObj(frame, "copper", copper, _lhCopper, layer, true);
+            LhObj(frame, "copper (2)", copperV, _lhCopper, layer, true);
+            LhObj(frame, "tiles", tiles, _lhTiles, layer, true);
+            LhObj(frame, "iron", iron, _lhIron, layer, true);
+            LhObj(frame, "soot", soot, _lhSoot, layer, true);
             LhPutSet(s);
-            LhCol(root2, "solid", solid, layer);
-            LhCol(root2, "treads", s.treadCol, layer);
-            LhCol(root2, "stair walk", s.rampCol, layer);
+            LhCol(frame, "solid", solid, layer);
+            LhCol(frame, "treads", s.treadCol, layer);
+            LhCol(frame, "stair walk", s.rampCol, layer);
             // Must list every mesh in the set. A mesh added to the set but not here is left out of
             // the count.
             int tris = stone.Tris + stoneV.Tris + boards.Tris + boardsV.Tris + wood.Tris + woodV.Tris + copper.Tris + copperV.Tris + tiles.Tris + iron.Tris + soot.Tris + s.ext.Tris + s.plaster.Tris + s.brick.Tris + s.ashlar.Tris + s.green.Tris + s.greenF.Tris + s.dark.Tris + s.darkV.Tris + s.hearth.Tris + s.ceil.Tris + s.brickSoot.Tris + s.mortar.Tris + s.arch[0].Tris + s.arch[1].Tris + s.arch[2].Tris + s.lglass.Tris + s.wglass.Tris + s.floorB.Tris + s.joist.Tris + s.gal.Tris;
-            string fighish;
+            string fireplace;
             try
             {
                 UnityEngine.GameObject fip = new UnityEngine.GameObject("fireplace");
-                fip.transform.SetParent(root2, false);
+                fip.transform.SetParent(frame, false);
                 // dz + 0.03 keeps the grate just above the cabin floor. It faces -x.
                 fip.transform.localPosition = new UnityEngine.Vector3(3.43f, dz + 0.03f, 7.925f);
                 fip.transform.localRotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.left, UnityEngine.Vector3.up);
@@ -372,30 +369,30 @@ namespace TamarackIsland
                 tf.grate = true;
                 tf.showMax = 4;
                 UnityEngine.GameObject smo = new UnityEngine.GameObject("chimney top");
-                smo.transform.SetParent(root2, false);
+                smo.transform.SetParent(frame, false);
                 smo.transform.localPosition = new UnityEngine.Vector3(4.4799995f, dz + 5.6f + 0.8f - 0.1f, 7.925f);
                 tf.smokeAt = smo.transform;
                 // One saved fire state a light, keyed by its number as its ladders are.
                 tf.saveKey = "MartelloTower.Fire.lh" + s.gp.Substring(3, 1);
-                fighish = tf.Init(WorldButtonLayer());
+                fireplace = tf.Init(WorldButtonLayer());
             }
             catch (System.Exception ex2)
             {
-                fighish = "WARNING: the fireplace failed - " + ex2.Message;
+                fireplace = "WARNING: the fireplace failed - " + ex2.Message;
                 Logger.LogWarning("Tamarack: the lighthouse's fireplace - " + ex2.Message + "\n" + ex2.StackTrace);
             }
             try
             {
-                r0.Add(LhMainDoor(s, dz, sale));
+                said.Add(LhMainDoor(s, dz, sale));
             }
             catch (System.Exception ex3)
             {
-                r0.Add("WARNING: the main door - " + ex3.Message);
+                said.Add("WARNING: the main door - " + ex3.Message);
                 Logger.LogWarning("Tamarack: the lighthouse's main door - " + ex3.Message + "\n" + ex3.StackTrace);
             }
             try
             {
-                LhIndoors(root2, dz);
+                LhIndoors(frame, dz);
             }
             catch (System.Exception ex4)
             {
@@ -405,7 +402,7 @@ namespace TamarackIsland
             string lantern;
             try
             {
-                lantern = LhLantern(root2, layer);
+                lantern = LhLantern(frame, layer);
             }
             catch (System.Exception ex4)
             {
@@ -413,7 +410,7 @@ namespace TamarackIsland
                 Logger.LogWarning("Tamarack: the lighthouse's lantern - " + ex4.Message + "\n" + ex4.StackTrace);
             }
             // The lantern height is the tower floor's world y plus 21.95.
-            return name + " at (" + at.x.ToString("F0") + ", " + at.y.ToString("F0") + "), the main door to " + door.ToString("F0") + "; the tower's floor " + fT.ToString("F2") + " m (its ground " + minT.ToString("F1") + " to " + maxT.ToString("F1") + "), the cabin's " + fC.ToString("F2") + " m (its ground " + minC.ToString("F1") + " to " + maxC.ToString("F1") + "); " + string.Join("; ", r0.ToArray()) + "; " + tris.ToString() + " triangles; " + fighish + "; " + lantern + "; the lantern " + (fT + 21.95f).ToString("F1") + " m over the sea";
+            return name + " at (" + at.x.ToString("F0") + ", " + at.y.ToString("F0") + "), the main door to " + door.ToString("F0") + "; the tower's floor " + fT.ToString("F2") + " m (its ground " + minT.ToString("F1") + " to " + maxT.ToString("F1") + "), the cabin's " + fC.ToString("F2") + " m (its ground " + minC.ToString("F1") + " to " + maxC.ToString("F1") + "); " + string.Join("; ", said.ToArray()) + "; " + tris.ToString() + " triangles; " + fireplace + "; " + lantern + "; the lantern " + (fT + 21.95f).ToString("F1") + " m over the sea";
         }
         /// <summary>
         /// Appends one mesh onto another. Triangle indices are shifted by the vertex count before

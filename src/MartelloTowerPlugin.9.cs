@@ -27,27 +27,27 @@ namespace TamarackIsland
             // Outer half-width 3.8 against inner 3.4, and front faces at 12.3 and 12.7, so every
             // wall is 0.4 thick; inHalf and frontZ - frontIn carry that same 0.4 into the window
             // depths.
-            float wx = 3.8f, hx = 3.4f, frontIn = 12.3f, frontZ = 12.7f, sideD = 2.9f;
-            float topN = dy + 1f, topP = dy + 2.2f;
-            float store0R = 7.975f - 0.05f;                     // the fireplace's line along the right wall
+            float wx = LhK.CXO, hx = LhK.CXI, frontIn = LhK.CZNI, frontZ = LhK.CZN, sideD = 2.9f;
+            float sillY = dy + 1f, headY = dy + 2.2f;
+            float fireZ = 7.975f - 0.05f;                     // the fireplace's line along the right wall
             float hearthY = dy + 0.03f;
 
             // Each opening is (start, end, bottom, top) along the wall. The +0.6 centres a 1.2
             // wide opening on its window: 8.95 to 10.15 is centred on the window at z 9.55.
             LhWall2(k.ext, k.plaster, k.ext, true, -wx, -hx, sideD, frontZ, wallF, eaves,
-                    new List<Vector4> { new Vector4(8.35f + 0.6f, 9.55f + 0.6f, topN, topP) }, false);
-            // The third opening is the fireplace's, 1.1 wide around store0R (7.925) and 1.2 high
+                    new List<Vector4> { new Vector4(8.35f + 0.6f, 9.55f + 0.6f, sillY, headY) }, false);
+            // The third opening is the fireplace's, 1.1 wide around fireZ (7.925) and 1.2 high
             // from just under the hearth.
             LhWall2(k.ext, k.plaster, k.ext, true, hx, wx, sideD, frontZ, wallF, eaves,
-                    new List<Vector4> { new Vector4(4.38f + 0.6f, 5.58f + 0.6f, topN, topP),
-                                        new Vector4(8.98f + 0.6f, 10.18f + 0.6f, topN, topP),
-                                        new Vector4(store0R - 0.55f, store0R + 0.55f, hearthY - 0.05f, hearthY + 1.15f) }, true);
+                    new List<Vector4> { new Vector4(4.38f + 0.6f, 5.58f + 0.6f, sillY, headY),
+                                        new Vector4(8.98f + 0.6f, 10.18f + 0.6f, sillY, headY),
+                                        new Vector4(fireZ - 0.55f, fireZ + 0.55f, hearthY - 0.05f, hearthY + 1.15f) }, true);
             // The door opening is 1.2 wide with 0.02 spare above and below. The two window
             // openings, -2.6 to -1.4 and 1.4 to 2.6, centre on the windows at x = -2 and x = 2.
             LhWall2(k.ext, k.plaster, k.ext, false, frontIn, frontZ, -hx, hx, wallF, eaves,
                     new List<Vector4> { new Vector4(-0.6f, 0.6f, dy - 0.02f, dy + 2.3f + 0.02f),
-                                        new Vector4(-2.4f - 0.2f, -1.6f + 0.2f, topN, topP),
-                                        new Vector4(1.4f, 2.4f + 0.2f, topN, topP) }, true);
+                                        new Vector4(-2.4f - 0.2f, -1.6f + 0.2f, sillY, headY),
+                                        new Vector4(1.4f, 2.4f + 0.2f, sillY, headY) }, true);
 
             // the front gable: rendered outside, plaster inside
             Vector3 gIn0 = new Vector3(-wx, eaves, frontIn), gIn1 = new Vector3(wx, eaves, frontIn), gInTop = new Vector3(0f, dy + 5.6f, frontIn);
@@ -63,14 +63,14 @@ namespace TamarackIsland
             float inHalf = wx - hx;
 
             // five windows: one in the left wall, two in the right, two in the front
-            LhCottageWindow(k, 0, new Vector3(-wx, topN, 9.55f), Vector3.forward, Vector3.left, inHalf,
+            LhCottageWindow(k, 0, new Vector3(-wx, sillY, 9.55f), Vector3.forward, Vector3.left, inHalf,
                             1.2f, 1.2f);
-            LhCottageWindow(k, 1, new Vector3(wx, topN, 5.58f), Vector3.forward, Vector3.right, inHalf,
+            LhCottageWindow(k, 1, new Vector3(wx, sillY, 5.58f), Vector3.forward, Vector3.right, inHalf,
                             1.2f, 1.2f);
-            LhCottageWindow(k, 2, new Vector3(wx, topN, 10.18f), Vector3.forward, Vector3.right, inHalf,
+            LhCottageWindow(k, 2, new Vector3(wx, sillY, 10.18f), Vector3.forward, Vector3.right, inHalf,
                             1.2f, 1.2f);
-            LhCottageWindow(k, 3, new Vector3(-2f, topN, frontZ), Vector3.right, Vector3.forward, frontZ - frontIn, 1.2f, 1.2f);
-            LhCottageWindow(k, 4, new Vector3(2f, topN, frontZ), Vector3.right, Vector3.forward, frontZ - frontIn, 1.2f, 1.2f);
+            LhCottageWindow(k, 3, new Vector3(-2f, sillY, frontZ), Vector3.right, Vector3.forward, frontZ - frontIn, 1.2f, 1.2f);
+            LhCottageWindow(k, 4, new Vector3(2f, sillY, frontZ), Vector3.right, Vector3.forward, frontZ - frontIn, 1.2f, 1.2f);
 
             // where a line along the cabin meets the tower's round face
             System.Func<float, float, float> toB = (x, rr) => Mathf.Abs(x) < rr ? Mathf.Sqrt(rr * rr - x * x) - 0.02f : sideD;
@@ -124,14 +124,14 @@ namespace TamarackIsland
                          Vector3.back, 0.04f, Vector3.up, nb, 0.6f);
 
             // the fireplace, its hearth and its chimney on the right wall
-            float fpX0 = 2.95f, fpX1 = 3.8000002f;
+            float fpX0 = LhK.FPX, fpX1 = 3.8000002f;
             // The chimney's foot goes 0.3 below the lowest of the wall foot and the ground at the
             // hearth's two z edges on both lines, so no corner of it is left hanging above a
             // slope.
             float chimFoot = Mathf.Min(wallF, Mathf.Min(Mathf.Min(gf(wx, 7.15f), gf(wx, 8.7f)),
                                                         Mathf.Min(gf(LhChimBreastX, 7.15f), gf(LhChimBreastX, 8.7f)))) - 0.3f;
-            LhChimney(k, dy, store0R, chimFoot);
-            LhBrickFireplace(k, fpX0, fpX1, hx, dy, eaves, hearthY, store0R);
+            LhChimney(k, dy, fireZ, chimFoot);
+            LhBrickFireplace(k, fpX0, fpX1, hx, dy, eaves, hearthY, fireZ);
             LhHearth(k, fpX0 - 0.6f, fpX1, 7.15f, 8.7f, dy - 0.2f, hearthY);
 
             // the roof: tiles on both slopes from the tower's face out over the front, boarded edges
@@ -175,7 +175,7 @@ namespace TamarackIsland
             {
                 // stone under the main door, then steps down the slope to the ground if it falls away
                 LhMesh legStone = k.stone;
-                float legJump = 0f, legSlopeJump = 0f, legTop = dy;
+                float legFoot = 0f, legReach = 0f, legTop = dy;
                 // The stone goes 0.5 below the ground, or below the floor where the ground stands
                 // higher, so it never floats.
                 float legG0 = Mathf.Min(gf(0f, 13.3f), dy) - 0.5f;
@@ -185,29 +185,29 @@ namespace TamarackIsland
                 {
                     float legFloor = dy - legIn * LhGlowDeg;
                     float legCur = Mathf.Max(gf(0f, 13.9f + legIn), gf(-1f, 13.9f + legIn), gf(1f, 13.9f + legIn));
-                    legSlopeJump = legIn;
+                    legReach = legIn;
                     if (legFloor - legCur <= 0.08f) break;
                 }
-                legJump = dy - legSlopeJump * LhGlowDeg;
+                legFoot = dy - legReach * LhGlowDeg;
                 // Drops of 0.25 or less keep only the stone under the door.
-                if (legTop - legJump > 0.25f)
+                if (legTop - legFoot > 0.25f)
                 {
                     // The steps are about 0.18 high and there are at least two. A 1.0 m drop gives
                     // round(5.56) = 6 steps of about 0.167 each.
-                    int legN = Mathf.Max(2, Mathf.RoundToInt((legTop - legJump) / 0.18f));
-                    float legRun = (legTop - legJump) / legN, legJumpDelta = legSlopeJump / legN;
+                    int legN = Mathf.Max(2, Mathf.RoundToInt((legTop - legFoot) / 0.18f));
+                    float legRise = (legTop - legFoot) / legN, legTread = legReach / legN;
                     for (int k2 = 0; k2 < legN; k2++)
                     {
-                        float z1 = 13.9f + k2 * legJumpDelta, z2 = z1 + legJumpDelta;
-                        float lo = legTop - (k2 + 1) * legRun;
+                        float z1 = 13.9f + k2 * legTread, z2 = z1 + legTread;
+                        float lo = legTop - (k2 + 1) * legRise;
                         // Each step reaches 0.5 below the lower of its own top and the ground at
                         // both sides of its outer edge.
                         float bot = Mathf.Min(lo, Mathf.Min(gf(-1f, z2), gf(1f, z2))) - 0.5f;
                         legStone.Box(new Vector3(-0.95f, bot, z1), new Vector3(0.95f, lo, z2));
                     }
-                    LhRamp(frame, "main door steps walk", new Vector3(0f, legJump + 0.01f, 13.9f + legSlopeJump), new Vector3(0f, legTop, 13.9f),
+                    LhRamp(frame, "main door steps walk", new Vector3(0f, legFoot + 0.01f, 13.9f + legReach), new Vector3(0f, legTop, 13.9f),
                            Vector3.right, 1.85f, LhBeamClear, layer);
-                    baseLine = legN + " stone steps down from the main door (" + (legTop - legJump).ToString("F1") + " m)";
+                    baseLine = legN + " stone steps down from the main door (" + (legTop - legFoot).ToString("F1") + " m)";
                 }
                 // The length is the front face less 3.1: 12.7 - 3.1 = 9.6 m.
                 return "the cabin (" + (wx * 2f).ToString("F1") + " x " + (frontZ - 3.1f).ToString("F1") + " m, its floor " +
@@ -241,7 +241,7 @@ namespace TamarackIsland
             // the tower's room, from the floor up to the lamp room
             LhZone(frame, "indoors (tower)", 20, LhRIn(0f) - 0.05f, 0.05f, LhRIn(16.5f) - 0.05f, 19.7f - 0.05f);
             // the lamp room
-            float dMid2 = 2.35f * Mathf.Cos(Mathf.PI / 8f) - 0.09f;
+            float dMid2 = LhK.LAN * Mathf.Cos(Mathf.PI / 8f) - 0.09f;
             // 2.35 * cos(π/8) is the distance to the middle of a side of an eight-sided shape with
             // corners at 2.35, about 2.171. Less 0.09 that gives about 2.081.
             LhZone(frame, "indoors (lamp room)", 16, dMid2, 19.75f, dMid2, 19.75f + 2.8f);
@@ -251,7 +251,7 @@ namespace TamarackIsland
             cab.layer = 2;   // Ignore Raycast
             // The zone sits 0.05 inside the walls, 0.2 under the ridge, and ends at 12.275, just
             // short of the front wall's inner face.
-            float h = 3.4f - 0.05f, hb = dy + 0.05f, eaves = dy + 3.2f, up = dy + 5.6f - 0.2f, z0 = 3f, zm = 12.3f - 0.025f;
+            float h = LhK.CXI - 0.05f, hb = dy + 0.05f, eaves = dy + 3.2f, up = dy + 5.6f - 0.2f, z0 = 3f, zm = LhK.CZNI - 0.025f;
             // This is a five-cornered cross-section: the two floor corners, the two eaves, and the
             // apex.
             Vector2[] pr = { new Vector2(-h, hb), new Vector2(h, hb), new Vector2(h, eaves), new Vector2(0f, up), new Vector2(-h, eaves) };
@@ -288,47 +288,47 @@ namespace TamarackIsland
             L.fire = _lhKind.Value == LhKind.Fire;
             // Shader.Find returns null when the shader is not in the build, so _sh stands in.
             var shader = Shader.Find("Standard") ?? _sh;
-            float zg = LhNearReach;
-            var ltClip = new List<string>();
+            float deckY = LhNearReach;
+            var parts = new List<string>();
             var lant = new GameObject("lantern");
             lant.transform.SetParent(frame, false);
             if (L.fire)
             {
                 var bb = new LhMesh();
-                bb.Cyl(new Vector3(0f, zg, 0f), new Vector3(0f, zg + 0.75f, 0f), CabR, 8);
-                bb.Cyl(new Vector3(0f, zg + 0.75f, 0f), new Vector3(0f, zg + 1.05f, 0f), TcZ, 12);
+                bb.Cyl(new Vector3(0f, deckY, 0f), new Vector3(0f, deckY + 0.75f, 0f), CabR, 8);
+                bb.Cyl(new Vector3(0f, deckY + 0.75f, 0f), new Vector3(0f, deckY + 1.05f, 0f), TcZ, 12);
                 LhObj(lant.transform, "brazier", bb, _lhCliff, layer, true);
                 L.lampMat = new Material(shader) { name = "tamarack lighthouse coals", color = new Color(0.9f, LhStrength, 0.15f) };
                 L.lampMat.EnableKeyword("_EMISSION");
                 _lhOwnMats.Add(L.lampMat);
                 var lit = new LhMesh();
-                lit.Cyl(new Vector3(0f, zg + 1.05f, 0f), new Vector3(0f, zg + 1.12f, 0f), LhBeamClear, 10);
+                lit.Cyl(new Vector3(0f, deckY + 1.05f, 0f), new Vector3(0f, deckY + 1.12f, 0f), LhBeamClear, 10);
                 LhObj(lant.transform, "coals", lit, L.lampMat, layer, false);
-                L.coalFire = LhMakeFire(lant.transform, new Vector3(0f, zg + 1.1f, 0f));
-                L.flame = LhOasisFlame(lant.transform, new Vector3(0f, zg + 1.45f, 0f), 0.36f);
-                ltClip.Add("a stone brazier with the Oasis lighthouse's flame");
+                L.coalFire = LhMakeFire(lant.transform, new Vector3(0f, deckY + 1.1f, 0f));
+                L.flame = LhOasisFlame(lant.transform, new Vector3(0f, deckY + 1.45f, 0f), 0.36f);
+                parts.Add("a stone brazier with the Oasis lighthouse's flame");
             }
             else
             {
                 var st = new LhMesh();
-                st.Cyl(new Vector3(0f, zg, 0f), new Vector3(0f, zg + 1.35f, 0f), 0.09f, 10);
-                st.Cyl(new Vector3(0f, zg, 0f), new Vector3(0f, zg + 0.06f, 0f), 0.26f, 12);
+                st.Cyl(new Vector3(0f, deckY, 0f), new Vector3(0f, deckY + 1.35f, 0f), 0.09f, 10);
+                st.Cyl(new Vector3(0f, deckY, 0f), new Vector3(0f, deckY + 0.06f, 0f), 0.26f, 12);
                 LhObj(lant.transform, "lamp stand", st, _lhIron, layer, true);
                 L.lampMat = new Material(shader) { name = "tamarack lighthouse lamp", color = new Color(1.0f, 0.98f, 0.94f) };
                 L.lampMat.EnableKeyword("_EMISSION");
                 _lhOwnMats.Add(L.lampMat);
                 var bg = new LhMesh();
-                bg.Cyl(new Vector3(0f, zg + 1.55f, 0f), new Vector3(0f, zg + 2.35f, 0f), 0.28f, 10);   // glass
-                bg.Cyl(new Vector3(0f, zg + 1.35f, 0f), new Vector3(0f, zg + 1.55f, 0f), 0.12f, 8);   // ring under it
+                bg.Cyl(new Vector3(0f, deckY + 1.55f, 0f), new Vector3(0f, deckY + 2.35f, 0f), 0.28f, 10);   // glass
+                bg.Cyl(new Vector3(0f, deckY + 1.35f, 0f), new Vector3(0f, deckY + 1.55f, 0f), 0.12f, 8);   // ring under it
                 LhObj(lant.transform, "lamp", bg, L.lampMat, layer, false);
-                LhBeams(lant.transform, new Vector3(0f, zg + 1.95f, 0f), L);
-                ltClip.Add("a white lamp" + (L.beamPivot != null
+                LhBeams(lant.transform, new Vector3(0f, deckY + 1.95f, 0f), L);
+                parts.Add("a white lamp" + (L.beamPivot != null
                     ? " with its two beams turning round once in " + 10f.ToString("F2") + " s" +
                       (L.spots != null ? " and a spot light along each (" + LhSpotReach.ToString("F0") + " m)" : "") : ""));
             }
             var llObj = new GameObject("lighthouse light");
             llObj.transform.SetParent(lant.transform, false);
-            llObj.transform.localPosition = new Vector3(0f, zg + (L.fire ? 1.6f : 2f), 0f);
+            llObj.transform.localPosition = new Vector3(0f, deckY + (L.fire ? 1.6f : 2f), 0f);
             L.lampLight = llObj.AddComponent<Light>();
             L.lampLight.type = LightType.Point;
             L.lampLight.color = L.fire ? new Color(1.0f, 0.71f, LhStrength) : new Color(0.93f, 0.96f, 1.0f);
@@ -349,15 +349,15 @@ namespace TamarackIsland
             }
 
             // the game's own halo light and far glow
-            L.haloLight = LhHaloLight(lant.transform, new Vector3(0f, zg + 2f, 0f),
+            L.haloLight = LhHaloLight(lant.transform, new Vector3(0f, deckY + 2f, 0f),
                                       L.fire ? new Color(1.0f, 0.81f, 0.57f) : new Color(1f, 1f, 1f), L);
-            ltClip.Add(L.haloLight != null ? "the game's halo light" : "no halo light (none of the game's found)");
-            L.glow = LhGlow(lant.transform, new Vector3(0f, zg + 1.9f, 0f), L);
-            ltClip.Add(L.glow != null ? "a copy of the game's far lighthouse glow" +
-                                        (L.flash != null ? " and the beam's flash" : "") : "no far glow (none of the game's found)");
+            parts.Add(L.haloLight != null ? "the game's halo light" : "no halo light (none of the game's found)");
+            L.glow = LhGlow(lant.transform, new Vector3(0f, deckY + 1.9f, 0f), L);
+            parts.Add(L.glow != null ? "a copy of the game's far lighthouse glow" +
+                                       (L.flash != null ? " and the beam's flash" : "") : "no far glow (none of the game's found)");
             _lhLit.Add(L);
             LhTick(L, 1f);
-            return "the lantern: " + string.Join(", ", ltClip.ToArray()) + ", lit from dusk to dawn";
+            return "the lantern: " + string.Join(", ", parts.ToArray()) + ", lit from dusk to dawn";
         }
 
         private static string LhPathOf(Transform t)
@@ -417,16 +417,16 @@ namespace TamarackIsland
             // A material without _EmissionColor falls back to this fixed colour.
             Color c = r.sharedMaterial != null && r.sharedMaterial.HasProperty("_EmissionColor")
                 ? r.sharedMaterial.GetColor("_EmissionColor") : new Color(2.9f, 2.0f, 0.55f);
-            var L1 = FarGlowCopy(src, parent, "lighthouse far glow", out Material srcMat, out Vector3 sc, out float wDiam);
-            L1.transform.localPosition = at;
+            var glow = FarGlowCopy(src, parent, "lighthouse far glow", out Material srcMat, out Vector3 sc, out float wDiam);
+            glow.transform.localPosition = at;
             Transform holder = LhFarHolder(parent);
             L.glowAnchor = parent;
             // With false, `at` stays a local position but is now relative to the holder. The
             // lantern and `at` are kept on L as glowAnchor and glowAt.
-            if (holder != null) L1.transform.SetParent(holder, false);   // kept with the far lights
+            if (holder != null) glow.transform.SetParent(holder, false);   // kept with the far lights
             L.glowMat = srcMat;
             if (srcMat != null) _lhOwnMats.Add(srcMat);
-            L.glowR = L1.GetComponent<Renderer>();
+            L.glowR = glow.GetComponent<Renderer>();
             L.glowAt = at;
             L.glowScale = sc;
             L.glowDiam = wDiam;
@@ -453,7 +453,7 @@ namespace TamarackIsland
                 }
                 else Object.Destroy(fl);
             }
-            return L1.transform;
+            return glow.transform;
         }
 
         // The holder of the lighthouse's far lights under the mooring's object, made on first use
