@@ -419,7 +419,7 @@ namespace TamarackIsland
             if (!Chainloader.PluginInfos.TryGetValue(TideGuid, out info) || info == null)
             { said = "no tide mod: the reef sits to the still sea"; return 0f; }
             float low = 1.45f;
-            string info2 = "Simple Tides' Region Medi as it ships";
+            string source = "Simple Tides' Region Medi as it ships";
             try
             {
                 var dt = info.Instance != null ? info.Instance.GetType().Assembly.GetType("SimpleTides.Dictionaries") : null;
@@ -432,11 +432,11 @@ namespace TamarackIsland
                     float off = Convert.ToSingle(inst.GetType().GetField("offset").GetValue(inst));
                     // A depth outside 0..6 m is taken as a bad read and ignored.
                     if (mag - off > 0f && mag - off < 6f)
-                    { low = mag - off; info2 = "Simple Tides' Region Medi: range " + mag.ToString("F2") + " m, high water +" + off.ToString("F2") + " m"; }
+                    { low = mag - off; source = "Simple Tides' Region Medi: range " + mag.ToString("F2") + " m, high water +" + off.ToString("F2") + " m"; }
                 }
             }
             catch (Exception) { }
-            said = "the reef lowered to the tide mod's low water, " + low.ToString("F2") + " m under the still sea (" + info2 + ")";
+            said = "the reef lowered to the tide mod's low water, " + low.ToString("F2") + " m under the still sea (" + source + ")";
             return low;
         }
 

@@ -383,10 +383,10 @@ namespace TamarackIsland
                 var m = (r + gg + b) / 3f;
                 // Only 30% (LhBeamClear) of each channel's spread from gray is kept, then red is
                 // scaled ×1.02, green ×0.86 and blue ×0.58.
-                var rr = Mathf.Lerp(m, r, LhBeamClear);
-                var r2 = Mathf.Lerp(m, gg, LhBeamClear);
-                var r3 = Mathf.Lerp(m, b, LhBeamClear);
-                return C32(rr * 1.02f, r2 * 0.86f, r3 * TobZ0);
+                var red = Mathf.Lerp(m, r, LhBeamClear);
+                var green = Mathf.Lerp(m, gg, LhBeamClear);
+                var blue = Mathf.Lerp(m, b, LhBeamClear);
+                return C32(red * 1.02f, green * 0.86f, blue * TobZ0);
             }, out said);
         }
         static TerrainLayer DkOneGreen(TerrainLayer grass, out string said)
@@ -396,7 +396,7 @@ namespace TamarackIsland
                 // both tints' averages, mixed 84/16, then each pixel keeps its own brightness around that one tone
                 var n = Mathf.Max(1, px.Length);
                 double sa = 0, sb = 0, sc = 0, ha = 0, hb = 0, hc = 0, hs = 0;
-                var hcol = new float[px.Length];   // each pixel's brightness
+                var bright = new float[px.Length];   // each pixel's brightness
                 for (int i = 0; i < px.Length; i++)
                 {
                     float r = px[i].r, g = px[i].g, b = px[i].b;
@@ -406,8 +406,8 @@ namespace TamarackIsland
                     var mm = (r + g + b) / 3f;   // the dry tint
                     ha += Mathf.Lerp(mm, r, LhBeamClear) * 1.02f; hb += Mathf.Lerp(mm, g, LhBeamClear) * 0.86f; hc += Mathf.Lerp(mm, b, LhBeamClear) * TobZ0;
                     // Brightness uses the Rec. 601 weights.
-                    hcol[i] = 0.299f * r + 0.587f * g + 0.114f * b;
-                    hs += hcol[i];
+                    bright[i] = 0.299f * r + 0.587f * g + 0.114f * b;
+                    hs += bright[i];
                 }
                 var ga = (float)(sa / n * 0.84f + ha / n * 0.16f); var gb = (float)(sb / n * 0.84f + hb / n * 0.16f); var gc = (float)(sc / n * 0.84f + hc / n * 0.16f);
                 // At least 1, so a very dark texture doesn't divide by almost nothing.
@@ -416,7 +416,7 @@ namespace TamarackIsland
                 {
                     // Each pixel keeps 80% (CreekBank) of its brightness difference from the
                     // average. A pixel 1.5 times the average gets a factor of 1.4.
-                    var fac = 1f + (hcol[i] / gs - 1f) * CreekBank;
+                    var fac = 1f + (bright[i] / gs - 1f) * CreekBank;
                     px[i] = C32(ga * fac, gb * fac, gc * fac);
                 }
             }, out said);
@@ -430,21 +430,21 @@ namespace TamarackIsland
             foreach (var ln in File.ReadAllLines(datPath))
             {
                 // "stone <s|b> <x> <z> <L> <W> <H> <yaw> <seed> <bury>": s marks a slab
-                var ln3 = ln.Split(' ');
+                var fields = ln.Split(' ');
                 // Fields are split on single spaces without trimming. Lines with other first words
                 // or too few fields are ignored. Sizes are clamped to 0.2–8 m (L, W) and 0.15–4 m
                 // (H), and bury to 0–0.9.
-                if (ln3.Length >= 10 && ln3[0] == "stone")
-                    src.Add(new DkStone { slab = ln3[1] == "s", x = Flt(ln3[2], 0f), z = Flt(ln3[3], 0f),
-                        L = Mathf.Clamp(Flt(ln3[4], 1f), 0.2f, 8f), W = Mathf.Clamp(Flt(ln3[5], 1f), 0.2f, 8f), H = Mathf.Clamp(Flt(ln3[6], 0.6f), 0.15f, 4f),
-                        yaw = Flt(ln3[7], 0f), seed = (int)Flt(ln3[8], 1f), bury = Mathf.Clamp(Flt(ln3[9], 0.5f), 0f, 0.9f) });
-                else if (ln3.Length >= 6 && ln3[0] == "rock")   // old format: a round rock of one size
+                if (fields.Length >= 10 && fields[0] == "stone")
+                    src.Add(new DkStone { slab = fields[1] == "s", x = Flt(fields[2], 0f), z = Flt(fields[3], 0f),
+                        L = Mathf.Clamp(Flt(fields[4], 1f), 0.2f, 8f), W = Mathf.Clamp(Flt(fields[5], 1f), 0.2f, 8f), H = Mathf.Clamp(Flt(fields[6], 0.6f), 0.15f, 4f),
+                        yaw = Flt(fields[7], 0f), seed = (int)Flt(fields[8], 1f), bury = Mathf.Clamp(Flt(fields[9], 0.5f), 0f, 0.9f) });
+                else if (fields.Length >= 6 && fields[0] == "rock")   // old format: a round rock of one size
                 {
-                    var rr = Mathf.Clamp(Flt(ln3[3], 1f), 0.2f, 5f);
+                    var rr = Mathf.Clamp(Flt(fields[3], 1f), 0.2f, 5f);
                     // An old-format rock is 90% as wide and 60% as high as it is long, with a
                     // fixed bury of 0.45.
-                    src.Add(new DkStone { slab = false, x = Flt(ln3[1], 0f), z = Flt(ln3[2], 0f), L = rr, W = rr * 0.9f,
-                        H = rr * 0.6f, yaw = Flt(ln3[4], 0f), seed = (int)Flt(ln3[5], 1f), bury = 0.45f });
+                    src.Add(new DkStone { slab = false, x = Flt(fields[1], 0f), z = Flt(fields[2], 0f), L = rr, W = rr * 0.9f,
+                        H = rr * 0.6f, yaw = Flt(fields[4], 0f), seed = (int)Flt(fields[5], 1f), bury = 0.45f });
                 }
             }
             return src;
@@ -462,9 +462,9 @@ namespace TamarackIsland
         {
             if (stones.Count == 0)
                 return "no stones (dalkey_rocks.txt is empty or not there)";
-            Material matSide, matTop;
+            Material matSide, matFoot;
             string stoneSaid;
-            DkStoneMaterials(rockPaint, out matSide, out matTop, out stoneSaid);
+            DkStoneMaterials(rockPaint, out matSide, out matFoot, out stoneSaid);
             var holder = new GameObject("stones (Martello Tower)").transform;
             holder.SetParent(root, false);
             // Without a terrain, layer 14 is used.
@@ -495,7 +495,7 @@ namespace TamarackIsland
                 // The chunk index along x goes into the high 32 bits and the z index into the low
                 // 32 as a uint, so a negative z can't spill into x's half. For example, x 130 and
                 // z -10 give chunks 2 and -1, and the key is (2 << 32) ^ 0xFFFFFFFF.
-                var key = ((long)Mathf.FloorToInt(stones[i].x / 64f) << 32) ^ (uint)Mathf.FloorToInt(stones[i].z / 64f);
+                var key = ((long)Mathf.FloorToInt(stones[i].x / DkChunk) << 32) ^ (uint)Mathf.FloorToInt(stones[i].z / DkChunk);
                 List<int> ids;
                 if (!chunks.TryGetValue(key, out ids))
                     chunks[key] = ids = new List<int>();
@@ -508,11 +508,11 @@ namespace TamarackIsland
                 var norms = new List<Vector3>();
                 var uvs = new List<Vector2>();
                 var tSide = new List<int>();
-                var tTop = new List<int>();
+                var tFoot = new List<int>();
                 Action flush = () =>
                 {
                     // A chunk whose stones were all skipped makes no object.
-                    if (tSide.Count + tTop.Count == 0) return;
+                    if (tSide.Count + tFoot.Count == 0) return;
                     var m = new Mesh { name = "dalkey stones " + parts };
                     // 16-bit indices reach only 65535 vertices. The flush at 60000 can still let
                     // one last stone push a mesh past 65000.
@@ -522,15 +522,15 @@ namespace TamarackIsland
                     m.SetUVs(0, uvs);
                     m.subMeshCount = 2;
                     m.SetTriangles(tSide, 0);
-                    m.SetTriangles(tTop, 1);
+                    m.SetTriangles(tFoot, 1);
                     m.RecalculateBounds();
                     var go = new GameObject("stones " + parts);
                     go.transform.SetParent(holder, false);
                     go.layer = layer;
                     go.AddComponent<MeshFilter>().sharedMesh = m;
-                    go.AddComponent<MeshRenderer>().sharedMaterials = new[] { matSide, matTop };
-                    tris += (tSide.Count + tTop.Count) / 3;
-                    verts.Clear(); norms.Clear(); uvs.Clear(); tSide.Clear(); tTop.Clear();
+                    go.AddComponent<MeshRenderer>().sharedMaterials = new[] { matSide, matFoot };
+                    tris += (tSide.Count + tFoot.Count) / 3;
+                    verts.Clear(); norms.Clear(); uvs.Clear(); tSide.Clear(); tFoot.Clear();
                     parts++;
                 };
                 foreach (var i in ch.Value)
@@ -609,9 +609,9 @@ namespace TamarackIsland
                                   : afn.x >= afn.z ? new Vector2(p.z, p.y) / texMeters : new Vector2(p.x, p.y) / texMeters);
                         var ctr = (a + b + c) / 3f;
                         // Faces whose normal has y under 0.55 and whose centre lies within 0.35 m
-                        // of the turf go to submesh 1 (matTop). All others go to matSide.
-                        bool top = fn.y < 0.55f && ctr.y - gY(ctr.x, ctr.z) < 0.35f;
-                        var tri = top ? tTop : tSide;
+                        // of the turf go to submesh 1 (matFoot). All others go to matSide.
+                        bool foot = fn.y < 0.55f && ctr.y - gY(ctr.x, ctr.z) < 0.35f;
+                        var tri = foot ? tFoot : tSide;
                         tri.Add(vi); tri.Add(vi + 1); tri.Add(vi + 2);
                     }
                     var col = new Mesh { name = "dalkey stone" };
@@ -715,8 +715,8 @@ namespace TamarackIsland
                 int n = 6 + rnd.Next(4);
                 for (int i = 0; i < n; i++)
                 {
-                    var nim = rnd3();
-                    clips.Add(new Vector4(nim.x, nim.y, nim.z, U(0.62f, 0.88f)));
+                    var clip = rnd3();
+                    clips.Add(new Vector4(clip.x, clip.y, clip.z, U(0.62f, 0.88f)));
                 }
             }
             // Pushing a point onto one plane can leave it outside another. Three passes over all
@@ -751,7 +751,7 @@ namespace TamarackIsland
             float v;
             return float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : fallback;
         }
-        static void DkReadPlaces(string dogPath)   // the island's places, read from dalkey_info.txt
+        static void DkReadPlaces(string dir)   // the island's places, read from dalkey_info.txt
         {
             // The lists and spots are cleared so that reading again adds no duplicates. Lh1At and
             // DinghyShore are not reset, so if their line is gone they keep the earlier value.
@@ -763,7 +763,7 @@ namespace TamarackIsland
             _t3At = new Vector3(float.NaN, 0f, 0f);
             _t3Dock = new Vector4(float.NaN, 0f, 0f, 0f);
             _dkSnowPatchAt.Clear();
-            var datPath = Path.Combine(dogPath, "dalkey_info.txt");
+            var datPath = Path.Combine(dir, "dalkey_info.txt");
             if (!File.Exists(datPath))
             {
                 _dkPlacesSaid = "no dalkey_info.txt";

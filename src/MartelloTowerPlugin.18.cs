@@ -176,8 +176,8 @@ namespace TamarackIsland {
             if (set == null || set.lights.Length == 0 || set.lights[0] == null) return false;
             // The colour is halfway between the first light's colour, with alpha reset to 1, and a
             // warm orange: white gives (1, 0.85, 0.68).
-            Color ice = set.lights[0].color; ice = Color.Lerp(new Color(ice.r, ice.g, ice.b), new Color(1f, 0.7f, 0.36f), 0.5f);
-            return SeaMarkGlow(set.lights[0].transform, Vector3.zero, ice * FortSideDrop) != null;
+            Color glow = set.lights[0].color; glow = Color.Lerp(new Color(glow.r, glow.g, glow.b), new Color(1f, 0.7f, 0.36f), 0.5f);
+            return SeaMarkGlow(set.lights[0].transform, Vector3.zero, glow * FortSideDrop) != null;
         }
         /// <summary>
         /// A far glow on a sea mark's lantern: a copy of the game's lighthouse glow that its

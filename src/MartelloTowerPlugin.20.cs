@@ -21,7 +21,7 @@ namespace TamarackIsland
         System.Reflection.MethodInfo _dkClimateTemp;
         bool _dkClimateTempLooked;
         Material _dkSnowPatchMat;
-        Material _dkStoneTop;
+        Material _dkStoneFoot;
         Material _dkStoneSide;
 
     #region === Dalkey's own falling snow ===
@@ -245,7 +245,7 @@ namespace TamarackIsland
                 // fills the high 32 bits and the z cell the low 32; the uint cast keeps a negative
                 // z from sign-extending over x. For example, x 130 and z -10 give cells 2 and -1,
                 // so the key is 0x00000002_FFFFFFFF.
-                long key = ((long)Mathf.FloorToInt(p.x / 64f) << 32) ^ (uint)Mathf.FloorToInt(p.y / 64f);
+                long key = ((long)Mathf.FloorToInt(p.x / DkChunk) << 32) ^ (uint)Mathf.FloorToInt(p.y / DkChunk);
                 List<Vector4> tile;
                 if (!tiles.TryGetValue(key, out tile)) tiles[key] = tile = new List<Vector4>();
                 tile.Add(p);
@@ -254,7 +254,7 @@ namespace TamarackIsland
             {
                 // heaped snow with rounded shoulders: a centre and six rings of 24 ground samples;
                 // a pile with a sample off the ground is dropped
-                List<Vector3> vv = new List<Vector3>(); List<Vector2> uv2 = new List<Vector2>();
+                List<Vector3> vv = new List<Vector3>(); List<Vector2> uvs = new List<Vector2>();
                 List<int> tr = new List<int>();
                 foreach (Vector4 mark in tile.Value)
                 {
@@ -285,11 +285,11 @@ namespace TamarackIsland
                             vv.Add(new Vector3(sx, gy + 0.03f + pileH * (1f - rim * rim), sz));
                             float jx = rx * Mathf.Cos(jitter) - rz * Mathf.Sin(jitter),
                                   jz = rx * Mathf.Sin(jitter) + rz * Mathf.Cos(jitter);
-                            uv2.Add(ofs + new Vector2(CabP + 0.24f * jx, CabP + 0.24f * jz));
+                            uvs.Add(ofs + new Vector2(CabP + 0.24f * jx, CabP + 0.24f * jz));
                         }
                     // A pile with any sample off every terrain is rolled back to ok0, so no
                     // triangles ever point at removed vertices.
-                    if (!fit) { vv.RemoveRange(ok0, vv.Count - ok0); uv2.RemoveRange(ok0, uv2.Count - ok0); continue; }
+                    if (!fit) { vv.RemoveRange(ok0, vv.Count - ok0); uvs.RemoveRange(ok0, uvs.Count - ok0); continue; }
                     for (int seg = 0; seg < 24; seg++) // centre fan
                     { tr.Add(ok0); tr.Add(ok0 + 1 + (seg + 1) % 24); tr.Add(ok0 + 1 + seg); }
                     for (int ring = 1; ring < 6; ring++)                  // pile surface rings
@@ -302,12 +302,12 @@ namespace TamarackIsland
                             tr.Add(r0 + seg); tr.Add(r1 + s1); tr.Add(r1 + seg);
                         }
                     }
-                    made++; areaSum += (float)(Mathf.PI * R * R * 0.62f);
+                    made++; areaSum += Mathf.PI * R * R * 0.62f;
                 }
                 // A tile where no pile fitted makes no mesh.
                 if (tr.Count == 0) continue;
                 Mesh dsm = new Mesh { name = "islet snow drifts " + pieces };
-                dsm.SetVertices(vv); dsm.SetUVs(0, uv2); dsm.SetTriangles(tr, 0);
+                dsm.SetVertices(vv); dsm.SetUVs(0, uvs); dsm.SetTriangles(tr, 0);
                 dsm.RecalculateNormals(); dsm.RecalculateBounds();
                 GameObject pobj = new GameObject("snow drifts " + pieces);
                 pobj.transform.SetParent(snow.transform, false);
@@ -562,9 +562,9 @@ namespace TamarackIsland
         {
             // The cache covers the fallback too: once the plain material is stored, later calls
             // return it without retrying.
-            if (_dkStoneTop != null && _dkStoneSide != null)
+            if (_dkStoneFoot != null && _dkStoneSide != null)
             {
-                stone = _dkStoneSide; foot = _dkStoneTop;
+                stone = _dkStoneSide; foot = _dkStoneFoot;
                 said = "grey granite, moss round their feet";
                 return;
             }
@@ -654,7 +654,7 @@ namespace TamarackIsland
                     return t;
                 };
                 _dkStoneSide = shaded("granite", mk(sideT, "granite"));
-                _dkStoneTop = shaded("foot", mk(footT, "foot (moss)"));
+                _dkStoneFoot = shaded("foot", mk(footT, "foot (moss)"));
                 said = "grey granite with small lichen spots, moss round their feet (made from the game's '" +
                        rockPaint.name + "')";
             }
@@ -662,12 +662,12 @@ namespace TamarackIsland
             {
                 // Any failure along the way, not only a missing paint, ends here. Both outputs
                 // then share one material, which has no texture when the paint was null.
-                _dkStoneTop = shaded("plain", paint);
-                _dkStoneSide = _dkStoneTop;
+                _dkStoneFoot = shaded("plain", paint);
+                _dkStoneSide = _dkStoneFoot;
                 said = "plain rock paint (" + e.Message + ")";
             }
             stone = _dkStoneSide;
-            foot = _dkStoneTop;
+            foot = _dkStoneFoot;
         }
 
         // the abbey island's own terrain, where the game's own terrain layers sit

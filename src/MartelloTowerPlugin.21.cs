@@ -32,15 +32,15 @@ namespace TamarackIsland
                 // Heightmap rows run northward, so a larger j gives a smaller row index in the
                 // grid.
                 float wN = sZ0 + j * (Sz / 1024f);
-                float búF = (Z0 - wN) / G;
-                int r0 = Mathf.FloorToInt(búF);
-                float fr = búF - r0;
+                float rowF = (Z0 - wN) / G;
+                int r0 = Mathf.FloorToInt(rowF);
+                float fr = rowF - r0;
                 for (int i = 0; i < 1025; i++)
                 {
                     float wE = sX0 + i * mPerPx;
-                    float búC = (wE - X0) / G;
-                    int c0 = Mathf.FloorToInt(búC);
-                    float fc = búC - c0;
+                    float colF = (wE - X0) / G;
+                    int c0 = Mathf.FloorToInt(colF);
+                    float fc = colF - c0;
                     // the four surrounding grid-points, bilinear
                     float tot = 0f, wt = 0f; float M;
                     for (int rr = 0; rr <= 1; rr++) for (int cc = 0; cc <= 1; cc++)
@@ -201,28 +201,28 @@ namespace TamarackIsland
         {
             // Edges count as meeting within CreekFilm metres.
             Func<float, float, bool> near = (a, b) => Mathf.Abs(a - b) < CreekFilm;
-            int j = 0;
+            int links = 0;
             foreach (Terrain tr in all)
             {
                 var a = tr.transform.localPosition; var sz1 = tr.terrainData.size;
-                Terrain e = null, w = null, n = null, s = null;
+                Terrain left = null, right = null, top = null, bottom = null;
                 foreach (Terrain tr2 in all)
                 {
                     if (tr2 == tr) continue;
                     var b = tr2.transform.localPosition; var sz2 = tr2.terrainData.size;
-                    // e holds the piece lying west, whose east edge meets this one's west edge.
-                    // SetNeighbors takes it first, as the left one, and w goes third as the right
-                    // one. When several pieces match, the last one wins.
-                    if (near(b.z, a.z) && near(sz2.z, sz1.z) && near(b.x + sz2.x, a.x)) e = tr2;
-                    if (near(b.z, a.z) && near(sz2.z, sz1.z) && near(a.x + sz1.x, b.x)) w = tr2;
-                    if (near(b.x, a.x) && near(sz2.x, sz1.x) && near(a.z + sz1.z, b.z)) n = tr2;
-                    if (near(b.x, a.x) && near(sz2.x, sz1.x) && near(b.z + sz2.z, a.z)) s = tr2;
+                    // left holds the piece lying west, whose east edge meets this one's west edge.
+                    // SetNeighbors takes it first, and right, the piece lying east, goes third.
+                    // When several pieces match, the last one wins.
+                    if (near(b.z, a.z) && near(sz2.z, sz1.z) && near(b.x + sz2.x, a.x)) left = tr2;
+                    if (near(b.z, a.z) && near(sz2.z, sz1.z) && near(a.x + sz1.x, b.x)) right = tr2;
+                    if (near(b.x, a.x) && near(sz2.x, sz1.x) && near(a.z + sz1.z, b.z)) top = tr2;
+                    if (near(b.x, a.x) && near(sz2.x, sz1.x) && near(b.z + sz2.z, a.z)) bottom = tr2;
                 }
-                tr.SetNeighbors(e, n, w, s);
-                j += (e != null ? 1 : 0) + (n != null ? 1 : 0) + (w != null ? 1 : 0) + (s != null ? 1 : 0);
+                tr.SetNeighbors(left, top, right, bottom);
+                links += (left != null ? 1 : 0) + (top != null ? 1 : 0) + (right != null ? 1 : 0) + (bottom != null ? 1 : 0);
             }
             // Each seam is found from both of its pieces, so the count is halved.
-            return j / 2;
+            return links / 2;
         }
 
         /// <summary>
@@ -276,7 +276,7 @@ namespace TamarackIsland
                 _campWater = null; Logger.LogWarning("Tamarack: the Tamarack camp's ground - " + e.Message + "\n" + e.StackTrace); }
 
             DkStep("the ground's heights");
-            float M2 = S / 1024f;
+            float mPerPx = S / 1024f;
             // This order matches the picture's channels r, g, b, a, so an empty pixel becomes sand
             // and the dry drifts add to grass.
             td.terrainLayers = new[] { grass, sand, rock, path };
@@ -339,10 +339,10 @@ namespace TamarackIsland
             }
             catch (Exception) { }
             try
-            { int sgk = CampSourceStones(dkStones); if (sgk > 0) campNote += "; " + sgk + " stones clumped round the stream's spring"; }
+            { int springN = CampSourceStones(dkStones); if (springN > 0) campNote += "; " + springN + " stones clumped round the stream's spring"; }
             catch (Exception e) { campNote += "; no stones at the spring (" + e.Message + ")"; }
             try
-            { int cck = CampCreekStones(dkStones); if (cck > 0) campNote += "; " + cck + " stones in and along the creek"; }
+            { int creekN = CampCreekStones(dkStones); if (creekN > 0) campNote += "; " + creekN + " stones in and along the creek"; }
             catch (Exception e) { campNote += "; no stones along the creek (" + e.Message + ")"; }
 
             // The stone list is final from here on. Meadow, rocks and clover all read the same
@@ -443,8 +443,8 @@ namespace TamarackIsland
             try { extra += "; " + DkTagGround(root); }
             catch (Exception e) { extra += "; WARNING: footsteps not set (" + e.Message + ")"; }
 
-            // M2 is metres per height sample. For example, S = 2048 gives 2.00.
-            return "the ground: a terrain " + S.ToString("F0") + " m square (heights every " + M2.ToString("F2") + " m, " +
+            // mPerPx is metres per height sample. For example, S = 2048 gives 2.00.
+            return "the ground: a terrain " + S.ToString("F0") + " m square (heights every " + mPerPx.ToString("F2") + " m, " +
                 DkFloor.ToString("F0") + " to " + DkTop.ToString("F0") + " m) painted with the game's own '" +
                 grass.name + "', '" + sand.name + "', '" + rock.name + "' and '" + path.name + "' (from " +
                 (abbey != null ? "Aestra Abbey's ground" : "the game's paints in memory") + ") by our " + N +
@@ -588,7 +588,7 @@ namespace TamarackIsland
                     if (free) foreach (DkStone s in stones)
                             if ((cx - s.x) * (cx - s.x) + (cz - s.z) * (cz - s.z) < (s.Rad + pr + 0.3f) * (s.Rad + pr + 0.3f)) { free = false; break; }
                     if (!free) continue;
-                    long key = ((long)Mathf.FloorToInt(cx / 64f) << 32) ^ (uint)Mathf.FloorToInt(cz / 64f);
+                    long key = ((long)Mathf.FloorToInt(cx / DkChunk) << 32) ^ (uint)Mathf.FloorToInt(cz / DkChunk);
                     List<Vector3> quads;
                     if (!chunks.TryGetValue(key, out quads)) chunks[key] = quads = new List<Vector3>();
                     int n = 8 + rnd.Next(12);
