@@ -20,7 +20,7 @@ namespace TamarackIsland
         static Rect _campRoadBox;
         static Rect _campStreamBox;
 
-        internal float ApiLat { get { return _dkLat == null ? 42f : _dkLat.Value; } }
+        internal float ApiLat { get { return _dkLat == null ? DkHomeLat : _dkLat.Value; } }
         internal float ApiLong { get { return _dkLong == null ? 5f : _dkLong.Value; } }
         // the island's own F1 switch; off before it is bound
         internal bool ApiIslandOn { get { return _dkOn != null && _dkOn.Value; } }
@@ -496,15 +496,15 @@ namespace TamarackIsland
                 // found.
                 if (water[i] <= CreekFilm && meetAt == SC - 1) meetAt = i;
             }
-            const float hd = 20.37f;
+            const float pitE = 20.37f;
             for (int i = 0; i + 1 < SC; i++)
             {
                 Vector2 p = _campStream[i], c = _campStream[i + 1];
-                // Skips segments whose two ends lie on the same side of E = hd. The pit goes at
+                // Skips segments whose two ends lie on the same side of E = pitE. The pit goes at
                 // the first crossing only.
-                if ((p.x - hd) * (c.x - hd) > 0f) continue;
-                // A segment running along E = hd would divide by zero, so its start is taken.
-                float t = Mathf.Abs(c.x - p.x) < 1e-4f ? 0f : (hd - p.x) / (c.x - p.x);
+                if ((p.x - pitE) * (c.x - pitE) > 0f) continue;
+                // A segment running along E = pitE would divide by zero, so its start is taken.
+                float t = Mathf.Abs(c.x - p.x) < 1e-4f ? 0f : (pitE - p.x) / (c.x - p.x);
                 Vector2 q = Vector2.Lerp(p, c, t);
                 _campPit = new Vector3(q.x, Mathf.Lerp(water[i], water[i + 1], t), q.y);
                 _campPitOk = true;
@@ -553,8 +553,8 @@ namespace TamarackIsland
                 return cn > 0 ? sum / tot : grnd(b.e, b.n);
             };
             foreach (CampBox b in CampBoxes) keepOuts.Add(new KeyValuePair<CampBox, float>(b, boxOf(b)));
-            CampBox wloBox = new CampBox("well", CampWellAt.x, CampWellAt.y, 2f, 2f, 0f);
-            keepOuts.Add(new KeyValuePair<CampBox, float>(wloBox, boxOf(wloBox)));
+            CampBox wellBox = new CampBox("well", CampWellAt.x, CampWellAt.y, 2f, 2f, 0f);
+            keepOuts.Add(new KeyValuePair<CampBox, float>(wellBox, boxOf(wellBox)));
             CampBox clearBox = new CampBox("clear ground", CampClearSpot.center.x, CampClearSpot.center.y, CampClearSpot.width, CampClearSpot.height, 0f);
             keepOuts.Add(new KeyValuePair<CampBox, float>(clearBox, boxOf(clearBox)));
             Vector2 foot = _campRoad[lastR], top = CampStepsTo;
@@ -618,8 +618,7 @@ namespace TamarackIsland
                     float at2, sd = CampStreamDist(q, out at2);
                     if (sd < 7f)
                     {
-                        float deep, floor, bank, W_ = CreekCut(at2, out deep, out floor, out bank), waterY = CampAlong(water, _campStreamS, at2), belF = floor + deep / bank;
-                        float mix = W_;
+                        float deep, floor, bank, mix = CreekCut(at2, out deep, out floor, out bank), waterY = CampAlong(water, _campStreamS, at2), belF = floor + deep / bank;
                         // The banks swell only where nothing else has moved the ground.
                         if (mix > 0f && Mathf.Abs(y - ground) < 1e-3f)
                         {

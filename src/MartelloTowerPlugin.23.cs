@@ -165,8 +165,7 @@ namespace TamarackIsland
             Func<float, float, float> R = (a, b) => a + (b - a) * (float)rnd.NextDouble();
             Action<Vector2, float, float, float, bool, float> lay = (spot, L, W, H, slab, bury) =>
             {
-                float yaw = R(0f, 360f);
-                stones.Add(new DkStone { slab = slab, x = spot.x, z = spot.y, L = L, W = W, H = H, yaw = yaw, seed = 7311 + n * 17, bury = bury });
+                stones.Add(new DkStone { slab = slab, x = spot.x, z = spot.y, L = L, W = W, H = H, yaw = R(0f, 360f), seed = 7311 + n * 17, bury = bury });
                 n++;
             };
             lay(src + back * 0.55f, 2.2f, 1.7f, 0.75f, true, 0.45f);

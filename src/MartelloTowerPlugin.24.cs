@@ -252,9 +252,9 @@ namespace TamarackIsland
             CampMb bark = CampBarkMb();
             CampMb ends = new CampMb(TobDayHi);
             int logs = 0;
-            var stupid = new Action<int, float, float>((wall, y, L) =>
+            var layCourse = new Action<int, float, float>((wall, y, L) =>
             {
-                bool short_ = wall < 2;
+                bool alongX = wall < 2;
                 float off = wall == 2 ? hx : wall == 1 ? -hz : wall == 0 ? hz : -hx;
                 var holes = new List<Vector2>();
                 // A course is cut only if it lies strictly inside a hole's height range. The
@@ -272,7 +272,7 @@ namespace TamarackIsland
                     // Pieces under 0.2 m are dropped, so no stub logs are left beside a hole or
                     // between close holes.
                     if (sp.y - sp.x < 0.2f) continue;
-                    if (short_) bark.Log(V(sp.x, y, off), V(sp.y, y, off), CabR, PlayerOnlyLayer, ends);
+                    if (alongX) bark.Log(V(sp.x, y, off), V(sp.y, y, off), CabR, PlayerOnlyLayer, ends);
                     else bark.Log(V(off, y, sp.x), V(off, y, sp.y), CabR, PlayerOnlyLayer, ends);
                     logs++;
                 }
@@ -282,10 +282,10 @@ namespace TamarackIsland
             for (int gx2 = 0; gx2 < nx; gx2++)
             {
                 float L_ = ridgeZ && gx2 == nx - 1 ? Mathf.Min(hx + LhBeamClear, rA) : hx + LhBeamClear;
-                stupid(0, baseX + gx2 * CabP, L_); stupid(1, baseX + gx2 * CabP, L_);
+                layCourse(0, baseX + gx2 * CabP, L_); layCourse(1, baseX + gx2 * CabP, L_);
             }
             for (int gz2 = 0; gz2 < nz; gz2++)
-            { float L_ = !ridgeZ && gz2 == nz - 1 ? Mathf.Min(hz + LhBeamClear, rA) : hz + LhBeamClear; stupid(2, baseZ + gz2 * CabP, L_); stupid(3, baseZ + gz2 * CabP, L_); }
+            { float L_ = !ridgeZ && gz2 == nz - 1 ? Mathf.Min(hz + LhBeamClear, rA) : hz + LhBeamClear; layCourse(2, baseZ + gz2 * CabP, L_); layCourse(3, baseZ + gz2 * CabP, L_); }
             // the ridge log, reaching past both gables
             float Lg = Lc + LhBeamClear + 0.35f;
             // With radius 0.13, the ridge log's top sits 0.03 m under the ridge line.
@@ -385,11 +385,10 @@ namespace TamarackIsland
             bucks.Timber(V(-0.53f, 2.1f, hz - CabR - 0.03f), V(0.53f, headTop + 0.02f, hz + CabR + 0.03f));
             // the front door: hung on either jamb, or a plain leaf if neither hangs
             Transform door = null;
-            string gp = k.gp;
             {
-                string gpd = gp + "door";
+                string gpd = k.gp + "door";
                 foreach (float s in new[] { -1f, 1f })
-                    if ((door == null))
+                    if (door == null)
                         door = LhHang(k, "room", gpd, "door", V(s * 0.444f, 0.072f, hz - 0.015f), V(-s, 0, 0), V(0, 0, -1), 0.888f, 2.022f, 95f, false, false);
                 // Either way the leaf is 0.888 m between jambs at ±0.45, about 0.006 m clear each
                 // side.
@@ -418,10 +417,10 @@ namespace TamarackIsland
                 float wy = winY0 - 0.07f, wy1 = winY1 + 0.06f;
                 CampCol(f, "side wall", V(wx0, 0, -hz - CabR), V(wx1, wy, hz + CabR));
                 CampCol(f, "side wall", V(wx0, wy1, -hz - CabR), V(wx1, yEnd, hz + CabR));
-                float y2 = -hz - CabR;
+                float zFrom = -hz - CabR;
                 foreach (float sz in stitches)
-                { CampCol(f, "side wall", V(wx0, wy, y2), V(wx1, wy1, sz - TobDayHi - CreekFilm)); y2 = sz + TobDayHi + CreekFilm; }
-                CampCol(f, "side wall", V(wx0, wy, y2), V(wx1, wy1, hz + CabR));
+                { CampCol(f, "side wall", V(wx0, wy, zFrom), V(wx1, wy1, sz - TobDayHi - CreekFilm)); zFrom = sz + TobDayHi + CreekFilm; }
+                CampCol(f, "side wall", V(wx0, wy, zFrom), V(wx1, wy1, hz + CabR));
             }
             CampCol(f, "floor", V(-hx + CabR, -0.3f, -hz + CabR), V(hx - CabR, 0.06f, hz - CabR));
             CampIndoors(f, V(-hx + CabR + CreekFilm, CreekFilm, -hz + CabR + CreekFilm), V(hx - CabR - CreekFilm, CeilY(half - CabR), hz - CabR - CreekFilm));
@@ -516,8 +515,7 @@ namespace TamarackIsland
 
         private static CampMb Oak4()
         {
-            CampMb mb = new CampMb(0.5f, 2f, true);
-            return mb;
+            return new CampMb(0.5f, 2f, true);
         }
 
         /// <summary>A lumber pile: nine lifts of boards with stickers between the lifts,
@@ -536,7 +534,7 @@ namespace TamarackIsland
                     bark.Log(V(bx, 0.08f, -hz - 0.1f), V(bx, 0.08f, hz + 0.1f), 0.09f, 8, ends);
                 // Seven boards span the depth less 0.1 m at each end, so d = 1.6 gives 0.2 m
                 // boards. yTop starts at the bearers' top, 0.08 + 0.09.
-                float yTop = 0.17f, rem = b.d - 0.2f, bd = rem / 7f;
+                float yTop = 0.17f, bd = (b.d - 0.2f) / 7f;
                 for (int l = 0; l < 9; l++)
                 {
                     for (int p = 0; p < 7; p++)
@@ -586,12 +584,11 @@ namespace TamarackIsland
                     {
                         // Each log is 0.86 to 0.98 of r0, never thicker than its slot.
                         float r = r0 * (0.86f + 0.12f * (float) rng.NextDouble());
-                        // Despite its name, y is the position across the pile along Z, centring
-                        // the tier.
-                        float y = -bank * 0.5f + r0 + k3 * 2f * r0;
+                        // z is the position across the pile, centring the tier.
+                        float z = -bank * 0.5f + r0 + k3 * 2f * r0;
                         float off = ((float) rng.NextDouble() - 0.5f) * TobDayHi;
                         float half = hx - 0.1f - 0.2f * (float) rng.NextDouble();
-                        bark.Log(V(-half + off, y0, y), V(half + off, y0, y), r, PlayerOnlyLayer, ends);
+                        bark.Log(V(-half + off, y0, z), V(half + off, y0, z), r, PlayerOnlyLayer, ends);
                         n++;
                         yTop = Mathf.Max(yTop, y0 + r);
                     }

@@ -29,24 +29,24 @@ namespace TamarackIsland
                 Vector3 p1 = new Vector3(Mathf.Cos(a1), 0f, Mathf.Sin(a1));
                 // This is the outward normal through the middle of the segment, used for the faces
                 // and the collider.
-                Vector3 rin = (p0 + p1).normalized;
+                Vector3 outward = (p0 + p1).normalized;
                 rIn.Face(
                     p0 * 0.88f + Vector3.up * -0.30f, p1 * 0.88f + Vector3.up * -0.30f,
                     p1 * 0.88f + Vector3.up * CreekFloor0, p0 * 0.88f + Vector3.up * CreekFloor0,
-                    rin, (p1 - p0).normalized, Vector3.up);
+                    outward, (p1 - p0).normalized, Vector3.up);
                 rIn.Face(
                     p0 * 0.62f + Vector3.up * 0.42f, p1 * 0.62f + Vector3.up * 0.42f,
                     p1 * 0.62f + Vector3.up * CreekFloor0, p0 * 0.62f + Vector3.up * CreekFloor0,
-                    -rin, (p1 - p0).normalized, Vector3.up);
+                    -outward, (p1 - p0).normalized, Vector3.up);
                 rIn.Face(
                     p0 * 0.62f + Vector3.up * CreekFloor0, p1 * 0.62f + Vector3.up * CreekFloor0,
                     p1 * 0.92f + Vector3.up * CreekFloor0, p0 * 0.92f + Vector3.up * CreekFloor0,
                     Vector3.up, Vector3.right, Vector3.forward);
-                Vector3 cen = rin * CreekFloor0;
+                Vector3 cen = outward * CreekFloor0;
                 GameObject seg = new GameObject("well ring");
                 seg.transform.SetParent(well, false);
                 seg.transform.localPosition = cen + Vector3.up * 0.225f;
-                seg.transform.localRotation = Quaternion.LookRotation(rin, Vector3.up);
+                seg.transform.localRotation = Quaternion.LookRotation(outward, Vector3.up);
                 // One box per segment along the outer wall. Its width is the chord at radius 0.88
                 // plus CreekFilm so neighbours overlap: 2 * 0.88 * sin(pi/16) is about 0.343.
                 // LookRotation above turns its 0.26 depth to face outward.
@@ -126,8 +126,7 @@ namespace TamarackIsland
             tap.transform.localPosition = V(0f, 0.70f, 0f);
             // The click target sits on the world-button layer at 0.70 up, inside the ring.
             tap.layer = WorldButtonLayer();
-            BoxCollider mc = tap.AddComponent<BoxCollider>();
-            mc.size = new Vector3(1.1159999f, 0.06f, 1.1159999f);
+            tap.AddComponent<BoxCollider>().size = new Vector3(1.1159999f, 0.06f, 1.1159999f);
             tap.AddComponent<MeshRenderer>();
             CisternTap ct = tap.AddComponent<CisternTap>();
             // Stop here rather than leave a well whose mouth cannot be clicked.
@@ -181,22 +180,22 @@ namespace TamarackIsland
                 if (i == 2) continue;
                 Vector2 at = CampLampAt[i];
                 float gy = CampGround(root, at.x, at.y, 21f);
-                float dx = float.MaxValue;
-                Vector2 tangent = Vector2.up;
+                float best = float.MaxValue;
+                Vector2 toRoad = Vector2.up;
                 for (int q = 0; q <= rEnd && q < _campRoad.Length; q++)
                 {
                     float d = Vector2.Distance(_campRoad[q], at);
                     // This is the direction from the lamp to its nearest road point, not the
                     // road's own direction.
-                    if (d < dx) { dx = d; tangent = _campRoad[q] - at; }
+                    if (d < best) { best = d; toRoad = _campRoad[q] - at; }
                 }
                 // A lamp closer than 0.01 m to a road point would have no direction, so it faces
                 // +y.
-                if (tangent.sqrMagnitude < 1e-4f) tangent = Vector2.up;
-                tangent.Normalize();
+                if (toRoad.sqrMagnitude < 1e-4f) toRoad = Vector2.up;
+                toRoad.Normalize();
                 // Atan2(x, y) is measured from +y. Example: a road point due north, (0, 1), gives
                 // 0 + 90 = 90 degrees.
-                float heading = Mathf.Atan2(tangent.x, tangent.y) * Mathf.Rad2Deg + 90f;
+                float heading = Mathf.Atan2(toRoad.x, toRoad.y) * Mathf.Rad2Deg + 90f;
                 float H = FortSideDrop;
                 Transform post = CampFrame(camp,
                     i == 0 ? "lantern before the trade office" : "lantern before the sawmill",

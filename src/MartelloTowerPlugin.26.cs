@@ -25,18 +25,18 @@ namespace TamarackIsland
                 var cg = new GameObject("fire crackle");
                 cg.transform.SetParent(stove, false);
                 cg.transform.localPosition = body.center;
-                var drop = cg.AddComponent<AudioSource>();
-                drop.clip = src.clip; drop.outputAudioMixerGroup = src.outputAudioMixerGroup;
-                drop.loop = true; drop.playOnAwake = false; drop.spatialBlend = src.spatialBlend;
+                var crackle = cg.AddComponent<AudioSource>();
+                crackle.clip = src.clip; crackle.outputAudioMixerGroup = src.outputAudioMixerGroup;
+                crackle.loop = true; crackle.playOnAwake = false; crackle.spatialBlend = src.spatialBlend;
                 // inherit the copied source's full rolloff too (a Custom curve copied as well)
-                drop.rolloffMode = src.rolloffMode; drop.minDistance = src.minDistance; drop.maxDistance = src.maxDistance;
-                drop.dopplerLevel = src.dopplerLevel; drop.spread = src.spread; drop.priority = src.priority;
+                crackle.rolloffMode = src.rolloffMode; crackle.minDistance = src.minDistance; crackle.maxDistance = src.maxDistance;
+                crackle.dopplerLevel = src.dopplerLevel; crackle.spread = src.spread; crackle.priority = src.priority;
                 // If the curve cannot be copied, the new source keeps its default custom curve.
-                if (src.rolloffMode == AudioRolloffMode.Custom) { try { drop.SetCustomCurve(AudioSourceCurveType.CustomRolloff, src.GetCustomCurve(AudioSourceCurveType.CustomRolloff)); } catch (Exception) { } }
+                if (src.rolloffMode == AudioRolloffMode.Custom) { try { crackle.SetCustomCurve(AudioSourceCurveType.CustomRolloff, src.GetCustomCurve(AudioSourceCurveType.CustomRolloff)); } catch (Exception) { } }
                 // crackleFull is the volume the burn raises the crackle to: 0.65 for an always-lit
                 // stove, 0.8 otherwise.
-                drop.volume = 0f; drop.enabled = false;
-                burn.crackle = drop; burn.crackleFull = always ? 0.65f : 0.8f;
+                crackle.volume = 0f; crackle.enabled = false;
+                burn.crackle = crackle; burn.crackleFull = always ? 0.65f : 0.8f;
                 parts.Add("crackle '" + src.clip.name + "'");
             }
             // smoke: a "smoke" particle system from the template first, else from the stock stove
@@ -339,23 +339,23 @@ namespace TamarackIsland
             {
                 // The top spans x-0.42 to x+0.42 (0.84 wide) and z -1.6 to 0.6 (2.2 long), at 0.74
                 // to 0.78 high. The legs stand from 0.06 up to its underside.
-                float x = -0.55f, zz = -1.6f, zzz = 0.6f;
-                f.BoxLong(V(x - 0.42f, 0.74f, zz), V(x + 0.42f, 0.78f, zzz)); // top
-                foreach (var px in new[] { x - 0.34f, x + 0.3f }) foreach (var pz in new[] { zz + 0.12f, zzz - 0.18f })
+                float x = -0.55f, z0 = -1.6f, z1 = 0.6f;
+                f.BoxLong(V(x - 0.42f, 0.74f, z0), V(x + 0.42f, 0.78f, z1)); // top
+                foreach (var px in new[] { x - 0.34f, x + 0.3f }) foreach (var pz in new[] { z0 + 0.12f, z1 - 0.18f })
                     o.Timber(V(px, 0.06f, pz), V(px + 0.06f, 0.74f, pz + 0.06f));
                 // the benches either side
                 foreach (var bx in new[] { x - 0.8f, x + 0.8f })
                 {
                     // Each seat is 0.32 wide at 0.43 to 0.47 high, 0.1 short of the table at each
                     // end, with centres at x-0.8 and x+0.8 (-1.35 and 0.25).
-                    f.BoxLong(V(bx - 0.16f, 0.43f, zz + 0.1f), V(bx + 0.16f, 0.47f, zzz - 0.1f));
-                    foreach (var edgZ in new[] { zz + 0.25f, zzz - 0.3f })
+                    f.BoxLong(V(bx - 0.16f, 0.43f, z0 + 0.1f), V(bx + 0.16f, 0.47f, z1 - 0.1f));
+                    foreach (var edgZ in new[] { z0 + 0.25f, z1 - 0.3f })
                         o.Timber(V(bx - 0.12f, 0.06f, edgZ), V(bx + 0.12f, 0.43f, edgZ + 0.05f));
                     // The colliders run from the 0.06 floor line to the tops so nothing walks
                     // through the legs.
-                    CampCol(F, "bench", V(bx - 0.16f, 0.06f, zz + 0.1f), V(bx + 0.16f, 0.47f, zzz - 0.1f));
+                    CampCol(F, "bench", V(bx - 0.16f, 0.06f, z0 + 0.1f), V(bx + 0.16f, 0.47f, z1 - 0.1f));
                 }
-                CampCol(F, "table", V(x - 0.42f, 0.06f, zz), V(x + 0.42f, 0.78f, zzz));
+                CampCol(F, "table", V(x - 0.42f, 0.06f, z0), V(x + 0.42f, 0.78f, z1));
                 f.Make(F, "table and bench tops", _cFir);
                 o.Make(F, "table and bench legs", _cOak);
             }

@@ -93,9 +93,9 @@ namespace TamarackIsland
 					// A spot is on the stove when it is within LhGlowDeg of the stove on x and z,
 					// at or above LhBeamClear, in store-local space.
 					bool onStove = Mathf.Abs(off.x) <= LhGlowDeg && Mathf.Abs(off.z) <= LhGlowDeg && lp.y >= LhBeamClear;
-					bool offTable = false; foreach (Bounds tb in _campStoreTops) if (tb.Contains(lp)) { offTable = true; break; }
+					bool onTable = false; foreach (Bounds tb in _campStoreTops) if (tb.Contains(lp)) { onTable = true; break; }
 					// A spot on a table top of the camp's own furniture stays; one on the stove never does.
-					if (lp.y < LhBeamClear || (offTable && !onStove)) continue;
+					if (lp.y < LhBeamClear || (onTable && !onStove)) continue;
 					foreach (ShipItem si in sp.GetComponentsInChildren<ShipItem>(true))
 					{
 						try { if (si != null && !si.sold) si.DestroyItem(); } catch (Exception) { }

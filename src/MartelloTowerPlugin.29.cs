@@ -447,7 +447,7 @@ namespace TamarackIsland
             var seller = new GameObject("chart seller's island tag (stand-in for Fort Aestrin's scenery)");
             seller.transform.SetParent(office, false);
             var standIn = seller.AddComponent<IslandSceneryScene>();
-            standIn.parentIslandIndex = 15;
+            standIn.parentIslandIndex = CampStandInIsland;
             standIn.enabled = false;
             var npc = new GameObject("Tamarack trade office chart seller");
             npc.transform.SetParent(seller.transform, false);
@@ -458,7 +458,7 @@ namespace TamarackIsland
             npc.AddComponent<MeshRenderer>().enabled = false;         // never seen
             var home = new GameObject("Home Pos");
             home.transform.SetParent(npc.transform, false);
-            var smStand = (Region)null;   // the game's Aestrin region 'Region Medi'
+            Region region = null;   // the game's Aestrin region 'Region Medi'
             try
             {
                 foreach (var r in Resources.FindObjectsOfTypeAll<Region>())
@@ -467,7 +467,7 @@ namespace TamarackIsland
                         // FindObjectsOfTypeAll also returns assets. The scene check limits the
                         // search to regions loaded in a scene, and the first one with this name is
                         // taken.
-                        if (r.name == "Region Medi") { smStand = r; break; }
+                        if (r.name == "Region Medi") { region = r; break; }
                     }
             }
             catch (Exception) { }
@@ -477,7 +477,7 @@ namespace TamarackIsland
                 var st = Traverse.Create(sk);
                 st.Field("homePos").SetValue(home.transform);
                 st.Field("shop").SetValue(areaShop);
-                if (smStand != null) st.Field("parentRegion").SetValue(smStand);   // his region: 'Region Medi'
+                if (region != null) st.Field("parentRegion").SetValue(region);   // his region: 'Region Medi'
             }
             catch (Exception fe) { parts.Add("WARNING: the seller's fields - " + fe.Message); }
             sk.RegisterShop(areaShop);
@@ -485,7 +485,7 @@ namespace TamarackIsland
             catch (Exception ke) { parts.Add("WARNING: the shop's keeper - " + ke.Message); }
             // Without the region, everything built here is removed, including the seller and its
             // child. _chSpawner stays null, so the tick tries again after 30 s.
-            if (smStand == null)
+            if (region == null)
             {
                 UnityEngine.Object.Destroy(areaGo);
                 UnityEngine.Object.Destroy(seller);
@@ -521,16 +521,16 @@ namespace TamarackIsland
             _chSpawner = sp;
             _chOffice = office;
             parts.Add("one at a time, open on the trade officer's counter at (" + spotX.ToString("F2") + ", " + spotZ.ToString("F2") + ") in the office's frame, " +
-                      (_chPrice != null ? _chPrice.Value : 250) + " Aestrin Crowns (value " + ChartValue() + ", the game's maps' 500), its seller in '" + smStand.name + "' on Fort Aestrin's market");
+                      (_chPrice != null ? _chPrice.Value : 250) + " Aestrin Crowns (value " + ChartValue() + ", the game's maps' 500), its seller in '" + region.name + "' on Fort Aestrin's market");
             return string.Join("; ", parts.ToArray());
         }
         internal static string CoatFitSaid()
         {
-            return "fitted to the game's rig in the build - across x" + 0.374f.ToString("F3") +
-                   " (shoulders " + 5f.ToString("F1") + "% in, waist " + 4.5f.ToString("F1") + "% out), front to back x" + 0.321f.ToString("F3") +
-                   ", skirts x" + 0.536f.ToString("F3") + "; cuffs at the wrists (" + 80f.ToString("F1") + " cm out), shoulder line " + 148.6f.ToString("F1") +
-                   ", armpit " + 128.6f.ToString("F1") + ", collar top " + 156.9f.ToString("F1") + ", hem " + 49.2f.ToString("F1") + " cm over the feet; " +
-                   1020 + " of " + 2397 + " places pushed out of the body (up to " + 7.2f.ToString("F1") + " cm)";
+            return "fitted to the game's rig in the build - across x" + CoatData.ScaleAcross.ToString("F3") +
+                   " (shoulders " + 5f.ToString("F1") + "% in, waist " + 4.5f.ToString("F1") + "% out), front to back x" + CoatData.ScaleDepth.ToString("F3") +
+                   ", skirts x" + CoatData.SkirtScale.ToString("F3") + "; cuffs at the wrists (" + CoatData.Wrist.ToString("F1") + " cm out), shoulder line " + CoatData.ShoulderTop.ToString("F1") +
+                   ", armpit " + CoatData.Armpit.ToString("F1") + ", collar top " + CoatData.Collar.ToString("F1") + ", hem " + CoatData.Hem.ToString("F1") + " cm over the feet; " +
+                   CoatData.Pushed + " of " + CoatData.Places + " places pushed out of the body (up to " + CoatData.PushMax.ToString("F1") + " cm)";
         }
         // The lieutenant's coat hung: its places, normals and uvs from the packed data, each place twice -
         // the second time for the back side, its normal turned and its triangles wound the other way
@@ -539,7 +539,7 @@ namespace TamarackIsland
             if (_lcHungMesh != null) return _lcHungMesh;
             // count must match the packed data. pos and nrm need 3 × 2755 floats, and uvs need 2 ×
             // 2755.
-            int count = 2755;
+            int count = CoatData.Vertices;
             float[] pos = CoatFloats(CoatData.HungPositions);
             float[] nrm = CoatFloats(CoatData.HungNormals);
             float[] uvs = CoatFloats(CoatData.Uvs);
