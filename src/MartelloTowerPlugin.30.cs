@@ -33,7 +33,7 @@ namespace TamarackIsland {
         int _tobEpoch;
         int _tobBlurb;
 
-        // -------------------------------------------------------- [2] Tamarack's trade office
+        // -------------------------------------------------------- Tamarack's trade office
         private void TobConfig() {
             // Runs from both the patching and each camp build, so it must bind only once; once
             // _tobOn exists, every entry has been bound.
@@ -106,20 +106,20 @@ namespace TamarackIsland {
             // Clears any earlier build first, so building again never leaves a second holder,
             // officer or ledger behind.
             CampTradeTakeDown();
-            string office2;
+            string furnished;
             List<string> parts;
             // Furnished before the switch is read, so the cabin is furnished even with trading
             // off.
-            try { office2 = OfpBuild(office, officeBox); }       // its furnishings first, independent of the trading's switch.
+            try { furnished = OfpBuild(office, officeBox); }       // its furnishings first, independent of the trading's switch.
             catch (Exception fe) {
-                office2 = "WARNING: not furnished - " + fe.Message;
+                furnished = "WARNING: not furnished - " + fe.Message;
                 Logger.LogWarning("Tamarack: the trade office's furnishings - " + fe.Message + "\n" + fe.StackTrace);
             }
             // With the entry not bound, trading counts as on.
             if (_tobOn != null && !_tobOn.Value)
-                return "the trade office's trading switched off in F1 (no officer, ledger or yard); " + office2;
+                return "the trade office's trading switched off in F1 (no officer, ledger or yard); " + furnished;
             if (office == null) return "WARNING: no trade office cabin to fit out";
-            parts = new List<string> { office2 };
+            parts = new List<string> { furnished };
             try { parts.Add(TobGoodsList()); }
             catch (Exception e) {
                 parts.Add("WARNING: no goods list - " + e.Message);
@@ -304,12 +304,12 @@ namespace TamarackIsland {
                 // Capped at 0.955, where the top timber starts, so the top board never runs into
                 // it.
                 float r1 = Mathf.Min(r0 + 0.295f, 0.955f);
-                porch.Timber(V(-1.03f, r0, 0.61f), V(-0.995f, r1, 2.79f));
+                porch.Timber(V(-1.03f, r0, 0.61f), V(TobX1, r1, 2.79f));
             }
             foreach (float sz0 in new float[] { TobZ0, 2.78f })
-                porch.Timber(V(-1.6f, 0.06f, sz0), V(-0.995f, 0.955f, sz0 + 0.04f));
+                porch.Timber(V(TobX0, 0.06f, sz0), V(TobX1, 0.955f, sz0 + 0.04f));
             porch.Timber(V(-1.58f, TobDayHi, 0.62f), V(-1.03f, 0.43f, 2.78f));
-            porch.Timber(V(-1.6f, 0.88f, 0.62f), V(-1.56f, 0.955f, 2.78f));
+            porch.Timber(V(TobX0, 0.88f, 0.62f), V(-1.56f, 0.955f, 2.78f));
             porch.Make(office, "trade counter", mat);
             // The collider is one box from the floor timbers (0.06) to the top (1), separate from
             // the drawn timbers.
@@ -335,7 +335,7 @@ namespace TamarackIsland {
             bb.transform.localPosition = V(0f, 0.032f, 0f);
             bb.layer = WorldButtonLayer();
             bb.AddComponent<MeshFilter>();
-            ((Renderer)bb.AddComponent<MeshRenderer>()).enabled = false;
+            bb.AddComponent<MeshRenderer>().enabled = false;
             bb.AddComponent<BoxCollider>().size = new Vector3(TobDayHi, 0.08f, LhBeamClear);
             TradeOfficeButton b = bb.AddComponent<TradeOfficeButton>();
             if (b != null) {
@@ -362,7 +362,7 @@ namespace TamarackIsland {
             bb.transform.SetParent(keeper.transform, false);
             bb.transform.localPosition = new Vector3(0f, 0.95f, 0f);
             bb.AddComponent<MeshFilter>();
-            ((Renderer)bb.AddComponent<MeshRenderer>()).enabled = false;
+            bb.AddComponent<MeshRenderer>().enabled = false;
             bb.layer = WorldButtonLayer();
             bb.AddComponent<BoxCollider>().size = new Vector3(0.9f, 1.9f, 0.9f);
             TradeOfficeButton b = bb.AddComponent<TradeOfficeButton>();

@@ -144,12 +144,12 @@ namespace TamarackIsland
             // Closeness to the cap in 0..1, with the cap taken as at least 1. For example, stock
             // 50 of a cap of 100 gives 0.5, so a producing good then grows at 0.25 of its rate,
             // and growth fades to nothing at the cap.
-            float tall = Mathf.Clamp01(1f - Mathf.Abs(s) / Mathf.Max(1f, cap));
+            float room = Mathf.Clamp01(1f - Mathf.Abs(s) / Mathf.Max(1f, cap));
             float eff;
             if (rate > 0f)
-                eff = s >= 0f ? tall * tall : 1f + Mathf.Clamp01(-s / Mathf.Max(1f, Mathf.Round(cap * 0.1f)));
+                eff = s >= 0f ? room * room : 1f + Mathf.Clamp01(-s / Mathf.Max(1f, Mathf.Round(cap * 0.1f)));
             else
-                eff = s < 0f ? tall * tall : 1f;
+                eff = s < 0f ? room * room : 1f;
             // Each day's change is the daily rate times a random 0.1..TobDayHi share times eff.
             // Produced goods get a further 1.05, and the result is floored at 0 so stock is never
             // stored below zero.
@@ -307,9 +307,8 @@ namespace TamarackIsland
                 if (g.sells || asked >= 3) continue;
                 string where = null; float best, fac;
                 int pay = TobPays(g, TobS(g), null, out best, out where, out fac);
-                string p = where ?? "nowhere";
                 sb.Append(' ').Append(g.name).Append(" paid ").Append(pay).Append(" (best Aestrin ").Append(Mathf.RoundToInt(best))
-                  .Append(" raw at ").Append(p).Append("),");
+                  .Append(" raw at ").Append(where ?? "nowhere").Append("),");
                 asked++;
             }
             sb.Append(" in ").Append(TobCoin);

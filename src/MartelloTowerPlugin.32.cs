@@ -88,15 +88,15 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
             pages.SetActive(true);
             // This maps a component of the game's book to the matching transform in the copy. It
             // gives null for null components and for anything outside the book.
-            Func<Component, Transform> tr2 = c => (c != null && map.ContainsKey(c.transform)) ? map[c.transform] : null;
-            Func<EconomyUIButton, Transform> txt = b => b == null ? null : tr2(Traverse.Create(b).Field("text").GetValue<TextMesh>());
+            Func<Component, Transform> copyOf = c => (c != null && map.ContainsKey(c.transform)) ? map[c.transform] : null;
+            Func<EconomyUIButton, Transform> txt = b => b == null ? null : copyOf(Traverse.Create(b).Field("text").GetValue<TextMesh>());
             HashSet<TextMesh> keep = new HashSet<TextMesh>();
             HashSet<GameObject> used = new HashSet<GameObject>();
             _tobList.Clear();
             if (rows != null)
                 for (int i = 0; i < rows.Length; i++)
                 {
-                    TobBtn b = TobButton(tr2(rows[i]), txt(rows[i]), keep, used);
+                    TobBtn b = TobButton(copyOf(rows[i]), txt(rows[i]), keep, used);
                     if (b == null) continue;
                     int slot = _tobList.Count;
                     // slot is a fresh local for each loop pass, so each closure keeps its own
@@ -105,21 +105,20 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
                     b.btn.click = delegate { TobPick(slot); };
                     _tobList.Add(b);
                 }
-            _tobBuyBtn = TobButton(tr2(buy), txt(buy), keep, used);
-            _tobSellBtn = TobButton(tr2(sell), txt(sell), keep, used);
+            _tobBuyBtn = TobButton(copyOf(buy), txt(buy), keep, used);
+            _tobSellBtn = TobButton(copyOf(sell), txt(sell), keep, used);
             if (_tobBuyBtn != null) _tobBuyBtn.btn.click = delegate { TobAct(0); };
             if (_tobSellBtn != null) _tobSellBtn.btn.click = delegate { TobAct(1); };
-            TobBtn prev = TobButton(tr2(left), null, keep, used);
-            TobBtn next = TobButton(tr2(right), null, keep, used);
-            TobBtn done = TobButton(tr2(close), null, keep, used);
+            TobBtn prev = TobButton(copyOf(left), null, keep, used);
+            TobBtn next = TobButton(copyOf(right), null, keep, used);
+            TobBtn done = TobButton(copyOf(close), null, keep, used);
             if (prev != null) prev.btn.click = delegate { TobTurn(-1); };
             if (next != null) next.btn.click = delegate { TobTurn(1); };
             if (done != null) done.btn.click = TobClose;
-            Transform island = tr2(islandNames);
-            _tobTitle = TobTm(tr2(goodName));
-            _tobInfo = TobTm(island);
-            _tobPageText = TobTm(tr2(pageNumber));
-            _tobGold = TobTm(tr2(currency));
+            _tobTitle = TobTm(copyOf(goodName));
+            _tobInfo = TobTm(copyOf(islandNames));
+            _tobPageText = TobTm(copyOf(pageNumber));
+            _tobGold = TobTm(copyOf(currency));
             foreach (TextMesh t in new TextMesh[] { _tobTitle, _tobInfo, _tobPageText, _tobGold }) if (t != null) keep.Add(t);
             if (_tobInfo != null)
             {
@@ -144,7 +143,7 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
                 }
             foreach (GameObject g in defunct)
                 if (g != null && !used.Contains(g)) { g.SetActive(false); bts++; }
-            Transform hl = tr2(highlight);
+            Transform hl = copyOf(highlight);
             if (hl != null) hl.gameObject.SetActive(false);
             foreach (Transform t in pages.GetComponentsInChildren<Transform>(true))
             {
@@ -325,9 +324,9 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
     void TobTurn(int d)
     {
         List<List<int>> pages = TobPages();
-        int np = _tobPage;
+        int was = _tobPage;
         _tobPage = Mathf.Clamp(_tobPage + d, 0, pages.Count - 1);
-        if (_tobPage != np)
+        if (_tobPage != was)
         {
             try { UISoundPlayer.instance.PlayParchmentSound(); } catch (Exception) { }
             // When the selection is not on the new page, it moves to that page's first entry.
@@ -451,8 +450,8 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
                 sb.Append("Office stock: ").Append(Mathf.FloorToInt(stock)).Append(" of ").Append(TobCap(g)).Append('\n');
                 sb.Append("Price now: ").Append(sell > 0 ? sell.ToString() : "-").Append(' ').Append(TobCoin).Append('\n');
                 sb.Append("The fuller the stock, the lower the price.\nThe camp makes more every day.\n");
-                string pile;
-                Good pile0 = TobPick(g, out pile);
+                string refused;
+                Good pile0 = TobPick(g, out refused);
                 ShipItem pickRef = pile0 != null ? pile0.GetComponent<ShipItem>() : null;
                 float f0;
                 int sellHere = inPort ? TobBuysBack(g, stock, null, out f0) : -1;
@@ -465,19 +464,19 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
             }
             else
             {
-                string pile;
-                Good pile0 = TobPick(g, out pile);
+                string refused;
+                Good pile0 = TobPick(g, out refused);
                 ShipItem pickRef = pile0 != null ? pile0.GetComponent<ShipItem>() : null;
-                float f0 = 0f, fa = 1f;
-                string att = null;
+                float best = 0f, factor = 1f;
+                string where = null;
                 int sellHere = -1, sellPick = -1;
                 if (inPort)
                 {
                     // The call with no item prices the good in general. The call with the yard's
-                    // own pile item accounts for that item, and its f0, att and fa replace the
+                    // own pile item accounts for that item, and its best, where and factor replace the
                     // first call's.
-                    sellHere = TobPays(g, stock, null, out f0, out att, out fa);
-                    if (pickRef != null) sellPick = TobPays(g, stock, pickRef, out f0, out att, out fa);
+                    sellHere = TobPays(g, stock, null, out best, out where, out factor);
+                    if (pickRef != null) sellPick = TobPays(g, stock, pickRef, out best, out where, out factor);
                 }
                 // The small slack keeps float noise from adding one. With want 10 and stock 7,
                 // this gives ceil(2.9999) = 3; with stock 6.5 it gives 4.
@@ -485,13 +484,13 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
                 sb.Append("Bought here for the camp's stores").Append('\n');
                 sb.Append("Size: ").Append(size).Append('\n').Append("Weight: ").Append(wt).Append('\n');
                 sb.Append("Office wants: ").Append(wantCount > 0 ? wantCount + " more" : "none - it has all it needs").Append('\n');
-                int at = (f0 > 0f) ? TobCrowns(f0) : -1;
-                sb.Append("Best Aestrin price: ").Append(at > 0 ? at + " at " + (att ?? "?") : "not known").Append('\n');
+                int at = (best > 0f) ? TobCrowns(best) : -1;
+                sb.Append("Best Aestrin price: ").Append(at > 0 ? at + " at " + (where ?? "?") : "not known").Append('\n');
                 sb.Append("The office pays: ").Append(sellHere > 0 ? sellHere.ToString() : "-").Append(' ').Append(TobCoin).Append('\n');
                 sb.Append("(up to ").Append(Cv(_tobPay, 1.5f).ToString("0.##", CultureInfo.InvariantCulture)).Append(" times the best, less as it fills)\n");
-                // fa is the condition fraction of the first piece in the yard. 0.8 shows "80%",
+                // factor is the condition fraction of the first piece in the yard. 0.8 shows "80%",
                 // and nothing is shown from 0.995 up.
-                sb.Append("In your yard: ").Append(held).Append(pickRef != null && fa < 0.995f ? " (first at " + Mathf.RoundToInt(fa * 100f) + "%, its condition)" : "").Append('\n');
+                sb.Append("In your yard: ").Append(held).Append(pickRef != null && factor < 0.995f ? " (first at " + Mathf.RoundToInt(factor * 100f) + "%, its condition)" : "").Append('\n');
                 sb.Append("Bring full crates and barrels into the goods\nyard beside the office to sell them.");
                 // Selling is offered only while the office's stock is below what it wants.
                 bool ok = inPort && pickRef != null && stock < want && sellPick > 0;

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace TamarackIsland
 {
-    // The Tamarack trade office's ground, furnishings and flag (r964).
+    // The Tamarack trade office's ground, furnishings and flag.
     // The furniture is a walnut writing table with papers, a ledger, an
     // inkwell and a quill and a candlestick, and a chair before it.
     // Against one wall stand a chart chest of drawers with two rolled
@@ -93,7 +93,7 @@ namespace TamarackIsland
             }
         }
 
-        // The office's pad (r963): every ground point under the office,
+        // The office's pad: every ground point under the office,
         // and a margin round it, that stands above its floor is brought
         // down to the floor's level.
         private string OfpGround(Transform office, CampBox box)
@@ -209,7 +209,7 @@ namespace TamarackIsland
                     CampTex(CampMottled(32, tones[i], 7f, 3, 7321 + i, 0.03f)), Color.white, 0.1f);
         }
 
-        // The office's furnishings (r964), one mesh per material.
+        // The office's furnishings, one mesh per material.
         private string OfpFurnish(Transform office)
         {
             // This has to run first, because the leather builders and the book tones take their

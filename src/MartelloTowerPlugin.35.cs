@@ -18,7 +18,7 @@ namespace TamarackIsland
         // Custom Island API's GUID, a port number it reserves, the game's goods count
         // (over 64, which PortGoodsRead skips) and its demand table's length
         const string CiapiGuid = "CustomIslandAPI";
-        const int PortBottleneck = -1;
+        const int PortCiapiReserved = -1;
         const int PortGoodsCount = 70;
         const int PortDemandSize = 70;
         ConfigEntry<bool> _portListed;
@@ -161,8 +161,7 @@ namespace TamarackIsland
                 if (ports[_portIdx] == null) ports[_portIdx] = _port;
                 else
                 {
-                    string other = ports[_portIdx].GetPortName();
-                    PortTakeDown("its number " + _portIdx + " was taken by '" + other + "'");
+                    PortTakeDown("its number " + _portIdx + " was taken by '" + ports[_portIdx].GetPortName() + "'");
                     _portRetryAt = Time.unscaledTime + 5f;
                     return;
                 }
@@ -220,12 +219,12 @@ namespace TamarackIsland
             bool big = ports.Length > PortGameCount && PortCiapi();
             // A number counts as free only if it is empty or already holds this port. Below
             // PortGameCount only 8 qualifies. From PortGameCount up it needs Custom Island API
-            // loaded and must not be PortBottleneck.
+            // loaded and must not be PortCiapiReserved.
             Func<int, bool> free = i =>
             {
                 if (i < 0 || i >= ports.Length) return false;
                 if (ports[i] != null && !ReferenceEquals(ports[i], _port)) return false;
-                if (i >= PortGameCount) return big && i != PortBottleneck;
+                if (i >= PortGameCount) return big && i != PortCiapiReserved;
                 return i == 8;
             };
             int stored = PortStoredIndex();
