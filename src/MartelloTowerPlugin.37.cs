@@ -24,29 +24,28 @@ namespace TamarackIsland
             for (int i = segs; i >= 0; i--)
             {
                 float s = -1f + 2f * i / segs;
-                float hs = h(s);
-                top.Add(mid + along * (s * L * 0.5f) + Vector3.down * hs);
+                top.Add(mid + along * (s * L * 0.5f) + Vector3.down * h(s));
                 if (i > 0)
                 {
                     // Each tooth sits halfway between samples, dropped a further 0.55 × tooth.
-                    float band = -1f + 2f * (i - 0.5f) / segs;
-                    top.Add(mid + along * (band * L * 0.5f) + Vector3.down * (h(band) + tooth * 0.55f));
+                    float sTooth = -1f + 2f * (i - 0.5f) / segs;
+                    top.Add(mid + along * (sTooth * L * 0.5f) + Vector3.down * (h(sTooth) + tooth * 0.55f));
                 }
             }
 
             Vector3 origin = mid + Vector3.down * (h0 + h1) * CabP;
             // Two faces 0.002 apart, facing opposite ways.
-            List<Vector3> flat = new List<Vector3>() { origin + outw * 0.001f };
-            List<Vector3> taper = new List<Vector3>() { origin - outw * 0.001f };
+            List<Vector3> faceOut = new List<Vector3>() { origin + outw * 0.001f };
+            List<Vector3> faceIn = new List<Vector3>() { origin - outw * 0.001f };
             foreach (Vector3 p in top)
             {
-                flat.Add(p + outw * 0.001f);
-                taper.Add(p - outw * 0.001f);
+                faceOut.Add(p + outw * 0.001f);
+                faceIn.Add(p - outw * 0.001f);
             }
-            flat.Add(top[0] + outw * 0.001f);
-            taper.Add(top[0] - outw * 0.001f);
-            mb.Poly(flat.ToArray(), outw, along, Vector3.up);
-            mb.Poly(taper.ToArray(), -outw, along, Vector3.up);
+            faceOut.Add(top[0] + outw * 0.001f);
+            faceIn.Add(top[0] - outw * 0.001f);
+            mb.Poly(faceOut.ToArray(), outw, along, Vector3.up);
+            mb.Poly(faceIn.ToArray(), -outw, along, Vector3.up);
         }
 
         // An iron ring round `axis` through `at`: radius R to the wire's middle, the wire r thick,

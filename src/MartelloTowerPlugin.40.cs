@@ -497,28 +497,28 @@ namespace TamarackIsland
             if (_ctEstGo == null || FloatingOriginManager.instance == null) return;
             Transform shifting = Refs.shiftingWorld;
             if (shifting == null) return;
-            Transform card = _ctEstGo.transform;
+            Transform point = _ctEstGo.transform;
             if (_ctMode == 'i')
             {
-                Transform boat = TentIsland();
-                if (boat == null) return;
+                Transform island = TentIsland();
+                if (island == null) return;
                 // The parent is set with worldPositionStays false, so _ctAt and _ctYaw are taken
                 // as local to the island.
-                if (card.parent != boat) card.SetParent(boat, false);
-                card.localPosition = _ctAt; card.localRotation = Quaternion.Euler(0f, _ctYaw, 0f);
+                if (point.parent != island) point.SetParent(island, false);
+                point.localPosition = _ctAt; point.localRotation = Quaternion.Euler(0f, _ctYaw, 0f);
                 // the island's scale divides out
-                Vector3 bs = boat.lossyScale;
+                Vector3 bs = island.lossyScale;
                 // This cancels the island's scale. For example, an island scaled 2 gives a local
                 // scale of 0.5, so the point has world scale 1. Scales near zero keep 1 instead of
                 // dividing by almost nothing.
-                card.localScale = new Vector3(Mathf.Abs(bs.x) > 0.0001f ? 1f / bs.x : 1f, Mathf.Abs(bs.y) > 0.0001f ? 1f / bs.y : 1f, Mathf.Abs(bs.z) > 0.0001f ? 1f / bs.z : 1f);
+                point.localScale = new Vector3(Mathf.Abs(bs.x) > 0.0001f ? 1f / bs.x : 1f, Mathf.Abs(bs.y) > 0.0001f ? 1f / bs.y : 1f, Mathf.Abs(bs.z) > 0.0001f ? 1f / bs.z : 1f);
                 if (_ctVol != null) _ctVol.center = new Vector3(0f, 1.45f, 0f);
                 return;
             }
             // Here the world position is kept while reparenting. Except for the packed case, it is
             // overwritten below.
-            if (card.parent != shifting) card.SetParent(shifting, true);
-            card.localScale = Vector3.one;
+            if (point.parent != shifting) point.SetParent(shifting, true);
+            point.localScale = Vector3.one;
             // the saved Dalkey spot, or the sale tent's own place in the camp
             float e, n, yaw;
             if (_ctMode == 'd') { e = _ctAt.x; n = _ctAt.z; yaw = _ctYaw; }
@@ -529,8 +529,8 @@ namespace TamarackIsland
             Vector3 real = new Vector3(_dkLong.Value * 9000f + e, 0f, (_dkLat.Value - 36f) * 9000f + n);
             Vector3 shift = FloatingOriginManager.instance.RealPosToShiftingPos(real);
             shift.y = _dk != null ? _dk.transform.position.y : 0f;     // the Dalkey prefab's height
-            card.position = shift;
-            card.rotation = Quaternion.Euler(0f, yaw, 0f);
+            point.position = shift;
+            point.rotation = Quaternion.Euler(0f, yaw, 0f);
         }
 
         // The island an island place stands on, or null

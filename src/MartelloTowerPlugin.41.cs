@@ -385,7 +385,7 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         var s = 1.5f / hw;
         // The roof falls 1.5 m over hw, so reaching CabP past the wall lowers the eave by CabP ×
         // 1.5 / hw, about 0.70 m per metre.
-        var rideAt = 1.25f - CabP * s;
+        var eave = 1.25f - CabP * s;
         var verts = new List<Vector3>(); var cols = new List<Color32>(); var tris = new List<int>();
         // a convex polygon, fanned from its first corner, in greyscale shade - the
         // ghost material shows vertex colours
@@ -419,7 +419,7 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         {
             poly(new[] { p3(side * hw, 0.04f, -hl), p3(side * hw, 0.04f, hl), p3(side * hw, 1.25f, hl), p3(side * hw, 1.25f, -hl) }, 0.86f, CreekFloor0);
             // The roof runs 0.15 m past each gable.
-            poly(new[] { p3(side * (hw + CabP), rideAt, -hl - 0.15f), p3(side * (hw + CabP), rideAt, hl + 0.15f), p3(0f, 2.75f, hl + 0.15f), p3(0f, 2.75f, -hl - 0.15f) }, 1f, 0.9f);
+            poly(new[] { p3(side * (hw + CabP), eave, -hl - 0.15f), p3(side * (hw + CabP), eave, hl + 0.15f), p3(0f, 2.75f, hl + 0.15f), p3(0f, 2.75f, -hl - 0.15f) }, 1f, 0.9f);
         }
         // the two gable ends
         foreach (var z in new[] { -hl, hl })
@@ -428,7 +428,7 @@ public partial class MartelloTowerPlugin : BaseUnityPlugin
         foreach (var side in new[] { -1f, 1f })
             foreach (var gz in new[] { -hl + TobDayHi, 0f, hl - TobDayHi })
             {
-                var top = p3(side * (hw + CabP), rideAt, gz);
+                var top = p3(side * (hw + CabP), eave, gz);
                 var peg = p3(side * (hw + 1.35f), 0.15f, gz);
                 strip(top, peg, 0.03f, false, 0.7f, 1f);
                 strip(p3(peg.x, 0.05f, gz - 0.08f), p3(peg.x, 0.05f, gz + 0.08f), 0.16f, true, 0.7f, 1f);

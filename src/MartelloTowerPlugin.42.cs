@@ -110,10 +110,10 @@ namespace TamarackIsland
         private static bool TentPlainKind(Type t)
         {
             // a plain carried kind: none of these handlers is overridden past ShipItem, PickupableItem and GoPointerButton
-            var mine = new HashSet<Type> { typeof(ShipItem), typeof(PickupableItem), typeof(GoPointerButton) };
+            var bases = new HashSet<Type> { typeof(ShipItem), typeof(PickupableItem), typeof(GoPointerButton) };
             // GetMethod with exact argument types and no binding flags finds only public methods.
             // A handler it does not find counts as not overridden.
-            Func<string, Type[], bool> own = (m, args) => { var mm = t.GetMethod(m, args); return mm == null || mine.Contains(mm.DeclaringType); };
+            Func<string, Type[], bool> own = (m, args) => { var mm = t.GetMethod(m, args); return mm == null || bases.Contains(mm.DeclaringType); };
             return own("OnAltActivate", Type.EmptyTypes) && own("OnAltActivate", new[] { typeof(GoPointer) })
                 && own("OnActivate", Type.EmptyTypes) && own("OnActivate", new[] { typeof(GoPointer) })
                 && own("OnItemClick", new[] { typeof(PickupableItem) }) && own("OnPickup", Type.EmptyTypes) && own("OnDrop", Type.EmptyTypes)
@@ -132,8 +132,8 @@ namespace TamarackIsland
             {
                 var g = dir.directory[i]; if (g == null) continue;
                 // A SaveablePrefab is required because the clone's prefabIndex is set through it.
-                var cm = g.GetComponent<ShipItem>(); if (cm == null || g.GetComponent<SaveablePrefab>() == null) continue;
-                var ty = cm.GetType(); if (!TentPlainKind(ty)) continue;
+                var item = g.GetComponent<ShipItem>(); if (item == null || g.GetComponent<SaveablePrefab>() == null) continue;
+                var ty = item.GetType(); if (!TentPlainKind(ty)) continue;
                 if (g.GetComponent<Good>() != null || g.GetComponent<CookableFood>() != null || g.GetComponent<StoveFuel>() != null
                     || g.GetComponent<FoodState>() != null || g.GetComponentInChildren<Light>(true) != null || g.GetComponent<HangableItem>() != null
                     || g.GetComponentInChildren<MeshFilter>(true) == null) continue;
@@ -359,11 +359,11 @@ namespace TamarackIsland
                 pad.Block(new Vector3(f * o, -0.219f, -h), new Vector3(f * (o + 0.01f), TcPlinth, h), bv(), worn);
             }
             // the iron corner caps on the plinth, flaring towards the foot
-            float k0 = -0.22099999f, k1 = -0.343f; Func<float, float> beh = (t) => 0.035f + 0.085f * t * t;
+            float k0 = -0.22099999f, k1 = -0.343f; Func<float, float> capW = (t) => 0.035f + 0.085f * t * t;
             // There are six steps from k0 down to k1. The cap's width is 0.035 + 0.085 t²: 0.035
             // at the top, 0.05625 halfway and 0.12 at the foot.
             foreach (var xs in new[] { -1f, 1f }) foreach (var zs in new[] { -1f, 1f }) for (int j = 0; j < 6; j++)
-            { float t0 = j / 6f, t1 = (j + 1f) / 6f, y0 = Mathf.Lerp(k0, k1, t0), y1 = Mathf.Lerp(k0, k1, t1), b0 = beh(t0), b1 = beh(t1);
+            { float t0 = j / 6f, t1 = (j + 1f) / 6f, y0 = Mathf.Lerp(k0, k1, t0), y1 = Mathf.Lerp(k0, k1, t1), b0 = capW(t0), b1 = capW(t1);
                 float zf = zs * (h + 0.0015f + 0.004f), xe = xs * (o + 0.001f);
                 iron.Slab(new[] { new Vector3(xe, y0, zf), new Vector3(xs * (o - b0), y0, zf),
                     new Vector3(xs * (o - b1), y1, zf), new Vector3(xe, y1, zf) },
@@ -447,14 +447,14 @@ namespace TamarackIsland
             // One generator feeds the grain, knots, pin holes and per-pixel noise, in that order.
             // Any extra draw changes everything after it.
             var rng = new System.Random(seed);
-            float[] dn = new float[size];
+            float[] grain = new float[size];
             float d = 0f;
             for (int x = 0; x < size; x++) { d = d * 0.82f + ((float)rng.NextDouble() - 0.5f) * 9f;
-                dn[x] = d - (rng.NextDouble() < 0.16 ? 9f + (float)rng.NextDouble() * 6f : 0f); }
+                grain[x] = d - (rng.NextDouble() < 0.16 ? 9f + (float)rng.NextDouble() * 6f : 0f); }
             { int hs = size / 8; // blend the last eighth into the first so the grain tiles
-                for (int i = 0; i < hs; i++) dn[size - hs + i] = Mathf.Lerp(dn[size - hs + i], dn[i], (i + 1f) / (hs + 1f)); }
-            var ash = CampBlotch(size, 4, seed + 1); var burrow = CampBlotch(size, 16, seed + 2);
-            var beam = CampBlotch(size, 6, seed + 3); var worn = CampBlotch(size, 32, seed + 4);
+                for (int i = 0; i < hs; i++) grain[size - hs + i] = Mathf.Lerp(grain[size - hs + i], grain[i], (i + 1f) / (hs + 1f)); }
+            var broad = CampBlotch(size, 4, seed + 1); var fine = CampBlotch(size, 16, seed + 2);
+            var stain = CampBlotch(size, 6, seed + 3); var worn = CampBlotch(size, 32, seed + 4);
 
             var knots = new float[size * size];
             // two or three knots: a dark core with a fading ring
@@ -507,10 +507,10 @@ namespace TamarackIsland
                 {
                     int i = y * size + x;
                     // Adding size keeps the index non-negative for sk down to -2.
-                    float tone = dn[(x + sk + size) % size] + ash[i] * 8f + burrow[i] * 3f + ((float)rng.NextDouble() - 0.5f) * 4f - knots[i];
+                    float tone = grain[(x + sk + size) % size] + broad[i] * 8f + fine[i] * 3f + ((float)rng.NextDouble() - 0.5f) * 4f - knots[i];
                     // Grime both lifts the blotch value before the clamp and raises the weights.
                     // The plinth (grime 1) is therefore shaded far more than the pine (grime 0).
-                    float shade = Mathf.Clamp01((beam[i] - 0.3f + grime * 0.4f) * 1.6f) * (0.3f + grime * 0.35f)
+                    float shade = Mathf.Clamp01((stain[i] - 0.3f + grime * 0.4f) * 1.6f) * (0.3f + grime * 0.35f)
                         + Mathf.Clamp01((worn[i] - 0.55f) * 4f) * (0.3f + grime * 0.3f);
                     shade = Mathf.Clamp01(shade);
                     cells[i] = new Color32(CampB(Mathf.Lerp(121f + tone, 50f, shade)), CampB(Mathf.Lerp(80f + tone * 0.78f, 35f, shade)),

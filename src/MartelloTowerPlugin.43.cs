@@ -615,7 +615,7 @@ namespace TamarackIsland
             foreach (byte boneIndex in boneIndices)
             {
                 // Bone numbers are single bytes, so a part can address at most 256 bones.
-                if ((int)boneIndex >= boneCount)
+                if (boneIndex >= boneCount)
                 {
                     throw new Exception("a bone number past its bones");
                 }
@@ -638,13 +638,13 @@ namespace TamarackIsland
                 uvs[k] = new Vector2(uvData[2 * k], uvData[2 * k + 1]);
                 boneWeights[k] = new BoneWeight
                 {
-                    boneIndex0 = (int)boneIndices[4 * k],
+                    boneIndex0 = boneIndices[4 * k],
                     weight0 = weightData[4 * k],
-                    boneIndex1 = (int)boneIndices[4 * k + 1],
+                    boneIndex1 = boneIndices[4 * k + 1],
                     weight1 = weightData[4 * k + 1],
-                    boneIndex2 = (int)boneIndices[4 * k + 2],
+                    boneIndex2 = boneIndices[4 * k + 2],
                     weight2 = weightData[4 * k + 2],
-                    boneIndex3 = (int)boneIndices[4 * k + 3],
+                    boneIndex3 = boneIndices[4 * k + 3],
                     weight3 = weightData[4 * k + 3]
                 };
             }
@@ -767,8 +767,7 @@ namespace TamarackIsland
                         {
                             for (int l = 0; l < 4; l++)
                             {
-                                float difference = Mathf.Abs(bindposes[j][k, l] - ours[16 * j + 4 * k + l]);
-                                worst = Mathf.Max(worst, difference);
+                                worst = Mathf.Max(worst, Mathf.Abs(bindposes[j][k, l] - ours[16 * j + 4 * k + l]));
                             }
                         }
                     }

@@ -55,14 +55,14 @@ namespace TamarackIsland
                         why = "our copy '" + key + "' is not in this DLL";
                         return false;
                     }
-                    string absorbed; // the plate line, or null
-                    string guarded = UniformKeyCheck(d, out absorbed);
-                    if (guarded != null)
+                    string note; // a part left unchecked, or null
+                    string mismatch = UniformKeyCheck(d, out note);
+                    if (mismatch != null)
                     {
-                        why = guarded;
+                        why = mismatch;
                         return false;
                     }
-                    if (absorbed != null) notes.Add(absorbed);
+                    if (note != null) notes.Add(note);
                     UStep ps = plan(d);
                     foreach (SkinnedMeshRenderer one in all)
                         if (one != null && !claimed.Contains(one)
