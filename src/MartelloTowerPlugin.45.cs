@@ -21,7 +21,7 @@ namespace TamarackIsland
         // The sawmill's and stacking ground's north.
         const float CampSawN = 17.5f;
         // A provision's item number.
-        const int IslandIndex = 13;
+        const int ProvisionItem = 13;
         static Color KpRed;
         static Color KpBuff;
         static Color KpWhite;
@@ -259,7 +259,7 @@ namespace TamarackIsland
             _campStoreTops = new List<Bounds>();
 
             // TobProvisions and TobStores each hold twelve ids.
-            TobProvisions = new int[] { 1, 6, 9, IslandIndex, 14, 16, 4, CampStandInIsland, 7, 25, 212, 224 };
+            TobProvisions = new int[] { 1, 6, 9, ProvisionItem, 14, 16, 4, CampStandInIsland, 7, 25, 212, 224 };
             TobStores = new int[] { 213, 17, StoreBarrel, PlayerOnlyLayer, 11, 228, 26, 222, 219, 229, 203, 218 };
             TobGuideTitles = new string[] { "How the office trades", "Buying and selling" };
             _tgHeldFrame = -10;

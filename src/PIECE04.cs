@@ -196,23 +196,23 @@ internal sealed class TradeOfficeYard : MonoBehaviour
         SaveablePrefab sp = good.GetComponent<SaveablePrefab>();
         GameObject[] dir = PrefabsDirectory.instance != null ? PrefabsDirectory.instance.directory : null;
         if (sp == null || dir == null || sp.prefabIndex < 0 || sp.prefabIndex >= dir.Length || dir[sp.prefabIndex] == null) return false;
-        GameObject g2 = dir[sp.prefabIndex];
+        GameObject prefab = dir[sp.prefabIndex];
         ShipItemCrate sc = good.GetComponent<ShipItemCrate>();
         ShipItemBottle sb = good.GetComponent<ShipItemBottle>();
         ShipItemSalt ss = good.GetComponent<ShipItemSalt>();
         if (sc != null)
         {
-            ShipItemCrate osc = g2.GetComponent<ShipItemCrate>();
+            ShipItemCrate osc = prefab.GetComponent<ShipItemCrate>();
             if (osc != null && sc.amount < osc.amount) return false;
         }
         if (sb != null)
         {
-            ShipItemBottle osb = g2.GetComponent<ShipItemBottle>();
+            ShipItemBottle osb = prefab.GetComponent<ShipItemBottle>();
             if (osb != null && sb.health < osb.health) return false;
         }
         if (ss != null)
         {
-            ShipItemSalt oss = g2.GetComponent<ShipItemSalt>();
+            ShipItemSalt oss = prefab.GetComponent<ShipItemSalt>();
             if (oss != null && ss.amount < oss.amount) return false;
         }
         return true;

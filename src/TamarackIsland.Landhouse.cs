@@ -46,23 +46,23 @@ namespace TamarackIsland
                 float t = cuts[r + 1];
                 if (t - s < 0.0001f) continue;
                 float mid = (s + t) * 0.5f;
-                float v = halfChord(s);
-                float x = halfChord(t);
-                if (v < 0.001f && x < 0.001f) continue;
+                float rimS = halfChord(s);
+                float rimT = halfChord(t);
+                if (rimS < 0.001f && rimT < 0.001f) continue;
                 if (!(mid > b - hw && mid < b + hw))
                 {
-                    m.Flat(face, new[] { at(s, -v), at(t, -x), at(t, x), at(s, v) });
+                    m.Flat(face, new[] { at(s, -rimS), at(t, -rimT), at(t, rimT), at(s, rimS) });
                 }
                 else
                 {
                     // The hole's ends are tested against the shorter of the two chords. A piece is
                     // drawn only while c or d lies inside the rim; otherwise the hole reaches the
                     // rim on that side.
-                    float z = Mathf.Min(v, x);
-                    if (c > -z)
-                        m.Flat(face, new[] { at(s, -v), at(t, -x), at(t, c), at(s, c) });
-                    if (d < z)
-                        m.Flat(face, new[] { at(s, d), at(t, d), at(t, x), at(s, x) });
+                    float rim = Mathf.Min(rimS, rimT);
+                    if (c > -rim)
+                        m.Flat(face, new[] { at(s, -rimS), at(t, -rimT), at(t, c), at(s, c) });
+                    if (d < rim)
+                        m.Flat(face, new[] { at(s, d), at(t, d), at(t, rimT), at(s, rimT) });
                 }
             }
             // Hole walls are built only when a mesh is given and the depth is positive.
@@ -163,9 +163,9 @@ namespace TamarackIsland
                 float t = cuts[r + 1];
                 if (t - s < 0.0001f) continue;
                 float mid = (s + t) * 0.5f;
-                float v = halfChord(s);
-                float x = halfChord(t);
-                if (v < 0.001f && x < 0.001f) continue;
+                float rimS = halfChord(s);
+                float rimT = halfChord(t);
+                if (rimS < 0.001f && rimT < 0.001f) continue;
                 // The extent is read just inside each end of the strip, so it comes from the edges
                 // crossing this strip rather than from a corner shared with the next one.
                 Vector2 sIn = span(s + 1e-05f);
@@ -173,14 +173,14 @@ namespace TamarackIsland
                 // If either end misses the octagon, the strip is all brick.
                 if (float.IsNaN(sIn.x) || float.IsNaN(tIn.x))
                 {
-                    quad(brick, s, t, -v, -x, v, x);
+                    quad(brick, s, t, -rimS, -rimT, rimS, rimT);
                 }
                 else
                 {
                     // Brick is never cut by the hole; only the boards are. So the hole has to lie
                     // inside the octagon to stay open.
-                    quad(brick, s, t, -v, -x, sIn.x, tIn.x);
-                    quad(brick, s, t, sIn.y, tIn.y, v, x);
+                    quad(brick, s, t, -rimS, -rimT, sIn.x, tIn.x);
+                    quad(brick, s, t, sIn.y, tIn.y, rimS, rimT);
                     if (mid > b - hw && mid < b + hw)
                     {
                         // Inside the hole band, boards run from the octagon to the hole's end c
@@ -414,7 +414,7 @@ namespace TamarackIsland
             pivot.localRotation = Quaternion.identity;
             Vector3 origin = pivot.localPosition;
 
-            var lid = new LhMesh(2.56f, LhChimBreastX, (LhMesh)null);
+            var lid = new LhMesh(2.56f, LhChimBreastX, null);
             float rc = (r0 + r1) * 0.5f;
             // The lid is inset by LhBeamFog on every side.
             float rh = (r1 - r0) * 0.5f - LhBeamFog;
@@ -423,7 +423,7 @@ namespace TamarackIsland
             foreach (float r in new[] { r0 + 0.2f, r1 - CabP })
                 lid.OBox(radial * r + Vector3.up * (y - 0.0625f) - origin, radial * 0.045f, Vector3.up * 0.0125f, side * (sh - CreekFilm));
 
-            var ring = new LhMesh(1f, (LhMesh)null);
+            var ring = new LhMesh(1f, null);
             Vector3 rp = radial * (r0 + 0.12f) + Vector3.up * (y - 0.002f + LhBeamFog) - origin;
             ring.OBox(rp + side * 0.06f, radial * LhBeamFog, Vector3.up * LhBeamFog, side * CreekFilm);
             ring.OBox(rp + radial * CreekFilm + side * 0.06f, radial * CreekFilm, Vector3.up * LhBeamFog, side * LhBeamFog);
