@@ -53,7 +53,7 @@ namespace TamarackIsland
 		{
 			try
 			{
-				if (GameState.currentlyLoading || GameState.justStarted || PlayerSwimming.swimming || (bool)GameState.inBed || GameState.inCursorMenu || GameState.sleeping) return;
+				if (GameState.currentlyLoading || GameState.justStarted || PlayerSwimming.swimming || GameState.inBed || GameState.inCursorMenu || GameState.sleeping) return;
 				// A bed with no child transform has nothing to lie on and is ignored.
 				if (transform.childCount < 1 || Sleep.instance == null) return;
 				Sleep.instance.EnterBed(transform);
@@ -80,7 +80,7 @@ namespace TamarackIsland
 			{
 				// Returns false while already asleep or in bed, while recovering, while loading,
 				// or with no Sleep instance.
-				if (GameState.sleeping || (bool)GameState.inBed || GameState.recovering || GameState.currentlyLoading || Sleep.instance == null) return false;
+				if (GameState.sleeping || GameState.inBed || GameState.recovering || GameState.currentlyLoading || Sleep.instance == null) return false;
 				if (UISoundPlayer.instance != null) UISoundPlayer.instance.PlayUIClickSound();
 				// The flag goes up before FallAsleep, so the sleep that starts runs as the game's
 				// inn sleep.
@@ -108,7 +108,7 @@ namespace TamarackIsland
 				// A 0.35 s guard on unscaled time drops repeat activations from one click,
 				// whatever the time scale.
 				if (Time.unscaledTime - _last < 0.35f) return; _last = Time.unscaledTime;
-				if (GameState.currentlyLoading || GameState.justStarted || PlayerSwimming.swimming || (bool)GameState.inBed || GameState.inCursorMenu || GameState.sleeping || GameState.recovering) return;
+				if (GameState.currentlyLoading || GameState.justStarted || PlayerSwimming.swimming || GameState.inBed || GameState.inCursorMenu || GameState.sleeping || GameState.recovering) return;
 				// Resting needs a second click on the same bunk within AskFor seconds. Clicking
 				// another bunk moves the pending ask to that one.
 				if (_asked == this && Time.unscaledTime - _askedAt <= AskFor) { _asked = null; InnRestButton.Rest(); return; }

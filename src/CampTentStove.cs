@@ -141,7 +141,7 @@ internal sealed class CampTentStove : MonoBehaviour
         if (burn != null)
         {
             // The fire level is the fill fraction; 2 of 3 logs gives about 0.667.
-            burn.level = cap > 0 ? Mathf.Clamp01((float)_logs / (float)cap) : 0f;
+            burn.level = cap > 0 ? Mathf.Clamp01((float)_logs / cap) : 0f;
             burn.logsIn = _logs;
         }
         _onIt = slot != null ? slot.currentFood : null;
@@ -201,7 +201,7 @@ internal sealed class CampTentStove : MonoBehaviour
         foreach (ShipItem ss in pending)
         {
             if (ss == null) continue;
-            if (ss.held != (UnityEngine.Object)null) ss.held.DropItem();
+            if (ss.held != null) ss.held.DropItem();
             ss.DestroyItem();
         }
         pending.Clear();

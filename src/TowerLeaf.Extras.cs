@@ -476,12 +476,12 @@ namespace TamarackIsland
                     if (r.trapGroup != null)
                     {
                         TowerLeaf.Group g;
-                        bool was2 = TowerLeaf.Groups.TryGetValue(r.trapGroup, out g) && g.atOther;
+                        bool wasOpen = TowerLeaf.Groups.TryGetValue(r.trapGroup, out g) && g.atOther;
                         // Runs after Restore, since it reads the isStowed that Restore may have
                         // just changed.
                         r.RestoreHatch();
                         bool now = TowerLeaf.Groups.TryGetValue(r.trapGroup, out g) && g.atOther;
-                        if (was2 != now && MartelloTowerPlugin.Log != null)
+                        if (wasOpen != now && MartelloTowerPlugin.Log != null)
                             MartelloTowerPlugin.Log.LogInfo("Tamarack: the " + r.name + "'s hatch as it was saved - " + (now ? "open" : "shut") + ".");
                     }
                 }

@@ -436,9 +436,9 @@ namespace TamarackIsland
                     if (edge > 0.4f && patch[i] > 0.45f) a *= 0.35f;                 // shaggy holes
                     float wear = Mathf.Clamp01(0.5f + sprig[i] * 0.8f);
                     float v = ny2[i] * 9f + nx[i] * 4f + ((float)rnd.NextDouble() - 0.5f) * 6f;
-                    double dArt = rnd.NextDouble();
-                    if (dArt < 0.015) v -= 18f;                                       // dark and light specks
-                    else if (dArt < 0.025) v += 14f;
+                    double speck = rnd.NextDouble();
+                    if (speck < 0.015) v -= 18f;                                      // dark and light specks
+                    else if (speck < 0.025) v += 14f;
                     // Solid keeps full alpha and skips the darker banks, but the random draws
                     // match, so it keeps the same specks.
                     if (solid) a = 1f;
@@ -593,27 +593,27 @@ namespace TamarackIsland
             string issue = "";
             // gameScale is clamped at 0.1, so per is at most 10.
             float per = 1f / Mathf.Max(0.1f, gameScale);
-            var timberAn = GameDockMat("buildings_A_paint", "buildings A paint", ref issue);   // outpost pier
+            var timberMat = GameDockMat("buildings_A_paint", "buildings A paint", ref issue);   // outpost pier
             var w = new DockWood();
             if (emerald)
             {
-                var emeraldAn = GameDockMat("buildings_E_paint", "buildings E paint", ref issue);
+                var emeraldMat = GameDockMat("buildings_E_paint", "buildings E paint", ref issue);
                 // Without the Emerald wood the whole pier falls back to our own, even if the
                 // timber wood is loaded.
-                if (emeraldAn == null) { said = issue.Length > 0 ? issue : "in our own wood (the game's Emerald pier wood not loaded)"; return null; }
-                w.boards = emeraldAn; w.timber = emeraldAn;
+                if (emeraldMat == null) { said = issue.Length > 0 ? issue : "in our own wood (the game's Emerald pier wood not loaded)"; return null; }
+                w.boards = emeraldMat; w.timber = emeraldMat;
                 w.top = DwETop; w.bottom = DwEBottom; w.side = DwESide; w.end = DwEEnd;
                 w.beam = DwEBase; w.beamEnd = DwEBase; w.perM = DwEPerM * per;
                 // The Emerald wood takes the timber piers' poles and caps when those are loaded,
                 // else the base regions and the planks' scale.
-                if (timberAn != null) { w.piles = timberAn; w.pile = DwAPile; w.cap = DwACap; w.pilePerM = DwAPerM * per; }
-                else { w.piles = emeraldAn; w.pile = DwEBase; w.cap = DwEBase; w.pilePerM = w.perM; }
+                if (timberMat != null) { w.piles = timberMat; w.pile = DwAPile; w.cap = DwACap; w.pilePerM = DwAPerM * per; }
+                else { w.piles = emeraldMat; w.pile = DwEBase; w.cap = DwEBase; w.pilePerM = w.perM; }
                 said = "in the game's Emerald pier wood ('buildings_E_paint' planks, the base's dark brown under them, "
-                    + (timberAn != null ? "the timber piers' poles" : "piles in the base's brown") + ")";
+                    + (timberMat != null ? "the timber piers' poles" : "piles in the base's brown") + ")";
                 return w;
             }
-            if (timberAn == null) { said = issue.Length > 0 ? issue : "in our own wood (the game's timber pier wood not loaded)"; return null; }
-            w.boards = timberAn; w.timber = timberAn; w.piles = timberAn;
+            if (timberMat == null) { said = issue.Length > 0 ? issue : "in our own wood (the game's timber pier wood not loaded)"; return null; }
+            w.boards = timberMat; w.timber = timberMat; w.piles = timberMat;
             w.top = DwATop; w.bottom = DwABottom; w.side = DwASide; w.end = DwAEnd;
             w.beam = DwABeam; w.beamEnd = DwAEnd; w.pile = DwAPile; w.cap = DwACap;
             w.perM = DwAPerM * per; w.pilePerM = w.perM;
@@ -666,22 +666,22 @@ namespace TamarackIsland
         public static string DalkeyBankSteps(Transform frame, Shader sh, float deck, float halfW,
             Func<float, float, float> groundAt)
         {
-            float run0 = -1f, u = 0f;
+            float slope = -1f, u = 0f;
             for (float x = 0.5f; x <= 20f; x += 0.125f)
             {
                 float ground = Mathf.Max(groundAt(0f, x), Mathf.Max(groundAt(-halfW, x), groundAt(halfW, x)));
-                // 'run0' holds the slope, not a length. It is the greatest rise per metre, from
-                // the deck to 5 cm above the highest of three ground samples across the width. 'u'
-                // is the distance where that slope occurs.
+                // 'slope' is the greatest rise per metre, from the deck to 5 cm above the highest
+                // of three ground samples across the width. 'u' is the distance where that slope
+                // occurs.
                 float s = (ground + 0.05f - deck) / x;
-                if (s > run0) { run0 = s; u = x; }
+                if (s > slope) { slope = s; u = x; }
             }
             // Under a slope of 0.12, about 7 degrees, nothing is built. The Max keeps a falling
             // bank's negative slope out of the message.
-            if (run0 < 0.12f) return "no steps at the pier's head (the bank climbs only " + (Mathf.Atan(Mathf.Max(0f, run0)) * 57.29578f).ToString("F0") + " degrees)";
-            float rise = run0 * u;
+            if (slope < 0.12f) return "no steps at the pier's head (the bank climbs only " + (Mathf.Atan(Mathf.Max(0f, slope)) * 57.29578f).ToString("F0") + " degrees)";
+            float rise = slope * u;
             // At least two steps of about 18 cm. If the ground at u = 6 m is 2.15 m above the
-            // deck, run0 is 0.367 and rise is 2.2 m. That gives 12 steps of 18.3 cm each, 50 cm
+            // deck, slope is 0.367 and rise is 2.2 m. That gives 12 steps of 18.3 cm each, 50 cm
             // deep.
             int n = Mathf.Max(2, Mathf.RoundToInt(rise / 0.18f));
             float riseD = rise / n, runn = u / n;
@@ -720,7 +720,7 @@ namespace TamarackIsland
                     // The stringer's underside at s (0.19 + 0.14 below the tread line). A post is
                     // only put where that underside is at least 0.3 m off the ground. The post is
                     // sunk 0.3 m into the ground.
-                    float y = deck + riseD + run0 * s - 0.33f;
+                    float y = deck + riseD + slope * s - 0.33f;
                     float ground = groundAt(x, s);
                     if (y - ground < 0.3f) continue;
                     em.Beam(at(s, x, ground - 0.3f), at(s, x, y), fw * 0.05f, rt * 0.05f, ctx.Off());
@@ -730,15 +730,15 @@ namespace TamarackIsland
                 {
                     // Rail posts at the foot, middle and head. Each stands from 0.25 m below the
                     // lower of the ground and the slope line, up to the rail.
-                    float y = Mathf.Min(groundAt(x, s), deck + run0 * s) - 0.25f;
-                    em.Beam(at(s, x, y), at(s, x, deck + riseD + run0 * s + 0.92f), fw * 0.04f, rt * 0.04f, ctx.Off());
+                    float y = Mathf.Min(groundAt(x, s), deck + slope * s) - 0.25f;
+                    em.Beam(at(s, x, y), at(s, x, deck + riseD + slope * s + 0.92f), fw * 0.04f, rt * 0.04f, ctx.Off());
                 }
                 // The handrail runs 0.92 m above the tread line, parallel to it, from 0.08 m to u
                 // - 0.08.
-                em.Beam(at(0.08f, x, deck + riseD + run0 * 0.08f + 0.92f), at(u - 0.08f, x, deck + riseD + run0 * (u - 0.08f) + 0.92f), up * 0.035f, rt * 0.035f, ctx.Off());
+                em.Beam(at(0.08f, x, deck + riseD + slope * 0.08f + 0.92f), at(u - 0.08f, x, deck + riseD + slope * (u - 0.08f) + 0.92f), up * 0.035f, rt * 0.035f, ctx.Off());
             }
             // The walking ramp starts one tread back on the deck and ends one tread short of u, at
-            // the full rise. Its slope is rise / u, the same as run0.
+            // the full rise. Its slope is rise / u, the same as 'slope'.
             Ramp(o, "pier head steps walk", at(-runn, 0f, deck + 0.02f), at(u - runn, 0f, deck + rise), rt, 2f * halfW, 0.3f);
             // A flat box under the top tread, whose top is at deck + rise.
             Box(o, "pier head steps top", at(u - runn * 0.5f, 0f, deck + rise - 0.11f), fw, up, new Vector3(2f * halfW, 0.22f, runn));
@@ -748,7 +748,7 @@ namespace TamarackIsland
             em.Make(o, "timber", ctx.mats.timber, true, false);
             return "steps at the pier's head: " + n + " (" + (riseD * 100f).ToString("F0") + " cm up, "
                 + (runn * 100f).ToString("F0") + " cm deep), " + u.ToString("F1") + " m up the bank at "
-                + (Mathf.Atan(run0) * 57.29578f).ToString("F0") + " degrees, " + rise.ToString("F1") + " m high"
+                + (Mathf.Atan(slope) * 57.29578f).ToString("F0") + " degrees, " + rise.ToString("F1") + " m high"
                 + (postMax > 0f ? ", standing up to " + postMax.ToString("F1") + " m off the ground" : "");
         }
         /// <summary>
@@ -1054,7 +1054,7 @@ namespace TamarackIsland
             public const int Timber = 1;
             public const int Piles = 2;
 
-            readonly Mesher _old;
+            readonly Mesher _plain;
             readonly DockWood _w;
             readonly int _role;
             readonly System.Random _rnd;
@@ -1069,7 +1069,7 @@ namespace TamarackIsland
                 _role = role;
                 _rnd = rnd;
                 // With no game wood, everything goes to a plain Mesher, tiled at 1 m.
-                if (w == null) _old = new Mesher(1f);
+                if (w == null) _plain = new Mesher(1f);
             }
 
             // a quad facing away from centre, mapped to a window of one of the regions
@@ -1118,7 +1118,7 @@ namespace TamarackIsland
             // a box from a to b; a beam longer than its wood's regions is built in lengths that fit
             public void Beam(Vector3 a, Vector3 b, Vector3 up, Vector3 side, Vector2 off)
             {
-                if (_old != null) { _old.Beam(a, b, up, side, off); return; }
+                if (_plain != null) { _plain.Beam(a, b, up, side, off); return; }
                 Vector3 run = b - a;
                 float len = run.magnitude;
                 if (len < 0.001f || up.sqrMagnitude < 1e-8f || side.sqrMagnitude < 1e-8f) return;
@@ -1161,7 +1161,7 @@ namespace TamarackIsland
             // a pile from a to b, its round wrapped mirrored over one pile region, capped at both ends
             public void Log(Vector3 a, Vector3 b, float r, int sides, Vector2 off)
             {
-                if (_old != null) { _old.Log(a, b, r, sides, off); return; }
+                if (_plain != null) { _plain.Log(a, b, r, sides, off); return; }
                 Vector3 dir = b - a;
                 float len = dir.magnitude;
                 if (len < 0.001f || sides < 3) return;
@@ -1217,7 +1217,7 @@ namespace TamarackIsland
             // ownMat is used only when this is built in our own wood
             public GameObject Make(Transform parent, string name, Material ownMat, bool shadows, bool smooth)
             {
-                if (_old != null) return _old.Make(parent, name, ownMat, shadows, smooth);
+                if (_plain != null) return _plain.Make(parent, name, ownMat, shadows, smooth);
                 // In the game's wood both board meshes share _w.boards, and ownMat is ignored.
                 Material mat = _role == Boards ? _w.boards : _role == Piles ? _w.piles : _w.timber;
                 if (_v.Count == 0 || mat == null) return null;
