@@ -513,7 +513,7 @@ namespace TamarackIsland
             return n;
         }
 
-        private static CampMb Oak4()
+        private static CampMb CampOakMb()
         {
             return new CampMb(0.5f, 2f, true);
         }
@@ -526,7 +526,7 @@ namespace TamarackIsland
                                          b.e, g, b.n, b.yaw));
                 float hx = b.w * 0.5f, hz = b.d * 0.5f;
                 CampMb slats = new CampMb(2.56f, LhChimBreastX, true);
-                CampMb oak = Oak4();
+                CampMb oak = CampOakMb();
                 CampMb bark = CampBarkMb();
                 CampMb ends = new CampMb(TobDayHi);
                 // the bearers: two logs on the ground under the boards
@@ -593,7 +593,7 @@ namespace TamarackIsland
                         yTop = Mathf.Max(yTop, y0 + r);
                     }
                 }
-                CampMb oak = Oak4();
+                CampMb oak = CampOakMb();
                 foreach (float xb in new[] { -hx + LhGlowDeg, hx - LhGlowDeg })
                     foreach (float zs in new[] { -1f, 1f }) // stakes at each end of the pile
                         oak.Timber(V(xb - 0.04f, -0.3f, zs * (hz - 0.02f) - 0.04f),

@@ -78,7 +78,7 @@ namespace TamarackIsland
             water.Make(well, "well water", wl);
             water2.Make(well, "well's depth", _cDark);
 
-            CampMb fr = Oak4();
+            CampMb fr = CampOakMb();
             foreach (float s in new float[] { -1f, 1f })
                 fr.Timber(V(s * CreekBank - 0.06f, -0.40f, -0.06f),
                           V(s * CreekBank + 0.06f, PortDudeReach, 0.06f));

@@ -334,7 +334,7 @@ namespace TamarackIsland
         private string CampInn(Transform F, CampBox b)
         {
             var bits = new List<string>();
-            var o = Oak4();
+            var o = CampOakMb();
             var f = new CampMb(2.56f, LhChimBreastX, true);
             {
                 // The top spans x-0.42 to x+0.42 (0.84 wide) and z -1.6 to 0.6 (2.2 long), at 0.74
@@ -434,7 +434,7 @@ namespace TamarackIsland
             g.transform.localPosition = V(0f, headTop + 0.03f + h * 0.5f, b.d * 0.5f + CabR + 0.045f);
             // The board's local +Z faces the wall, so its front is the z=0 face, as CampSign's.
             g.transform.localRotation = Quaternion.LookRotation(Vector3.back, Vector3.up);
-            var board = Oak4();
+            var board = CampOakMb();
             board.Box(V(-w * 0.5f, -h * 0.5f, 0f), V(w * 0.5f, h * 0.5f, 0.04f));
             board.Make(g.transform, "board", _cOak);
             // Carved letters read as their shadowed cuts: near black-brown, just proud of the face.

@@ -26,7 +26,7 @@ namespace TamarackIsland
             // All store state is reset first and the store stays closed until the end, so add-on
             // placements are refused while it is being built or if the build stops early.
             _campStoreF = F; _campStoreSpots.Clear(); _campStoreSpotsAt = 0f; _campStoreOpen = false; _campOwnPrice.Clear();
-            var mb = new CampMb(2.56f, LhChimBreastX, true); var oak = Oak4();
+            var mb = new CampMb(2.56f, LhChimBreastX, true); var oak = CampOakMb();
             float cD = -1.45f, cF = -0.95f, cW = 1.7f, cH = 0.95f;
             oak.Timber(V(-cW, 0.06f, cD), V(cW, cH - 0.04f, cF));
             mb.Box(V(-cW - 0.04f, cH - 0.04f, cD - 0.04f), V(cW + 0.04f, cH, cF + 0.04f));

@@ -80,7 +80,7 @@ namespace TamarackIsland
             // batch's name.
             CampMb glassB = new CampMb(LhBeamClear), corkB = new CampMb(LhBeamClear),
                    iron = new CampMb(0.5f), sawBlades = new CampMb(0.5f),
-                   ashB = new CampMb(0.5f, 1.2f, true), oakB = Oak4(),
+                   ashB = new CampMb(0.5f, 1.2f, true), oakB = CampOakMb(),
                    sackB = new CampMb(LhGlowDeg), stoneB = new CampMb(LhGlowDeg),
                    ropeB = new CampMb(0.5f), bottlesG = new CampMb(LhBeamClear),
                    bottlesB = new CampMb(LhBeamClear), ends = new CampMb(TobDayHi);

@@ -185,12 +185,12 @@ namespace TamarackIsland
             canvas.Make(root, "canvas", _cCanvas);
 
             // ridge pole and two uprights, then three guy ropes a side down to their stakes
-            CampMb poles = Oak4();
+            CampMb poles = CampOakMb();
             poles.Log(V(0f, 2.7f, -halfD - 0.1f), V(0f, 2.7f, halfD + 0.1f), 0.04f, 8, null);
             foreach (float z in new[] { -halfD + CabP, halfD - 0.35f })
                 poles.Log(V(0f, 0f, z), V(0f, 2.7f, z), 0.04f, 8, null);
             CampMb ropes = new CampMb(0.5f);
-            CampMb stakes = Oak4();
+            CampMb stakes = CampOakMb();
             foreach (float side in new[] { -1f, 1f })
             {
                 foreach (float z in new[] { -halfD + TobDayHi, 0f, halfD - TobDayHi })
@@ -269,7 +269,7 @@ namespace TamarackIsland
             }
 
             // cots: one to sleep in for the sale tent, two for scenery otherwise
-            CampMb cotFrames = Oak4();
+            CampMb cotFrames = CampOakMb();
             CampMb cotCanvas = new CampMb(CreekBank);
             int beds = 0;
             foreach (float side in sale ? new[] { 1f } : new[] { -1f, 1f })
@@ -344,7 +344,7 @@ namespace TamarackIsland
                     sign.transform.SetParent(root, false);
                     sign.transform.localPosition = V(1.1700001f, 1.05f, halfD + 0.1f);
                     sign.transform.localRotation = Quaternion.LookRotation(Vector3.back, Vector3.up);
-                    CampMb stake = Oak4();
+                    CampMb stake = CampOakMb();
                     stake.Timber(V(-0.025f, -1.3f, 0.02f), V(TcT, -0.1f, LhInFW));
                     stake.Make(sign.transform, "stake", _cOak);
                     GameObject board = GameObject.CreatePrimitive(PrimitiveType.Cube);

@@ -253,7 +253,7 @@ namespace TamarackIsland
         {
             float halfW = b.w * 0.5f;
             float halfD = b.d * 0.5f;
-            CampMb frame = Oak4();
+            CampMb frame = CampOakMb();
             CampMb ticks = new CampMb(CreekBank);
             // When width is at least depth, the bunks lie along x against the back wall. Otherwise
             // they lie along z against the side walls.
