@@ -273,7 +273,7 @@ namespace TamarackIsland
         static CampUniform ULieutenantScarlet;
         static CampUniform USoldierCoat;
         static CampUniform USailorJacket;
-        // tables made in the static constructor (MartelloTowerPlugin.45.cs)
+        // tables made in the static constructor (MartelloTowerPlugin.Tables.cs)
         static Vector2 PierA0;
         static Vector2 PierB0;
         static Vector2 DkRegionMid;
