@@ -341,7 +341,7 @@ namespace AlveLia
                 f.m.name = nm;
                 // With the tiling at 2.5 and the UVs laid in model units by Panes, one repeat
                 // covers 1 / 2.5 = 0.4 units, which is the MetresPerRepeat the log reports.
-                float key = 2.5f; f.m.mainTextureScale = new Vector2(key, key);
+                float tiling = 2.5f; f.m.mainTextureScale = new Vector2(tiling, tiling);
                 f.done = true;
                 if (!_said)
                 {
@@ -480,8 +480,7 @@ namespace AlveLia
             // When switched off, all timers and log state are dropped. The game's own update then
             // decides the kinematic flag.
             if (_on != null && !_on()) { if (_since.Count > 0) { _since.Clear(); _holding.Clear(); } return; }
-            Transform child = h.transform;
-            Transform boat = child.parent;
+            Transform boat = h.transform.parent;
             if (boat == null) return;
             bool ropeIn = false;
             var ropes = boat.GetComponent<BoatMooringRopes>();

@@ -158,13 +158,13 @@ namespace AlveLia
 			// Read after parenting so the parent's scale is included. The figure gets the inverse
 			// to keep world scale 1: a holder at lossy scale (2, 2, 0.5) gives the figure (0.5,
 			// 0.5, 2). An axis near zero keeps 1 to avoid dividing by zero.
-			Vector3 wood = holder.transform.lossyScale;
+			Vector3 scale = holder.transform.lossyScale;
 			fig.transform.localPosition = Vector3.zero;
 			fig.transform.localRotation = Quaternion.identity;
 			fig.transform.localScale = new Vector3(
-				Mathf.Abs(wood.x) > 1e-4f ? 1f / wood.x : 1f,
-				Mathf.Abs(wood.y) > 1e-4f ? 1f / wood.y : 1f,
-				Mathf.Abs(wood.z) > 1e-4f ? 1f / wood.z : 1f);
+				Mathf.Abs(scale.x) > 1e-4f ? 1f / scale.x : 1f,
+				Mathf.Abs(scale.y) > 1e-4f ? 1f / scale.y : 1f,
+				Mathf.Abs(scale.z) > 1e-4f ? 1f / scale.z : 1f);
 			fig.layer = 2;
 
 			CharacterCustomizer cust = fig.GetComponent<CharacterCustomizer>();
